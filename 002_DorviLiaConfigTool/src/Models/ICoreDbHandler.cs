@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Diagnostics.Metrics;
+using Dapper;
+using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
+using DorviLia.Appliance.Core.Library.Cryptors;
+using DorviLia.Appliance.Core.Library.Tus;
+using DorviLia.Config.Library.Models;
+
+namespace DorviLia.ConfigTool.Models
+{
+    public interface ICoreDbHandler {
+        List<TelvaRoService> GetServices();
+        List<VideoSystemIp> GetVideoSystemIps();
+        void ClearVideoSystemIp( string videosystemid );
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorviLia.DalroTra.Client.Enums
+{
+    public enum Platforms
+    {
+        LINUX = 5,
+        FREEBSD = 10,
+        WINDOWS = 15,
+    }
+}

@@ -1,0 +1,13 @@
+namespace DorviLia.FC.Database.TenantConfiguration;
+
+/// <summary>
+/// Stored pattern row; required means Id must be set explicitly, even to null.
+/// </summary>
+public record CallingSipWhitelistRow
+{
+    public required int? Id { get; init; }
+    public required DateTimeOffset CreatedAtUtc { get; init; }
+    public required DateTimeOffset ModifiedAtUtc { get; init; }
+    public required string TenantId { get; init; }
+    public required string CallingSipPattern { get; init; }
+}

@@ -1,0 +1,60 @@
+using DorviLia.Appliance.Core.Library.Models;
+using DorviLia.FC.Library.Constants;
+
+namespace DorviLia.FC.Library.Models;
+
+
+/// <summary>
+/// Dies enthält eine einfache Filterregel zum Erkennen von von connect relevanten SIPuris.
+/// </summary>
+public class ConnectSipUriItem
+{
+
+   /// <param name="pattern">Muss mit Punkt am Ende geliefert werden!</param>
+   public ConnectSipUriItem(string pattern, string meetingtype, bool isConnectGo, bool isDualScreen, bool isAdvancedDualScreen, bool isStaticMeeting)
+   {
+      // ConnectSipUriWhitelister strips every dot from this pattern before matching.
+      SipUriStartsWith = pattern;
+      IsConnectGoSipUri = isConnectGo;
+      IsDualScreen = isDualScreen;
+      IsAdvancedDualScreen = isAdvancedDualScreen;
+      ConnectMeetingType = meetingtype;
+      IsStaticMeeting = isStaticMeeting;
+   }
+
+   /// <summary>
+   /// Muss mit . am Ende geliefert werden!
+   /// </summary>
+   public string SipUriStartsWith
+   {
+      get; private set;
+   }
+
+   public bool IsConnectGoSipUri
+   {
+      get; private set;
+   }
+
+   public bool IsDualScreen
+   {
+      get; private set;
+   }
+
+   public bool IsAdvancedDualScreen
+   {
+      get; private set;
+   }
+
+   public string ConnectMeetingType
+   {
+      get; private set;
+   }
+
+   public bool IsStaticMeeting
+   {
+      // Unlike the other properties, this setter is public, so the value can change after
+      // construction.
+      get; set;
+   }
+
+}

@@ -1,0 +1,22 @@
+namespace DorviLia.FC.Library.Models;
+
+/// <summary>
+/// Explicit numbers stay fixed if members move. NOT_SET is 0, the default value, and rejections
+/// span 1 to 10.
+/// </summary>
+public enum GatewaycallEndreasonEnum
+{
+    NOT_SET = 0,
+    REJECTED_PROVISIONED_CALL_NOT_FOUND = 1,
+    REJECTED_PROVISIONED_CALL_HAS_NO_MEETINGURL = 2,
+    REJECTED_TIMEDOUT_ALL_GATEWAYLAUNCHERS_FAILED_TO_ACCEPT = 3,
+    REJECTED_NO_CALLSTATES_FOUND = 4,
+    REJECTED_ENTER_MEETING_SELECTORS_NOT_FOUND = 5,
+    REJECTED_ENTER_MEETING_HOST_IN_ANOTHER_CALL = 6,
+    REJECTED_INTERNAL_SIP_CONNECTED_NOT_SEEN = 7,
+    REJECTED_CONNECTED_TO_MEETINGSERVICE_NOT_SEEN = 8,
+    REJECTED_GENERIC_ERROR = 9,
+    REJECTED_BY_SIP_CANCEL = 10,
+    OK_WITH_ISSUES = 11,
+    OK = 12
+}

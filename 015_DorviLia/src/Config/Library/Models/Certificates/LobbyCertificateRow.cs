@@ -1,0 +1,9 @@
+namespace DorviLia.Config.Library.Models.Certificates
+{
+    /// <summary>
+    /// Table Lobby Certificate Storage
+    /// </summary>
+    public class LobbyCertificateRow : TeamsCertificateRow
+    {
+    }
+}

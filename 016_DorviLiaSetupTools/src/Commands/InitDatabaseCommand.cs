@@ -1,0 +1,30 @@
+using DorviLia.Appliance.Core.Library.ApplianceSetup;
+using DorviLia.Appliance.Core.Library.Database.Bootstrap;
+using DorviLia.Appliance.Core.Library.OperatingSystems;
+using DorviLia.Appliance.Core.Library;
+using DorviLia.Core.Library;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+
+namespace DorviLia.SetupTools.Commands
+{
+    class InitDatabaseCommand : ISetupCommand
+    {
+        private readonly ILoggerFactory _loggerFactory;
+
+        public InitDatabaseCommand(ILoggerFactory loggerFactory)
+        {
+            _loggerFactory = loggerFactory;
+        }
+
+        public Task<bool> Execute(Dictionary<string, string> arguments, bool isHelp)
+        {
+            using (RunDatabaseInitialization runDatabaseInitialization = new RunDatabaseInitialization(_loggerFactory, Helper.GetOsType()))
+            {
+                runDatabaseInitialization.Run(arguments, isHelp);
+                return Task.FromResult(true);
+            }
+        }
+    }
+}

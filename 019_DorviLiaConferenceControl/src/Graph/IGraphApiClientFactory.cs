@@ -1,0 +1,10 @@
+using System.Net;
+using DorviLia.Core.Integrations;
+using DorviLia.Core.Library.Filter;
+
+namespace DorviLia.ConferenceControl.Graph;
+
+public interface IGraphApiClientFactory
+{
+    MicrosoftGraphApiClient CreateClient(string clientId, string tenantId, string clientSecret, WebProxy? proxy = null);
+}

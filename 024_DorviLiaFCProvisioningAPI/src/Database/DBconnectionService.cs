@@ -1,0 +1,34 @@
+using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Database;
+using DorviLia.FC.ProvisioningAPI.Models;
+using System.Data;
+using IConfig = DorviLia.FC.ProvisioningAPI.Models.IConfig<DorviLia.FC.ProvisioningAPI.Models.Config>;
+
+namespace DorviLia.FC.ProvisioningAPI.Database;
+
+/// <summary>
+/// Builds the connection string once. Each call returns a new, unopened connection that the caller
+/// must open and dispose.
+/// </summary>
+public class DBconnectionService : IDbConnectionFactory
+{
+#pragma warning disable CS8618
+    private Config Config;
+    private string ConnectionString;
+#pragma warning restore CS8618
+
+    public DBconnectionService(IConfig config)
+    {
+        // Throws InvalidCastException if the injected IConfig is not a Config.
+        Config = (Config)config;
+
+        ConnectionString = SQLConnectionString.CreateNew(
+            bootstrapPersistentdata: Config.BootstrapPersistentData,
+            application: "FCprovisioningAPI");
+    }
+
+    public IDbConnection GetDbConnection()
+    {
+        return new Npgsql.NpgsqlConnection(ConnectionString);
+    }
+}

@@ -1,0 +1,17 @@
+using FluentValidation;
+using DorviLia.Appliance.Core.Library.Connect.ConfigApi.DeviceCerts.V4;
+using Microsoft.AspNetCore.Http;
+
+
+namespace DorviLia.FC.ProvisioningAPI.InputValidators
+{
+    public class DeviceCertGetRequestV4Validator : AbstractValidator<DeviceCertGetRequestV4>
+    {
+        public DeviceCertGetRequestV4Validator(IHttpContextAccessor httpContextAccessor)
+        {
+            // NotEmpty also rejects whitespace-only ids; the 256 limit counts characters, not
+            // bytes.
+            RuleFor(x => x.CertificateId).NotEmpty().MaximumLength(256);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Net;
+using DorviLia.Appliance.Core.Library.Config.Licenses.Models.Requests;
+
+namespace DorviLia.Appliance.Core.Library.Config
+{
+    public interface IGatsbyLicenseService
+    {
+        /// <summary>
+        /// domains defaults to an empty string and proxy to null, so callers may omit both.
+        /// </summary>
+        GatsbyLicenseRequestResult RequestLicense(string apiKey, string versionNumber, string domains = "",
+            WebProxy? proxy = null);
+    }
+}

@@ -1,0 +1,45 @@
+namespace DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
+
+public enum BasicmeetingtypeEnum
+{
+    /// <summary>
+    /// Both -1 and 0 mean not yet identified, so checks for an unidentified meeting must cover both
+    /// values.
+    /// </summary>
+    UNKNOWN_VALUE = -1, // temporary value when meeting type has not been identified
+    NOT_SET = 0, // temporary value when meeting type has not been identified
+
+    LocalMeeting = 1,
+
+    OneTimeVMR = 2,
+
+    PreProvisionedVMR = 3,
+
+    StaticVMR = 4,
+
+    MSSkype = 5,
+
+    MSTeams = 6,
+
+    Zoom = 7,
+
+    BlueJeans = 8,
+
+    GoogleMeet = 9,
+
+    CiscoWebex = 10,
+
+    RegEx = 11,
+    
+    Unclassified = 12,
+
+    MSTeamsPersonal = 13,
+
+    AmazonChime = 14,
+
+    FaceTime = 15,
+
+    SipGeneric = 16,
+
+    OVI = 17,
+}

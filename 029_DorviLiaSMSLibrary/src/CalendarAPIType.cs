@@ -1,0 +1,16 @@
+namespace DorviLia.SMS.Library
+{
+	/// <summary>
+	/// There is no zero member, so default(CalendarAPIType) names none. The numbers jump from 3 to
+	/// 20.
+	/// </summary>
+	public enum CalendarAPIType
+	{
+		EXCHANGE_EWS = 1,
+		GOOGLE_SERVICE_ACCOUNT = 2,
+		MICROSOFT_GRAPH = 3,
+		US_GOV_L4_GRAPH = 20,
+		US_GOV_L5_DOD_GRAPH = 21,
+		GOOGLE_USER_ACCOUNT = 22
+	}
+}

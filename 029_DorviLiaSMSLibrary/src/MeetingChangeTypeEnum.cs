@@ -1,0 +1,17 @@
+using System.ComponentModel;
+
+namespace DorviLia.SMS.Library
+{
+	/// <summary>
+	/// Fixed numbers 0 to 2, and each Description matches its name.
+	/// </summary>
+	public enum MeetingChangeTypeEnum
+	{
+		[Description("Add")]
+		Add = 0,
+		[Description("Update")]
+		Update = 1,
+		[Description("Delete")]
+		Delete = 2
+	}
+}
