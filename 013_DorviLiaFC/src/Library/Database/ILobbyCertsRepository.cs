@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using DorviLia.Core.Models.Constants;
 
 namespace DorviLia.FC.Library.Database;
 

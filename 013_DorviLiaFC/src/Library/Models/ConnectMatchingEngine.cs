@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
-using DorviLia.Appliance.Core.Library.Models.Core.Matching.Enums;
 using DorviLia.FC.Library.Helpers;
 
 namespace DorviLia.FC.Library.Models;

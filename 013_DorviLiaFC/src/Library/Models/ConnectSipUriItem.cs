@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Models;
-using DorviLia.FC.Library.Constants;
 
 namespace DorviLia.FC.Library.Models;
 
@@ -11,14 +10,14 @@ public class ConnectSipUriItem
 {
 
    /// <param name="pattern">Muss mit Punkt am Ende geliefert werden!</param>
-   public ConnectSipUriItem(string pattern, string meetingtype, bool isConnectGo, bool isDualScreen, bool isAdvancedDualScreen, bool isStaticMeeting)
+   public ConnectSipUriItem(string pattern, string connectMeetingType = null, bool isConnectGoSipUri = false, bool isDualScreen = false, bool isAdvancedDualScreen = false, bool isStaticMeeting = false)
    {
       // ConnectSipUriWhitelister strips every dot from this pattern before matching.
       SipUriStartsWith = pattern;
-      IsConnectGoSipUri = isConnectGo;
+      IsConnectGoSipUri = isConnectGoSipUri;
       IsDualScreen = isDualScreen;
       IsAdvancedDualScreen = isAdvancedDualScreen;
-      ConnectMeetingType = meetingtype;
+      ConnectMeetingType = connectMeetingType;
       IsStaticMeeting = isStaticMeeting;
    }
 

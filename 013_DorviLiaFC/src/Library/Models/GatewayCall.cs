@@ -1,4 +1,3 @@
-using DorviLia.Appliance.Core.Library.Database.Interfaces;
 using System;
 using System.Linq.Expressions;
 

@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Models;
-using DorviLia.FC.Library.Constants;
 using System;
 
 namespace DorviLia.FC.Library.Models;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
-using DorviLia.Appliance.Core.Library.SipProxy;
 using System;
 using System.Collections.Generic;
 

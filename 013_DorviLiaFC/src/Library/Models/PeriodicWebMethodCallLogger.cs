@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.DateAndTime;
-using DorviLia.Appliance.Core.Library.Http.HttpErrors;
-using DorviLia.Core.Library.Classes;
 using DorviLia.Core.Library.Log.ModernLog;
 using System;
 using System.Collections.Generic;

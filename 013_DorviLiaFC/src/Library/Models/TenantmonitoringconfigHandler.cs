@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using DorviLia.Core.Library.Classes;
 using DorviLia.Core.Library.Log.ModernLog;
 using System;
 using System.Collections.Generic;

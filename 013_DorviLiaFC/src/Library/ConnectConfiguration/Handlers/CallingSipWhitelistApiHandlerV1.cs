@@ -1,5 +1,4 @@
 using System.Net;
-using DorviLia.Appliance.Core.Library.ApplianceSetup.Configuration;
 using DorviLia.FC.Database.TenantConfiguration;
 using DorviLia.FC.Library.ConnectConfiguration.Messages.CallingSipWhitelist;
 using DorviLia.FC.Library.ConnectConfiguration.Repositories;

@@ -1,6 +1,5 @@
 using System.Net;
 using Npgsql;
-using DorviLia.Appliance.Core.Library.ApplianceSetup.Configuration;
 using DorviLia.FC.Database.TenantConfiguration;
 using DorviLia.FC.Library.ConnectConfiguration.Messages.CustomerSipDomains;
 using DorviLia.FC.Library.ConnectConfiguration.Repositories;

@@ -38,11 +38,11 @@ namespace DorviLia.FC.Library.ConnectConfiguration.Repositories
                 throw new ArgumentNullException(nameof(item.TenantId));
 
             // new item
-            if (!item.Id.HasValue) return await _dbHandler.InsertCallingSipWhitelist(new CallingSipWhitelistRow { CreatedAtUtc = DateTimeOffset.UtcNow, ModifiedAtUtc = DateTimeOffset.UtcNow, TenantId = item.TenantId, CallingSipPattern = item.CallingSipPattern });
+            if (!item.Id.HasValue) return await _dbHandler.InsertCallingSipWhitelist(new CallingSipWhitelistRow { Id = null, CreatedAtUtc = DateTimeOffset.UtcNow, ModifiedAtUtc = DateTimeOffset.UtcNow, TenantId = item.TenantId, CallingSipPattern = item.CallingSipPattern });
             if (item.Id.HasValue && item.Id < 1) throw new ArgumentOutOfRangeException(nameof(item.Id));
 
             // update existing:
-            CallingSipWhitelistRow? updatedItem = await _dbHandler.UpdateCallingSipWhitelist(new CallingSipWhitelistRow { ModifiedAtUtc = DateTimeOffset.UtcNow, Id = item.Id.Value, TenantId = item.TenantId, CallingSipPattern = item.CallingSipPattern });
+            CallingSipWhitelistRow? updatedItem = await _dbHandler.UpdateCallingSipWhitelist(new CallingSipWhitelistRow { CreatedAtUtc = default, ModifiedAtUtc = DateTimeOffset.UtcNow, Id = item.Id.Value, TenantId = item.TenantId, CallingSipPattern = item.CallingSipPattern });
             // Null means no row matched this id for this tenant. The lookup by id alone then
             // separates a row owned by another tenant, which gives an access error, from one that
             // does not exist, which gives an argument error.

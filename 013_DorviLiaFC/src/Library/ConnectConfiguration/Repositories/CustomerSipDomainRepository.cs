@@ -41,11 +41,11 @@ namespace DorviLia.FC.Library.ConnectConfiguration.Repositories
                 throw new ArgumentException($"'{item.FromSipDomain}' is not a valid sip domain.", nameof(item.FromSipDomain));
 
             // new item
-            if (!item.Id.HasValue) return await _dbHandler.InsertCustomerSipDomain(new CustomerSipDomainRow { CreatedAtUtc = DateTimeOffset.UtcNow, ModifiedAtUtc = DateTimeOffset.UtcNow, TenantId = item.TenantId, FromSipDomain = item.FromSipDomain });
+            if (!item.Id.HasValue) return await _dbHandler.InsertCustomerSipDomain(new CustomerSipDomainRow { Id = null, CreatedAtUtc = DateTimeOffset.UtcNow, ModifiedAtUtc = DateTimeOffset.UtcNow, TenantId = item.TenantId, FromSipDomain = item.FromSipDomain });
             if (item.Id.HasValue && item.Id < 1) throw new ArgumentOutOfRangeException(nameof(item.Id));
 
             // update existing:
-            CustomerSipDomainRow? updatedItem = await _dbHandler.UpdateCustomerSipDomain(new CustomerSipDomainRow { ModifiedAtUtc = DateTimeOffset.UtcNow, Id = item.Id.Value, TenantId = item.TenantId, FromSipDomain = item.FromSipDomain });
+            CustomerSipDomainRow? updatedItem = await _dbHandler.UpdateCustomerSipDomain(new CustomerSipDomainRow { CreatedAtUtc = default, ModifiedAtUtc = DateTimeOffset.UtcNow, Id = item.Id.Value, TenantId = item.TenantId, FromSipDomain = item.FromSipDomain });
             // Null means no row with this id belongs to this tenant.
             if (updatedItem != null) return updatedItem;
             var existingItemindb = await _dbHandler.FetchSingleCustomerSipDomain(item.Id.Value);

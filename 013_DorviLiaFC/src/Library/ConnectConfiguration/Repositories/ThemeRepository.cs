@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.QuickConnect;
 using DorviLia.Appliance.Core.Library.QuickConnect;
-using DorviLia.Core.Models;
 using DorviLia.FC.Library.ConnectConfiguration.Database;
 
 namespace DorviLia.FC.Library.ConnectConfiguration.Repositories

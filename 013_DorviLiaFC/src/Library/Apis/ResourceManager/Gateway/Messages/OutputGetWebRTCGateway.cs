@@ -1,5 +1,5 @@
 using System;
-using DorviLia.FC.Library.Apis.ResourceManager.Gateway.CallStatusEnums;
+using static DorviLia.FC.Library.Apis.ResourceManager.Gateway.CallStatusEnums;
 
 namespace DorviLia.FC.Library.Apis.ResourceManager.Gateway.Messages;
 

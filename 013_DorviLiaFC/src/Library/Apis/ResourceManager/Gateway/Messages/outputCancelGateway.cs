@@ -1,4 +1,4 @@
-using DorviLia.FC.Library.Apis.ResourceManager.Gateway.CallStatusEnums;
+using static DorviLia.FC.Library.Apis.ResourceManager.Gateway.CallStatusEnums;
 using System;
 
 namespace DorviLia.FC.Library.Apis.ResourceManager.Gateway.Messages;
