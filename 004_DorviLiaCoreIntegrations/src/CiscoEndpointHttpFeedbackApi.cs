@@ -47,14 +47,14 @@ namespace DorviLia.Core.Integrations
         }
 
         /// <summary>
-        /// endpointType is compared with the int value of DeviceTypeEnum.TCSoftware. TC software
+        /// endpointType is compared with the int value of EndpointType.C_Series_TC. TC software
         /// omits the Format element and answers with a FeedbackRegisterResult element instead of
         /// HttpFeedbackRegisterResult.
         /// </summary>
         public async Task SetHttpFeedbackAsync(string endpointAddress, int endpointType, string endpointUsername, string endpointPassword, HttpFeedback httpFeedback)
         {
             string requestUrl = endpointAddress + "/putxml";
-            bool isTCSoftware = endpointType == (int)DeviceTypeEnum.TCSoftware;
+            bool isTCSoftware = endpointType == (int)DorviLia.Appliance.Core.Library.Config.EndpointType.C_Series_TC;
             string xmlData = CreateHttpFeedbackRegisterCommand(httpFeedback, isTCSoftware);
             var request = new HttpRequestMessage(HttpMethod.Post, requestUrl);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("basic", Convert.ToBase64String(System.Text.ASCIIEncoding.ASCII.GetBytes(endpointUsername + ":" + endpointPassword)));

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Google.Apis.Gmail.v1;
-using Google.Apis.Gmail.v1.Data;
 using Google.Apis.Http;
 using MimeKit;
 using System.Net.Mail;

@@ -11,7 +11,7 @@ using DorviLia.Core.Integrations;
 using DorviLia.Core.Integrations.GoogleCalendar;
 using DorviLia.Core.Integrations.MicrosoftGraph;
 
-using static DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.JobSystem;
 

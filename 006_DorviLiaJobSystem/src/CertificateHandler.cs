@@ -5,7 +5,7 @@ using DorviLia.Appliance.Core.Library.Exceptions;
 using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Appliance.Core.Library.Validation;
 using DorviLia.Appliance.Core.Library.Models.JobSystem;
-using static DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.JobSystem;
 

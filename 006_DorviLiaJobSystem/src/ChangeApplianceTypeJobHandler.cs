@@ -6,7 +6,7 @@ using DorviLia.Appliance.Core.Library.Attributes;
 using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Appliance.Core.Library.Models.Appliances.Appliancetype;
 
-using static DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.JobSystem;
 

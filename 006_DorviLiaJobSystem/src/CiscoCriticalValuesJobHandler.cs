@@ -7,7 +7,7 @@ using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Config.Library.Endpoints;
 using DorviLia.Config.Library.Models.VideoSystems;
 
-using static DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.JobSystem;
 

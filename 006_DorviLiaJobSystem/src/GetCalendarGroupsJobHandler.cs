@@ -12,6 +12,7 @@ using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Config.Library.Models;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Integrations.MicrosoftGraph;
+using CalendarGroup = DorviLia.Config.Library.Models.CalendarGroup;
 
 namespace DorviLia.JobSystem;
 

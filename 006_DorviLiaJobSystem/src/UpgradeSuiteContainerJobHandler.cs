@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.JobSystem;
-using DorviLia.Config.Library.Helpers;
 using DorviLia.Config.Library.Services;
 using System;
 using Microsoft.Extensions.Logging;

@@ -34,7 +34,7 @@ namespace DorviLia.Config.Library.DB
         public void ChangeConfigSectionPage(int configSectionId, int pageId)
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
-            db.Execute("UPDATE galrimex.configsection set pageid = @pageid WHERE configsectionid = @configsectionid", new { pageid = pageId, configsectionid = configSectionId });
+            db.Execute("UPDATE synergyconfig.configsection set pageid = @pageid WHERE configsectionid = @configsectionid", new { pageid = pageId, configsectionid = configSectionId });
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace DorviLia.Config.Library.DB
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             return await db.ExecuteAsync(
-                        "UPDATE galrimex.Config SET value=@Value::jsonb WHERE ConfigId=@ConfigId",
+                        "UPDATE synergyconfig.Config SET value=@Value::jsonb WHERE ConfigId=@ConfigId",
                         new { ConfigId = id, Value = value });
         }
 
@@ -78,7 +78,7 @@ namespace DorviLia.Config.Library.DB
                     // A row is written only if nobody changed it after the caller loaded it
                     // (lastUpdated before DataFreshness, or never set) and the value really
                     // differs. RETURNING yields null when the row was skipped.
-                    DateTime? updated = await db.QuerySingleOrDefaultAsync<DateTime?>("UPDATE galrimex.Config\nSET value=@Value::jsonb, lastUpdated = now() at time zone 'utc'\nWHERE ConfigId=@ConfigId and (lastUpdated < @dataFreshness or lastUpdated is null) and (value is null or value <> @Value::jsonb)\nRETURNING lastUpdated", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = config.DataFreshness });
+                    DateTime? updated = await db.QuerySingleOrDefaultAsync<DateTime?>("UPDATE synergyconfig.Config\nSET value=@Value::jsonb, lastUpdated = now() at time zone 'utc'\nWHERE ConfigId=@ConfigId and (lastUpdated < @dataFreshness or lastUpdated is null) and (value is null or value <> @Value::jsonb)\nRETURNING lastUpdated", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = config.DataFreshness });
                     // when config is being updated by another user, lastUpdated will be changed ahead of dataFreshness by a few ms, 
                     // therefore following dataFreshness ensures the users are aware
                     if (updated.HasValue)
@@ -105,7 +105,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
 
             searchString = $"%{searchString}%";
-            var temp = await db.QueryAsync<ConfigSection>("SELECT distinct cs.configsectionid, cs.title, cs.pageid FROM galrimex.configsection as cs JOIN galrimex.config as co on cs.configsectionid = co.configsectionid WHERE LOWER(label) like LOWER(@searchString)", new { searchString });
+            var temp = await db.QueryAsync<ConfigSection>("SELECT distinct cs.configsectionid, cs.title, cs.pageid FROM synergyconfig.configsection as cs JOIN synergyconfig.config as co on cs.configsectionid = co.configsectionid WHERE LOWER(label) like LOWER(@searchString)", new { searchString });
 
             foreach (var cs in temp)
             {
@@ -121,7 +121,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // dataFreshness is the database's current UTC time, the same clock that sets
             // lastUpdated, so later saves compare stamps from one source.
-            return (await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configid, label, type, orderindex, required, selectoptions, helptext, regexvalidation, lastupdated, value, defaultvalue, now() at time zone 'utc' as dataFreshness FROM galrimex.config WHERE ConfigSectionId=@ConfigSectionId ORDER BY orderIndex asc", new { ConfigSectionId = id })).ToList();
+            return (await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configid, label, type, orderindex, required, selectoptions, helptext, regexvalidation, lastupdated, value, defaultvalue, now() at time zone 'utc' as dataFreshness FROM synergyconfig.config WHERE ConfigSectionId=@ConfigSectionId ORDER BY orderIndex asc", new { ConfigSectionId = id })).ToList();
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace DorviLia.Config.Library.DB
         public async Task<string> GetConfigValue(int id)
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
-            var config = (await db.QueryAsync<string>("SELECT value FROM galrimex.config WHERE configid=@configid", new { configid = id })).FirstOrDefault();
+            var config = (await db.QueryAsync<string>("SELECT value FROM synergyconfig.config WHERE configid=@configid", new { configid = id })).FirstOrDefault();
             return config ?? string.Empty;
         }
 
@@ -140,7 +140,7 @@ namespace DorviLia.Config.Library.DB
             // The section's dataFreshness is taken when the sections are read.
             // GetConfigsNotUpdatedBySection checks every config of the section against this one
             // stamp.
-            var configSections = await db.QueryAsync<ConfigSection>("SELECT configsectionid, title, now() at time zone 'utc' AS datafreshness FROM galrimex.configsection WHERE configsection.pageid=@PageId ORDER BY configsection.orderindex asc", new { PageId = pageId });
+            var configSections = await db.QueryAsync<ConfigSection>("SELECT configsectionid, title, now() at time zone 'utc' AS datafreshness FROM synergyconfig.configsection WHERE configsection.pageid=@PageId ORDER BY configsection.orderindex asc", new { PageId = pageId });
 
             foreach (var cs in configSections)
             {
@@ -154,7 +154,7 @@ namespace DorviLia.Config.Library.DB
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Returns all sections on every page, with no page filter.
-            var configSections = await db.QueryAsync<ConfigSection>("SELECT * FROM galrimex.configsection ORDER BY orderIndex asc");
+            var configSections = await db.QueryAsync<ConfigSection>("SELECT * FROM synergyconfig.configsection ORDER BY orderIndex asc");
 
             foreach (var cs in configSections)
             {
@@ -181,7 +181,7 @@ namespace DorviLia.Config.Library.DB
                     // IS DISTINCT FROM counts a null on one side as a difference. The returned
                     // objects are new rows carrying a fresh dataFreshness, not the caller's
                     // objects.
-                    var config2 = await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configId, label, now() at time zone 'utc' as dataFreshness FROM galrimex.config WHERE configId=@ConfigId and lastUpdated > @dataFreshness and value IS DISTINCT FROM @Value::jsonb", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = config.DataFreshness });
+                    var config2 = await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configId, label, now() at time zone 'utc' as dataFreshness FROM synergyconfig.config WHERE configId=@ConfigId and lastUpdated > @dataFreshness and value IS DISTINCT FROM @Value::jsonb", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = config.DataFreshness });
                     if (config2.Any()) notOverwritten.Add(config2.First());
                 }
 
@@ -207,7 +207,7 @@ namespace DorviLia.Config.Library.DB
                     // Uses != where GetConfigsNotUpdated uses IS DISTINCT FROM. If either value is
                     // null the comparison yields null and the config is not reported. The returned
                     // rows carry no dataFreshness.
-                    var config2 = await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT ConfigId, label FROM galrimex.config WHERE ConfigId=@ConfigId and lastUpdated > @dataFreshness and value != @Value::jsonb", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = configSection.DataFreshness });
+                    var config2 = await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT ConfigId, label FROM synergyconfig.config WHERE ConfigId=@ConfigId and lastUpdated > @dataFreshness and value != @Value::jsonb", new { ConfigId = config.ConfigId, Value = config.Value, dataFreshness = configSection.DataFreshness });
                     if (config2.Any()) notOverwritten.Add(config2.First());
                 }
             }
@@ -219,7 +219,7 @@ namespace DorviLia.Config.Library.DB
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Returns null for an unknown page id. The enabled flag is not checked here.
-            var temp = await db.QueryFirstOrDefaultAsync<Page>("SELECT PageId, PageTitle, applicationId FROM galrimex.Page WHERE pageId=@pageId", new { pageId });
+            var temp = await db.QueryFirstOrDefaultAsync<Page>("SELECT PageId, PageTitle, applicationId FROM synergyconfig.Page WHERE pageId=@pageId", new { pageId });
             if (temp != null)
             {
                 temp.ConfigSections = await GetSectionsByPage(temp.PageId);
@@ -234,7 +234,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Returns only enabled pages, in orderindex order. Sections are loaded only when
             // getSections is true.
-            var allPages = await db.QueryAsync<Page>("SELECT PageId, PageTitle, applicationId, isHidden FROM galrimex.Page WHERE applicationId=@ApplicationId AND enabled = true ORDER BY orderindex", new { ApplicationId = applicationId });
+            var allPages = await db.QueryAsync<Page>("SELECT PageId, PageTitle, applicationId, isHidden FROM synergyconfig.Page WHERE applicationId=@ApplicationId AND enabled = true ORDER BY orderindex", new { ApplicationId = applicationId });
             if (getSections)
             {
                 foreach (var page in allPages)
@@ -251,7 +251,7 @@ namespace DorviLia.Config.Library.DB
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // No ordering and no isHidden column, so IsHidden keeps its default.
-            return (await db.QueryAsync<Page>("SELECT PageId, PageTitle, applicationId FROM galrimex.Page")).ToList();
+            return (await db.QueryAsync<Page>("SELECT PageId, PageTitle, applicationId FROM synergyconfig.Page")).ToList();
         }
 
         public async Task<List<Application>> GetAllApplications()
@@ -259,7 +259,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Lists only applications with at least one enabled page. Their pages are loaded
             // without sections.
-            var temp = await db.QueryAsync<Application>("SELECT applicationid, applicationname FROM galrimex.application WHERE applicationid IN (SELECT applicationid from galrimex.page WHERE enabled = true) ORDER BY orderindex");
+            var temp = await db.QueryAsync<Application>("SELECT applicationid, applicationname FROM synergyconfig.application WHERE applicationid IN (SELECT applicationid from synergyconfig.page WHERE enabled = true) ORDER BY orderindex");
             foreach (var app in temp)
             {
                 app.Pages = await GetAllPages(app.ApplicationId, false);
@@ -293,13 +293,13 @@ namespace DorviLia.Config.Library.DB
             // Never returns null despite the nullable return type: an unknown id yields a new
             // Config with default fields.
             return await db.QueryFirstOrDefaultAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configid, label, type, required, orderindex, configsectionid, selectoptions, helptext, " +
-                                                                                                                            "lastupdated, regexvalidation, value, defaultvalue FROM galrimex.Config WHERE configId = @configId;", new { configId }) ?? new Config.Library.Models.DatabaseModels.Config();
+                                                                                                                            "lastupdated, regexvalidation, value, defaultvalue FROM synergyconfig.Config WHERE configId = @configId;", new { configId }) ?? new Config.Library.Models.DatabaseModels.Config();
         }
         public async Task<List<Config.Library.Models.DatabaseModels.Config>> GetAllConfigs()
         {
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             return (await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configid, label, type, required, orderindex, configsectionid, selectoptions, helptext, " +
-                                                                                                                "lastupdated, regexvalidation, value, defaultvalue FROM galrimex.Config")).ToList();
+                                                                                                                "lastupdated, regexvalidation, value, defaultvalue FROM synergyconfig.Config")).ToList();
         }
 
         public Task<int> CreateConfigurationSet(string label, IDbTransaction? transaction = null)
@@ -313,11 +313,11 @@ namespace DorviLia.Config.Library.DB
             return transaction.Execute(_dbConnectionFactory, async db =>
             {
                 // The set row is inserted first because its generated id keys the data rows.
-                var newId = await db.ExecuteScalarAsync<int>("insert into galrimex.configurationset (label, createdBy, triggeredFrom) VALUES (@label, @user, @triggeredFromPage) RETURNING configurationsetid;", new { label, user, triggeredFromPage });
+                var newId = await db.ExecuteScalarAsync<int>("insert into synergyconfig.configurationset (label, createdBy, triggeredFrom) VALUES (@label, @user, @triggeredFromPage) RETURNING configurationsetid;", new { label, user, triggeredFromPage });
                 // Copies value and lastupdated of every config row into the snapshot. Config
-                // metadata is not copied; it is read from galrimex.config when the snapshot is
+                // metadata is not copied; it is read from synergyconfig.config when the snapshot is
                 // queried.
-                db.Query("insert into galrimex.configurationsetdata (configurationsetid, configid, value, lastupdated) select @configurationsetid, configid, value, lastupdated from galrimex.config", new { configurationsetid = newId }, buffered: true);
+                db.Query("insert into synergyconfig.configurationsetdata (configurationsetid, configid, value, lastupdated) select @configurationsetid, configid, value, lastupdated from synergyconfig.config", new { configurationsetid = newId }, buffered: true);
                 return newId;
             });
         }
@@ -330,8 +330,8 @@ namespace DorviLia.Config.Library.DB
             // Value and lastupdated come from the snapshot, the rest from the live config row.
             // QueryFirst throws when the set lacks the id.
             return db.QueryFirst<Config.Library.Models.DatabaseModels.Config>(@"SELECT c.configid, label, type, required, orderindex, configsectionid, selectoptions,
-                        helptext, csd.lastupdated, regexvalidation, csd.value, defaultvalue FROM galrimex.configurationsetdata csd
-                        join galrimex.config c on csd.configid = c.configid
+                        helptext, csd.lastupdated, regexvalidation, csd.value, defaultvalue FROM synergyconfig.configurationsetdata csd
+                        join synergyconfig.config c on csd.configid = c.configid
                         where configurationsetid = @configurationSetId AND csd.configId = @intConfigId;", new { configurationSetId, intConfigId = configIdInt });
         }
 
@@ -343,9 +343,9 @@ namespace DorviLia.Config.Library.DB
             // empty Config is returned.
             return db.Query<Config.Library.Models.DatabaseModels.Config>(@"SELECT c.configid, c.label, type, required, orderindex, configsectionid, selectoptions,
                                             helptext, csd.lastupdated, regexvalidation, csd.value, defaultvalue
-                                            FROM galrimex.configurationsetdata csd
-                                            join galrimex.configurationset cs on csd.configurationsetid = cs.configurationsetid
-                                            join galrimex.config c on csd.configid = c.configid
+                                            FROM synergyconfig.configurationsetdata csd
+                                            join synergyconfig.configurationset cs on csd.configurationsetid = cs.configurationsetid
+                                            join synergyconfig.config c on csd.configid = c.configid
                                             where cs.published = true AND csd.configId = @intConfigId;", new { intConfigId = configIdInt }).FirstOrDefault() ?? new Config.Library.Models.DatabaseModels.Config();
         }
 
@@ -359,14 +359,14 @@ namespace DorviLia.Config.Library.DB
               @"
             (SELECT 0 as configurationsetid, 'Current' as label, null as published, null as created, null as lastpublished, MAX(lastupdated) as lastmodified,
  null as createdBy, null as triggeredFrom, 0 as configsettype
-            from galrimex.config
+            from synergyconfig.config
             limit 1)
 
             union
 
             SELECT DISTINCT cs.configurationsetid, cs.label, cs.published, cs.created, cs.lastpublished, MAX(csd.lastupdated) as lastmodified, cs.createdBy, cs.triggeredFrom, 1 as configsettype
-                                            FROM galrimex.configurationset as cs
-                                            JOIN galrimex.configurationsetdata as csd on cs.configurationsetid=csd.configurationsetid
+                                            FROM synergyconfig.configurationset as cs
+                                            JOIN synergyconfig.configurationsetdata as csd on cs.configurationsetid=csd.configurationsetid
                                             GROUP BY(cs.configurationsetid)
 
 
@@ -382,11 +382,11 @@ namespace DorviLia.Config.Library.DB
                 // UpdateConfigs and GetConfigsNotUpdated do not treat a restore as another user's
                 // edit.
                 await db.ExecuteAsync(
-                        @"update galrimex.config
-                        set value = galrimex.configurationsetdata.value
-                        from galrimex.configurationsetdata
-                        where galrimex.config.configid = galrimex.configurationsetdata.configid
-                        and galrimex.configurationsetdata.configurationsetid = @configurationsetid",
+                        @"update synergyconfig.config
+                        set value = synergyconfig.configurationsetdata.value
+                        from synergyconfig.configurationsetdata
+                        where synergyconfig.config.configid = synergyconfig.configurationsetdata.configid
+                        and synergyconfig.configurationsetdata.configurationsetid = @configurationsetid",
                         new { configurationsetid = configurationSetId });
             });
         }
@@ -396,10 +396,10 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Data rows are deleted before the set row they belong to. Removing the published set
             // leaves none published, so deployed reads return empty Configs.
-            db.Execute(@"DELETE from galrimex.configurationsetdata
+            db.Execute(@"DELETE from synergyconfig.configurationsetdata
                          WHERE configurationsetid = @configurationsetid",
                         new { configurationsetid = configurationsetId });
-            db.Execute(@"DELETE from galrimex.configurationset
+            db.Execute(@"DELETE from synergyconfig.configurationset
                          WHERE configurationsetid = @configurationsetid",
                         new { configurationsetid = configurationsetId });
         }
@@ -413,7 +413,7 @@ namespace DorviLia.Config.Library.DB
                 // lastpublished, while the others keep theirs. An unknown id unpublishes all sets.
                 await db.ExecuteAsync(
                         @"update
-                        galrimex.configurationset
+                        synergyconfig.configurationset
                         set published =
                             case
                                 when configurationsetid = @configurationSetId then true
@@ -437,7 +437,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // QueryFirst throws when the config row is missing; the null check below covers only a
             // SQL NULL value. The value is JSON boolean text such as true.
-            var currentValue = db.QueryFirst<string>("SELECT value FROM galrimex.config WHERE configid = @configid", new { configId });
+            var currentValue = db.QueryFirst<string>("SELECT value FROM synergyconfig.config WHERE configid = @configid", new { configId });
             if (currentValue == null)
                 return false;
             return JsonConvert.DeserializeObject<bool>(currentValue);
@@ -449,7 +449,7 @@ namespace DorviLia.Config.Library.DB
             using IDbConnection db = _dbConnectionFactory.GetDbConnection();
             // Id 1024 fills Address, 1025 Port, 1026 Username and 1027 Password. First() below
             // throws if 1024, 1026 or 1027 is missing; the port row is optional.
-            var proxyConfigs = db.Query<Config.Library.Models.DatabaseModels.Config>("SELECT configid, value FROM galrimex.config where configid in (1024, 1025, 1026, 1027)").ToList();
+            var proxyConfigs = db.Query<Config.Library.Models.DatabaseModels.Config>("SELECT configid, value FROM synergyconfig.config where configid in (1024, 1025, 1026, 1027)").ToList();
 
             var proxyDetails = new ProxyServerDetails();
             if (!String.IsNullOrEmpty(proxyConfigs.Where(p => p.ConfigId == 1024).First().Value)) { proxyDetails.Address = JsonConvert.DeserializeObject<string>(proxyConfigs.Where(p => p.ConfigId == 1024).First().Value); }
@@ -479,7 +479,7 @@ namespace DorviLia.Config.Library.DB
             {
                 // Ids without a full config, section, page and application chain are skipped. The
                 // output keeps the input order.
-                var linkItem = await db.QueryFirstOrDefaultAsync<LinkItems>("SELECT c.configid, a.applicationname, p.pagetitle FROM galrimex.config as c JOIN galrimex.configsection as cs ON cs.configsectionid=c.configsectionid JOIN galrimex.page as p ON p.pageid = cs.pageid JOIN galrimex.application as a ON a.applicationid = p.applicationid WHERE configid = @configid", new { configid = id });
+                var linkItem = await db.QueryFirstOrDefaultAsync<LinkItems>("SELECT c.configid, a.applicationname, p.pagetitle FROM synergyconfig.config as c JOIN synergyconfig.configsection as cs ON cs.configsectionid=c.configsectionid JOIN synergyconfig.page as p ON p.pageid = cs.pageid JOIN synergyconfig.application as a ON a.applicationid = p.applicationid WHERE configid = @configid", new { configid = id });
                 if (linkItem != null)
                 {
                     linkItem.PageTitle = linkItem.PageTitle.Replace(" ", "-"); //Hyphenate spaces - e.g. System Maintenance
@@ -493,7 +493,7 @@ namespace DorviLia.Config.Library.DB
         {
             var sb = new StringBuilder();
 
-            sb.AppendLine("SELECT configid, value FROM galrimex.config");
+            sb.AppendLine("SELECT configid, value FROM synergyconfig.config");
             // Config 160 is never exported. 1000, 2000 and 3000 are exported only when
             // includeLicenseConfig is true.
             sb.AppendLine(includeLicenseConfig ? "WHERE configid not in (160)" : "WHERE configid not in (160, 1000, 2000, 3000)");
@@ -522,7 +522,7 @@ namespace DorviLia.Config.Library.DB
                 using var scope = new TransactionScope();
                 using IDbConnection db = _dbConnectionFactory.GetDbConnection();
                 // reset config
-                db.Execute("UPDATE galrimex.config set value = defaultvalue WHERE type != 'apikey'");
+                db.Execute("UPDATE synergyconfig.config set value = defaultvalue WHERE type != 'apikey'");
 
                 // Because of the reset above, configs missing from the import end at their default
                 // value. apikey configs keep their current value unless the import contains them.
@@ -541,7 +541,7 @@ namespace DorviLia.Config.Library.DB
                     // An empty string is not valid jsonb input, so it is stored as SQL NULL
                     // instead. An id not in the table updates no rows.
                     if (config.Value == string.Empty) config.Value = null;
-                    db.Execute("UPDATE galrimex.Config SET value=@Value::jsonb WHERE ConfigId=@ConfigId", new { ConfigId = config.ConfigId, Value = config.Value });
+                    db.Execute("UPDATE synergyconfig.Config SET value=@Value::jsonb WHERE ConfigId=@ConfigId", new { ConfigId = config.ConfigId, Value = config.Value });
                     _logger.JalviviaDebug($"Config Import - configid = {config.ConfigId}");
                 }
 

@@ -40,7 +40,7 @@ namespace DorviLia.Config.Library.DB
             // Rows come back in no fixed order. Unknown ids are missing from the result, and a
             // repeated id gives one row.
             return (await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>("SELECT configid, label, type, required, orderindex, configsectionid, selectoptions, helptext, " +
-                "lastupdated, regexvalidation, value, defaultvalue, now() at time zone 'utc' as dataFreshness FROM galrimex.Config WHERE configId = ANY(@configIds)", new { configIds = configIdsInts })).ToList();
+                "lastupdated, regexvalidation, value, defaultvalue, now() at time zone 'utc' as dataFreshness FROM synergyconfig.Config WHERE configId = ANY(@configIds)", new { configIds = configIdsInts })).ToList();
         }
 
         private async Task<List<Config.Library.Models.DatabaseModels.Config>> GetDeployedConfigBulk(List<int> configIdsInts)
@@ -50,9 +50,9 @@ namespace DorviLia.Config.Library.DB
             // from the result.
             return (await db.QueryAsync<Config.Library.Models.DatabaseModels.Config>(@"SELECT c.configid, c.label, type, required, orderindex, configsectionid, selectoptions,
                                             helptext, csd.lastupdated, regexvalidation, csd.value, defaultvalue, now() at time zone 'utc' as dataFreshness
-                                            FROM galrimex.configurationsetdata csd
-                                            join galrimex.configurationset cs on csd.configurationsetid = cs.configurationsetid
-                                            join galrimex.config c on csd.configid = c.configid
+                                            FROM synergyconfig.configurationsetdata csd
+                                            join synergyconfig.configurationset cs on csd.configurationsetid = cs.configurationsetid
+                                            join synergyconfig.config c on csd.configid = c.configid
                                             where cs.published = true AND csd.configId = ANY(@configIds);", new { configIds = configIdsInts })).ToList();
         }
 
@@ -95,7 +95,7 @@ namespace DorviLia.Config.Library.DB
                 // Clears values to null, not to defaults as ImportData does. Config 1000 and
                 // htmleditor configs keep their values, as do rows with a null type, since !=
                 // yields null. lastUpdated is not changed.
-                await db.ExecuteAsync("UPDATE galrimex.config SET value=null WHERE configid != @joinlicense AND type != 'htmleditor'", new { joinlicense = 1000 });
+                await db.ExecuteAsync("UPDATE synergyconfig.config SET value=null WHERE configid != @joinlicense AND type != 'htmleditor'", new { joinlicense = 1000 });
             }
             catch (Exception ex)
             {

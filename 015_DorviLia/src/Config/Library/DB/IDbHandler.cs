@@ -34,8 +34,6 @@ namespace DorviLia.Config.Library.DB
         Task<List<Config>> UpdateConfigs(List<Config> configs, IDbTransaction transaction = null);
         Task<List<LinkItems>> GetConfigLink(List<int> id);
         Task<List<Config>> GetConfigsNotUpdated(List<Config> configs, IDbTransaction transaction = null);
-        Task<string> GetSensors();
-
         #region versioning
         Task<int> CreateConfigurationSet(string label, IDbTransaction transaction = null);
         /// <summary>

@@ -10,7 +10,7 @@ using System.Data;
 namespace DorviLia.Config.Library.DB;
 
 /// <summary>
-/// Repository for rows in galrimex.lobbycerts, addressed by user principal name. Every method logs
+/// Repository for rows in synergyconfig.lobbycerts, addressed by user principal name. Every method logs
 /// a failure and then rethrows it, so callers still receive the original exception.
 /// </summary>
 public class LobbyCertificateRepo : ILobbyCertificateRepo
@@ -35,7 +35,7 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
             {
                 var certs = (await db.QueryAsync<LobbyCertificateRow>("""
                     SELECT certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat
-                    FROM galrimex.lobbycerts;
+                    FROM synergyconfig.lobbycerts;
                     """)).AsList();
                 foreach (var cert in certs)
                 {
@@ -48,7 +48,7 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to read local lobby certificates from galrimex.lobbycerts");
+            _logger.JalviviaError(ex, "Failed to read local lobby certificates from synergyconfig.lobbycerts");
             throw;
         }
     }
@@ -65,7 +65,7 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
             await transaction.Execute(_dbConnectionFactory, async db =>
             {
                 await db.ExecuteAsync("""
-                    INSERT INTO galrimex.lobbycerts (certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat)
+                    INSERT INTO synergyconfig.lobbycerts (certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat)
                     VALUES (@certificate, @certificatePassword, @userPrincipalName, @certificateCloudEnvironment, now(), now())
                     """,
                     new
@@ -81,7 +81,7 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
         {
             // The null-conditional access keeps the log call from throwing when certificate is
             // null, so the exception that gets rethrown is the original one.
-            _logger.JalviviaError(ex, "Failed to save device certificate for lobby user '{UserPrincipalName}' to galrimex.lobbycerts", certificate?.UserPrincipalName);
+            _logger.JalviviaError(ex, "Failed to save device certificate for lobby user '{UserPrincipalName}' to synergyconfig.lobbycerts", certificate?.UserPrincipalName);
             throw;
         }
     }
@@ -97,14 +97,14 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
             await transaction.Execute(_dbConnectionFactory, async db =>
             {
                 await db.ExecuteAsync("""
-                    DELETE FROM galrimex.lobbycerts
+                    DELETE FROM synergyconfig.lobbycerts
                     WHERE userprincipalname = @userPrincipalName;
                     """, new { userPrincipalName });
             });
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, $"Failed to delete lobby certificate for user '{userPrincipalName}' from galrimex.lobbycerts");
+            _logger.JalviviaError(ex, $"Failed to delete lobby certificate for user '{userPrincipalName}' from synergyconfig.lobbycerts");
             throw;
         }
     }
@@ -118,12 +118,12 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
         {
             await transaction.Execute(_dbConnectionFactory, async db =>
             {
-                await db.ExecuteAsync("DELETE FROM galrimex.lobbycerts");
+                await db.ExecuteAsync("DELETE FROM synergyconfig.lobbycerts");
             });
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to delete all lobby certificates from galrimex.lobbycerts");
+            _logger.JalviviaError(ex, "Failed to delete all lobby certificates from synergyconfig.lobbycerts");
             throw;
         }
     }

@@ -10,7 +10,7 @@ using System.Data;
 namespace DorviLia.Config.Library.DB;
 
 /// <summary>
-/// Repository for galrimex.devicecerts, with one row per video system id. The ON CONFLICT
+/// Repository for synergyconfig.devicecerts, with one row per video system id. The ON CONFLICT
 /// (videosystemid) clause in Save needs a unique constraint or index on that column. Each method
 /// logs a failure and rethrows it.
 /// </summary>
@@ -33,7 +33,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
             {
                 var certs = (await db.QueryAsync<VideoSystemDeviceCertificateRow>("""
                     SELECT videosystemid, certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat
-                    FROM galrimex.devicecerts;
+                    FROM synergyconfig.devicecerts;
                     """)).AsList();
                 foreach (var cert in certs)
                 {
@@ -47,7 +47,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to read local device certificates from galrimex.devicecerts");
+            _logger.JalviviaError(ex, "Failed to read local device certificates from synergyconfig.devicecerts");
             throw;
         }
     }
@@ -61,7 +61,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
                 // Yields null when no row matches, but throws if more than one row has this id.
                 var cert = await db.QuerySingleOrDefaultAsync<VideoSystemDeviceCertificateRow>("""
                     SELECT videosystemid, certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat
-                    FROM galrimex.devicecerts
+                    FROM synergyconfig.devicecerts
                     WHERE videosystemid = @videoSystemId;
                     """, new { videoSystemId });
 
@@ -76,7 +76,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to read device certificate for video system '{VideoSystemId}' from galrimex.devicecerts", videoSystemId);
+            _logger.JalviviaError(ex, "Failed to read device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", videoSystemId);
             throw;
         }
     }
@@ -99,7 +99,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
                 // When the id already exists, every column except createdat is overwritten. The
                 // first creation time survives, and modifiedat takes the value computed above.
                 await db.ExecuteAsync("""
-                    INSERT INTO galrimex.devicecerts (videosystemid, certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat)
+                    INSERT INTO synergyconfig.devicecerts (videosystemid, certificate, certificatepassword, userprincipalname, certificatecloudenvironment, createdat, modifiedat)
                     VALUES (@videoSystemId, @certificate, @certificatePassword, @userPrincipalName, @certificateCloudEnvironment, @createdAt, @modifiedAt)
                     ON CONFLICT (videosystemid) DO UPDATE
                     SET certificate = EXCLUDED.certificate,
@@ -122,7 +122,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to save device certificate for video system '{VideoSystemId}' to galrimex.devicecerts", certificate?.VideoSystemId);
+            _logger.JalviviaError(ex, "Failed to save device certificate for video system '{VideoSystemId}' to synergyconfig.devicecerts", certificate?.VideoSystemId);
             throw;
         }
     }
@@ -138,14 +138,14 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
                 return await db.QuerySingleAsync<bool>("""
                     SELECT EXISTS (
                       SELECT 1
-                      FROM galrimex.devicecerts
+                      FROM synergyconfig.devicecerts
                     );
                     """);
             });
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to check if galrimex.devicecerts contains any rows");
+            _logger.JalviviaError(ex, "Failed to check if synergyconfig.devicecerts contains any rows");
             throw;
         }
     }
@@ -158,14 +158,14 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
             {
                 // An unknown id affects no rows and does not throw.
                 await db.ExecuteAsync("""
-                    DELETE FROM galrimex.devicecerts
+                    DELETE FROM synergyconfig.devicecerts
                     WHERE videosystemid = @videoSystemId;
                     """, new { videoSystemId });
             });
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to delete device certificate for video system '{VideoSystemId}' from galrimex.devicecerts", videoSystemId);
+            _logger.JalviviaError(ex, "Failed to delete device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", videoSystemId);
             throw;
         }
     }
@@ -177,12 +177,12 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
             await transaction.Execute(_dbConnectionFactory, async db =>
             {
                 // Has no WHERE clause, so every device row is removed.
-                await db.ExecuteAsync("DELETE FROM galrimex.devicecerts");
+                await db.ExecuteAsync("DELETE FROM synergyconfig.devicecerts");
             });
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to delete all device certificates from galrimex.devicecerts");
+            _logger.JalviviaError(ex, "Failed to delete all device certificates from synergyconfig.devicecerts");
             throw;
         }
     }

@@ -41,14 +41,14 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
     }
 
     /// <summary>
-    /// Any environment other than Gcch or Dod maps to the commercial Graph connection.
+    /// Any environment other than GCC High (US_GOV_L4_GRAPH) or DoD (US_GOV_L5_DOD_GRAPH) maps to the commercial Graph connection.
     /// </summary>
     static ConnectionType GetConnectionType(GraphEnvironment microsoftEnvironment)
     {
         ConnectionType connectionType = microsoftEnvironment switch
         {
-            GraphEnvironment.Gcch => ConnectionType.MSGraphApiGCCH,
-            GraphEnvironment.Dod => ConnectionType.MSGraphApiDoD,
+            GraphEnvironment.US_GOV_L4_GRAPH => ConnectionType.MSGraphApiGCCH,
+            GraphEnvironment.US_GOV_L5_DOD_GRAPH => ConnectionType.MSGraphApiDoD,
             _ => ConnectionType.MSGraphApi
         };
         return connectionType;

@@ -1,4 +1,3 @@
-using DorviLia.Appliance.Core.Library.Enums;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Config.Library.Models;

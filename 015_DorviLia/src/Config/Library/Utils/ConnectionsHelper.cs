@@ -32,11 +32,11 @@ namespace DorviLia.Config.Library.Utils
       // values instead of nulls.
       if(connection.GatewayClouds == null)
       {
-        connection.GatewayClouds = new List<SynergyGatsby.Models.GatewayCloudUserDetail>();
+        connection.GatewayClouds = new List<DorviLia.DalroTra.Models.GatewayCloudUserDetail>();
       }
       if(connection.GatewaySecurity == null)
       {
-        connection.GatewaySecurity = new SynergyGatsby.Models.SynergyCloudSecurity();
+        connection.GatewaySecurity = new DorviLia.DalroTra.Models.SynergyCloudSecurity();
       }
 
       // Find returns the first match, so only one existing gateway entry is ever replaced.

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using DorviLia.SourceGenerator;
 using DorviLia.Appliance.Core.Library.Validation;
 using DorviLia.Core.Integrations.MicrosoftGraph;
-using DorviLia.Newtonsoft.Converters;
 using DorviLia.Validation;
 
 namespace DorviLia.Config.Library.Models.V2;

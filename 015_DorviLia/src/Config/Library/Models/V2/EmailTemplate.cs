@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using DorviLia.SourceGenerator;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Validation;
-using DorviLia.Newtonsoft.Converters;
 using DorviLia.Validation;
 
 namespace DorviLia.Config.Library.Models.V2

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Appliance.Core.Library.Validation;
-using DorviLia.Config.Library.DataBundler;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.SourceGenerator;
 using DorviLia.Validation;

@@ -1,0 +1,20 @@
+namespace DorviLia.Core.Integrations.MicrosoftGraph;
+
+/// <summary>
+/// Reads a stored cloud environment name. Empty, unknown or undefined values give the commercial
+/// cloud, GRAPH.
+/// </summary>
+public static class GraphEnvironmentParser
+{
+    public static GraphEnvironment ParseOrDefault(string? value)
+    {
+        if (!string.IsNullOrWhiteSpace(value) &&
+            Enum.TryParse(value.Trim(), true, out GraphEnvironment environment) &&
+            Enum.IsDefined(environment))
+        {
+            return environment;
+        }
+
+        return GraphEnvironment.GRAPH;
+    }
+}
