@@ -1,7 +1,8 @@
 namespace DorviLia.Core.Integrations.MicrosoftGraph;
 
 /// <summary>
-/// The Graph API and sign-in addresses of one Microsoft cloud.
+/// The Graph API host (without the version; clients add "/v1.0" and scopes "/.default") and the
+/// sign-in host of one Microsoft cloud.
 /// </summary>
 public class GraphUrlConfig
 {
@@ -15,9 +16,9 @@ public class GraphUrlConfig
 /// </summary>
 public static class GraphUrlConfigs
 {
-    public static GraphUrlConfig GRAPH => new GraphUrlConfig { ApiUrl = "https://graph.microsoft.com/v1.0", AuthUrl = "https://login.microsoftonline.com" };
+    public static GraphUrlConfig GRAPH => new GraphUrlConfig { ApiUrl = "https://graph.microsoft.com", AuthUrl = "https://login.microsoftonline.com" };
 
-    public static GraphUrlConfig US_GOV_L4_GRAPH => new GraphUrlConfig { ApiUrl = "https://graph.microsoft.us/v1.0", AuthUrl = "https://login.microsoftonline.us" };
+    public static GraphUrlConfig US_GOV_L4_GRAPH => new GraphUrlConfig { ApiUrl = "https://graph.microsoft.us", AuthUrl = "https://login.microsoftonline.us" };
 
-    public static GraphUrlConfig US_GOV_L5_DOD_GRAPH => new GraphUrlConfig { ApiUrl = "https://dod-graph.microsoft.us/v1.0", AuthUrl = "https://login.microsoftonline.us" };
+    public static GraphUrlConfig US_GOV_L5_DOD_GRAPH => new GraphUrlConfig { ApiUrl = "https://dod-graph.microsoft.us", AuthUrl = "https://login.microsoftonline.us" };
 }

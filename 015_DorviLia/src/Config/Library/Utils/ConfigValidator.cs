@@ -137,7 +137,7 @@ namespace DorviLia.Config.Library.Utils
           }
           if (config.ConfigId == (int)ConfigEnum.License && config.HasValue)
           {
-            var licenseViewModel = JsonConvert.DeserializeObject<LicenseViewModel>(config.Value);
+            var licenseViewModel = JsonConvert.DeserializeObject<SynergyLicenseViewModel>(config.Value);
             AnnotatedClassValidator.ValidateObject(licenseViewModel);
           }
           if (config.ConfigId == (int)ConfigEnum.feedGroups && config.HasValue)
