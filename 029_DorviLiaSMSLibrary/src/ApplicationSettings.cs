@@ -8,7 +8,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml.Serialization;
 using static System.Collections.Specialized.BitVector32;
-using static DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
+using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.DalroTra.Client.Enums;
 
 namespace DorviLia.SMS.Library

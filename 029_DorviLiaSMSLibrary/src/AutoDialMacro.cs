@@ -1,7 +1,6 @@
 using System.Linq;
 using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.Appliance.Core.Library.Models.Core;
-using DorviLia.Appliance.Core.Library.Models.Core.Devicetype;
 using DorviLia.SMS.Library.EndpointMacros;
 using DorviLia.SMS.Library.Models;
 

@@ -2,9 +2,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Extensions.Logging;
 using Polly;
 using DorviLia.Core.Library.Log;
-using DorviLia.SMS.Library.AccountDetails;
 using DorviLia.SMS.Library.CalendarIntegration;
-using DorviLia.SMS.Library.CustomExceptions;
 using DorviLia.SMS.Library.Models;
 
 namespace DorviLia.SMS.Library

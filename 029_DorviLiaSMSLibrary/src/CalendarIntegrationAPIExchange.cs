@@ -21,7 +21,6 @@ using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.StatusUpdating;
-using DorviLia.Appliance.Core.Library.Database.Repositories.Base;
 using DorviLia.Appliance.Core.Library.Models.Join;
 using DorviLia.SMS.Library.Profiling;
 using Microsoft.Identity.Client;

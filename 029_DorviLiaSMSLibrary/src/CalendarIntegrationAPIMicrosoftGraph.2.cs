@@ -11,7 +11,6 @@ using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Updates;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;

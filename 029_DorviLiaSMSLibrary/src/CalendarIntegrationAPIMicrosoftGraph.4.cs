@@ -5,7 +5,6 @@ using DorviLia.SMS.Library.Profiling;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules;
-using DorviLia.Appliance.Core.Library.Static;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Models;
 using DorviLia.Core.Library.Models.APIMeeting;

@@ -9,28 +9,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Polly;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Connect;
-using DorviLia.Appliance.Core.Library.Join;
 using DorviLia.Appliance.Core.Library.Models.Join;
-using DorviLia.Core.Library.Influx;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Logging;
-using DorviLia.Core.Integrations.Audit;
-using DorviLia.Core.Library.TextHelper;
-using DorviLia.SMS.Library.AccountDetails;
 using DorviLia.SMS.Library.CalendarIntegration;
-using DorviLia.SMS.Library.CustomExceptions;
-using DorviLia.SMS.Library.ExtendedProperty;
-using DorviLia.SMS.Library.Meeting;
 using DorviLia.SMS.Library.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using SynergyGatsby.Core.Library.Extensions;
-using DorviLia.Core.Integrations.Exchange;
-using DorviLia.Database.Context;
 
 namespace DorviLia.SMS.Library
 {

@@ -9,14 +9,12 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using Dapper;
-using JsonDiffPatchDotNet;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Polly;
-using SynergyGatsby;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Appliance.Core.Library.Database;
@@ -26,12 +24,9 @@ using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.PGP;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
 using DorviLia.Core.Integrations.Webex;
-using DorviLia.SMS.Library.BackgroundBooking;
-using BookingsResult = DorviLia.SMS.Library.Models.BookingsResult;
 using System.Net.Http;
 
 namespace DorviLia.SMS.Library

@@ -9,15 +9,11 @@ using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
-using DorviLia.Appliance.Core.Library.Models.Core.Participant;
-using DorviLia.Appliance.Core.Library.Models.Core.Remoteservicecredentials;
 using DorviLia.Appliance.Core.Library.Network;
 using DorviLia.Config.Library.Utils;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Integrations.MicrosoftGraph;
 using DorviLia.Core.Library;
-using DorviLia.Core.Library.Exceptions;
-using DorviLia.Core.Library.Loggging;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
 

@@ -1,7 +1,5 @@
 using DorviLia.Appliance.Core.Library.Database;
-using DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchingresult.Resources.Gateways;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Models.Config;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 

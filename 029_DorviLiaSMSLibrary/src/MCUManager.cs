@@ -11,7 +11,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Timezone;
 using DorviLia.SMS.Library.Models;
 using BasicmeetingtypeEnum = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype.BasicmeetingtypeEnum;
 

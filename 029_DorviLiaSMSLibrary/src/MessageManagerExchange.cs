@@ -3,11 +3,8 @@ using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Net.Mail;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models;
-using DorviLia.Appliance.Core.Library.Models.Core.Notifications;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Config.Library;
 
 namespace DorviLia.SMS.Library
 {

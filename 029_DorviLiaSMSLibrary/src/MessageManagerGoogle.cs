@@ -3,7 +3,6 @@ using System.Linq;
 using Google.Apis.Gmail.v1;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models;
 using System.Net.Mail;
 using System.Net.WebSockets;

@@ -7,7 +7,6 @@ using Microsoft.Kiota.Http.HttpClientLibrary;
 using Microsoft.Kiota.Http.HttpClientLibrary.Middleware.Options;
 using Microsoft.Kiota.Serialization.Json;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models.Join;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Library.Log.ModernLog;

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Join;
 using DorviLia.Core.Library.Log.ModernLog;

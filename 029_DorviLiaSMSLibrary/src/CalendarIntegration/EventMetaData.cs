@@ -1,7 +1,7 @@
 using Microsoft.Graph.Models;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using System.Collections.Generic;
-using static DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
+using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.CalendarIntegration
 {

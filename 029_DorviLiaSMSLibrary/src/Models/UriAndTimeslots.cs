@@ -1,4 +1,3 @@
-using JsonDiffPatchDotNet;
 using Microsoft.Extensions.Logging;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Library.Log;

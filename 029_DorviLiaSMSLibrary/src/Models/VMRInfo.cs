@@ -1,4 +1,4 @@
-using DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchinginput;
+using static DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchinginput;
 
 namespace DorviLia.SMS.Library.Models
 {

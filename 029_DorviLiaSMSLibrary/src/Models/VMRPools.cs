@@ -1,6 +1,4 @@
-using DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchinginput;
-using DorviLia.Appliance.Core.Integrations.Gateways;
-using DorviLia.Appliance.Core.Library.CoreDevice.Models;
+using static DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchinginput;
 using DorviLia.Appliance.Core.Library.Models.APIMeeting;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using System;

@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
-using DorviLia.Appliance.Core.Library.Helpers.Http;
-using DorviLia.Appliance.Core.Library.Models.Setting;
 using DorviLia.Appliance.Core.Library.Profiling;
 using System;
 using System.Collections.Concurrent;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Mail;
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log.ModernLog;

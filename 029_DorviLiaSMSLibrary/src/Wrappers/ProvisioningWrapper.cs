@@ -3,21 +3,12 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Join;
-using DorviLia.Appliance.Core.Library.Reminders;
-using DorviLia.Appliance.Core.Library.Stats;
-using DorviLia.Configuration.Library;
 using DorviLia.SMS.Library.Database.Repositories;
-using DorviLia.SMS.Library.Database.SQL;
 using DorviLia.SMS.Library.Models;
 using System;
 using System.Linq;
 using System.Threading;
-using DorviLia.Core.Library.Log.Storage;
-using DorviLia.SMS.Library.Models.Appliance;
-using DorviLia.SMS.Library.Models.Integrations;
-using MeetingTracker;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Appliance.Core.Library.Models.Log;
 using System.Data;
 
 namespace DorviLia.SMS.Library.Wrappers

@@ -11,7 +11,7 @@ using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Core.Library;
 using DorviLia.Database.Backend;
 using DorviLia.SMS.Library.Models;
-using MeetingManagerDiskOperations = DorviLia.SMS.Library.Models.MeetingManagerDiskOperations;
+using MeetingManagerDiskOperations = DorviLia.SMS.Library.MeetingManagerDiskOperations;
 
 namespace DorviLia.SMS.Library.Database.Repositories
 {

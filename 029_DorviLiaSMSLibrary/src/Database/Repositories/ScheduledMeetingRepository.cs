@@ -19,7 +19,6 @@ using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Core.Library.Models.APIMeeting;
 using DorviLia.Database.Backend;
-using DorviLia.Gatsby.Settings;
 using DorviLia.SMS.Library.Models;
 using DorviLia.SMS.Library.Profiling;
 using StackExchange.Profiling;
