@@ -70,7 +70,7 @@ namespace DorviLia.SMS.Library
                 Dictionary<string, HttpStatusCode> batchResponseStatusCode = await batchResponse.GetResponsesStatusCodesAsync();
                 _logger.JalviviaDebug($"Batch response had {batchResponseStatusCode.Count} items");
 
-                await HandleGetUpdatesBatchResponse(batchResponse, calendarUpdates, requestIds, nextPageLinks);
+                await HandleGetUpdatesBatchResponse(batchResponse, requestIds, calendarUpdates, nextPageLinks);
 
                 //If any came with nextLinks, then we have to process those?
                 while(nextPageLinks.Any())
@@ -98,7 +98,7 @@ namespace DorviLia.SMS.Library
                     batchResponseStatusCode = await batchResponse.GetResponsesStatusCodesAsync();
                     _logger.JalviviaDebug($"Batch response had {batchResponseStatusCode.Count} items");
 
-                    await HandleGetUpdatesBatchResponse(batchResponse, calendarUpdates, requestIds, nextPageLinks);
+                    await HandleGetUpdatesBatchResponse(batchResponse, requestIds, calendarUpdates, nextPageLinks);
                 }
             }
 

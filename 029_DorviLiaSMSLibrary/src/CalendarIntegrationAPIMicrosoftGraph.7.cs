@@ -73,7 +73,7 @@ namespace DorviLia.SMS.Library
                     // Shared by the batch request and all its throttle retries, then dropped
                     // before the next batch.
                     var dictionary1 = new Dictionary<string, string>();
-                    await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(meetingsForBatch.Select(x => x.Id), eventIdToCalendarOrigin, dictionary1), calendarUpdates, eventIdToCalendarOrigin, dictionary1);
+                    await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(meetingsForBatch.Select(x => x.Id), eventIdToCalendarOrigin, dictionary1), dictionary1, calendarUpdates, eventIdToCalendarOrigin);
                     while (calendarUpdates.Any(x => x.ThrottledEvents.Count > 0))
                     {
                         // This is a deferred query, so Max, Count and Select each read the
@@ -84,7 +84,7 @@ namespace DorviLia.SMS.Library
                         int seconds = throttledEvents.Max(x => x.RetryAfterSeconds);
                         _logger.JalviviaWarning($"We are throttled, waiting {seconds} sec to retry {throttledEvents.Count()} meetings");
                         await Task.Delay(TimeSpan.FromSeconds(seconds));
-                        await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(throttledEvents.Select(x => x.MeetingId), eventIdToCalendarOrigin, dictionary1), calendarUpdates, eventIdToCalendarOrigin, dictionary1);
+                        await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(throttledEvents.Select(x => x.MeetingId), eventIdToCalendarOrigin, dictionary1), dictionary1, calendarUpdates, eventIdToCalendarOrigin);
                         throttledEvents = null;
                     }
                     dictionary1 = null;
@@ -231,7 +231,7 @@ namespace DorviLia.SMS.Library
                         _logger.JalviviaWarning($"Attempt {retryCount} to update the calendar of meeting {scheduledMeeting.MeetingId} failed, retrying in {timeSpan.TotalSeconds} sec: {exception.Message}"))
                     .ExecuteAsync(async () =>
                     {
-                        return await GraphApi.Users[scheduledMeeting.CalendarAccountEmail].Events[meetingOnOrganizersCalendar.Id].PatchAsync(meetingPatch);
+                        return await Client.Users[scheduledMeeting.CalendarAccountEmail].Events[meetingOnOrganizersCalendar.Id].PatchAsync(meetingPatch);
                     });
 
                 _logger.JalviviaInformation("Meeting body updated with DorviLia Dial-in info");

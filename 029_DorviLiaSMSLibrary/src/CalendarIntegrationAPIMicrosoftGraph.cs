@@ -178,7 +178,7 @@ namespace DorviLia.SMS.Library
 				return false;
 			}
 
-			var task = VerifyAndUpdateCalendarWithDialInInfoAsync(appSettings, scheduledMeeting, inviteMessage);
+			var task = VerifyAndUpdateCalendarWithDialInInfoAsync(scheduledMeeting, inviteMessage);
 			var result = task.GetAwaiter().GetResult();
 			bodyUpdated = result.IsUpdated;
 			return result.IsValid;
@@ -447,6 +447,114 @@ namespace DorviLia.SMS.Library
 				{
 					x.Headers.Add("Prefer", "odata.track-changes");
 				});
+		}
+		/// <summary>
+		/// Lists the calendar view from now to FullSyncWindow, page by page, with the extended
+		/// properties expanded. The view expands series into occurrences, so only the first
+		/// meeting per global id is kept. A failing page ends the listing and returns what was
+		/// collected.
+		/// </summary>
+		public override List<Meeting> GetAllFutureMeeting(string alias)
+		{
+			var result = new List<Meeting>();
+			try
+			{
+				var page = AsyncRetryPolicy.ExecuteAsync(() => Client.Users[alias].CalendarView.GetAsync(x =>
+				{
+					x.QueryParameters.StartDateTime = DateTime.UtcNow.ToString("O");
+					x.QueryParameters.EndDateTime = DateTime.UtcNow.Add(FullSyncWindow).ToString("O");
+					x.QueryParameters.Expand = new string[] { allRelevantExtendedPropertiesExpandString };
+				})).GetAwaiter().GetResult();
+
+				while (page != null)
+				{
+					foreach (Event ev in page.Value ?? new List<Event>())
+					{
+						try
+						{
+							Meeting meeting = AnalyzeMeeting(ev, alias);
+							if (!result.Any(x => x.cleanGlobalObjectId == meeting.cleanGlobalObjectId))
+							{
+								result.Add(meeting);
+							}
+						}
+						catch (Exception ex)
+						{
+							_logger.JalviviaError(ex, "getAllFutureMeeting");
+						}
+					}
+
+					if (string.IsNullOrEmpty(page.OdataNextLink))
+						break;
+					string nextLink = page.OdataNextLink;
+					page = AsyncRetryPolicy.ExecuteAsync(() => new CalendarViewRequestBuilder(nextLink, Client.RequestAdapter).GetAsync()).GetAwaiter().GetResult();
+				}
+			}
+			catch (Exception ex)
+			{
+				_logger.JalviviaError(ex, "getAllFutureMeetings_outer");
+			}
+
+			return result;
+		}
+
+		/// <summary>
+		/// One calendar through the same batch as GetUpdatedMeetings. The batch follows every next
+		/// link, so no more changes remain afterwards. On error the cookie is left as it was and
+		/// no meetings are returned.
+		/// </summary>
+		public override List<Meeting> GetUpdates(string calendarorigin, ref string syncCookie, ref bool moreChangesAvailable, bool isInitialSync)
+		{
+			moreChangesAvailable = false;
+			if (string.IsNullOrEmpty(syncCookie))
+			{
+				_logger.JalviviaInformation($"Initial sync for {calendarorigin}.");
+			}
+
+			CalendarUpdate<Event> update = GetUpdatesBatch(new List<CalendarUpdateParameters> { new CalendarUpdateParameters { CalendarOrigin = calendarorigin, SyncCookie = syncCookie } }).Single();
+			if (update.HasError)
+			{
+				_logger.JalviviaError($"Error retrieving calendar updates for {calendarorigin}. Code: {update.ErrorCode}. Message: {update.ErrorMessage}");
+				return new List<Meeting>();
+			}
+
+			syncCookie = update.SyncCookie;
+			return update.Meetings;
+		}
+
+		public override void DeleteMeetingFromCalendar(string calendarId, string uniqueId)
+		{
+			// Deleting an event as organizer sends cancellations to the attendees; exceptions
+			// reach the caller.
+			AsyncRetryPolicy.ExecuteAsync(() => Client.Users[calendarId].Events[uniqueId].DeleteAsync()).GetAwaiter().GetResult();
+		}
+
+		public override void DeclineMeetingInviteForCalendar(string calendarId, string uniqueId)
+		{
+			// Sends a decline to the organizer; exceptions reach the caller.
+			AsyncRetryPolicy.ExecuteAsync(() => Client.Users[calendarId].Events[uniqueId].Decline.PostAsync(new Microsoft.Graph.Users.Item.Events.Item.Decline.DeclinePostRequestBody { SendResponse = true })).GetAwaiter().GetResult();
+		}
+
+		/// <summary>
+		/// Occurrences are identified by global id together with their occurrence index.
+		/// </summary>
+		protected override bool IsSameOccurrence(Meeting x, Meeting y)
+		{
+			return x.cleanGlobalObjectId == y.cleanGlobalObjectId && x.RecurringInstanceIndex == y.RecurringInstanceIndex;
+		}
+
+		/// <summary>
+		/// Orphan occurrences match on global id and on their original start.
+		/// </summary>
+		protected override bool IsSameOrphanOccurrence(Meeting x, Meeting y)
+		{
+			return x.cleanGlobalObjectId == y.cleanGlobalObjectId && x.RecurringInfo.OriginalStart == y.RecurringInfo.OriginalStart;
+		}
+
+		public override bool HandleNonUCMeeting(ScheduledMeeting scheduledMeeting)
+		{
+			// Always false; this integration does no non-UC handling.
+			return false;
 		}
 	}
 }
