@@ -11,6 +11,13 @@ namespace DorviLia.SMS.Library
 		MICROSOFT_GRAPH = 3,
 		US_GOV_L4_GRAPH = 20,
 		US_GOV_L5_DOD_GRAPH = 21,
-		GOOGLE_USER_ACCOUNT = 22
+		GOOGLE_USER_ACCOUNT = 22,
+
+		// The names 018 selects the calendar back end by.
+		EWS = EXCHANGE_EWS,
+		Exchange = EXCHANGE_EWS,
+		Google = GOOGLE_SERVICE_ACCOUNT,
+		Graph = MICROSOFT_GRAPH,
+		MicrosoftGraph = MICROSOFT_GRAPH
 	}
 }

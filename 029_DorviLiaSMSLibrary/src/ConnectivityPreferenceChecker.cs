@@ -6,6 +6,7 @@ using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Core.Library.Log;
 using DorviLia.SMS.Library.Models;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library
 {

@@ -15,6 +15,7 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library
 {

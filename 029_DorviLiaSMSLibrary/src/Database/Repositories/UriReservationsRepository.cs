@@ -141,21 +141,4 @@ namespace DorviLia.SMS.Library.Database.Repositories
         public DateTime ReservationStart { get; set; }
         public DateTime ReservationEnd { get; set; }
     }
-
-    public interface IUriReservationsRepository
-    {
-        void AddReservation(IDbConnection db, string meetingId, string uri, DateTime start, DateTime end);
-
-        void RemoveReservation(string meetingId, string uri);
-
-        void RemoveReservation(IDbConnection db, string meetingId, string uri);
-
-        void UpdateReservation(string meetingId, string uri, DateTime start, DateTime end);
-
-        void UpdateReservation(IDbConnection db, string meetingId, string uri, DateTime start, DateTime end);
-
-        List<UriReservation> GetReservationsForUri(IDbConnection db, string uri);
-
-        void DeleteOldReservations();
-    }
 }
