@@ -9,7 +9,6 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using Dapper;
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -140,7 +140,7 @@ namespace DorviLia.SMS.Library.Models
         public string SystemUsername { get; set; }
         public string SystemPassword { get; set; }
         public string SystemIPAddress { get; set; }
-        public APIEndpoint.SystemTypes SystemType { get; set; }
+        public EndpointType SystemType { get; set; }
     }
 
     public class EndpointStatusCheckResults
