@@ -7,6 +7,12 @@ namespace DorviLia.SMS.Library
 	{
 		UNKNOWN = 0,
 		UNREACHABLE = 1,
-		REACHABLE = 2
+		REACHABLE = 2,
+
+		// The names 018 uses.
+		Unknown = UNKNOWN,
+		NotReachable = UNREACHABLE,
+		Reachable = REACHABLE,
+		Connected = REACHABLE
 	}
 }

@@ -68,7 +68,7 @@ namespace DorviLia.SMS.Library
             string? mcuVersion, errormsg;
             // The version is logged only when the test succeeds and the error text only when it
             // fails.
-            if (GetMCUManager(mcu).TestConnection(mcu, out mcuVersion, out errormsg, initialConnectionTest: false) == true)
+            if (GetMCUManager(mcu).TestConnection(mcu, out mcuVersion, out errormsg, deepTestMode: false) == true)
             {
                 _logger.JalviviaInformation("Connected to " + GetMCUName(mcu.MCUType) + " with version " + mcuVersion);
                 return true;

@@ -6,6 +6,13 @@ namespace DorviLia.SMS.Library
 	public enum MCUType
 	{
 		Pexip = 1,
-		CMS = 2
+		CMS = 2,
+
+		// Other names 018 uses. Acano and CiscoCMS are the Cisco Meeting Server; CMB and
+		// MaestroVirtualCMA are MCU kinds that no connection type in the configuration produces.
+		Acano = CMS,
+		CiscoCMS = CMS,
+		CMB = 3,
+		MaestroVirtualCMA = 4
 	}
 }

@@ -37,10 +37,10 @@ namespace DorviLia.SMS.Library
         private CancellationTokenSource stopThreadCts = new CancellationTokenSource();
         private bool IsSuspended = false;
 
-        public RunAsThread(ILogger logger, string threadname, int intervalseconds = 10)
+        public RunAsThread(ILogger logger, string threadname, int minNumberOfTicksInSeconds = 10)
         {
             _logger = logger;
-            RunIntervalSeconds = intervalseconds;
+            RunIntervalSeconds = minNumberOfTicksInSeconds;
             ThreadName = threadname;
 
             // The thread is only created here; Start or StartAsync starts it, and Thread.Start

@@ -18,6 +18,15 @@ namespace DorviLia.SMS.Library
 		[Description("Aborted")]
 		Aborted = 4,
 		[Description("Idle")]
-		Idle = 5
+		Idle = 5,
+
+		// The names 018's dial-out uses. A new dial info starts Disconnected, which is the state
+		// dial-out picks up; a bridge that cannot tell or a failed dial gives Aborted.
+		NOT_STARTED = Disconnected,
+		NotConnected = Disconnected,
+		DIALOUT_IN_PROGRESS = Connecting,
+		DIALIN_CONNECTED = Connected,
+		DIALOUT_FAILED = Aborted,
+		UNKNOWN = Aborted
 	}
 }

@@ -16,5 +16,9 @@ public enum MacroType
     JoinById,
     DualScreens,
     Go,
-    JoinByIdPwd
+    JoinByIdPwd,
+
+    // Spellings 018 uses.
+    InroomBooking = InRoomBooking,
+    Autodial = AutoDial
 }

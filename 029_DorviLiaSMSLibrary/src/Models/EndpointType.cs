@@ -10,5 +10,15 @@ public enum EndpointType
     NotSet,
     PLCM,
     Microsoft_Teams_Room,
-    RoomOs
+    RoomOs,
+
+    // The names 018 uses: Cisco codecs reached over HTTP, Webex-registered RoomOS devices,
+    // Teams rooms and Poly systems.
+    Cisco = C_series,
+    Codec = C_series,
+    WebexRoomDevice = RoomOs,
+    WebexTeams = RoomOs,
+    TEAMS = Microsoft_Teams_Room,
+    Polycom = PLCM,
+    PolycomClearPass = PLCM
 }
