@@ -12,6 +12,9 @@ namespace DorviLia.SMS.Library
 		[Description("Update")]
 		Update = 1,
 		[Description("Delete")]
-		Delete = 2
+		Delete = 2,
+		// A single instance that 018 does not send dial-in information for.
+		[Description("NonRecurrentInstance")]
+		MET_NonRecurrentInstance = 3
 	}
 }
