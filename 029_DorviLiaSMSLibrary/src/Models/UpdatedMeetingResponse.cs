@@ -10,7 +10,7 @@ namespace DorviLia.SMS.Library.Models
     {
         public List<ScheduledMeeting> updatedMeetings = new List<ScheduledMeeting>();
 
-        public List<Appliance.Core.Library.Models.APIMeeting.Meeting> nonSupportedMeetings = new List<Appliance.Core.Library.Models.APIMeeting.Meeting>();
+        public List<Meeting> nonSupportedMeetings = new List<Meeting>();
 
         public List<Endpoint> forceUpdateEndpoints = new List<Endpoint>();
 

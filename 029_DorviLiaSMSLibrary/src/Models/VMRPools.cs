@@ -1,5 +1,4 @@
 using static DorviLia.Appliance.Core.Library.Models.Core.Matching.Matchinginput;
-using DorviLia.Appliance.Core.Library.Models.APIMeeting;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using System;
 using System.Collections.Generic;
