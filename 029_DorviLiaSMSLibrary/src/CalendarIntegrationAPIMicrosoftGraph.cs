@@ -522,6 +522,21 @@ namespace DorviLia.SMS.Library
 			return update.Meetings;
 		}
 
+		/// <summary>
+		/// Looks the meeting up in the organizer's mailbox by its clean global object id, with the
+		/// relevant extended properties expanded. Returns null when no event there carries that id.
+		/// </summary>
+		private async Task<Event?> GetMeetingOnOrganizersCalendar(ScheduledMeeting scheduledMeeting)
+		{
+			string cleanGlobalObjectId = scheduledMeeting.meeting.cleanGlobalObjectId;
+			var response = await AsyncRetryPolicy.ExecuteAsync(() => Client.Users[scheduledMeeting.CalendarAccountEmail].Events.GetAsync(x =>
+			{
+				x.QueryParameters.Filter = $"singleValueExtendedProperties/Any(ep: ep/id eq '{cleanGlobalObjectIdPropertyId}' and ep/value eq '{cleanGlobalObjectId}')";
+				x.QueryParameters.Expand = new string[] { allRelevantExtendedPropertiesExpandString };
+			}));
+			return response == null ? null : FilterMeetingWithCleanGlobalObjectId(response, cleanGlobalObjectId);
+		}
+
 		public override void DeleteMeetingFromCalendar(string calendarId, string uniqueId)
 		{
 			// Deleting an event as organizer sends cancellations to the attendees; exceptions

@@ -120,6 +120,13 @@ namespace DorviLia.SMS.Library.Models
             }
         }
 
+        /// <summary>
+        /// The mailbox whose calendar holds the meeting as the organizer sees it: the organizer's
+        /// address.
+        /// </summary>
+        [JsonIgnore]
+        public string CalendarAccountEmail => meeting?.organizer_email;
+
         public string Filename { get; set; }
 
         public int FirstSyncGen { get; set; }
