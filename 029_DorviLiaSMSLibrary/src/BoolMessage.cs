@@ -1,4 +1,3 @@
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Extensions.Logging;
 using Polly;
 using DorviLia.Core.Library.Log;

@@ -1,5 +1,3 @@
-using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Gmail.v1.Data;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Helpers.Collections;
 using DorviLia.Core.Library;
