@@ -1,13 +1,9 @@
-using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Gmail.v1.Data;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Helpers.Collections;
-using DorviLia.Calendar;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Interfaces;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -26,7 +22,6 @@ using Microsoft.Identity.Client;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Users.Item.Calendars.Item.CalendarView.Delta;
-using Microsoft.Graph.Users.Item.Calendars.Item.CalendarView.Delta.Delta;
 using DorviLia.Appliance.Core.Library.Security;
 
 namespace DorviLia.SMS.Library;

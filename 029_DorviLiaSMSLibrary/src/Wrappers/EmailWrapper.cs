@@ -4,13 +4,13 @@ using System.Linq;
 using System.Net.Mail;
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Wrappers
 {
