@@ -95,9 +95,9 @@ namespace DorviLia.DalroTra.Client
             return sb.ToString();
         }
 
-        public GatsbyClient(Uri apiurl, string apikey, ILogger logger, bool suppresslog = false)
+        public GatsbyClient(Uri apiurl, string apikey, ILogger logger, bool suppresslog = false, bool logApiRequests = true)
         {
-            Rest = new RestClient(logger, 15000, suppresslog);
+            Rest = new RestClient(logger, 15000, suppresslog || !logApiRequests);
             ApiUrl = apiurl;
             ApiKey = apikey;
             _logger = logger;

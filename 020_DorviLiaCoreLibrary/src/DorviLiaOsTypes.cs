@@ -9,5 +9,16 @@ public enum DorviLiaOsTypes
     Linux,
     FreeBSD,
     Windows,
-    OS_X
+    OS_X,
+    LinuxCore,
+
+    // Other names for the same systems: programs registered for Linux, Windows or OS_X run under
+    // these too.
+    Unknown = NOT_FOUND,
+    OS_LINUX = Linux,
+    Linux_Debian = Linux,
+    SynergyLinux = Linux,
+    LinuxDocker = Linux,
+    Windows_Server_2022 = Windows,
+    MacOSX = OS_X
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using DorviLia.Core.Library.Log.ModernLog;
 using System;
 using System.Collections.Generic;
 using System.IO;

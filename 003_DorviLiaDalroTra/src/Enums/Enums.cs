@@ -8,7 +8,8 @@ public enum LicenseVariant
 {
     NotSet,
     GEN1,
-    GEN2 = 0x4     //I'll keep the number from GEN2, so the decryption won't brake for the early ones ...
+    GEN2 = 0x4,     //I'll keep the number from GEN2, so the decryption won't brake for the early ones ...
+    ACCESSCODE
 }
 
 public enum ProductTypeIDs
@@ -20,4 +21,8 @@ public enum ProductTypeIDs
     ANALYZE     = 0x0020,
     CONTROL     = 0x0040,
     VERITHINGS  = 0x0400,
+    CE          = 0x0800,
+    Gatsby      = 0x1000,
+    Application = 0x2000,
+    ConfigV2Container = 0x4000,
 }

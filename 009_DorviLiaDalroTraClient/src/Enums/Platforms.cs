@@ -5,5 +5,7 @@ namespace DorviLia.DalroTra.Client.Enums
         LINUX = 5,
         FREEBSD = 10,
         WINDOWS = 15,
+        Server = 20,
+        SynergySMS = 25,
     }
 }

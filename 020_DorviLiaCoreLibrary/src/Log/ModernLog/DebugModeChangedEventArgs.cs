@@ -8,7 +8,7 @@ namespace DorviLia.Core.Library.Log.ModernLog
     /// </summary>
     public class DebugModeChangedEventArgs : EventArgs
     {
-        public DebugModeChangedEventArgs(bool debugModeWasTurnedOn, string triggeredBy)
+        public DebugModeChangedEventArgs(bool debugModeWasTurnedOn, string triggeredBy = "")
         {
             DebugModeWasTurnedOn = debugModeWasTurnedOn;
             TriggeredBy = triggeredBy;

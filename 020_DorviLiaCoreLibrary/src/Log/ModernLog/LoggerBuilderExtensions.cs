@@ -93,7 +93,7 @@ namespace DorviLia.Core.Library.Log.ModernLog
         /// Builds and starts a separate host that contains only this logging setup. The caller owns
         /// stopping and disposing it.
         /// </summary>
-        public static async Task<IHost> GetIndependentLoggerHost(IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null)
+        public static async Task<IHost> GetIndependentLoggerHost(this IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null)
         {
             var builder = Host.CreateApplicationBuilder();
             var hostBuilder = AddDorviLiaLogger(builder, versionInfo, logRawWriterOverload);
