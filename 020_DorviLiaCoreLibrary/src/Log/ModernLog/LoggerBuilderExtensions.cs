@@ -13,7 +13,13 @@ namespace DorviLia.Core.Library.Log.ModernLog
 {
     public static class LoggerBuilderExtensions
     {
-        public static IHostBuilder AddDorviLiaLogger(this IHostBuilder hostBuilder, IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null, bool consoleLogWhenDebugModeChanges = true)
+        /// <summary>
+        /// isServiceApp, dataProtectionToo, resetSerilogLogFile and fullConfigLogging are the
+        /// programs' requests for the file logging of the full library; this library logs only to
+        /// the console (and debug), so they change nothing here.
+        /// </summary>
+        public static IHostBuilder AddDorviLiaLogger(this IHostBuilder hostBuilder, IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null, bool consoleLogWhenDebugModeChanges = true,
+            bool isServiceApp = false, bool dataProtectionToo = false, bool resetSerilogLogFile = false, bool fullConfigLogging = false)
         {
             // Assigned in the ConfigureAppConfiguration callback, which the host runs before
             // ConfigureServices. The null check below trips only if that callback never ran.
@@ -78,8 +84,12 @@ namespace DorviLia.Core.Library.Log.ModernLog
             return builder;
         }
 
+        /// <summary>
+        /// writeToConsole: the lines go to the console writer when no other writer is given, which is
+        /// what this library always does.
+        /// </summary>
         public static WebApplicationBuilder AddDorviLiaLogger(this WebApplicationBuilder builder,
-            IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null, bool consoleLogWhenDebugModeChanges = true)
+            IVersionInfo versionInfo, ILogTextWriter? logRawWriterOverload = null, bool consoleLogWhenDebugModeChanges = true, bool writeToConsole = true)
         {
             var debugModeNotifier = CreateAndAddOldDebugModeChangedNotifier(builder.Services, builder.Configuration,
                 consoleLogWhenDebugModeChanges); // Similar to hostBuilder.ConfigureAppConfiguration
