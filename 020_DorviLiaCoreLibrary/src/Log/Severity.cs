@@ -13,6 +13,7 @@ namespace DorviLia.Core.Library.Log
         WAR = 2,
         NFO = 4,
         DBG = 8,
-        TRC = 16
+        TRC = 16,
+        DEBUG = DBG
     }
 }

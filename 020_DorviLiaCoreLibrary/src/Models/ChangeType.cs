@@ -10,6 +10,9 @@ namespace DorviLia.Core.Library.Models
         None = 0,
         Create = 1,
         Update = 2,
-        Delete = 3
+        Delete = 3,
+        New = Create,
+        Add = Create,
+        Deleted = Delete
     }
 }

@@ -14,5 +14,18 @@ namespace DorviLia.Core.Library.Models
         Free = 11,
 
         Pending = 12,
+
+        // The names the calendar integrations use for the same statuses: a booked meeting is
+        // busy and ok, an unknown one invalid.
+        none = Invalid,
+        Unknown = Invalid,
+        ok = Busy,
+        BUSY = Busy,
+        WillStart = Busy,
+        Meetingisbooked = Busy,
+        FREE = Free,
+        Meetingisnotbooked = Free,
+        Tentative = Pending,
+        TENTATIVE = Pending,
     }
 }

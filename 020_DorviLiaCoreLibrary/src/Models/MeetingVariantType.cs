@@ -11,6 +11,17 @@ namespace DorviLia.Core.Library.Models
         Single = 0,
         Occurrence = 1,
         Exception = 2,
-        RecurringMaster = 3
+        RecurringMaster = 3,
+        LiveMeeting = 4,
+        NoVariant = 5,
+
+        // The names the calendar integrations use for the same variants.
+        SingleInstance = Single,
+        Nonrecurring = Single,
+        Recurring = Occurrence,
+        RecurringOrphan = Occurrence,
+        Modified = Exception,
+        SeriesMaster = RecurringMaster,
+        EVERY_OCCURRENCE = RecurringMaster
     }
 }
