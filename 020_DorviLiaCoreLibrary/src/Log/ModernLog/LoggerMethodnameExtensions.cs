@@ -90,6 +90,15 @@ public static class LoggerMethodnameExtensions
             RawManualLogWrite(exception, message, args, methodName);
     }
 
+    public static void JalviviaCritical(this ILogger logger, string message, object[]? args = null, [CallerMemberName] string methodName = null!)
+    {
+        if (logger != null)
+            using (logger.BeginScope(new Dictionary<string, object> { ["MethodName"] = methodName }))
+                logger.LogCritical(message, args);
+        else
+            RawManualLogWrite(null, message, args, methodName);
+    }
+
     /// <summary>
     /// Fallback for a null logger. The template is printed as it is, not filled in, and args are
     /// appended as JSON so their values still show.
