@@ -61,7 +61,8 @@ public class RestClient
 
             if (!_suppressLog) _logger.JalviviaDebug($"POST {url}");
 
-            using var response = client.Send(request);
+            // Sent through SendAsync so the handler's STIG outbound-IP logging runs; the call still blocks.
+            using var response = client.SendAsync(request).GetAwaiter().GetResult();
             result.ResponseCode = response.StatusCode;
             result.IsSuccess = response.IsSuccessStatusCode;
             result.Body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();

@@ -91,3 +91,41 @@ public class MachineIdTests
         Assert.Throws<Exception>(() => GatsbyClient.GetCurrentMachineIdGenerator(Platforms.Server));
     }
 }
+
+public class LicenseServerClientTests
+{
+    [Fact]
+    public async Task Usage_report_goes_to_the_licence_server_with_the_api_key_and_its_refusal_comes_back()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/api/");
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var seen = (context.Request.Url!.AbsolutePath, context.Request.Headers["synskyapikey"]);
+            context.Response.StatusCode = 403;
+            context.Response.Close();
+            return seen;
+        });
+
+        var client = new GatsbyClient(new Uri($"http://127.0.0.1:{port}/api/"), "key-1", NullLogger.Instance);
+        var response = await Task.Run(() => client.SendUsageReports(new List<UsageReportItem>()));
+
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Equal(("/api/usagereports", "key-1"), await served);
+    }
+
+    [Fact]
+    public void Unreachable_licence_server_reads_as_a_failure()
+    {
+        var client = new GatsbyClient(new Uri("http://127.0.0.1:9/api/"), "key-1", NullLogger.Instance);
+        var response = client.RequestLicenseV3(1, "", ProductTypeIDs.CE, "40.40.832");
+        Assert.Equal(System.Net.HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Null(response.LicenseKey);
+    }
+}
