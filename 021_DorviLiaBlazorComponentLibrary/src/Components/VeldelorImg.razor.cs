@@ -38,7 +38,7 @@ namespace DorviLia.BlazorComponentLibrary.Components
             }
             else if (ImageByteArray != null)
             {
-                _fullDataString = ImageByteArray.ToDataUri();
+                _fullDataString = SkiaBitmapExtensions.ToDataUri(ImageByteArray);
             }
             else if (ImageBitmap is not null)
             {

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using Microsoft.Extensions.Logging;
 
 namespace DorviLia.BlazorComponentLibrary.Components
 {
@@ -19,6 +20,10 @@ namespace DorviLia.BlazorComponentLibrary.Components
         private string _severity = "info";
         private bool _showSpinner = false;
         private bool _showDismiss = false;
+        private bool _isFooter = false;
+
+        [Inject]
+        private ILogger<VeldelorMessageBox> logger { get; set; }
 
         /// <summary>
         /// Although declared nullable, this is always assigned a list here. The markup calls Any()
@@ -41,6 +46,7 @@ namespace DorviLia.BlazorComponentLibrary.Components
             _severity = "info";
             _showSpinner = false;
             _showDismiss = false;
+            _isFooter = false;
             StateHasChanged();
         }
 
@@ -94,13 +100,17 @@ namespace DorviLia.BlazorComponentLibrary.Components
         }
 
 
-        public void ShowError(string message, string header = "", bool showDismiss = true)
+        public void ShowError(string message, string header = "", bool showDismiss = true, bool closeButtonVisible = true, bool suppressLog = false, bool isFooter = false)
         {
-            ShowError([message], header, showDismiss);
+            ShowError([message], header, showDismiss, closeButtonVisible, suppressLog, isFooter);
         }
 
 
-        public void ShowError(List<string> messages, string header = "", bool showDismiss = true)
+        /// <summary>
+        /// closeButtonVisible is another name for showDismiss; the error is logged unless suppressLog,
+        /// and isFooter shows the box in its footer style.
+        /// </summary>
+        public void ShowError(List<string> messages, string header = "", bool showDismiss = true, bool closeButtonVisible = true, bool suppressLog = false, bool isFooter = false)
         {
             Clear();
             _messageLines = messages;
@@ -108,7 +118,12 @@ namespace DorviLia.BlazorComponentLibrary.Components
             _headerText = header;
             _severity = "error";
             // Only error messages can show Dismiss. Every other Show method leaves it cleared.
-            _showDismiss = showDismiss;
+            _showDismiss = showDismiss && closeButtonVisible;
+            _isFooter = isFooter;
+            if (!suppressLog)
+            {
+                logger.LogWarning("Error shown to the user: {Messages}", string.Join(" ", messages));
+            }
             StateHasChanged();
         }
 

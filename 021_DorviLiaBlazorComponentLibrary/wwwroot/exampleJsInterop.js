@@ -1,0 +1,4 @@
+// The module ExampleJsInterop imports.
+export function showPrompt(message) {
+  return prompt(message, 'Type anything here');
+}
