@@ -128,6 +128,7 @@ namespace Telerik.Blazor.Components
         [Parameter] public bool Resizable { get; set; } = true;
         [Parameter] public RenderFragment<object>? Template { get; set; }
         [Parameter] public RenderFragment? HeaderTemplate { get; set; }
+        [Parameter] public RenderFragment? FooterTemplate { get; set; }
         [Parameter] public RenderFragment<FilterMenuTemplateContext>? FilterMenuTemplate { get; set; }
         [Parameter] public FilterOperator? DefaultFilterOperator { get; set; }
         [Parameter] public List<FilterListOperator>? FilterOperators { get; set; }
@@ -641,6 +642,26 @@ namespace Telerik.Blazor.Components
                 builder.CloseElement();
             }
             builder.CloseElement();
+            if (columns.OfType<GridColumn>().Any(c => c.FooterTemplate != null))
+            {
+                builder.OpenElement(18, "tfoot");
+                builder.OpenElement(19, "tr");
+                builder.AddAttribute(20, "class", "k-footer-template");
+                if (DetailTemplate != null)
+                {
+                    builder.OpenElement(21, "td");
+                    builder.CloseElement();
+                }
+                foreach (var column in columns)
+                {
+                    builder.OpenElement(22, "td");
+                    builder.SetKey(column);
+                    builder.AddContent(23, (column as GridColumn)?.FooterTemplate);
+                    builder.CloseElement();
+                }
+                builder.CloseElement();
+                builder.CloseElement();
+            }
             builder.CloseElement();
             if (Pageable && _pagerPosition != PagerPosition.Top) BuildPager(builder);
             if (_loading && EnableLoaderContainer)

@@ -762,21 +762,6 @@ namespace Telerik.Blazor.Components
         }
     }
 
-    /// <summary>Alert and confirm dialogs, cascaded by TelerikRootComponent.</summary>
-    public class DialogFactory
-    {
-        private readonly TelerikRootComponent _root;
-
-        internal DialogFactory(TelerikRootComponent root)
-        {
-            _root = root;
-        }
-
-        public async Task AlertAsync(string text, string? title = null) => await _root.ShowDialog(text, title ?? "Alert", false);
-
-        public Task<bool> ConfirmAsync(string text, string? title = null) => _root.ShowDialog(text, title ?? "Confirm", true);
-    }
-
     public class TelerikRootComponent : ComponentBase
     {
         [Parameter] public RenderFragment? ChildContent { get; set; }
@@ -849,5 +834,25 @@ namespace Telerik.Blazor.Components
             builder.AddContent(4, text);
             builder.CloseElement();
         }
+    }
+}
+
+namespace Telerik.Blazor
+{
+    using Telerik.Blazor.Components;
+
+    /// <summary>Alert and confirm dialogs, cascaded by TelerikRootComponent.</summary>
+    public class DialogFactory
+    {
+        private readonly TelerikRootComponent _root;
+
+        internal DialogFactory(TelerikRootComponent root)
+        {
+            _root = root;
+        }
+
+        public async Task AlertAsync(string text, string? title = null) => await _root.ShowDialog(text, title ?? "Alert", false);
+
+        public Task<bool> ConfirmAsync(string text, string? title = null) => _root.ShowDialog(text, title ?? "Confirm", true);
     }
 }
