@@ -117,7 +117,6 @@ namespace Telerik.Blazor.Components
     public class TelerikChart : ComponentBase
     {
         [Parameter] public string? Height { get; set; } = "400px";
-        [Parameter] public string? Width { get; set; } = "100%";
         [Parameter] public bool Transitions { get; set; } = true;
         [Parameter] public EventCallback<ChartLegendItemClickEventArgs> OnLegendItemClick { get; set; }
         [Parameter] public RenderFragment? ChildContent { get; set; }
@@ -167,7 +166,7 @@ namespace Telerik.Blazor.Components
             const double w = 1000, h = 300;
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "k-chart");
-            builder.AddAttribute(2, "style", Markup.Style(("height", Height), ("width", Width), ("display", "flex"), ("flex-direction", "column")));
+            builder.AddAttribute(2, "style", Markup.Style(("height", Height), ("display", "flex"), ("flex-direction", "column")));
             builder.OpenComponent<CascadingValue<TelerikChart>>(3);
             builder.AddComponentParameter(4, "Value", this);
             builder.AddComponentParameter(5, "IsFixed", true);
