@@ -71,7 +71,6 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
 
     public class CalendarResource : IDirectResponseSchema
     {
-        [JsonProperty("resourceId")] public virtual string ResourceId { get; set; }
         [JsonProperty("resourceName")] public virtual string ResourceName { get; set; }
         [JsonProperty("resourceEmail")] public virtual string ResourceEmail { get; set; }
         [JsonProperty("etag")] public virtual string ETag { get; set; }

@@ -37,7 +37,6 @@ namespace Google.Apis.Calendar.v3
 
         public virtual ListRequest List(string calendarId) => new ListRequest(_service, calendarId);
         public virtual GetRequest Get(string calendarId, string eventId) => new GetRequest(_service, calendarId, eventId);
-        public virtual InsertRequest Insert(Event body, string calendarId) => new InsertRequest(_service, body, calendarId);
         public virtual UpdateRequest Update(Event body, string calendarId, string eventId) => new UpdateRequest(_service, body, calendarId, eventId);
         public virtual PatchRequest Patch(Event body, string calendarId, string eventId) => new PatchRequest(_service, body, calendarId, eventId);
         public virtual DeleteRequest Delete(string calendarId, string eventId) => new DeleteRequest(_service, calendarId, eventId);
@@ -84,17 +83,6 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("eventId", RequestParameterType.Path)] public virtual string EventId { get; private set; }
         }
 
-        public class InsertRequest : StoreRequest<Event>
-        {
-            public InsertRequest(IClientService service, Event body, string calendarId) : base(service, "insert", "POST", "calendars/{calendarId}/events", body)
-            {
-                CalendarId = calendarId;
-            }
-
-            [RequestParameter("calendarId", RequestParameterType.Path)] public virtual string CalendarId { get; private set; }
-            [RequestParameter("conferenceDataVersion", RequestParameterType.Query)] public virtual int? ConferenceDataVersion { get; set; }
-        }
-
         public class UpdateRequest : StoreRequest<Event>
         {
             public UpdateRequest(IClientService service, Event body, string calendarId, string eventId) : base(service, "update", "PUT", "calendars/{calendarId}/events/{eventId}", body)
@@ -126,7 +114,6 @@ namespace Google.Apis.Calendar.v3
             [RequestParameter("calendarId", RequestParameterType.Path)] public virtual string CalendarId { get; private set; }
             [RequestParameter("eventId", RequestParameterType.Path)] public virtual string EventId { get; private set; }
             [RequestParameter("sendUpdates", RequestParameterType.Query)] public virtual SendUpdatesEnum? SendUpdates { get; set; }
-            [RequestParameter("conferenceDataVersion", RequestParameterType.Query)] public virtual int? ConferenceDataVersion { get; set; }
 
             public enum SendUpdatesEnum
             {
@@ -188,7 +175,6 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("status")] public virtual string Status { get; set; }
         [JsonProperty("summary")] public virtual string Summary { get; set; }
         [JsonProperty("description")] public virtual string Description { get; set; }
-        [JsonProperty("location")] public virtual string Location { get; set; }
         [JsonProperty("start")] public virtual EventDateTime Start { get; set; }
         [JsonProperty("end")] public virtual EventDateTime End { get; set; }
         [JsonProperty("originalStartTime")] public virtual EventDateTime OriginalStartTime { get; set; }
@@ -196,34 +182,15 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("recurrence")] public virtual IList<string> Recurrence { get; set; }
         [JsonProperty("attendees")] public virtual IList<EventAttendee> Attendees { get; set; }
         [JsonProperty("organizer")] public virtual OrganizerData Organizer { get; set; }
-        [JsonProperty("creator")] public virtual CreatorData Creator { get; set; }
         [JsonProperty("conferenceData")] public virtual ConferenceData ConferenceData { get; set; }
         [JsonProperty("hangoutLink")] public virtual string HangoutLink { get; set; }
         [JsonProperty("visibility")] public virtual string Visibility { get; set; }
-        [JsonProperty("eventType")] public virtual string EventType { get; set; }
-        [JsonProperty("sequence")] public virtual int? Sequence { get; set; }
-        [JsonProperty("updated")] public virtual string UpdatedRaw { get; set; }
         [JsonProperty("etag")] public virtual string ETag { get; set; }
-
-        [JsonIgnore]
-        public virtual DateTimeOffset? UpdatedDateTimeOffset
-        {
-            get => Utilities.GetDateTimeOffsetFromString(UpdatedRaw);
-            set => UpdatedRaw = Utilities.GetStringFromDateTimeOffset(value);
-        }
 
         public class OrganizerData
         {
             [JsonProperty("email")] public virtual string Email { get; set; }
             [JsonProperty("displayName")] public virtual string DisplayName { get; set; }
-            [JsonProperty("self")] public virtual bool? Self { get; set; }
-        }
-
-        public class CreatorData
-        {
-            [JsonProperty("email")] public virtual string Email { get; set; }
-            [JsonProperty("displayName")] public virtual string DisplayName { get; set; }
-            [JsonProperty("self")] public virtual bool? Self { get; set; }
         }
     }
 
@@ -248,7 +215,6 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("displayName")] public virtual string DisplayName { get; set; }
         [JsonProperty("responseStatus")] public virtual string ResponseStatus { get; set; }
         [JsonProperty("resource")] public virtual bool? Resource { get; set; }
-        [JsonProperty("organizer")] public virtual bool? Organizer { get; set; }
         [JsonProperty("self")] public virtual bool? Self { get; set; }
         [JsonProperty("optional")] public virtual bool? Optional { get; set; }
     }
@@ -257,28 +223,13 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("conferenceId")] public virtual string ConferenceId { get; set; }
         [JsonProperty("entryPoints")] public virtual IList<EntryPoint> EntryPoints { get; set; }
-        [JsonProperty("conferenceSolution")] public virtual ConferenceSolution ConferenceSolution { get; set; }
-        [JsonProperty("notes")] public virtual string Notes { get; set; }
-    }
-
-    public class ConferenceSolution
-    {
-        [JsonProperty("name")] public virtual string Name { get; set; }
-        [JsonProperty("key")] public virtual ConferenceSolutionKey Key { get; set; }
-    }
-
-    public class ConferenceSolutionKey
-    {
-        [JsonProperty("type")] public virtual string Type { get; set; }
     }
 
     public class EntryPoint
     {
         [JsonProperty("entryPointType")] public virtual string EntryPointType { get; set; }
         [JsonProperty("uri")] public virtual string Uri { get; set; }
-        [JsonProperty("label")] public virtual string Label { get; set; }
         [JsonProperty("meetingCode")] public virtual string MeetingCode { get; set; }
-        [JsonProperty("pin")] public virtual string Pin { get; set; }
         [JsonProperty("passcode")] public virtual string Passcode { get; set; }
         [JsonProperty("password")] public virtual string Password { get; set; }
     }
@@ -289,10 +240,6 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("address")] public virtual string Address { get; set; }
         [JsonProperty("type")] public virtual string Type { get; set; }
         [JsonProperty("params")] public virtual IDictionary<string, string> Params__ { get; set; }
-        [JsonProperty("resourceId")] public virtual string ResourceId { get; set; }
-        [JsonProperty("resourceUri")] public virtual string ResourceUri { get; set; }
-        [JsonProperty("expiration")] public virtual long? Expiration { get; set; }
-        [JsonProperty("kind")] public virtual string Kind { get; set; }
         [JsonProperty("etag")] public virtual string ETag { get; set; }
     }
 }

@@ -60,8 +60,6 @@ namespace Google.Apis.CustomSearchAPI.v1.Data
 
     public class Result
     {
-        [JsonProperty("title")] public virtual string Title { get; set; }
         [JsonProperty("link")] public virtual string Link { get; set; }
-        [JsonProperty("mime")] public virtual string Mime { get; set; }
     }
 }

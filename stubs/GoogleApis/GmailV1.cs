@@ -62,8 +62,6 @@ namespace Google.Apis.Gmail.v1.Data
     public class Message : IDirectResponseSchema
     {
         [JsonProperty("id")] public virtual string Id { get; set; }
-        [JsonProperty("threadId")] public virtual string ThreadId { get; set; }
-        [JsonProperty("labelIds")] public virtual IList<string> LabelIds { get; set; }
         [JsonProperty("raw")] public virtual string Raw { get; set; }
         [JsonProperty("etag")] public virtual string ETag { get; set; }
     }

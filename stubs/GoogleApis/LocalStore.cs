@@ -1,8 +1,9 @@
 // Part of the replacement of the Google.Apis Calendar, Gmail, Directory and CustomSearch clients (not served by NuGet here).
 // The plain stand-in for Google's servers: the services send their real REST requests (built by the served Google.Apis
 // core, batches included) to this in-process handler instead of the network. Its data lives in the JSON file named by
-// the setting GOOGLE_API_STORE_FILE (environment): events listed, inserted, patched and deleted there are what a later
-// call sees. No sign-in is made against the stand-in, so the credential of the initializer is not attached.
+// the setting GOOGLE_API_STORE_FILE (environment): events listed, updated, patched and deleted there are what a later
+// call sees (events are added to the file by hand: an event without a sequence gets one, and an id, on the next
+// read, so the next sync reports it). No sign-in is made against the stand-in, so the credential of the initializer is not attached.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -39,6 +40,7 @@ namespace Google.Apis.LocalStore
             lock (_lock)
             {
                 var store = File.Exists(StoreFile) ? Parse(File.ReadAllText(StoreFile)) : new JObject();
+                StoreRoutes.StampNew(store);
                 var result = action(store);
                 File.WriteAllText(StoreFile, store.ToString());
                 return result;

@@ -17,15 +17,8 @@ namespace Google.Apis.LocalStore
             {
                 var events = GoogleLocalStore.List(GoogleLocalStore.Section(store, "calendars"), s[3]);
                 if (s.Length == 5 && method == "GET") return (HttpStatusCode.OK, ListEvents(store, events, query));
-                if (s.Length == 5 && method == "POST") return (HttpStatusCode.OK, InsertEvent(store, events, body));
                 if (s.Length == 6 && s[5] == "watch" && method == "POST") return (HttpStatusCode.OK, Watch(store, s[3], body));
                 if (s.Length == 6) return EventById(store, events, s[5], method, body);
-            }
-            if (s.Length == 4 && s[0] == "calendar" && s[2] == "channels" && s[3] == "stop" && method == "POST")
-            {
-                var channels = GoogleLocalStore.List(store, "channels");
-                channels.Where(c => (string)c["id"] == (string)body?["id"]).ToList().ForEach(c => c.Remove());
-                return (HttpStatusCode.NoContent, null);
             }
             // gmail/v1/users/{userId}/messages/send
             if (s.Length == 6 && s[0] == "gmail" && s[2] == "users" && s[4] == "messages" && s[5] == "send" && method == "POST")
@@ -101,22 +94,25 @@ namespace Google.Apis.LocalStore
             return page;
         }
 
-        private static JObject InsertEvent(JObject store, JArray events, JObject body)
+        /// <summary>Events added to the store file by hand get an id, status and sequence on first sight, so the next sync reports them.</summary>
+        public static void StampNew(JObject store)
         {
-            var stored = (JObject)body.DeepClone();
-            var sequence = GoogleLocalStore.NextSequence(store);
-            stored["id"] ??= Guid.NewGuid().ToString("N");
-            if (events.Any(e => (string)e["id"] == (string)stored["id"]))
+            if (store["calendars"] is not JObject calendars)
             {
-                throw new StoreError(HttpStatusCode.Conflict, "duplicate", "The requested identifier already exists.");
+                return;
             }
-            stored["kind"] = "calendar#event";
-            stored["status"] ??= "confirmed";
-            stored["iCalUID"] ??= stored["id"] + "@local-store";
-            stored["created"] = DateTime.UtcNow.ToString("o");
-            Stamp(stored, sequence);
-            events.Add(stored);
-            return Output(stored);
+            foreach (var stored in calendars.Properties().SelectMany(c => c.Value is JArray events ? events.OfType<JObject>() : Enumerable.Empty<JObject>()))
+            {
+                if (stored[SequenceField] != null)
+                {
+                    continue;
+                }
+                stored["id"] ??= Guid.NewGuid().ToString("N");
+                stored["kind"] = "calendar#event";
+                stored["status"] ??= "confirmed";
+                stored["iCalUID"] ??= stored["id"] + "@local-store";
+                Stamp(stored, GoogleLocalStore.NextSequence(store));
+            }
         }
 
         private static (HttpStatusCode, JObject) EventById(JObject store, JArray events, string eventId, string method, JObject body)

@@ -29,11 +29,6 @@ namespace Unleash
 
     public class UnleashContext
     {
-        public string UserId { get; set; }
-        public string SessionId { get; set; }
-        public string RemoteAddress { get; set; }
-        public string Environment { get; set; }
-        public string AppName { get; set; }
         public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
     }
 
