@@ -230,7 +230,6 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public Collection<TItem> Items { get; }
-        public int TotalCount => Items.Count;
 
         public IEnumerator<TItem> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -292,10 +291,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class EmailAddress
     {
-        public EmailAddress()
-        {
-        }
-
         public EmailAddress(string smtpAddress)
         {
             Address = smtpAddress;
@@ -309,8 +304,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public string Name { get; set; }
         public string Address { get; set; }
-
-        public static implicit operator EmailAddress(string smtpAddress) => new EmailAddress(smtpAddress);
 
         public override string ToString() => string.IsNullOrEmpty(Name) ? Address : $"{Name} <{Address}>";
     }
@@ -326,10 +319,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Attendee : EmailAddress
     {
-        public Attendee(string smtpAddress) : base(smtpAddress)
-        {
-        }
-
         public Attendee(string name, string smtpAddress) : base(name, smtpAddress)
         {
         }
@@ -376,13 +365,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public int Count => _items.Count;
 
-        public Attendee Add(string smtpAddress)
-        {
-            var attendee = new Attendee(smtpAddress);
-            _items.Add(attendee);
-            return attendee;
-        }
-
         public bool Remove(Attendee attendee) => _items.Remove(attendee);
 
         public IEnumerator<Attendee> GetEnumerator() => _items.GetEnumerator();
@@ -391,10 +373,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class MessageBody
     {
-        public MessageBody()
-        {
-        }
-
         public MessageBody(BodyType bodyType, string text)
         {
             BodyType = bodyType;
@@ -445,8 +423,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public WellKnownFolderName? FolderName { get; }
         public Mailbox Mailbox { get; }
-
-        public static implicit operator FolderId(WellKnownFolderName folderName) => new FolderId(folderName);
     }
 
     public abstract class PropertyDefinitionBase
