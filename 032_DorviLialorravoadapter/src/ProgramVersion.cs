@@ -8,9 +8,9 @@ namespace DorviLia.lorravoadapter
         /// Shared by the startup helper and logger setup, so both report the same name and version.
         /// </summary>
         public static StaticVersionInfo Version = new StaticVersionInfo(
-               programName: "EventProcessor",
-               programVersion: "40.40.832",
-               gitHash: "9261f9ec5",
-               releaseType: "GA");
+               ProgramLogName: "EventProcessor",
+               MajorVersion: "40.40.832",
+               CommitId: "9261f9ec5",
+               Ga: "GA");
     }
 }

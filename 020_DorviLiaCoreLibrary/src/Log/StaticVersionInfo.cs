@@ -19,14 +19,6 @@ public class StaticVersionInfo : IVersionInfo
         _ga = Ga;
     }
 
-    /// <summary>
-    /// The same, under the argument names that some programs pass by name.
-    /// </summary>
-    public StaticVersionInfo(string programName, string programVersion, string gitHash, string releaseType, params string[] _)
-        : this(programName, programVersion, gitHash, releaseType)
-    {
-    }
-
     public string GetSoftwareKey() => _programLogName;
 
     public string GetVersion() => _majorVersion;
