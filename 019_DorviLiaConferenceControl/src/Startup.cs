@@ -26,7 +26,6 @@ using DorviLia.Appliance.Core.Library.RabbitMQ;
 using DorviLia.Appliance.Core.Library.Security;
 using DorviLia.Appliance.Core.Library.StatusUpdating;
 using DorviLia.Appliance.Core.Library.UsageReport;
-using DorviLia.Appliance.Core.Library.VideoSystems;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Library;
 using DorviLia.ConferenceControl.Authentication;
@@ -47,6 +46,7 @@ using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge;
 
 namespace DorviLia.ConferenceControl
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
 	public class Startup
 	{
 		public Startup(IConfiguration configuration)

@@ -9,6 +9,7 @@ using DorviLia.ConferenceControl.Models;
 
 namespace DorviLia.ConferenceControl.Authentication
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     public class CustomAuthMiddleware
     {
         private readonly RequestDelegate _next;

@@ -3,6 +3,7 @@ using DorviLia.ConferenceControl.Models.Config;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConferenceControl.Authentication;
+using Config = DorviLia.ConferenceControl.Models.Config.Config;
 
     public class SecretKeyProvider
     {

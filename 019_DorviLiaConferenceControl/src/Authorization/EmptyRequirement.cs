@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
-using DorviLia.ConferenceControl.Models.User;
 using DorviLia.ConferenceControl.Models.Config;
 using LazyCache;
 using DorviLia.Appliance.Core.Library.Connect;
@@ -14,7 +13,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.ConferenceControl.Helpers;
 using Microsoft.IdentityModel.Tokens;
-using DorviLia.Appliance.Core.Library.Models.Core.Configuration;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Core.Library.Log.ModernLog;

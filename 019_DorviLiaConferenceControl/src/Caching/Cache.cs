@@ -5,6 +5,7 @@ using DorviLia.ConferenceControl.Models.Config;
 using System.Collections.Concurrent;
 
 namespace DorviLia.ConferenceControl.Caching;
+using Config = DorviLia.ConferenceControl.Models.Config.Config;
 
 /// <summary>
 /// Holds the enabled bridges keyed by config id, plus short-lived caches of bridge queries.

@@ -2,7 +2,6 @@ using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.ConferenceControl.Models.Config;
 using DorviLia.Core.Library.Log.ModernLog;
-using DalroTra.CqrsPattern.UseCases;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;

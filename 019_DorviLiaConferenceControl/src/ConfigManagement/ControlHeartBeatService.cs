@@ -1,9 +1,7 @@
 using Dapper;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Database.RunHistory;
 using DorviLia.ConferenceControl.Helpers;
 using DorviLia.Core.Library.Log.ModernLog;
-using DalroTra.CqrsPattern.UseCases;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
@@ -14,7 +12,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DorviLia.ConferenceControl.Licensing;
 using DorviLia.ConferenceControl.Models;
-using ProgramVersion;
 
 namespace DorviLia.ConferenceControl.ConfigManagement
 {

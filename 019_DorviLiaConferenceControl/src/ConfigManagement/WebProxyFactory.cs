@@ -3,6 +3,7 @@ using DorviLia.Appliance.Core.Library;
 using DorviLia.ConferenceControl.Models.Config;
 
 namespace DorviLia.ConferenceControl.ConfigManagement;
+using Config = DorviLia.ConferenceControl.Models.Config.Config;
 
 public class WebProxyFactory
 {

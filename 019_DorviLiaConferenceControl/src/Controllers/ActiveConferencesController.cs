@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
-using DorviLia.ConferenceControl.BackgroundServices;
 using DorviLia.ConferenceControl.Helpers;
 using DorviLia.ConferenceControl.Models.Config;
 using DorviLia.ConferenceControl.Models;
@@ -21,6 +20,7 @@ using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.ConferenceControl.Controllers
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Admin-only JSON API over the active-call search cache. Every listing is cut to
     /// totalConfsToShowInDemoMode entries when the licence check fails.

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.UsageReport;
-using DorviLia.Config.Library.Helpers.HealthChecks.Process;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.ConferenceControl.Authentication;
 using DorviLia.ConferenceControl.Caching;
@@ -23,6 +22,7 @@ using DorviLia.ConferenceControl.Models.ViewModels;
 
 namespace DorviLia.ConferenceControl.Controllers
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
 	/// <summary>
 	/// Operator endpoints for room systems listed in the configured "endpoints" set. Control
 	/// actions send a command and then confirm the resulting state, returning true only when both

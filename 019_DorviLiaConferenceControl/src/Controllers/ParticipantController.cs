@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.UsageReport;
-using DorviLia.Config.Library.Helpers.HealthChecks.Process;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.ConferenceControl.Authentication;
 using DorviLia.ConferenceControl.Caching;

@@ -1,18 +1,15 @@
 using Microsoft.AspNetCore.Mvc;
 using DorviLia.ConferenceControl.Authentication;
 using DorviLia.ConferenceControl.Caching;
-using DorviLia.ConferenceControl.Caching.Sorting;
 using DorviLia.ConferenceControl.CoreBridge;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
-using DorviLia.ConferenceControl.Enums;
 using DorviLia.ConferenceControl.Extensions;
 using DorviLia.ConferenceControl.Filters;
 using DorviLia.ConferenceControl.Helpers;
 using DorviLia.ConferenceControl.Licensing;
 using DorviLia.ConferenceControl.Models;
 using DorviLia.ConferenceControl.Models.Config;
-using DorviLia.Appliance.Core.Library.AdminUser;
 using DorviLia.Appliance.Core.Library.UsageReport;
 using System;
 using System.Collections.Generic;
@@ -21,6 +18,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.ConferenceControl.Controllers
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Every action here records usage, and most read through the shared caches; the attributes
     /// apply to all actions.

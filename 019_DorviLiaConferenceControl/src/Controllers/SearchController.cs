@@ -5,8 +5,6 @@ using DorviLia.ConferenceControl.CoreBridge;
 using DorviLia.ConferenceControl.Extensions;
 using DorviLia.ConferenceControl.Filters;
 using DorviLia.ConferenceControl.Licensing;
-using DorviLia.ConferenceControl.ManagedApi;
-using DorviLia.ConferenceControl.ManagedApi.Models.ActiveConferences;
 using DorviLia.ConferenceControl.Models;
 using DorviLia.ConferenceControl.Models.Config;
 using DorviLia.Appliance.Core.Library.UsageReport;
@@ -19,6 +17,7 @@ using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge;
 
 namespace DorviLia.ConferenceControl.Controllers
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     [Route("api/Search"), Produces("application/json"), ErrorOnExceptionFilter, AdminAuthorize]
     public class SearchController : Controller
     {

@@ -7,6 +7,7 @@ using System.Net.Http;
 
 namespace DorviLia.ConferenceControl.Controllers
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Unlike the other controllers, this one carries no AdminAuthorize attribute.
     /// </summary>

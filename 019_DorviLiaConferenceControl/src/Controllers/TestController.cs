@@ -18,12 +18,9 @@ using DorviLia.ConferenceControl.Authentication;
 using DorviLia.ConferenceControl.Caching;
 using DorviLia.ConferenceControl.Filters;
 using DorviLia.ConferenceControl.Models;
-using DorviLia.ConferenceControl.Services;
 using CacheWrapper =  DorviLia.ConferenceControl.Caching.ActiveCallsSearchCacheWrapper;
 using CacheWrapper2 =  DorviLia.ConferenceControl.Caching.Cache;
 using LazyCache.Mocks;
-using DorviLia.Appliance.Core.Library.Security.Authentication;
-using DorviLia.Core.Library.Util;
 
 namespace DorviLia.ConferenceControl.Controllers
 {

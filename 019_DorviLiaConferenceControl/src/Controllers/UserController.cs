@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using DorviLia.Appliance.Core.Library.Audit;
 using DorviLia.Appliance.Core.Library.Security;
-using DorviLia.Appliance.Core.Library.Security.Authentication;
 using DorviLia.ConferenceControl.Authentication;
 using DorviLia.ConferenceControl.Filters;
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.Core.Integrations;
 using System.Threading.Tasks;
@@ -21,7 +22,7 @@ namespace DorviLia.ConferenceControl.EndpointsManagement
         {
             // Any endpoint that is neither of the Webex type nor carries a Webex device id is
             // claimed here, so this sender covers every other endpoint type.
-            return endpoint.EndpointType != (int) EndpointConferencingSystemTypeEnum.Webex && string.IsNullOrEmpty(endpoint.WebexDeviceId);
+            return endpoint.EndpointType != (int) EndpointTypes.RpioWebex && string.IsNullOrEmpty(endpoint.WebexDeviceId);
         }
         public Task<bool> DisconnectEndpoint(CoreEndpointResponse endpoint, string callId)
         {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Class for endpoints commands. 
     /// The class will delegate the sending of the command to a <see cref="IEndpointCommandsSender"/>. It will determine the correct command sender.

@@ -12,6 +12,7 @@ using System.Globalization;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     public class EndpointStatusChecker
     {
         private readonly ILogger<EndpointStatusChecker> _logger;

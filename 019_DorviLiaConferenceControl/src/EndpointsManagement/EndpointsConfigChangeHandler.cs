@@ -7,6 +7,7 @@ using System.Linq;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Handles changes of the video systems configuration.
     /// 

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.Core.Integrations;
 
@@ -21,7 +22,7 @@ namespace DorviLia.ConferenceControl.EndpointsManagement
             _logger = logger;
         }
 
-        public bool IsEndpointTypeSupported(CoreEndpointResponse endpoint) => endpoint.EndpointType == (int)EndpointType.PolyEndpoint;
+        public bool IsEndpointTypeSupported(CoreEndpointResponse endpoint) => endpoint.EndpointType == (int)EndpointTypes.PLCM;
 
         public Task<bool> DisconnectEndpoint(CoreEndpointResponse endpoint, string callId)
         {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.ConferenceControl.Caching;
 using DorviLia.ConferenceControl.CoreBridge;
@@ -15,6 +16,7 @@ using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     // This hosted service is started on DorviLia service startup and stopped when it exits.
     // It finds all eligible Poly endpoints and checks their status at a regular interval using SSH.
     public class PolyStatusChecker : IHostedService
@@ -49,7 +51,7 @@ namespace DorviLia.ConferenceControl.EndpointsManagement
 
             _polyEndpointStatusCache = polyEndpointStatusCache;
             // Find all enabled Poly endpoints with SSH enabled and IP address set
-            _polyEndpoints.AddRange(_config.CoreDBvideoEndpoints["endpoints"].Where(x => x.Enabled && x.EndpointType == (int)CoreEndpointConstants.EndpointType.PolyEndpoint && (x.PolyOptions?.UseSSH ?? false) && !String.IsNullOrEmpty(x.IpAddress)));
+            _polyEndpoints.AddRange(_config.CoreDBvideoEndpoints["endpoints"].Where(x => x.Enabled && x.EndpointType == (int)EndpointTypes.PLCM && (x.PolyOptions?.UseSSH ?? false) && !String.IsNullOrEmpty(x.IpAddress)));
         }
 
         public Task StartAsync(CancellationToken cancellationToken)

@@ -6,10 +6,10 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.ConferenceControl.Models.Config;
-using DorviLia.ConferenceControl.Translators;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Registers the endpoints config change handler and runs VideoSystemReader for the lifetime of
     /// the host.

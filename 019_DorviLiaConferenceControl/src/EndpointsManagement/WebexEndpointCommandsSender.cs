@@ -4,12 +4,14 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.ConferenceControl.Models.Config;
 using DorviLia.Core.Integrations;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Sends commands through the Webex cloud API. With the Webex connection missing or disabled,
     /// no WebexCommands is built and every command returns false without any call.
@@ -54,7 +56,7 @@ namespace DorviLia.ConferenceControl.EndpointsManagement
         /// Requires a non-empty WebexDeviceId, which is why the command methods use the ! operator
         /// on it.
         /// </summary>
-        public bool IsEndpointTypeSupported(CoreEndpointResponse endpoint) => !String.IsNullOrEmpty(endpoint.WebexDeviceId) && endpoint.EndpointType == (int)EndpointType.WebexEndpoint;
+        public bool IsEndpointTypeSupported(CoreEndpointResponse endpoint) => !String.IsNullOrEmpty(endpoint.WebexDeviceId) && endpoint.EndpointType == (int)EndpointTypes.RpioWebex;
 
         public Task<bool> DisconnectEndpoint(CoreEndpointResponse endpoint, string callId)
         {

@@ -1,6 +1,5 @@
 using System.Net;
 using DorviLia.Core.Integrations;
-using DorviLia.Core.Library.Filter;
 
 namespace DorviLia.ConferenceControl.Graph;
 

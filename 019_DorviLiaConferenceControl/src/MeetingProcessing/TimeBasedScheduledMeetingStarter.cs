@@ -6,6 +6,7 @@ using System.Linq;
 
 namespace DorviLia.ConferenceControl.MeetingProcessing
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Adds a conference entry for each booked meeting that has started but has no live call
     /// attached.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DorviLia.ConferenceControl.Models.MeetingControl;
 
 namespace DorviLia.ConferenceControl.Models
 {

@@ -8,6 +8,7 @@ using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConferenceControl.NotificationsManagement
 {
+    using Config = DorviLia.ConferenceControl.Models.Config.Config;
     /// <summary>
     /// Polls endpoint health every 10 seconds, and only when EnableOBTPWarning is true.
     /// </summary>

@@ -7,11 +7,9 @@ using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.ConferenceControl.Caching;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
-using DorviLia.ConferenceControl.CoreBridge.CommonInterfaces;
 using DorviLia.ConferenceControl.EndpointsManagement;
 using DorviLia.ConferenceControl.Helpers;
 using DorviLia.ConferenceControl.Models.Config;
-using DorviLia.ConferenceControl.Models.DTO;
 using DorviLia.ConferenceControl.NotificationsManagement;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
@@ -24,6 +22,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace DorviLia.ConferenceControl.CoreBridge.CoreDBbridge;
+using Config = DorviLia.ConferenceControl.Models.Config.Config;
 
 /// <summary>
 /// Reads meetings, booking status and people counts from the conferencing database. It also queues

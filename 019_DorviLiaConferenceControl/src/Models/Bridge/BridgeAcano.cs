@@ -399,7 +399,7 @@ namespace DorviLia.ConferenceControl.Models.Bridge
             return ExecuteDELETEAsync(GetSingleCallAddress(ConferenceId));
         }
 
-        public Task ParticipantInviteAsync(string ConferenceId, string ConferenceName, string Uri, string Bandwidth, string Node, string Protocol, string ConfCallDestination, Basicmeetingtype.BasicmeetingtypeEnum MeetingType)
+        public Task ParticipantInviteAsync(string ConferenceId, string ConferenceName, string Uri, string Bandwidth, string Node, string Protocol, string ConfCallDestination, BasicmeetingtypeEnum MeetingType)
         {
             // Accepts a bare number or a value ending in " Kbps", which is turned into bits per
             // second, e.g. "512 Kbps" becomes "512000". If the result does not parse as an int,

@@ -303,6 +303,15 @@ namespace DorviLia.ConferenceControl.Models.Bridge
         }
 
         /// <summary>
+        /// One running conference by its bridge id, mapped like the entries of the full list.
+        /// </summary>
+        public async Task<Conference> GetConferenceAsync(string ConferenceId)
+        {
+            string json = await ExecuteGETAsync(GetConferenceAddress(ConferenceId));
+            return ParseConterence(JsonConvert.DeserializeObject<ConferenceListContainer.Object>(json));
+        }
+
+        /// <summary>
         /// !!!!!!!! Not necessary for Pexip (doesn't harm either)
         /// Get a detailed overview of all participants on the Bridge
         /// </summary>

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using SynergyGatsby;
 using SynergyGatsby.Jalapeno;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
-using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Queries;
 using DorviLia.ConferenceControl.Models;
 
 namespace DorviLia.ConferenceControl.Models.Bridge;
@@ -425,7 +423,7 @@ public class BridgeTest : IBridge
         return true;
     }
 
-    public Task ParticipantInviteAsync(string ConferenceId, string ConferenceName, string Uri, string Bandwidth, string Node, string? Protocol, string? ConfCallDestination, Basicmeetingtype.BasicmeetingtypeEnum MeetingType)
+    public Task ParticipantInviteAsync(string ConferenceId, string ConferenceName, string Uri, string Bandwidth, string Node, string? Protocol, string? ConfCallDestination, BasicmeetingtypeEnum MeetingType)
     {
         // An unknown conference id is silently ignored.
         if (this.conferences.TryGetValue(ConferenceId, out var conference))

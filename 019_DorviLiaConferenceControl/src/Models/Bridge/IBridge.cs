@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
-using DorviLia.ConferenceControl.Models.ConferenceLayout;
 using DorviLia.Core.Library.Helpers;
 
 namespace DorviLia.ConferenceControl.Models.Bridge;

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using DorviLia.Config.Library.Interfaces;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.ConferenceControl.Models.Config.IdentityProviderOAuthConfig;
 

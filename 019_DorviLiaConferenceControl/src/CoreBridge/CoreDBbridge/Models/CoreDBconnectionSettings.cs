@@ -9,7 +9,6 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DorviLia.ConferenceControl.Caching;
-using DorviLia.ConferenceControl.Models.Ews;
 using DorviLia.ConferenceControl.NotificationsManagement;
 
 namespace DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models
