@@ -342,7 +342,7 @@ namespace DorviLia.ConferenceControl.Controllers
                 // targets the first merged conference if any, else the conference itself.
                 if (bridges.Count == 1)
                 {
-                    var bridge = bridges.Values.First();
+                    var singleBridge = bridges.Values.First();
                     var c = conference;
                     if(conference.MergedConferences.Any())
                     {
@@ -350,7 +350,7 @@ namespace DorviLia.ConferenceControl.Controllers
                     }
                     
                     tasks.Add(
-                        bridge.ParticipantInviteAsync(
+                        singleBridge.ParticipantInviteAsync(
                             GetCorrectConfIdWhenScheduledOrClustered(c.Id),
                             c.Name,
                             participant.Uri,

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.ConferenceControl.Models.Config;
 
 namespace DorviLia.ConferenceControl.EndpointsManagement

@@ -16,6 +16,7 @@ namespace DorviLia.Config.Library.DbModels
         public string Address { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
+        public string ConferenceAndProxyNode { get; set; }
         public string WebexClientId { get; set; }
         public string WebexClientSecret { get; set; }
         public string RefreshToken { get; set; }

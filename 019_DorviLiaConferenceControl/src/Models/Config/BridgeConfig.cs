@@ -18,6 +18,10 @@ namespace DorviLia.ConferenceControl.Models.Config
 				public string PasswordCipherBase64 { get; set; }
 				public string BridgeType { get; set; }
 				public bool Disabled { get; set; }
+				/// <summary>
+				/// The conferencing or proxy node whose client API serves the conference layouts.
+				/// </summary>
+				public string ConferenceAndProxyNode { get; set; }
 
 				public BridgeConfig()
 				{
@@ -32,12 +36,14 @@ namespace DorviLia.ConferenceControl.Models.Config
 						PasswordCipherBase64 = bridge.Password;
 						BridgeType = bridge.ConnectionType == 5 ? "ciscocms" : bridge.ConnectionType == 4 ? "pexip" : null;
 						Disabled = !bridge.Enabled;
+						ConferenceAndProxyNode = bridge.ConferenceAndProxyNode;
 				}
 
 				public bool Equals(BridgeConfig bc)
 				{
 						return bc != null && bc.Id == Id && bc.Name == Name && bc.Hostname == Hostname && bc.Username == Username
-								&& bc.PasswordCipherBase64 == PasswordCipherBase64 && bc.BridgeType == BridgeType && bc.Disabled == Disabled;
+								&& bc.PasswordCipherBase64 == PasswordCipherBase64 && bc.BridgeType == BridgeType && bc.Disabled == Disabled
+								&& bc.ConferenceAndProxyNode == ConferenceAndProxyNode;
 				}
 		}
 }
