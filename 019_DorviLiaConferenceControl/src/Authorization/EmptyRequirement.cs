@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using DorviLia.ConferenceControl.Models.User;
 using DorviLia.ConferenceControl.Models.Config;
 using LazyCache;
 using DorviLia.Appliance.Core.Library.Connect;

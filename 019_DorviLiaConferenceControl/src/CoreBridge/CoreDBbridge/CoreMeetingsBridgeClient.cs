@@ -10,6 +10,7 @@ using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.ConferenceControl.EndpointsManagement;
 using DorviLia.ConferenceControl.Helpers;
 using DorviLia.ConferenceControl.Models.Config;
+using DorviLia.ConferenceControl.Models.DTO;
 using DorviLia.ConferenceControl.NotificationsManagement;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
