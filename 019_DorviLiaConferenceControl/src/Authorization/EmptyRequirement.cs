@@ -14,7 +14,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.ConferenceControl.CoreBridge.CoreDBbridge.Models;
 using DorviLia.ConferenceControl.Helpers;
 using Microsoft.IdentityModel.Tokens;
-using DorviLia.Appliance.Core.Library.Models.Core.Configuration;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Core.Library.Log.ModernLog;
