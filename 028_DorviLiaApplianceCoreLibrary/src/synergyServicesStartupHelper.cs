@@ -2,8 +2,6 @@ using DorviLia.Appliance.Core.Library.Container;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Core.Library.Log;
-using DorviLia.Core.Library.Security;
-using DorviLia.Core.Library.System;
 using static DorviLia.Appliance.Core.Library.ProgramStartupHelper;
 
 namespace DorviLia.Appliance.Core.Library;
@@ -39,6 +37,12 @@ public class SynergyServicesStartupHelper : IDisposable
 
     private readonly bool _muteStartupAndShutdownLogs;
 
+    public bool UseTraceLogger { get; }
+
+    public bool EnableFileLogging { get; }
+
+    public bool TestMode { get; }
+
     /// <summary>
     /// Regardless of other notification. This will trigger when detecting EnvironmentExit; and can therefor be used to cancel like a MQ-queue-consumer (dont assume order against CancellationtokenSource being cancelled)
     /// </summary>
@@ -52,13 +56,22 @@ public class SynergyServicesStartupHelper : IDisposable
     /// <param name="customArguments">E.g. new Tuple&lt;string, string>("--someargname2 / -someargname2 / -saname2","Does something cool. Has to have 2 param with a value, one the 'variable name' and the other the 'value' of the variable")</param>
     /// <param name="loadEnvsFile"></param>
     /// <param name="muteStartupAndShutdownLogs">Some console.writelines are mute'd. But still available in logs which are more used in a production enviorment</param>
-    public SynergyServicesStartupHelper(StaticVersionInfo versioninfo, string[] startupArguments, List<Tuple<string, string>> customArguments = null, bool loadEnvsFile = true, bool muteStartupAndShutdownLogs = false)
+    /// <param name="initialValues">More supported arguments, added after customArguments</param>
+    /// <param name="useTraceLogger">Kept in UseTraceLogger for the program's logger setup</param>
+    /// <param name="enableFileLogging">Kept in EnableFileLogging for the program's logger setup</param>
+    /// <param name="testMode">Kept in TestMode</param>
+    /// <param name="preventAutoConfig">Neither the envs file nor the bootstrap overrides from environment variables are applied</param>
+    public SynergyServicesStartupHelper(StaticVersionInfo versioninfo, string[] startupArguments, List<Tuple<string, string>> customArguments = null, bool loadEnvsFile = true, bool muteStartupAndShutdownLogs = false,
+        List<Tuple<string, string>> initialValues = null, bool useTraceLogger = false, bool enableFileLogging = true, bool testMode = false, bool preventAutoConfig = false)
     {
         _startupArguments = startupArguments;
         _muteStartupAndShutdownLogs = muteStartupAndShutdownLogs;
+        UseTraceLogger = useTraceLogger;
+        EnableFileLogging = enableFileLogging;
+        TestMode = testMode;
         // The envs file is loaded first so the variables it sets are visible to both bootstrap
         // overrides below.
-        if (loadEnvsFile)
+        if (loadEnvsFile && !preventAutoConfig)
         {
             IfEnvsFileExistsThenLoadAndSetEnvironmentVariables();
         }
@@ -67,8 +80,11 @@ public class SynergyServicesStartupHelper : IDisposable
 
         // Both overrides assign the same static. If both sources are defined, the individual
         // variables are applied last and win.
-        OverrideBootstrapIfFoundInEnvironmentVariable();
-        OverrideBootstrapIfFoundIndividualEnvironmentVariables();
+        if (!preventAutoConfig)
+        {
+            OverrideBootstrapIfFoundInEnvironmentVariable();
+            OverrideBootstrapIfFoundIndividualEnvironmentVariables();
+        }
 
         _supportedArguments = new List<Tuple<string, string>>
         {
@@ -83,6 +99,10 @@ public class SynergyServicesStartupHelper : IDisposable
             {
                 _supportedArguments.Add(ca);
             }
+        }
+        if (initialValues?.Count > 0)
+        {
+            _supportedArguments.AddRange(initialValues);
         }
 
         // Hook up CTRL-C to cancel token source.

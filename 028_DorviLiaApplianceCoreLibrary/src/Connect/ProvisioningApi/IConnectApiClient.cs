@@ -54,7 +54,7 @@ namespace DorviLia.Appliance.Core.Library.Connect.ProvisioningApi
         // POST /2.0/sensors/gateway
         Task<GatewayPayloadResponse_v2> CreateGateway_v2(
             GatewayPayloadRequest_v2 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
         /// <summary>
         /// This has the same parameters and return type as CreateGateway_v2; the signatures differ
@@ -62,41 +62,41 @@ namespace DorviLia.Appliance.Core.Library.Connect.ProvisioningApi
         /// </summary>
         Task<GatewayPayloadResponse_v2> CreateGateway_v2_1(
             GatewayPayloadRequest_v2 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
         // PUT /2.0/sensors/gateway
         Task<GatewayPayloadResponse_v2> UpdateGateway_v2(
             GatewayPayloadRequest_v2 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
 
         // POST /2.0/sensors/gateway/delete
         Task<string> DeleteGateway_v2(
             GatewayPayloadRequest_v2 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
         // POST /2.0/sensors/gateway/status
         Task<GatewayPayloadResponse_v2> GatewayStatus_v2(
             GatewayPayloadRequest_v2 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
 
         // POST /3.0/gateway
         Task<SaveGatewayResponseV3> SaveGatewayV30(
             SaveGatewayRequestV3 payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
 
         // POST /3.0/gateway/bulk
         Task<List<SaveGatewayBulkResponseV3Item>> BulkSaveGateway30(
             List<SaveGatewayBulkRequestItemV3> payload,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
 
         // DELETE /3.0/gateway/{gatewayId}
         Task DeleteGatewayV30(
             string gatewayId,
-            (double X, double Y)? endpointLocation = null,
+            (double latitude, double longitude)? endpointLocation = null,
             CancellationToken cancellationToken = default);
 
         // ConfigApi

@@ -13,7 +13,7 @@ public class CallEventReceiver : ICallEventReceiver, IDisposable
     private readonly ILogger<CallEventReceiver> _logger;
     private readonly IRabbitClient _rabbitClient;
     IChannel? _channel;
-    private EventHandler<Models.CallEvent>? _externalToNotify;
+    private EventHandler<CallEvent>? _externalToNotify;
 
     public CallEventReceiver(IRabbitClient rabbitClient, ILogger<CallEventReceiver> logger)
     {
@@ -21,7 +21,7 @@ public class CallEventReceiver : ICallEventReceiver, IDisposable
         _logger = logger;
     }
 
-    public async Task ListenForCallEvents(EventHandler<Models.CallEvent> eventHandler)
+    public async Task ListenForCallEvents(EventHandler<CallEvent> eventHandler)
     {
         // The consumer starts before the handler below is stored, and deliveries that arrive in
         // between are skipped without being parsed.
@@ -33,9 +33,9 @@ public class CallEventReceiver : ICallEventReceiver, IDisposable
     {
         if (_externalToNotify != null)
         {
-            var rabbitMessage = _rabbitClient.ParseReceivedMessage<Models.CallEvent>(args);
+            var rabbitMessage = _rabbitClient.ParseReceivedMessage<CallEvent>(args);
 
-            Models.CallEvent? callEvent;
+            CallEvent? callEvent;
             try 
             { 
                 callEvent = rabbitMessage.Content;

@@ -5,7 +5,7 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ.CallEvent;
 /// </summary>
 public class FakeCallEventPublisher : ICallEventPublisher
 {
-    public async Task SendCallEvent(Models.CallEvent callEvent)
+    public async Task SendCallEvent(CallEvent callEvent)
     {
         await Task.CompletedTask;
     }

@@ -1,5 +1,3 @@
-using DorviLia.Appliance.Core.Library.Enums;
-
 namespace DorviLia.Appliance.Core.Library.RabbitMQ.CallEvent;
 
 public interface ICallEventPublisher

@@ -1,5 +1,4 @@
 using RabbitMQ.Client;
-using DorviLia.Appliance.Core.Library.Helpers.Log;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Helpers;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Models;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DorviLia.Appliance.Core.Library.Deployer.Common.Crossplatform.FilepathLib;
 using DorviLia.Core.Library;
 
 namespace DorviLia.Appliance.Core.Library.Deployer.Configbot.ConfigManagers

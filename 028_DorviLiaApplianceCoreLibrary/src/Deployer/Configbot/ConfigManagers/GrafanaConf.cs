@@ -4,7 +4,6 @@ using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Deployer.Common.Crossplatform.FilepathLib;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot.Crossplatform;
 using DorviLia.Appliance.Core.Library.GrafanaLogic;
 using DorviLia.Appliance.Core.Library.Network;

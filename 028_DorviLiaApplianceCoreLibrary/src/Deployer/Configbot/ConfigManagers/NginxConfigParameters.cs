@@ -1,15 +1,9 @@
 using System.Linq;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using DorviLia.Appliance.Core.Library.Compression;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot.Crossplatform;
-using DorviLia.Appliance.Core.Library.Deployer.Configbot.Linux.SynergyReverseProxy;
-using DorviLia.Appliance.Core.Library.Deployer.Configbot.Linux.SynergyReverseProxy.Nginx;
-using DorviLia.Appliance.Core.Library.Deployer.SuiteUpgradeAssistant.AtV10_2_3_210.SuitePortal;
-using DorviLia.Appliance.Core.Library.Keycloak;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Core.Library;
 
 namespace DorviLia.Appliance.Core.Library.Deployer.Configbot.ConfigManagers;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot.Crossplatform;
-using DorviLia.Appliance.Core.Library.InternalProcessRunner;
 using DorviLia.Appliance.Core.Library.Network;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
