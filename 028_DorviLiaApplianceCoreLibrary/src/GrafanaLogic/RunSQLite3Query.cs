@@ -38,7 +38,7 @@ public class RunSQLite3Query : AbstractExecExternalProcess
     }
     
     public RunSQLite3Query(Microsoft.Extensions.Logging.ILogger<RunSQLite3Query> logger,
-        DorviLiaOsTypes currentOs, string fullsqlite3path,List<string> querybatch) : base(logger, currentOs, new List<string>(), ".", dotnetexec: false)
+        DorviLiaOsTypes currentOs, string fullsqlite3path,List<string> querybatch) : base(logger, currentOs, new List<string>(), ".")
     {
         AddOsProgramPath(DorviLiaOsTypes.Linux, "/usr/bin", "sqlite3");
         Queries = querybatch;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.NetworkInformation;
-using YggdrasilEngine.InMemoryCacheService;
 
 namespace DorviLia.Appliance.Core.Library.Network
 {

@@ -42,6 +42,14 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ
 
 
 		/// <summary>
+		/// For publishers that name their content type and send version 1 messages.
+		/// </summary>
+		public ConnectMessagePublisherBase(IRabbitClient rabbitClient, ILogger logger, string name, string exchangeName, string exchangeType)
+			: this(rabbitClient, logger, name, exchangeName, exchangeType, 1)
+		{
+		}
+
+		/// <summary>
 		/// This constructor leaves _publisherInfo unset. SendGeneric reads it, so only
 		/// SendGenericMessage fits instances built this way.
 		/// </summary>
@@ -80,7 +88,7 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ
 					Content = contentInstance
 				};
 
-				await _rabbitClient.PublishMessage(message, _publisherInfo.ExchangeName, _channel, publishProperties: null, routingKey: routingKey);
+				await _rabbitClient.PublishMessage(message, _publisherInfo.ExchangeName, _channel, basicProperties: null, routingKey: routingKey);
 			}
 			catch (Exception ex)
 			{
@@ -104,7 +112,7 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ
 
 			try
 			{
-				await _rabbitClient.PublishMessage(message, publisherInfo.ExchangeName, _channel, routingKey: publisherInfo.RoutingKey, publishProperties: publisherInfo.PublishProperties);
+				await _rabbitClient.PublishMessage(message, publisherInfo.ExchangeName, _channel, routingKey: publisherInfo.RoutingKey, basicProperties: publisherInfo.PublishProperties);
 			}
 			catch (Exception ex)
 			{

@@ -78,7 +78,7 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ
             // unless the environment variable is set to true.
             var tlsOption = new SslOption(
                 serverName: factory.HostName,
-                certPath: "",
+                certificatePath: "",
                 enabled: rabbitMqCredentials.RabbitMqTls)
             {
                 CheckCertificateRevocation = EnvironmentVariable.GetBool("CERTIFICATE_REVOCATION_CHECK", false)

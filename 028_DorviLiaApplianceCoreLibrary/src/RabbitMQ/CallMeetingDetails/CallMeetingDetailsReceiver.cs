@@ -13,6 +13,15 @@ namespace DorviLia.Appliance.Core.Library.RabbitMQ.CallMeetingDetails
         ILogger<CallMeetingDetailsReceiver> _logger;
 
         /// <summary>
+        /// The exchange name and type must match CallMeetingDetailPublisher.
+        /// </summary>
+        public CallMeetingDetailsReceiver(IRabbitClient rabbitClient, ILogger<CallMeetingDetailsReceiver> logger) : base("call_meeting_details",
+            "fanout", true, rabbitClient, logger)
+        {
+            _logger = logger;
+        }
+
+        /// <summary>
         /// Returns null rather than throwing for any message it rejects or cannot parse.
         /// </summary>
         public CallMeetingDetail? GetParsedAndValidated(BasicDeliverEventArgs args) {

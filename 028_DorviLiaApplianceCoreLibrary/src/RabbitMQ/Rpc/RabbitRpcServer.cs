@@ -53,7 +53,7 @@ public class RabbitRpcServer : IRabbitRpcServer
         {
             // Echoing the request's CorrelationId lets the caller match this reply to its pending
             // request.
-            var properties = new RabbitMQ.Client.BasicProperties
+            var properties = new global::RabbitMQ.Client.BasicProperties
             {
                 CorrelationId = eventArgs.BasicProperties.CorrelationId
             };
