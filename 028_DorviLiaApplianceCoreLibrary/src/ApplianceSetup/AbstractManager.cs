@@ -117,7 +117,7 @@ namespace DorviLia.Appliance.Core.Library.ApplianceSetup
         /// Writes the banner to the console and returns the same text for the log. The 5 + 65 + 5
         /// columns match the 75-character HorizontalLine, and a longer title widens its line.
         /// </summary>
-        protected string PrintProgramHeader(string title, bool clearonrun)
+        protected string PrintProgramHeader(string title, bool clearonrun = false)
         {
             static string createstring(string word)
             {

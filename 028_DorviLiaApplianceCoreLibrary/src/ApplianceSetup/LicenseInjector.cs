@@ -6,7 +6,6 @@ using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.DalroTra.Client;
-using DorviLia.DalroTra.GatsbySuite.Domain;
 using System;
 using System.Collections.Generic;
 using System.IO;

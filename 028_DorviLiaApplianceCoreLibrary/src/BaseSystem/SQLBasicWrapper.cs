@@ -1,7 +1,6 @@
 using Npgsql;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Database.Extensions;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
 

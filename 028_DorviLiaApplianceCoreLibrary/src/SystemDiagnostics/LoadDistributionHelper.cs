@@ -1,9 +1,7 @@
-using DorviLia.Appliance.Core.Library.Models.Endpoints;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using static DorviLia.Appliance.Core.Library.Deployer.Configbot.SupportedRoles;
 using DorviLia.Appliance.Core.Library.Models.Appliances.Applianceroles;
 using DorviLia.Appliance.Core.Library.SystemDiagnostics.Appliancesstatusinfo;
 
