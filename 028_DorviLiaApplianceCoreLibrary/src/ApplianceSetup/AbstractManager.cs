@@ -267,7 +267,7 @@ namespace DorviLia.Appliance.Core.Library.ApplianceSetup
         {
             lock (LogLock)
             {
-                LogStream.AppendLine(DateTime.UtcNow.ToString("o") + LogFormatterForOldJalviViaFormat.GenerateRawLogString("", "AbstractManager", nameof(PushToLog), log, Severity.DEBUG));
+                LogStream.AppendLine(DateTime.UtcNow.ToString("o") + LogFormatterForOldJalviViaFormat.GenerateRawLogString("", "AbstractManager", nameof(PushToLog), log, Severity.DBG));
             }
         }
 

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Primitives;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Appliance.Core.Library.Webservices;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using System.Diagnostics;
 using System.Text;
 
