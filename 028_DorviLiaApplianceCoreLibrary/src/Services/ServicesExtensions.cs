@@ -28,7 +28,7 @@ namespace DorviLia.Appliance.Core.Library.Services
 				var instance = factory(provider);
 
 				stopwatch.Stop();
-				logger?.LogTrace("Initialization of singleton '{ServiceName}' completed in {RunTime}.", typeof(TImplementation).Name, stopwatch.Elapsed.TimespantoCompact());
+				logger?.LogTrace("Initialization of singleton '{ServiceName}' completed in {RunTime}.", typeof(TImplementation).Name, DatetimeStringHelper.TimespantoCompact(stopwatch.Elapsed));
 
 				return (TInterface)instance; // Cast to ensure the interface type is returned
 			});
