@@ -189,7 +189,7 @@ public class DorviliaBasecontroller : ControllerBase
             if (!String.IsNullOrWhiteSpace(content))
             {
                 logmessage += $"{Environment.NewLine}BODY LENGTH {content.Length}";
-                logmessage += TextHelper.GetFirstX(content, 200, postfix: "[..]");
+                logmessage += TextHelper.GetFirstX(content, 200, "[..]");
             }
             else
             {

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot.ConfigManagers;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot.Crossplatform;
+using DorviLia.Appliance.Core.Library.Deployer.Configbot.Linux;
 using DorviLia.Appliance.Core.Library.OperatingSystems;
 using DorviLia.Core.Library.Log.ModernLog;
 
