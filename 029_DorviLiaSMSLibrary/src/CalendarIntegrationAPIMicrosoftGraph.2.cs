@@ -11,7 +11,6 @@ using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Updates;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
@@ -71,7 +70,7 @@ namespace DorviLia.SMS.Library
                 Dictionary<string, HttpStatusCode> batchResponseStatusCode = await batchResponse.GetResponsesStatusCodesAsync();
                 _logger.JalviviaDebug($"Batch response had {batchResponseStatusCode.Count} items");
 
-                await HandleGetUpdatesBatchResponse(batchResponse, calendarUpdates, requestIds, nextPageLinks);
+                await HandleGetUpdatesBatchResponse(batchResponse, requestIds, calendarUpdates, nextPageLinks);
 
                 //If any came with nextLinks, then we have to process those?
                 while(nextPageLinks.Any())
@@ -99,7 +98,7 @@ namespace DorviLia.SMS.Library
                     batchResponseStatusCode = await batchResponse.GetResponsesStatusCodesAsync();
                     _logger.JalviviaDebug($"Batch response had {batchResponseStatusCode.Count} items");
 
-                    await HandleGetUpdatesBatchResponse(batchResponse, calendarUpdates, requestIds, nextPageLinks);
+                    await HandleGetUpdatesBatchResponse(batchResponse, requestIds, calendarUpdates, nextPageLinks);
                 }
             }
 

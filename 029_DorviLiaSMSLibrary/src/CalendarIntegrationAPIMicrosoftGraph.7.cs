@@ -9,28 +9,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Polly;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Connect;
-using DorviLia.Appliance.Core.Library.Join;
 using DorviLia.Appliance.Core.Library.Models.Join;
-using DorviLia.Core.Library.Influx;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Logging;
-using DorviLia.Core.Integrations.Audit;
-using DorviLia.Core.Library.TextHelper;
-using DorviLia.SMS.Library.AccountDetails;
 using DorviLia.SMS.Library.CalendarIntegration;
-using DorviLia.SMS.Library.CustomExceptions;
-using DorviLia.SMS.Library.ExtendedProperty;
-using DorviLia.SMS.Library.Meeting;
 using DorviLia.SMS.Library.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using SynergyGatsby.Core.Library.Extensions;
-using DorviLia.Core.Integrations.Exchange;
-using DorviLia.Database.Context;
 
 namespace DorviLia.SMS.Library
 {
@@ -85,7 +73,7 @@ namespace DorviLia.SMS.Library
                     // Shared by the batch request and all its throttle retries, then dropped
                     // before the next batch.
                     var dictionary1 = new Dictionary<string, string>();
-                    await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(meetingsForBatch.Select(x => x.Id), eventIdToCalendarOrigin, dictionary1), calendarUpdates, eventIdToCalendarOrigin, dictionary1);
+                    await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(meetingsForBatch.Select(x => x.Id), eventIdToCalendarOrigin, dictionary1), dictionary1, calendarUpdates, eventIdToCalendarOrigin);
                     while (calendarUpdates.Any(x => x.ThrottledEvents.Count > 0))
                     {
                         // This is a deferred query, so Max, Count and Select each read the
@@ -96,7 +84,7 @@ namespace DorviLia.SMS.Library
                         int seconds = throttledEvents.Max(x => x.RetryAfterSeconds);
                         _logger.JalviviaWarning($"We are throttled, waiting {seconds} sec to retry {throttledEvents.Count()} meetings");
                         await Task.Delay(TimeSpan.FromSeconds(seconds));
-                        await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(throttledEvents.Select(x => x.MeetingId), eventIdToCalendarOrigin, dictionary1), calendarUpdates, eventIdToCalendarOrigin, dictionary1);
+                        await HandleExtendedPropertiesBatchResponse(await BatchGetExtendedProperties(throttledEvents.Select(x => x.MeetingId), eventIdToCalendarOrigin, dictionary1), dictionary1, calendarUpdates, eventIdToCalendarOrigin);
                         throttledEvents = null;
                     }
                     dictionary1 = null;
@@ -243,7 +231,7 @@ namespace DorviLia.SMS.Library
                         _logger.JalviviaWarning($"Attempt {retryCount} to update the calendar of meeting {scheduledMeeting.MeetingId} failed, retrying in {timeSpan.TotalSeconds} sec: {exception.Message}"))
                     .ExecuteAsync(async () =>
                     {
-                        return await GraphApi.Users[scheduledMeeting.CalendarAccountEmail].Events[meetingOnOrganizersCalendar.Id].PatchAsync(meetingPatch);
+                        return await Client.Users[scheduledMeeting.CalendarAccountEmail].Events[meetingOnOrganizersCalendar.Id].PatchAsync(meetingPatch);
                     });
 
                 _logger.JalviviaInformation("Meeting body updated with DorviLia Dial-in info");

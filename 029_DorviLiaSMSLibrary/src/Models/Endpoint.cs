@@ -9,6 +9,7 @@ using DorviLia.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using Newtonsoft.Json;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Models
 {
@@ -139,7 +140,7 @@ namespace DorviLia.SMS.Library.Models
         public string SystemUsername { get; set; }
         public string SystemPassword { get; set; }
         public string SystemIPAddress { get; set; }
-        public APIEndpoint.SystemTypes SystemType { get; set; }
+        public EndpointType SystemType { get; set; }
     }
 
     public class EndpointStatusCheckResults

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using static DorviLia.Appliance.Core.Library.ExtensionMethods.StringExtensions;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Models
 {
@@ -118,6 +119,13 @@ namespace DorviLia.SMS.Library.Models
                 return participants.All(p => p.IncompatibilityChecked);
             }
         }
+
+        /// <summary>
+        /// The mailbox whose calendar holds the meeting as the organizer sees it: the organizer's
+        /// address.
+        /// </summary>
+        [JsonIgnore]
+        public string CalendarAccountEmail => meeting?.organizer_email;
 
         public string Filename { get; set; }
 
