@@ -30,8 +30,8 @@ namespace DorviLia.Appliance.Core.Library.Profiling
           _bootstrapData.DatabaseHostname,
           username: _bootstrapData.DatabaseMain.DatabaseUsername,
           password: _bootstrapData.DatabaseMain.DatabasePasswordDecrypted,
-          databasename: _bootstrapData.DatabaseMain.DatabaseName,
-          tlsmode: _bootstrapData.DatabaseTLS,
+          dbname: _bootstrapData.DatabaseMain.DatabaseName,
+          isssl: _bootstrapData.DatabaseTLS,
           "JoinPostgresMiniProfiler"
       );
 
@@ -109,8 +109,8 @@ namespace DorviLia.Appliance.Core.Library.Profiling
           _bootstrapData.DatabaseHostname,
           username: _bootstrapData.DatabaseMain.DatabaseUsername,
           password: _bootstrapData.DatabaseMain.DatabasePasswordDecrypted,
-          databasename: _bootstrapData.DatabaseMain.DatabaseName,
-          tlsmode: _bootstrapData.DatabaseTLS,
+          dbname: _bootstrapData.DatabaseMain.DatabaseName,
+          isssl: _bootstrapData.DatabaseTLS,
           "JoinPostgresMiniProfiler"
       );
 

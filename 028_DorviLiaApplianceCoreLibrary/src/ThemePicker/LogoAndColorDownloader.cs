@@ -54,7 +54,7 @@ public class LogoAndColorDownloader
 
         var domain = inputEmail.Substring(indexOfAmpersand + 1);
         
-        _logger.JalviviaInformation("Finding colors and logo for {domain}", domain);
+        _logger.JalviviaInformation("Finding colors and logo for {domain}", [domain]);
         
         // Do a search for the logo in the google search engine for the domain
         var searchTerm = $"{domain} logo";
@@ -80,14 +80,14 @@ public class LogoAndColorDownloader
                 throw new InvalidOperationException($"Reached maximum consecutive failures ({MAX_CONSECUTIVE_FAILURES})");
             }
             
-            _logger.JalviviaDebug("Attempting to process image {index}/{imageUrls.Count}: {url}", index, imageUrls.Count, url);
+            _logger.JalviviaDebug("Attempting to process image {index}/{imageUrls.Count}: {url}", [index, imageUrls.Count, url]);
             
             try
             {
                 // A download or decode failure in either the colour step or the PNG step counts
                 // against this URL, and the loop moves on to the next one.
                 var imageBytes = await _imageDownloader.DownloadImage(url);
-                _logger.JalviviaDebug("Successfully downloaded image data ({Size} bytes)", imageBytes.Length);
+                _logger.JalviviaDebug("Successfully downloaded image data ({Size} bytes)", [imageBytes.Length]);
                 
                 // Get top 3 colors
                 var topThreeColors = await FindTopThreeColorsAsHex(imageBytes);
@@ -102,7 +102,7 @@ public class LogoAndColorDownloader
             catch (Exception ex)
             {
                 consecutiveFailures++;
-                _logger.JalviviaWarning("Failed to process image {index}. Trying next. Error: {error}", index, ex.Message);
+                _logger.JalviviaWarning("Failed to process image {index}. Trying next. Error: {error}", [index, ex.Message]);
             }
             
             index++;

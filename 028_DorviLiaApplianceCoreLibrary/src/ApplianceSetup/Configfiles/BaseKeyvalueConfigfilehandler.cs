@@ -151,7 +151,7 @@ public class BaseKeyvalueConfigfilehandler
             // Each "[Key]" placeholder in the template becomes a key=value line, for example
             // "[DBPORT]" becomes "DBPORT=5432". A property without a placeholder is not written,
             // and the rest of the template text is kept.
-            text = text.CaseInsensitiveReplace("[" + key + "]", GetKeyvalueAsString(key, value));
+            text = TextHelper.CaseInsensitiveReplace(text, "[" + key + "]", GetKeyvalueAsString(key, value), StringComparison.OrdinalIgnoreCase);
         }
 
         return text;
