@@ -114,7 +114,7 @@ public class RabbitMonitorService : BackgroundService
 				// Handle the states that connection or subscriptions are down
 				if ((connectionIsDown || subscriptionIsUnregistered) && _stopApplicationOnFailure)
 				{
-					_logger.JalviviaCritical(exception: null, message: "RabbitMQ connection or consumer subscription failed to recover. Stopping application...");
+					_logger.JalviviaCritical(message: "RabbitMQ connection or consumer subscription failed to recover. Stopping application...");
 					_lifetime.StopApplication();
 					break;
 				}
