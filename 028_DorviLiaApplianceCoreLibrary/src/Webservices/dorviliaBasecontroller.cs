@@ -5,6 +5,7 @@ using Microsoft.Extensions.Primitives;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Appliance.Core.Library.Webservices;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using System.Diagnostics;
 using System.Text;
 
@@ -188,7 +189,7 @@ public class DorviliaBasecontroller : ControllerBase
             if (!String.IsNullOrWhiteSpace(content))
             {
                 logmessage += $"{Environment.NewLine}BODY LENGTH {content.Length}";
-                logmessage += TextHelper.GetFirstX(content, 200, postfix: "[..]");
+                logmessage += TextHelper.GetFirstX(content, 200, "[..]");
             }
             else
             {
