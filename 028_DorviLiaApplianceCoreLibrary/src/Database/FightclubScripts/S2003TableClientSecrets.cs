@@ -1,4 +1,3 @@
-using static DorviLia.Appliance.Core.Library.Database.DBHandlerBase;
 
 namespace DorviLia.Appliance.Core.Library.Database.FightclubScripts
 {
