@@ -15,7 +15,7 @@ namespace DorviLia.Appliance.Core.Library
         public BootstrapDbConnectionNoPoolingFactory(BootstrapPersistentData bootstrapData, DatabasetypeEnum dbType = DatabasetypeEnum.MainApplicationDB)
         {
             _connectionString =
-                SQLConnectionString.CreateNew(bootstrapData, _serviceName, dbType, pooling: false);
+                SQLConnectionString.CreateNew(bootstrapData, _serviceName, dbType, useConnectionPooling: false);
             _bootstrapData = bootstrapData;
         }
 

@@ -2,8 +2,6 @@ using DorviLia.Appliance.Core.Library.Container;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Core.Library.Log;
-using DorviLia.Core.Library.Security;
-using DorviLia.Core.Library.System;
 using static DorviLia.Appliance.Core.Library.ProgramStartupHelper;
 
 namespace DorviLia.Appliance.Core.Library;

@@ -14,6 +14,7 @@ using DorviLia.Appliance.Core.Library.Models.Appliances.Donmordgudstates;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.Appliance.Core.Library.Database;
+using Appliance = DorviLia.Appliance.Core.Library.Models.Appliances.Appliance;
 
 public class AppliancesRepository
 {

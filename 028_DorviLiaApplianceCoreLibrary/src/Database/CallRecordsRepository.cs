@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Extensions.Logging;
-using DorviLia.Core.Models;
 
 namespace DorviLia.Appliance.Core.Library.Database
 {

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Npgsql;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Services;
-using DorviLia.Core.Library.Database;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.Appliance.Core.Library.Database;

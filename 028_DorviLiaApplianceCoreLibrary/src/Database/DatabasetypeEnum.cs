@@ -11,6 +11,12 @@ namespace DorviLia.Appliance.Core.Library.Database
         //System DBs
         Template1 = 2,
         Postgres = 3,
-        Keycloak = 4
+        Keycloak = 4,
+
+        // Names other parts use: the application DB, and the postgres DB for admin work.
+        Main = MainApplicationDB,
+        Normal = MainApplicationDB,
+        GraphControl = MainApplicationDB,
+        Admin = Postgres
     }
 }

@@ -54,7 +54,7 @@ public class MeetingParticipantEntrypointRepository
     private BasicmeetingtypeEnum GetBasicmeetingtype(
         BasicmeetingtypeEnum meetingType)
     {
-        if (meetingType == BasicmeetingtypeEnum.NotSet)
+        if (meetingType == BasicmeetingtypeEnum.NOT_SET)
         {
             return BasicmeetingtypeEnum.LocalMeeting;
         }

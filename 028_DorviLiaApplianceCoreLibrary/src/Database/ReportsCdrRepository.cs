@@ -1,5 +1,4 @@
 using Dapper;
-using DorviLia.Core.Models;
 
 namespace DorviLia.Appliance.Core.Library.Database
 {

@@ -52,7 +52,7 @@ namespace DorviLia.Appliance.Core.Library.Database
         /// fixed 30 and 0.
         /// </summary>
         public static string CreateNew(BootstrapPersistentData bootstrappersistentdata, string applicationname, DatabasetypeEnum dbType = DatabasetypeEnum.MainApplicationDB,
-            int writeBufferSize = 131072, int connectionIdleLifetime = 90, int timeout = 15, int commandTimeout = 25, int maxPoolSize = 30, int minPoolSize = 0, bool useConnectionPooling = true, bool useConnectionOverride = true, IStigHelper stigHelper = null)
+            int writeBufferSize = 131072, int connectionIdleLifetime = 90, int timeout = 15, int commandTimeout = 25, int maxPoolSize = 30, int minPoolSize = 0, bool useConnectionPooling = true, bool useConnectionOverride = true, IStigHelper stigHelper = null, bool needsTransactionCommitScope = false)
         {
             switch (dbType)
             {
@@ -60,18 +60,18 @@ namespace DorviLia.Appliance.Core.Library.Database
                     // A null bootstrap or DatabaseMain still fails in CreateInternal, which reads
                     // the credentials without null checks.
                     return CreateInternal(bootstrappersistentdata, applicationname, bootstrappersistentdata?.DatabaseMain?.DatabaseName, writeBufferSize,
-                        connectionIdleLifetime, timeout, commandTimeout, maxPoolSize, minPoolSize, 10, useConnectionPooling, stigHelper);
+                        connectionIdleLifetime, timeout, commandTimeout, maxPoolSize, minPoolSize, 10, useConnectionPooling, stigHelper, needsTransactionCommitScope);
                 case DatabasetypeEnum.Template1:
                     return CreateInternal(bootstrappersistentdata, applicationname, "template1", writeBufferSize,
-                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper);
+                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper, needsTransactionCommitScope);
                 case DatabasetypeEnum.Postgres:
                     return CreateInternal(bootstrappersistentdata, applicationname, "postgres", writeBufferSize,
-                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper);
+                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper, needsTransactionCommitScope);
                 // An unset Keycloak database name falls back to "keycloak". The login is still the
                 // DatabaseMain user.
                 case DatabasetypeEnum.Keycloak: // Keycloak needs its own DB access because otherwise it creates a schema in the synergy main db
                     return CreateInternal(bootstrappersistentdata, applicationname, bootstrappersistentdata?.DatabaseKeycloak?.DatabaseName ?? "keycloak", writeBufferSize,
-                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper);    
+                        connectionIdleLifetime, timeout, commandTimeout, 30, 0, 10, useConnectionPooling, stigHelper, needsTransactionCommitScope);    
                 case DatabasetypeEnum.DBTYPE_NOT_APPLICABLE:
                 default:
                     // DBTYPE_NOT_APPLICABLE and any unknown value throw instead of picking a
@@ -86,7 +86,7 @@ namespace DorviLia.Appliance.Core.Library.Database
         /// seconds.
         /// </summary>
         private static string CreateInternal(BootstrapPersistentData bootstrappersistentdata, string applicationname, string databasename, int writeBufferSize = 131072,
-            int connectionIdleLifetime = 90, int timeout = 15, int commandTimeout = 25, int maxPoolSize = 30, int minPoolSize = 0, int connectionPruningInterval = 10, bool useConnectionPooling = true, IStigHelper stigHelper = null)
+            int connectionIdleLifetime = 90, int timeout = 15, int commandTimeout = 25, int maxPoolSize = 30, int minPoolSize = 0, int connectionPruningInterval = 10, bool useConnectionPooling = true, IStigHelper stigHelper = null, bool needsTransactionCommitScope = false)
         {
             var csb = new NpgsqlConnectionStringBuilder
             {
@@ -108,6 +108,10 @@ namespace DorviLia.Appliance.Core.Library.Database
                 MaxAutoPrepare = 50,
                 AutoPrepareMinUsages = 5,
             };
+
+            // Connections opened inside a TransactionScope take part in it.
+            if (needsTransactionCommitScope)
+                csb.Enlist = true;
 
             if (databasename != null)
             {

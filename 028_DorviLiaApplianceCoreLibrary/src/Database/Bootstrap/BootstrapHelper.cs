@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.ApplianceSetup.Configfiles;
-using DorviLia.Core.Library.Helpers.BasicTypeExtensions;
 
 namespace DorviLia.Appliance.Core.Library.Database.Bootstrap
 {

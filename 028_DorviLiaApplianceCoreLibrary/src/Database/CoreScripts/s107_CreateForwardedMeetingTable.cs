@@ -1,7 +1,6 @@
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Appliance.Core.Library.Services;
 using Dapper;
-using SynergyGatsby.Client.Services.Models.Appliance;
 
 namespace DorviLia.Appliance.Core.Library.Database.CoreScripts
 {

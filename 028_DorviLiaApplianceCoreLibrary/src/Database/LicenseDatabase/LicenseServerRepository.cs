@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DorviLia.Core.Models;
-using DorviLia.Core.Database;
 using DorviLia.Appliance.Core.Library.Database.LicenseDatabase.Models;
 using Dapper;
 using System.Data;

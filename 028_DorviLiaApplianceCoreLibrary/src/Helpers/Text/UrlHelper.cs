@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Log.ModernLog.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

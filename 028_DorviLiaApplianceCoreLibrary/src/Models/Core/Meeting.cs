@@ -57,7 +57,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core
         public Basicmeetingtype.BasicmeetingtypeEnum MeetingEntrypoint_getBasicmeetingtype()
 	    {
             if(this.MeetingEntrypoint != null &&
-               this.MeetingEntrypoint.Basicmeetingtype != Basicmeetingtype.BasicmeetingtypeEnum.Undefined)
+               this.MeetingEntrypoint.Basicmeetingtype != Basicmeetingtype.BasicmeetingtypeEnum.NOT_SET)
             {
                return this.MeetingEntrypoint.Basicmeetingtype;
             }

@@ -1,4 +1,3 @@
-using SynergyGatsby.Abstractions.Notices;
 
 namespace DorviLia.Appliance.Core.Library.Config.Models.VideoSystem
 {

@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Core.Library.Database;
 
 namespace DorviLia.Appliance.Core.Library.Database.FightclubScripts.TempOldMigrationScripts;
    /// <summary>

@@ -42,4 +42,10 @@ public enum BasicmeetingtypeEnum
     SipGeneric = 16,
 
     OVI = 17,
+
+    Premise = 18,
+
+    DorviLiaFreeToken = 19,
+
+    DorviLiaPremiumToken = 20,
 }

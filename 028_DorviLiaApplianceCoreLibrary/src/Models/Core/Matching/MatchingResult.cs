@@ -6,10 +6,8 @@ using System.Security.Cryptography;
 
 using Microsoft.Extensions.Logging;
 
-using SynergyGatsby.Client;
 
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Models.Generic;
 
 using static DorviLia.Appliance.Core.Library.Models.Core.Matching.MatchingresultItem;
 

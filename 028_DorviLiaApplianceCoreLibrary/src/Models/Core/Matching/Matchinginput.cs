@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
-using DorviLia.Core.Library.Clms;
 
 namespace DorviLia.Appliance.Core.Library.Models.Core.Matching;
 

@@ -125,8 +125,8 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.MeetingEntryPointMerging
             {
                 bool isMeetingTypeClassified = basicmeetingtype switch
                 {
-                    Basicmeetingtype.BasicmeetingtypeEnum.Unknown or
-                    Basicmeetingtype.BasicmeetingtypeEnum.NotSet or
+                    Basicmeetingtype.BasicmeetingtypeEnum.UNKNOWN_VALUE or
+                    Basicmeetingtype.BasicmeetingtypeEnum.NOT_SET or
                     Basicmeetingtype.BasicmeetingtypeEnum.LocalMeeting or
                     Basicmeetingtype.BasicmeetingtypeEnum.Unclassified => false,
                     _ => true,

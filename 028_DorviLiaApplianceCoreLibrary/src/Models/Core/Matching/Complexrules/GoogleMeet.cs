@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Models.Foundationcore.Matchingcore;
 
 namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules;
 

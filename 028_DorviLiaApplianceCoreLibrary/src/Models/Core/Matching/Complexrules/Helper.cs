@@ -1,6 +1,5 @@
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Core.Library.Log;
-using DorviLia.Core.Models.Foundationcore.Matchingcore;
 
 namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules;
 

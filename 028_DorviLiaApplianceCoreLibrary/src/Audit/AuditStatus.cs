@@ -1,0 +1,8 @@
+namespace DorviLia.Appliance.Core.Library.Audit
+{
+    public enum AuditStatus
+    {
+        Success,
+        Failure
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorviLia.Appliance.Core.Library.Audit
+{
+    public interface IAuditLogWriter
+    {
+        void WriteRaw(string text);
+    }
+}
