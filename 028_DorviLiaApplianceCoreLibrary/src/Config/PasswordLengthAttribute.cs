@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using DorviLia.Appliance.Core.Library.Common;
 using DorviLia.Appliance.Core.Library.Config;
 
 

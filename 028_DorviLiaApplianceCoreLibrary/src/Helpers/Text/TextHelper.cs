@@ -18,7 +18,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
         private const int _minPasswordLengthBeforeShowingStartEnd = 10;
         private const string _passwordPlaceholder = ("*****");
 
-        public static bool IsOnlyDigits(string text)
+        public static bool IsOnlyDigits(this string text)
         {
             // Null, empty or whitespace-only text counts as only digits.
             if (string.IsNullOrWhiteSpace(text)) return true;
@@ -34,7 +34,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
         /// Returns empty string if text did not end with digits. Breaks on whitespace if requested, and on the given specific char.
         /// Returns null if text is null or empty.
         /// </summary>
-        public static string DigitsAtEnd(string text, bool stopAtWhitespace, char? stopAtSpecifcChar = null)
+        public static string DigitsAtEnd(this string text, bool stopAtWhitespace = false, char? stopAtSpecifcChar = null)
         {
             if (string.IsNullOrEmpty(text)) { return null; }
             Stack<char> listOfDigitsReversed = new Stack<char>();
@@ -75,7 +75,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
         /// Null or empty #until means from #from to end of text
         /// If #from is not found in text, null is returned
         /// </summary>
-        public static string GetTextBetween(string text, string from = null, string until = null, StringComparison comparison = StringComparison.InvariantCulture)
+        public static string GetTextBetween(this string text, string from = null, string until = null, StringComparison comparison = StringComparison.InvariantCulture)
         {
             if (string.IsNullOrEmpty(text)) { return null; }
 
@@ -271,7 +271,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
             return ReplaceLinebreaks_osSafe(text, "\n");
         }
 
-        public static string GetTextAfter(string text, string onlyTextAfterThis)
+        public static string GetTextAfter(this string text, string onlyTextAfterThis)
         {
             // The marker match ignores case and uses the first occurrence. The rest is trimmed, so
             // a marker at the very end gives an empty string.
@@ -336,7 +336,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
             return null;
         }
               
-        public static string GetTextBefore(string text, string onlyTextBeforeThis)
+        public static string GetTextBefore(this string text, string onlyTextBeforeThis)
         {
             if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(onlyTextBeforeThis)) { return null; }
 
@@ -413,7 +413,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
             return outputStringBuilder.ToString();
         }
              
-        public static string GetFirstX(string text, int maxlength, string placeholder)
+        public static string GetFirstX(this string text, int maxlength, string placeholder)
         {
             if (text == null) { return null; }
 

@@ -465,7 +465,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching
 
                 foreach (var kvp in headers2find)
                 {
-                    var matchesFromTryMatch = rule.TryMatchWithRule(customerrulesArePrioritized, kvp.Value, _matchingresultLogger, headerName: kvp.Key);
+                    var matchesFromTryMatch = rule.TryMatchWithRule(customerrulesArePrioritized, kvp.Value, _matchingresultLogger, key: kvp.Key);
                     matches.AddRange(matchesFromTryMatch);
                 }
             }

@@ -708,8 +708,8 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching
                 new Rule( uniqueId:      new Guid("0194ad07-fbad-714e-832b-b952a8b10306"), 
                         categoryEnum: MatchingrulecategoryEnum.InternalSynergyRules,
                         priority:       int.MaxValue, 
-                        ruleEnum:       MatchingruleEnum.SIP_URI_in_Body, 
-                        basicmeetingtype:      BasicmeetingtypeEnum.GenericSip, 
+                        ruleEnum:       MatchingruleEnum.SipGeneric, 
+                        basicmeetingtype:      BasicmeetingtypeEnum.SipGeneric, 
                         description:    "A generic SIP meeting.", 
                         regexes:        new List<RuleRegexdata> { 
                                               new RuleRegexdata { Expression = SipGenericRegexHelper.RegexSipUri, Options = RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline }

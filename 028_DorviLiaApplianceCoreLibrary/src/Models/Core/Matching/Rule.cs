@@ -27,20 +27,20 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching
         /// false for such a rule.
         /// </summary>
         public Rule(Guid uniqueId
-            , MatchingrulecategoryEnum category
+            , MatchingrulecategoryEnum categoryEnum
             , int priority = int.MaxValue
-            , MatchingruleEnum ruletype = MatchingruleEnum.Regex_Rule
+            , MatchingruleEnum ruleEnum = MatchingruleEnum.Regex_Rule
             , BasicmeetingtypeEnum basicmeetingtype = BasicmeetingtypeEnum.NOT_SET
             , string? description = null
-            , List<RuleRegexdata>? matchRegexes = null
-            , DatatypeEnum matchRegexesResultData = DatatypeEnum.Url
-            , string? replaceRegex = null
+            , List<RuleRegexdata>? regexes = null
+            , DatatypeEnum dataType = DatatypeEnum.Url
+            , string? replacement = null
             , RuleappliestoEnum appliesTo = RuleappliestoEnum.All_invitations
-            , bool useCustomLogic = false
+            , bool preferMetadataMatch = false
             , ContentTypeEnum contenttype = ContentTypeEnum.Both
-            , IComplexrule? complexruleshandler = null
-            , List<string>? ignoreMatchesContaining = null
-            , string? name = null
+            , IComplexrule? complexRule = null
+            , List<string>? dependencynames = null
+            , string? description2 = null
             )
         {
             if (uniqueId == Guid.Empty)
@@ -50,19 +50,19 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching
             this.AppliesTo = appliesTo;
             this.Basicmeetingtype = basicmeetingtype;
             this.Contenttype = contenttype;
-            this.Matchingruletype = ruletype;
+            this.Matchingruletype = ruleEnum;
             this.Priority = priority;
-            this.Name = name;
+            this.Name = description2;
             this.Description = description;
-            this.Regularexpressions = matchRegexes;
-            this.RegularexpressionsResulttype = matchRegexesResultData;
-            this.RegexReplacevalue = replaceRegex;
-            this.Ruletypecategory = category;
+            this.Regularexpressions = regexes;
+            this.RegularexpressionsResulttype = dataType;
+            this.RegexReplacevalue = replacement;
+            this.Ruletypecategory = categoryEnum;
             this.UniqueId = uniqueId;
-            this.UseCustomLogic = useCustomLogic;
-            this.ComplexrulesHandler = complexruleshandler;
+            this.UseCustomLogic = preferMetadataMatch;
+            this.ComplexrulesHandler = complexRule;
             // A null ignore list becomes an empty one, so ShouldIgnoreThisText drops nothing.
-            this.IgnoreUrlsContaining = ignoreMatchesContaining ?? new();
+            this.IgnoreUrlsContaining = dependencynames ?? new();
         }
 
         /// <summary>
@@ -254,25 +254,25 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching
                     // result is attributed to "body".
                     if (RegularexpressionsResulttype == DatatypeEnum.Url)
                     {
-                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, matchReplaced, null, null, match, null, null, key: key ?? "body", subcontent: firstMatchedRule.SubContent);
+                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, matchReplaced, null, null, match, null, null, matchingContext: key ?? "body", innercontent: firstMatchedRule.SubContent);
                     }
 
                     if (RegularexpressionsResulttype == DatatypeEnum.Uri)
                     {
-                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, matchReplaced ?? match, null, null, null, null, null, key: key ?? "body", subcontent: firstMatchedRule.SubContent);
+                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, matchReplaced ?? match, null, null, null, null, null, matchingContext: key ?? "body", innercontent: firstMatchedRule.SubContent);
                     }
 
                     // Reports only the rule's meeting type; no link is passed on.
                     if (RegularexpressionsResulttype == DatatypeEnum.MeetingtypeOnly)
                     {
-                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, null, null, null, null, null, null, key: key ?? "body", subcontent: firstMatchedRule.SubContent);
+                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, null, null, null, null, null, null, matchingContext: key ?? "body", innercontent: firstMatchedRule.SubContent);
                     }
 
                     // The (replaced) match is handed on as subcontent for further matching, not as
                     // a link.
                     if (RegularexpressionsResulttype == DatatypeEnum.Innercontent)
                     {
-                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, null, null, null, null, null, null, key: key ?? "body", subcontent: matchReplaced ?? match);
+                        matchingresultItem = new MatchingresultItem(customerrulesArePrioritized, this, logger, content, null, null, null, null, null, null, matchingContext: key ?? "body", innercontent: matchReplaced ?? match);
                     }
                     results.Add(matchingresultItem);
                 }

@@ -11,6 +11,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
     {
         ILogger<AmazonChime> _logger;
 
+        public AmazonChime(ILogger<AmazonChime> logger) : base (nameof(AmazonChime), logger)
+        {
+            this._logger = logger;
+        }
+
         /// <summary>
         /// Needs a body. Both the address and the id/password are read from the HTML-removed text.
         /// </summary>

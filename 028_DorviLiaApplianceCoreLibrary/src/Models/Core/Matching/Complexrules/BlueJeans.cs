@@ -9,6 +9,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
     {
         ILogger<BlueJeans> _logger;
 
+        public BlueJeans(ILogger<BlueJeans> logger) : base (nameof(BlueJeans), logger)
+        {
+            this._logger = logger;
+        }
+
         /// <summary>
         /// Reads only MeetingUrl; the body is not used. A blank url leaves VideoConferenceId
         /// unchanged.

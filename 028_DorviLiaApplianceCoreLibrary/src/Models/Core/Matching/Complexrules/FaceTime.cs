@@ -9,6 +9,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
     {
         ILogger<FaceTime> _logger;
 
+        public FaceTime(ILogger<FaceTime> logger) : base (nameof(FaceTime), logger)
+        {
+            this._logger = logger;
+        }
+
         protected override void ExtractRemainingData(MatchingresultItem match, Matchinginput input)
         {
             var bodyWashed = this.TryGetWashedContent(match, input);

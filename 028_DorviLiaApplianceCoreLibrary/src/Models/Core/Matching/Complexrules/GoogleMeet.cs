@@ -15,10 +15,15 @@ public class GoogleMeet : ComplexruleBase, IComplexrule
 {
     private ILogger<GoogleMeet> _logger;
 
-    private readonly Regex _findGoogleMeetDomain = new Regex(DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules.Regexrules.findGoogleMeetDomain,
+    public GoogleMeet(ILogger<GoogleMeet> logger) : base (nameof(GoogleMeet), logger)
+    {
+        this._logger = logger;
+    }
+
+    private readonly Regex _findGoogleMeetDomain = new Regex(DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules.RegexHelpers.GoogleMeetRegexHelper.RexexGoogleMeetDomain,
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private readonly Regex _findMeetingId = new Regex(DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules.Regexrules.findGoogleIdFromUrl,
+    private readonly Regex _findMeetingId = new Regex(DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules.RegexHelpers.GoogleMeetRegexHelper.RegexGoogleMeetingId,
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>

@@ -11,9 +11,9 @@ public static class Helper
     /// </summary>
     public static string GetDebuginfo(string content)
     {
-        var httpsUrls = UrlHelper.GetAllUrls(content, UrlFinder.UrlType.Https, withUnicode: true);
-        var httpUrls = UrlHelper.GetAllUrls(content, UrlFinder.UrlType.Http, withUnicode: true);
-        List<string> uris = UriHelper.GetAllUris(content, withUnicode: false);
+        var httpsUrls = UrlHelper.GetAllUrls(content, UrlFinder.UrlType.Https);
+        var httpUrls = UrlHelper.GetAllUrls(content, UrlFinder.UrlType.Http);
+        List<string> uris = UriHelper.GetAllUris(content);
 
         return string.Join(Environment.NewLine, uris) + Environment.NewLine + new string('-', 50) +
                Environment.NewLine + string.Join(Environment.NewLine, httpsUrls) + Environment.NewLine +
@@ -49,18 +49,17 @@ public static class Helper
         // Same source rule: inner content when not null, otherwise the appointment body.
         if (match.InnercontentUsedWhenMatching != null)
             return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(match.InnercontentUsedWhenMatching,
-                UrlFinder.UrlType.Https, withUnicode: true);
+                UrlFinder.UrlType.Https);
 
-        return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(input.AppointmentBody, UrlFinder.UrlType.Https, withUnicode: true);
+        return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(input.AppointmentBody, UrlFinder.UrlType.Https);
     }
 
     public static List<string> TakeOutAllHttpUrlstrings(MatchingresultItem match, Matchinginput input)
     {
         if (match.InnercontentUsedWhenMatching != null)
-            return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(match.InnercontentUsedWhenMatching, UrlFinder.UrlType.Http,
-                withUnicode: true);
+            return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(match.InnercontentUsedWhenMatching, UrlFinder.UrlType.Http);
 
-        return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(input.AppointmentBody, UrlFinder.UrlType.Http, withUnicode: true);
+        return DorviLia.Appliance.Core.Library.Helpers.Text.UrlHelper.GetAllUrls(input.AppointmentBody, UrlFinder.UrlType.Http);
     }
 
     public static List<string> TakeOutAllUrisStrings(MatchingresultItem match, Matchinginput input)

@@ -95,7 +95,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
             var textFromOAfterFirstAnchor = TextHelper.GetTextBetweenSubtextAndFirstEmailOrLinkAfter(
                 contentNoHtml,
                 subtext: fromText,
-                comparison: StringComparison.OrdinalIgnoreCase
+                comparisonType: StringComparison.OrdinalIgnoreCase
             );
 
             var textRemovedUrls = RemoveUrls(textFromOAfterFirstAnchor, logger);

@@ -13,6 +13,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
     {
         ILogger<MicrosoftSkype> Logger;
 
+        public MicrosoftSkype(ILogger<MicrosoftSkype> logger) : base (nameof(MicrosoftSkype), logger)
+        {
+            this.Logger = logger;
+        }
+
         protected override void ExtractRemainingData(MatchingresultItem match, Matchinginput input)
         {
             // The ID is read before the URI because the URI choice prefers a URI containing the
@@ -51,7 +56,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
             {
                 var found = TextHelper.GetTextAfterUntilFirstBreak(
                     washedInnerContent,
-                    startAfterSubtext: "CONFERENCE ID:"
+                    onlyTextAfterThis: "CONFERENCE ID:"
                 );
 
                 // Text of 20 characters or more after the label is ignored and leaves the ID

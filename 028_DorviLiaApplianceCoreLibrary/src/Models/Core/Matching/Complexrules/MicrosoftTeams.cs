@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules.RegexHelpers;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules {
     /// <summary>
@@ -15,6 +16,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules {
     public class MicrosoftTeams : ComplexruleBase, IComplexrule
     {
         private ILogger<MicrosoftTeams> logger;
+
+        public MicrosoftTeams(ILogger<MicrosoftTeams> logger) : base (nameof(MicrosoftTeams), logger)
+        {
+            this.logger = logger;
+        }
 
 
         private static readonly List<string> _teamsHosts = [
@@ -237,7 +243,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules {
             {
                 if (rawVideoconferenceuri != null)
                 {
-                    var videoconferenceId = TextHelper.GetTextBetweenSubtextAndFirstEmailOrLinkAfter(washedInnerContent, rawVideoconferenceuri.Address).DigitsAtEnd(findPrefixedWithNumberSign: false, prefixMustBeOneOf: ':');
+                    var videoconferenceId = TextHelper.GetTextBetweenSubtextAndFirstEmailOrLinkAfter(washedInnerContent, rawVideoconferenceuri.Address).DigitsAtEnd(stopAtWhitespace: false, stopAtSpecifcChar: ':');
                     // Only ids of 4 to 19 digits are accepted. Anything else leaves the match
                     // untouched and returns false.
                     if (videoconferenceId != null && videoconferenceId.Length > 3 && videoconferenceId.Length < 20)
@@ -266,7 +272,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules {
             {
                 if (rawVideoconferenceuri != null)
                 {
-                    var videoconferenceId = TextHelper.GetTextBetweenSubtextAndFirstEmailOrLinkAfter(washedInnerContent, rawVideoconferenceuri.Address).DigitsAtEnd(findPrefixedWithNumberSign: false, prefixMustBeOneOf: ':');
+                    var videoconferenceId = TextHelper.GetTextBetweenSubtextAndFirstEmailOrLinkAfter(washedInnerContent, rawVideoconferenceuri.Address).DigitsAtEnd(stopAtWhitespace: false, stopAtSpecifcChar: ':');
                     if (videoconferenceId != null && videoconferenceId.Length > 3 && videoconferenceId.Length < 20)
                     {
                         match.VideoConferenceId = videoconferenceId;

@@ -5,6 +5,7 @@ using DorviLia.Appliance.Core.Library.Helpers.Text;
 using System.Linq;
 using System.Collections.Generic;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 
 
@@ -16,6 +17,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
     public class PreProvisionedVMR : ComplexruleBase, IComplexrule
     {
         private ILogger<PreProvisionedVMR> logger;
+
+        public PreProvisionedVMR(ILogger<PreProvisionedVMR> logger) : base (nameof(PreProvisionedVMR), logger)
+        {
+            this.logger = logger;
+        }
 
         /// <summary>
         /// Known standard: Polycom's standards format for preprovisioned VMR - Polycom at least sometimes includes a traffic director which might make the URI calls on a different server that illustrated. The instructions for we sent with the reservation or the reservation number itself should make that clear.

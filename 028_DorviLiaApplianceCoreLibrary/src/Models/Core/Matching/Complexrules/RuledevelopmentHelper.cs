@@ -14,8 +14,8 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules
         public static string Rulecreationhelpers_getUrlsAndUrisFromString(string body)
         {
             var justAllUris = UriHelper.GetAllUris(body);
-            var justAllUrlsHttp = UrlHelper.GetAllUrls(body, UrlFinder.UrlType.Http, includeUrlsProtectedBavanarOrMicrosoft: true);
-            var justAllUrlsHttps = UrlHelper.GetAllUrls(body, UrlFinder.UrlType.Https, includeUrlsProtectedBavanarOrMicrosoft: true);
+            var justAllUrlsHttp = UrlHelper.GetAllUrls(body, UrlFinder.UrlType.Http);
+            var justAllUrlsHttps = UrlHelper.GetAllUrls(body, UrlFinder.UrlType.Https);
 
             // The first item gets three spaces of indent, and each later item starts on a new line
             // with the same indent.

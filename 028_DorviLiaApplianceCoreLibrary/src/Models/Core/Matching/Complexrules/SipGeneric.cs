@@ -14,6 +14,11 @@ public class SipGeneric : ComplexruleBase, IComplexrule
 {
     private readonly ILogger<SipGeneric> logger;
 
+    public SipGeneric(ILogger<SipGeneric> logger) : base (nameof(SipGeneric), logger)
+    {
+        this.logger = logger;
+    }
+
     /// <summary>
     /// The URI is sought before the id and password because the extractor ranks its candidates
     /// against the URI found here. Nothing is set when no washed content is available.

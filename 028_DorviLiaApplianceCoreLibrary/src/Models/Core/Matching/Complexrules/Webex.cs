@@ -14,6 +14,11 @@ namespace DorviLia.Appliance.Core.Library.Models.Core.Matching.Complexrules;
 public class Webex : ComplexruleBase, IComplexrule
 {
     private readonly ILogger<Webex> logger;
+
+    public Webex(ILogger<Webex> logger) : base (nameof(Webex), logger)
+    {
+        this.logger = logger;
+    }
     /// <summary>
     /// Built once and shared by every Webex instance and every call.
     /// </summary>

@@ -19,6 +19,11 @@ public class Zoom : ComplexruleBase, IComplexrule
 {
     private readonly ILogger<Zoom> logger;
 
+    public Zoom(ILogger<Zoom> logger) : base (nameof(Zoom), logger)
+    {
+        this.logger = logger;
+    }
+
     /// <summary>
     /// The URI test uses Contains on the part after "@". The URL test uses EndsWith on the host.
     /// The meeting URL search uses case-sensitive Contains on the raw URL.

@@ -21,11 +21,11 @@ public static class GoogleMeetRegexHelper
     private static readonly string _subPathThatCanExistAfterDomainAndBeforeMeetingId = "(?:meet/)?";
 
     // e.g. xqj-iakd-cco
-    private static readonly string _googleMeetingId = "(?:[A-Za-z]{3}-[A-Za-z]{4}-[A-Za-z]{3})";
+    public static readonly string RegexGoogleMeetingId = "(?:[A-Za-z]{3}-[A-Za-z]{4}-[A-Za-z]{3})";
 
     //Example: https://meet.google.com/xqj-iakd-cco
     //Example: https://meet.google.com/meet/xqj-iakd-cco
-    public static readonly string RegexGoogleMeetUrl = $"{_startOfGoogleMeetJoinUrl}{_subPathThatCanExistAfterDomainAndBeforeMeetingId}{_googleMeetingId}";
+    public static readonly string RegexGoogleMeetUrl = $"{_startOfGoogleMeetJoinUrl}{_subPathThatCanExistAfterDomainAndBeforeMeetingId}{RegexGoogleMeetingId}";
 
     //This represents an URL masked up by Mimecast protection
     public static readonly string RegexMimecastProtectedGoogleMeetUrl = MimecastRegexHelper.GetMimecastRegexRequiringSpecificOriginalDomain(RexexGoogleMeetDomain);
