@@ -11,7 +11,7 @@ namespace DorviLia.Appliance.Core.Library
     /// - if you change any of Encryption method parameters then you will have to re-encrypt any server secret
     /// 
     /// </summary>
-    public class EncryptionHelper
+    public static class EncryptionHelper
     {
 
         public static int[] encryprionVersion = new int[] { 1, 2, 3 };
@@ -100,7 +100,7 @@ namespace DorviLia.Appliance.Core.Library
             return returnValue;
         }
 
-        public static string tryDecrypt(string cipherText)
+        public static string tryDecrypt(this string cipherText)
         {
             try
             {
@@ -112,7 +112,7 @@ namespace DorviLia.Appliance.Core.Library
             }
         }
 
-        public static string tryEncrypt(string cipherText)
+        public static string tryEncrypt(this string cipherText)
         {
             try
             {

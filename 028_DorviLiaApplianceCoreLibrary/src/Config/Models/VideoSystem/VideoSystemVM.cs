@@ -73,10 +73,10 @@ public class VideoSystemVM : VideoSystemViewModel
         //set default CCMs
         ConnectivityPreferences = new List<ConnectivityType>
         {
-            ConnectivityType.CONNECT_TEAMS,
-            ConnectivityType.CONNECT_ZOOM,
-            ConnectivityType.CONNECT_GOOGLE,
-            ConnectivityType.CONNECT_FACETIME
+            Models.VideoSystem.ConnectivityType.CONNECT_TEAMS,
+            Models.VideoSystem.ConnectivityType.CONNECT_ZOOM,
+            Models.VideoSystem.ConnectivityType.CONNECT_GOOGLE,
+            Models.VideoSystem.ConnectivityType.CONNECT_FACETIME
         };
 
         if (string.IsNullOrEmpty(TemplateId))

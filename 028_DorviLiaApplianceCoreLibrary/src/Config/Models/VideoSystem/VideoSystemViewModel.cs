@@ -88,7 +88,7 @@ namespace DorviLia.Appliance.Core.Library.Config.Models.VideoSystem
 		public string PreferredDialOutLocation { get; set; }
 
 		[JsonProperty("aliases")]
-		[ListOfStringMaxLength(256)]
+		[ListOfStringMaxLength(256, 256)]
 		[StigInputValidation]
 		public List<string> Aliases { get; set; }
 
@@ -103,7 +103,7 @@ namespace DorviLia.Appliance.Core.Library.Config.Models.VideoSystem
 
 		[SelectiveHashIgnore]
 		[JsonProperty("configurationWarnings")]
-		[ListOfStringMaxLength(256)]
+		[ListOfStringMaxLength(256, 256)]
 		[StigInputValidation]
 		public List<string> ConfigurationWarnings { get; set; }
 
@@ -185,10 +185,10 @@ namespace DorviLia.Appliance.Core.Library.Config.Models.VideoSystem
 		/// Only these four values count. Adding a new connect variant requires adding it here.
 		/// </summary>
 		public static bool IsConnectType(ConnectivityType connectivityType) =>
-			connectivityType == ConnectivityType.CONNECT_TEAMS ||
-			connectivityType == ConnectivityType.CONNECT_GOOGLE ||
-			connectivityType == ConnectivityType.CONNECT_ZOOM ||
-			connectivityType == ConnectivityType.CONNECT_FACETIME;
+			connectivityType == Models.VideoSystem.ConnectivityType.CONNECT_TEAMS ||
+			connectivityType == Models.VideoSystem.ConnectivityType.CONNECT_GOOGLE ||
+			connectivityType == Models.VideoSystem.ConnectivityType.CONNECT_ZOOM ||
+			connectivityType == Models.VideoSystem.ConnectivityType.CONNECT_FACETIME;
 
 		/// <summary>
 		/// PLCM is shown as "Any". NotSet and unknown values both give "__NOT_FOUND__".
@@ -210,7 +210,7 @@ namespace DorviLia.Appliance.Core.Library.Config.Models.VideoSystem
 		/// </summary>
 		public bool SupportsMacros() =>
 			Type == VideoSystemTypes.Cisco &&
-			(this.EndpointType == Enums.EndpointTypes.C_Series_CE || this.EndpointType == Enums.EndpointTypes.RoomOs);
+			(this.EndpointType == EndpointTypes.C_Series_CE || this.EndpointType == EndpointTypes.RoomOs);
 
 		/// <summary>
 		/// Keeps the length and replaces every character. For example, an 8-character password
