@@ -1,5 +1,6 @@
 using Dapper;
 using Microsoft.Extensions.Logging;
+using DorviLia.Core.Models;
 
 namespace DorviLia.Appliance.Core.Library.Database
 {

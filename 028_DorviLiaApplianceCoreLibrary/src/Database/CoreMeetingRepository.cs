@@ -4,7 +4,6 @@ using Dapper;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using DorviLia.Appliance.Core.Library.Models.Core;
-using DorviLia.Appliance.Core.Library.Services;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.Appliance.Core.Library.Database;

@@ -1,7 +1,6 @@
 using System.Data;
 using Dapper;
 using DorviLia.Appliance.Core.Library.Models.Core;
-using DorviLia.Appliance.Core.Library.Services;
 using static DorviLia.Appliance.Core.Library.Models.Core.CoreMeetingHelper;
 
 namespace DorviLia.Appliance.Core.Library.Database

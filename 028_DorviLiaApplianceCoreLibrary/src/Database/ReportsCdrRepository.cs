@@ -1,4 +1,5 @@
 using Dapper;
+using DorviLia.Core.Models;
 
 namespace DorviLia.Appliance.Core.Library.Database
 {

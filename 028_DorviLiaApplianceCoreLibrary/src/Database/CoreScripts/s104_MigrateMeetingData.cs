@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Database.Repositories.Core;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.MeetingEntryPointMerging;
 using Dapper;

@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Services;
 using Dapper;
 
 namespace DorviLia.Appliance.Core.Library.Database.CoreScripts

@@ -1,4 +1,3 @@
-using DorviLia.Appliance.Core.Library.Services;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 
 namespace DorviLia.Appliance.Core.Library.Database.CoreScripts

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Dapper;
-using DorviLia.Appliance.Core.Library.Database.BaseScripts;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;

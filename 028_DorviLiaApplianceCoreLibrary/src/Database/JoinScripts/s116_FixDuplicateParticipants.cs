@@ -8,7 +8,6 @@ using Dapper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DorviLia.Appliance.Core.Library.Database.BaseScripts;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
 
