@@ -117,7 +117,16 @@ namespace DorviLia.Appliance.Core.Library.Database.CoreScripts
             BEFORE INSERT OR UPDATE ON telvaro.videosystemip
             EXECUTE FUNCTION telvaro.videosystem_ipchange_notify();
 
-            DROP TABLE IF EXISTS telvaro.statisticaldatacache;
+            CREATE TABLE IF NOT EXISTS telvaro.statisticaldatacache
+            (
+                id SERIAL PRIMARY KEY,
+                created timestamptz,
+                lastattempt timestamptz,
+                sendattempts integer NOT NULL DEFAULT 0,
+                errormessage text,
+                datatype text,
+                payload jsonb
+            );
 
             CREATE TABLE IF NOT EXISTS telvaro.statusdata
             (

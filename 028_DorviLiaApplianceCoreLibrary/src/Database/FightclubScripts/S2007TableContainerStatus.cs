@@ -45,7 +45,15 @@ BEGIN
   IF modify_col_type IS NOT NULL AND modify_col_type != 'timestamp with time zone' THEN
     EXECUTE 'ALTER TABLE synergyconnect.containerstatus ALTER COLUMN LastSeenAt_utc TYPE timestamptz USING LastSeenAt_utc AT TIME ZONE ''UTC'', ALTER COLUMN LastSeenAt_utc SET DEFAULT now()';
   END IF;
-END $$;";
+END $$;
+
+CREATE TABLE IF NOT EXISTS synergyconnect.callevents
+(
+    CallId TEXT NOT NULL,
+    CallEventId TEXT NOT NULL,
+    TimeSinceCallStartMs INTEGER,
+    CreatedAtUtc timestamptz DEFAULT now()
+);";
         public string SqlScript => Script;
     }
 }
