@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using DorviLia.Appliance.Core.Library.Boot;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Deployer.Configbot;
 using DorviLia.Appliance.Core.Library.GrafanaLogic;

@@ -1,5 +1,4 @@
 using System.Net;
-using DorviLia.Appliance.Core.Library.Config.Licenses.Models.Requests;
 
 namespace DorviLia.Appliance.Core.Library.Config
 {

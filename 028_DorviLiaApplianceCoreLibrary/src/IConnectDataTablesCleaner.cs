@@ -1,0 +1,7 @@
+namespace DorviLia.Appliance.Core.Library
+{
+    public interface IConnectDataTablesCleaner
+    {
+        Task Clear();
+    }
+}
