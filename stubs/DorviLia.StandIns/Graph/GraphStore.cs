@@ -251,7 +251,8 @@ public class GraphStore
     private static JsonObject Page(GraphRequest r, IEnumerable<JsonObject> items, int defaultPageSize, Func<JsonObject, bool>? extra = null)
     {
         var eventual = r.Headers.TryGetValue("ConsistencyLevel", out var level) && level.Equals("eventual", StringComparison.OrdinalIgnoreCase);
-        if ((r.Q("count") == "true" || r.Q("search") != null) && !eventual && r.Segments[0] is "groups")
+        // Advanced queries on directory objects need the header; a next link (with its skip token) carries the mode on.
+        if ((r.Q("count") == "true" || r.Q("search") != null) && !eventual && r.Q("skiptoken") == null && r.Segments[0] is "groups")
         {
             throw new GraphException(400, "Request_UnsupportedQuery", "Request with $search or $count query parameter requires a ConsistencyLevel header set to 'eventual'.");
         }
