@@ -61,6 +61,21 @@ namespace DorviLia.SMS.Library
 		public int CalendarType { get; set; }
 		#endregion
 
+		/// <summary>
+		/// The calendar back ends as CalendarType (the connection type) holds them: Exchange on
+		/// premises and Exchange Online are both reached over EWS, Graph and its hybrid over Graph.
+		/// No connection type reads meetings from a file.
+		/// </summary>
+		public enum PossibleCalendarTypes
+		{
+			FILE_INPUT = -1,
+			MicrosoftExchange = CalendarAPIType.EXCHANGE_EWS,
+			ExchangeOnline = CalendarAPIType.EXCHANGE_EWS,
+			GoogleCalendar = CalendarAPIType.GOOGLE_SERVICE_ACCOUNT,
+			MicrosoftGraph = CalendarAPIType.MICROSOFT_GRAPH,
+			MicrosoftGraphHybrid = CalendarAPIType.MICROSOFT_GRAPH
+		}
+
 		#region general
 		public string SipDomain { get; set; }
 

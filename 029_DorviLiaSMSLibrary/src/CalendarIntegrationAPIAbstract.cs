@@ -334,8 +334,8 @@ namespace DorviLia.SMS.Library
                             && !string.IsNullOrEmpty(scheduledParticipant2?.GatewayId))
                         {
                             var gateway = provisionedGatewayRepository.Get(scheduledParticipant2.GatewayId);
-                            uri = gateway.Uri.AddDualScreenToUriIfEnabled(videoSystem.VideosystemMacros.ConnectDualScreenFeature, videoSystem.VideosystemMacros.ConnectAlwaysDualScreenFeature);
-                            uri = uri.ReplaceDomainInUriIfSipB2BUAEnabled(
+                            uri = UriHelper.AddDualScreenToUriIfEnabled(gateway.Uri, videoSystem.VideosystemMacros.ConnectDualScreenFeature, videoSystem.VideosystemMacros.ConnectAlwaysDualScreenFeature);
+                            uri = UriHelper.ReplaceDomainInUriIfSipB2BUAEnabled(uri,
                                 CurrentConfig.AdvancedSettings.SipB2BUserAgentDomain,
                                 CurrentConfig.AdvancedSettings.IsSipB2BUserAgentEnabled(videoSystem.RoomAddress, videoSystem.VideosystemMacros.SipB2BUserAgent));
                         }

@@ -30,6 +30,10 @@ using EntryPoint = Google.Apis.Calendar.v3.Data.EntryPoint;
 using DorviLia.SMS.Library.CalendarIntegration;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
+using DorviLia.Appliance.Core.Library.Helpers.Collections;
+using DorviLia.Appliance.Core.Library.Models.Core;
+using DorviLia.Core.Library.Models.APIMeeting;
+using DorviLia.Appliance.Core.Library.Models.Join;
 
 namespace DorviLia.SMS.Library
 {

@@ -448,7 +448,7 @@ namespace DorviLia.SMS.Library
             }
             catch (Exception ex)
             {
-                UpdateCalendarStatus("Batch", false, errorMessage: ex.Message);
+                UpdateCalendarStatus("Batch", false, message: ex.Message);
 
                 if (ThrowExceptionOnGetUpdatesError) 
                 {

@@ -9,6 +9,8 @@ using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Models;
 using DorviLia.Core.Library.Models.APIMeeting;
 using MeetingStatusType = DorviLia.Core.Library.Models.MeetingStatusType;
+using ChangeType = DorviLia.Core.Library.Models.ChangeType;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using Meeting = DorviLia.SMS.Library.Models.Meeting;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
@@ -305,7 +307,7 @@ public partial class CalendarIntegrationAPIMicrosoftGraph : CalendarIntegrationA
                                                 IsOrganizer = x.EmailAddress.Address == ev.Organizer?.EmailAddress?.Address
                                             }).ToList() ?? []
                                         };
-            meeting.LastChange = ChangeType.Added;
+            meeting.LastChange = ChangeType.New;
             return meeting;
         }
         catch (NullReferenceException)

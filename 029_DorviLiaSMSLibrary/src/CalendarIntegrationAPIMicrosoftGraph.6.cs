@@ -38,7 +38,7 @@ namespace DorviLia.SMS.Library
 				// several updates, throws and ends the whole loop.
 				var meetingId = batchRequestIdToMeetingId[batchRequestId];
 				var calendar = idToCalendarMap[meetingId];
-				var calendarUpdate = calendarUpdates.Single(cu => cu.CalendarId == calendar);
+				var calendarUpdate = calendarUpdates.Single(cu => cu.CalendarOrigin == calendar);
 
 				var throttledEvent = calendarUpdate
 					.ThrottledEvents

@@ -121,7 +121,7 @@ namespace DorviLia.SMS.Library
                     {
                         foreach (Attendee endpointInOptionalAttendee in endpointsInOptionalAttendees)
                         {
-                            if (RecentlyRemovedEndpoints.Any(x => string.Equals(x.Alias, endpointInOptionalAttendee.EmailAddress.Address, StringComparison.OrdinalIgnoreCase)))
+                            if (RecentlyRemovedEndpoints.Any(x => string.Equals(x.EndpointAlias, endpointInOptionalAttendee.EmailAddress.Address, StringComparison.OrdinalIgnoreCase)))
                             {
                                 _logger.JalviviaInformation($"Found endpoint {endpointInOptionalAttendee.EmailAddress.Address} as optional attendee in meeting which was recently removed from its calendar. Removing it as optional attendee to avoid it getting added back to its calendar");
                                 attendees.Remove(endpointInOptionalAttendee);
@@ -228,7 +228,7 @@ namespace DorviLia.SMS.Library
                 // most 11 attempts. The last failure goes to the catch below.
                 await Policy.Handle<Exception>()
                     .WaitAndRetryAsync(10, _ => TimeSpan.FromSeconds(1), (exception, timeSpan, retryCount, context) =>
-                        _logger.JalviviaWarning($"Attempt {retryCount} to update the calendar of meeting {scheduledMeeting.MeetingId} failed, retrying in {timeSpan.TotalSeconds} sec: {exception.Message}"))
+                        _logger.JalviviaWarning($"Attempt {retryCount} to update the calendar of meeting {scheduledMeeting.Id} failed, retrying in {timeSpan.TotalSeconds} sec: {exception.Message}"))
                     .ExecuteAsync(async () =>
                     {
                         return await Client.Users[scheduledMeeting.CalendarAccountEmail].Events[meetingOnOrganizersCalendar.Id].PatchAsync(meetingPatch);

@@ -7,6 +7,7 @@ using DorviLia.Appliance.Core.Library.Database.JoinScripts;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Core.Library.Models;
+using APIMeeting = DorviLia.Core.Library.Models.APIMeeting;
 using DorviLia.SMS.Library.Database;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;

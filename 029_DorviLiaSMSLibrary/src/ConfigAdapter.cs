@@ -16,6 +16,8 @@ using DorviLia.Core.Integrations.MicrosoftGraph;
 using DorviLia.Core.Library;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
+using EndpointType = DorviLia.SMS.Library.Models.EndpointType;
+using VideoSystem = DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 
 namespace DorviLia.SMS.Library;
 
@@ -138,8 +140,8 @@ public partial class ConfigAdapter
         appSettings.APIListeningAddress = "localhost";
         appSettings.APIPort = 60000;
 
-        appSettings.CMSHostProfile = configValues.Single(x => x.ConfigId == 100).GetValue<string>().CleanString();
-        appSettings.CMSGuestProfile = configValues.Single(x => x.ConfigId == 101).GetValue<string>().CleanString();
+        appSettings.CMSHostProfile = StringCleanup.CleanString(configValues.Single(x => x.ConfigId == 100).GetValue<string>());
+        appSettings.CMSGuestProfile = StringCleanup.CleanString(configValues.Single(x => x.ConfigId == 101).GetValue<string>());
         appSettings.ProxyServerAddress = configValues.Single(x => x.IsConfigIdEqual(ConfigIds.VideoSystemProxyServerAddress)).GetValue<string>();
         appSettings.ProxyServerPort = configValues.Single(x => x.IsConfigIdEqual(ConfigIds.VideoSystemProxyServerPort)).GetValue<string>();
         appSettings.ProxyServerUsername = configValues.Single(x => x.IsConfigIdEqual(ConfigIds.VideoSystemProxyServerUsername)).GetValue<string>();
@@ -374,11 +376,11 @@ public partial class ConfigAdapter
         {
             switch (graphEnvironment)
             {
-                case GraphEnvironment.US_GOV_L4:
+                case GraphEnvironment.US_GOV_L4_GRAPH:
                     appSettings.MicrosoftGraphApiUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl;
                     appSettings.MicrosoftGraphAuthUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl;
                     return;
-                case GraphEnvironment.US_GOV_L5_DOD:
+                case GraphEnvironment.US_GOV_L5_DOD_GRAPH:
                     appSettings.MicrosoftGraphApiUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl;
                     appSettings.MicrosoftGraphAuthUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl;
                     return;
@@ -417,10 +419,10 @@ public partial class ConfigAdapter
                     PopulateCalendarSettings(appSettings, (JObject)child);
                     break;
                 case 20: // MS Graph USGovL4
-                    PopulateCalendarSettings(appSettings, (JObject)child, GraphEnvironment.US_GOV_L4);
+                    PopulateCalendarSettings(appSettings, (JObject)child, GraphEnvironment.US_GOV_L4_GRAPH);
                     break;
                 case 21: // MS Graph USGovL5
-                    PopulateCalendarSettings(appSettings, (JObject)child, GraphEnvironment.US_GOV_L5_DOD);
+                    PopulateCalendarSettings(appSettings, (JObject)child, GraphEnvironment.US_GOV_L5_DOD_GRAPH);
                     break;
                 case 4: // Pexip
                 case 5: // CMS
@@ -1031,6 +1033,23 @@ public partial class ConfigAdapter
     }
 
     
+    /// <summary>
+    /// The global OBTP policy (config 1106) has the shape of a room's obtpPolicy.
+    /// </summary>
+    private void PopulateObtpExclusions(ApplicationSettings appSettings, string value)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return;
+        }
+
+        var exclusions = (JArray?)JToken.Parse(value)["excludedMeetingTypes"];
+        if (exclusions is not null)
+        {
+            appSettings.GlobalObtpExclusions = exclusions.ToObject<List<BasicmeetingtypeEnum>>();
+        }
+    }
+
     private void PopulateMatchingRules(ApplicationSettings appSettings, string value)
     {
         // empty object is "[]", not null.
@@ -1129,8 +1148,8 @@ public partial class ConfigAdapter
 
         // Convert to dictionary for AdvancedSettings class
         var dict = JArray.Parse(value).ToDictionary(
-            x => x.Value<string>("id")!.CleanString()!,
-            x => x.Value<string>("name")!.CleanString()!,
+            x => StringCleanup.CleanString(x.Value<string>("id"))!,
+            x => StringCleanup.CleanString(x.Value<string>("name"))!,
             StringComparer.OrdinalIgnoreCase);
 
         // miniprofiler can be turned on, but cannot be turned off after it's been turned on

@@ -5,6 +5,7 @@ using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Models;
 using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 

@@ -2,6 +2,7 @@ using Dapper;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
 using DorviLia.SMS.Library.Wrappers;

@@ -41,6 +41,7 @@ namespace DorviLia.SMS.Library
                 appname, 
                 actOnBehalfOfEmail, 
                 serviceaccountkeyjson, 
+                null, null, null,
                 proxy: proxy)
         {
             _logger = logger;

@@ -5,6 +5,7 @@ using Npgsql;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 
 namespace DorviLia.SMS.Library;

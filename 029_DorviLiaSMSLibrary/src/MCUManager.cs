@@ -25,6 +25,12 @@ public class AcanoIntegrationManager : IMCUManager
     ILogger<AcanoIntegrationManager> logger;
     public ApplicationSettings applicationSettings { get; set; }
 
+    public AcanoIntegrationManager(ILogger<AcanoIntegrationManager> logger, ApplicationSettings applicationSettings)
+    {
+        this.logger = logger;
+        this.applicationSettings = applicationSettings;
+    }
+
     /// <summary>
     /// Removes the space and, when the meeting has a host or guest PIN, the two call leg profiles
     /// made at provisioning. Always returns true: failures are logged or ignored.
@@ -62,11 +68,11 @@ public class AcanoIntegrationManager : IMCUManager
                 xmlString = "";
 
                 logger.JalviviaDebug("Getting callegprofile for guest for meeting: " + meeting.MeetingTitle);
-                xmlString = WebRequestHelper.ExecuteGET(url + "/accessmethods", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+                xmlString = WebRequestHelper.ExecuteGET(url + "/accessmethods", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
                 // ProvisionVMR creates at most one access method per space, so the first id in the
                 // list is used.
                 var accessMethodId = Regex.Match(xmlString, "id=\"(.*)\"").Groups[1].Value;
-                xmlString = WebRequestHelper.ExecuteGET(url + "/accessmethods/" + accessMethodId, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+                xmlString = WebRequestHelper.ExecuteGET(url + "/accessmethods/" + accessMethodId, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
                 guestProfileId = Regex.Match(xmlString, "<callLegProfile>(.*)</callLegProfile>").Groups[1].Value;
 
             }
@@ -81,7 +87,7 @@ public class AcanoIntegrationManager : IMCUManager
         {
             // A 404 or 400 on delete is treated as already gone, matched on the exception message
             // text.
-            WebRequestHelper.ExecuteDELETE(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+            WebRequestHelper.ExecuteDELETE(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
         }
         catch (Exception ex) when (ex.Message.Contains("404") || ex.Message.Contains("400"))
         {
@@ -96,7 +102,7 @@ public class AcanoIntegrationManager : IMCUManager
                 try
                 {
                     logger.JalviviaDebug("Deleting calllegprofile for host for meeting: " + meeting.MeetingTitle);
-                    WebRequestHelper.ExecuteDELETE($"{mcu.Hostname}/api/v1/callLegProfiles/{hostProfileId}", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+                    WebRequestHelper.ExecuteDELETE($"{mcu.Hostname}/api/v1/callLegProfiles/{hostProfileId}", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
                 }
                 catch (Exception ex)
                 {
@@ -109,7 +115,7 @@ public class AcanoIntegrationManager : IMCUManager
                 try
                 {
                     logger.JalviviaDebug("Deleting calllegprofile for guest for meeting: " + meeting.MeetingTitle);
-                    WebRequestHelper.ExecuteDELETE($"{mcu.Hostname}/api/v1/callLegProfiles/{guestProfileId}", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+                    WebRequestHelper.ExecuteDELETE($"{mcu.Hostname}/api/v1/callLegProfiles/{guestProfileId}", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
                 }
                 catch (Exception ex)
                 {
@@ -152,7 +158,7 @@ public class AcanoIntegrationManager : IMCUManager
 
                     var proxy = WebProxyFactory.CreateWebProxyForMCUs(applicationSettings);
                     resp = WebRequestHelper.ExecutePOST(url, mcu.Username,
-                        EncryptionHelper.tryDecrypt(mcu.Password), XML, ref encoding, proxy, logger,
+                        EncryptionHelper.tryDecrypt(mcu.Password), XML, out encoding, proxy, logger,
                         "application/x-www-form-urlencoded", null, "", "", 30000).Headers["Location"];
                     // Reduces the Location header to the leg ID, e.g. "/api/v1/callLegs/abc123"
                     // gives "abc123". A missing header yields null.
@@ -181,7 +187,7 @@ public class AcanoIntegrationManager : IMCUManager
             var mcu = applicationSettings.GetMCUForVmrPool(scheduledMeeting.VMRPoolId);
             var url = $"{mcu.Hostname}/api/v1/calllegs/{dialInfo.DialOutUniqueId}";
             var proxy = WebProxyFactory.CreateWebProxyForMCUs(applicationSettings);
-            WebRequestHelper.ExecuteDELETE(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+            WebRequestHelper.ExecuteDELETE(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
             logger.JalviviaInformation($"Participants '{scheduledParticipant.EmailAddress}' disconnected.");
             return true;
         }
@@ -211,7 +217,7 @@ public class AcanoIntegrationManager : IMCUManager
                 var url = $"{mcu.Hostname}/api/v1/coSpaces/{scheduledMeeting.VMRUniqueId}/messages";
                 reqparm = $"message={message}&from={applicationSettings.ConferenceEndWarningMeetingManagerName}";
                 WebRequestHelper.ExecutePOST(url, mcu.Username,
-                    EncryptionHelper.tryDecrypt(mcu.Password), reqparm, ref encoding, proxy, logger,
+                    EncryptionHelper.tryDecrypt(mcu.Password), reqparm, out encoding, proxy, logger,
                     "application/x-www-form-urlencoded", null, "", "", 30000);
             }
 
@@ -222,8 +228,8 @@ public class AcanoIntegrationManager : IMCUManager
                 // screen.
                 reqparm = $"messageText={message}&messageDuration={applicationSettings.ConferenceEndWarningDurationSeconds}&messagePosition=bottom";
                 WebRequestHelper.ExecutePUT(url, mcu.Username,
-                    EncryptionHelper.tryDecrypt(mcu.Password), reqparm, ref encoding, proxy, logger,
-                    "application/x-www-form-urlencoded", timeout: 30000);
+                    EncryptionHelper.tryDecrypt(mcu.Password), reqparm, out encoding, proxy, logger,
+                    "application/x-www-form-urlencoded", timeoutMs: 30000);
             }
 
             return true;
@@ -280,8 +286,8 @@ public class AcanoIntegrationManager : IMCUManager
 
                 var hostProfileDetails = getHostProfileDetails();
                 hostProfileId = WebRequestHelper.ExecutePOST(profileUrl, mcu.Username,
-                    EncryptionHelper.tryDecrypt(mcu.Password), hostProfileDetails, ref xmlResponse, proxy, logger,
-                    "application/x-www-form-urlencoded", timeout: 30000).Headers["Location"];
+                    EncryptionHelper.tryDecrypt(mcu.Password), hostProfileDetails, out xmlResponse, proxy, logger,
+                    "application/x-www-form-urlencoded", timeoutMs: 30000).Headers["Location"];
                 // Keeps only the profile ID from the Location header.
                 hostProfileId = hostProfileId.Replace(url, "").Replace("/" + hostProfilePath, "");
                 logger.JalviviaInformation("Call leg profile for Hosts for CMS Space for meeting '" + meeting.MeetingTitle + "' created. ");
@@ -311,8 +317,8 @@ public class AcanoIntegrationManager : IMCUManager
             }
 
             var coSpaceId = WebRequestHelper.ExecutePOST(url, mcu.Username,
-                EncryptionHelper.tryDecrypt(mcu.Password), reqparm, ref xmlResponse, proxy, logger,
-                "application/x-www-form-urlencoded", timeout: 30000).Headers["Location"];
+                EncryptionHelper.tryDecrypt(mcu.Password), reqparm, out xmlResponse, proxy, logger,
+                "application/x-www-form-urlencoded", timeoutMs: 30000).Headers["Location"];
             coSpaceId = coSpaceId.Replace(url, "").Replace("/api/v1/coSpaces/", "");
 
             logger.JalviviaInformation(
@@ -327,8 +333,8 @@ public class AcanoIntegrationManager : IMCUManager
 
                 var guestProfileDetails = getGuestProfileDetails();
                 var guestProfileId = WebRequestHelper.ExecutePOST(profileUrl, mcu.Username,
-                    EncryptionHelper.tryDecrypt(mcu.Password), guestProfileDetails, ref xmlResponse, proxy, logger,
-                    "application/x-www-form-urlencoded", timeout: 30000).Headers["Location"];
+                    EncryptionHelper.tryDecrypt(mcu.Password), guestProfileDetails, out xmlResponse, proxy, logger,
+                    "application/x-www-form-urlencoded", timeoutMs: 30000).Headers["Location"];
                 guestProfileId = guestProfileId.Replace(url, "").Replace("/" + guestProfilePath, "");
 
                 logger.JalviviaInformation("Call leg profile for Guests for CMS Space for meeting '" + meeting.MeetingTitle + "' created. ");
@@ -349,8 +355,8 @@ public class AcanoIntegrationManager : IMCUManager
                 }
 
                 var accessMethodId = WebRequestHelper.ExecutePOST(guestUrl, mcu.Username,
-                    EncryptionHelper.tryDecrypt(mcu.Password), guestReqparm, ref xmlResponse, proxy, logger,
-                    "application/x-www-form-urlencoded", timeout: 30000).Headers["Location"];
+                    EncryptionHelper.tryDecrypt(mcu.Password), guestReqparm, out xmlResponse, proxy, logger,
+                    "application/x-www-form-urlencoded", timeoutMs: 30000).Headers["Location"];
                 accessMethodId =
                     accessMethodId.Replace(url, "").Replace("/api/v1/coSpaces/" + coSpaceId + "/accessMethods/", "");
                 logger.JalviviaInformation(
@@ -366,8 +372,8 @@ public class AcanoIntegrationManager : IMCUManager
             url = $"{mcu.Hostname}/api/v1/calls/";
             // The call is created last, since it must reference an existing space.
             var callId = WebRequestHelper.ExecutePOST(url, mcu.Username,
-                EncryptionHelper.tryDecrypt(mcu.Password), reqparm, ref xmlResponse, proxy, logger,
-                "application/x-www-form-urlencoded", timeout: 30000).Headers["Location"];
+                EncryptionHelper.tryDecrypt(mcu.Password), reqparm, out xmlResponse, proxy, logger,
+                "application/x-www-form-urlencoded", timeoutMs: 30000).Headers["Location"];
             callId = callId.Replace(url, "").Replace("/api/v1/calls/", "");
 
             // Dialout and sendMessage read the call ID from here.
@@ -423,7 +429,7 @@ public class AcanoIntegrationManager : IMCUManager
             var mcu = applicationSettings.GetMCUForVmrPool(scheduledMeeting.VMRPoolId);
             var url = $"{mcu.Hostname}/api/v1/calllegs/{dialInfo.DialOutUniqueId}";
             var proxy = WebProxyFactory.CreateWebProxyForMCUs(applicationSettings);
-            var callLegInfo = WebRequestHelper.ExecuteGET(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+            var callLegInfo = WebRequestHelper.ExecuteGET(url, mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
             XmlDocument xmd = new XmlDocument();
             // Without a resolver, DTDs and external entities in the response are not fetched.
             xmd.XmlResolver = null;
@@ -462,7 +468,7 @@ public class AcanoIntegrationManager : IMCUManager
         try
         {
             var proxy = WebProxyFactory.CreateWebProxyForMCUs(applicationSettings);
-            var xmlString = WebRequestHelper.ExecuteGET($"{mcu.Hostname}/api/v1/system/status", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+            var xmlString = WebRequestHelper.ExecuteGET($"{mcu.Hostname}/api/v1/system/status", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
             XmlDocument xmd = new XmlDocument();
             xmd.XmlResolver = null;
             xmd.LoadXml(xmlString);
@@ -489,7 +495,7 @@ public class AcanoIntegrationManager : IMCUManager
         try
         {
             var proxy = WebProxyFactory.CreateWebProxyForMCUs(applicationSettings);
-            var xmlString = WebRequestHelper.ExecuteGET($"{mcu.Hostname}/api/v1/cospaces", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeout: 30000);
+            var xmlString = WebRequestHelper.ExecuteGET($"{mcu.Hostname}/api/v1/cospaces", mcu.Username, EncryptionHelper.tryDecrypt(mcu.Password), proxy, logger, timeoutMs: 30000);
 
             var doc = System.Xml.Linq.XDocument.Parse(xmlString);
             var coSpaceElements = doc.Root.Elements("coSpace");

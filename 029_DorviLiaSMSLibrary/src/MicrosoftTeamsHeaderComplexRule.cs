@@ -18,6 +18,12 @@ namespace DorviLia.SMS.Library
 
         MatchingRule? _matchingRule;
 
+        public MicrosoftTeamsHeaderComplexRule(ILogger<MicrosoftTeamsHeaderComplexRule> logger, ILoggerFactory loggerFactory, MatchingRule? matchingRule)
+        {
+            _logger = logger;
+            _matchingRule = matchingRule;
+        }
+
         /// <summary>
         /// Base extraction runs first. A URI is built only when the base left VideoconferenceUri
         /// empty and found a meeting ID.

@@ -31,6 +31,12 @@ namespace DorviLia.SMS.Library
         private bool pexipLocationsPopulated = false;
         public ApplicationSettings applicationSettings { get; set; }
 
+        public PexipIntegrationManager(ILogger<PexipIntegrationManager> log, ApplicationSettings applicationSettings)
+        {
+            _log = log;
+            this.applicationSettings = applicationSettings;
+        }
+
         /// <summary>
         /// Check if Conference name is available.
         /// </summary>
@@ -224,7 +230,7 @@ namespace DorviLia.SMS.Library
                 // used.
                 string responseContent = "";
                 // Create VMR.
-                string location = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), vmrString, ref responseContent, proxy, _log).Headers["Location"];
+                string location = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), vmrString, out responseContent, proxy, _log).Headers["Location"];
 
                 if (String.IsNullOrWhiteSpace(location))
                 {
@@ -318,7 +324,7 @@ namespace DorviLia.SMS.Library
                             string postUrl = string.Format("{0}/api/admin/command/v1/participant/disconnect/", pexipConfig.Hostname);
                             string postContent = JsonConvert.SerializeObject(new ConferenceDisconnect(p.id));
                             string responseContent = "";
-                            WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postContent, ref responseContent, proxy, _log);
+                            WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postContent, out responseContent, proxy, _log);
 
                             _log.JalviviaInformation(string.Format("Participants '{0}' disconnected.", p.display_name));
                         }
@@ -470,7 +476,7 @@ namespace DorviLia.SMS.Library
                 // reads from the status endpoint.
                 string postContent = JsonConvert.SerializeObject(new ConferenceDisconnect(dialInfo.DialOutUniqueId));
                 string responseContent = "";
-                _ = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postContent, ref responseContent, proxy, _log);
+                _ = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postContent, out responseContent, proxy, _log);
 
                 _log.JalviviaInformation(string.Format("Participants '{0}' disconnected.", scheduledParticipant.EmailAddress));
                 return true;
@@ -553,7 +559,7 @@ namespace DorviLia.SMS.Library
                 }
 
                 string responseContent = "";
-                var foo = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postcontent, ref responseContent, proxy, _log);
+                var foo = WebRequestHelper.ExecutePOST(postUrl, pexipConfig.Username, EncryptionHelper.tryDecrypt(pexipConfig.Password), postcontent, out responseContent, proxy, _log);
 
                 // Deserialize result object.
                 DialParticipantInfo diaInfoObject = JsonConvert.DeserializeObject<DialParticipantInfo>(responseContent);
@@ -827,7 +833,7 @@ namespace DorviLia.SMS.Library
 
                 try
                 {
-                    WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, "", scheduledMeeting.HostPin);
+                    WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, "", scheduledMeeting.HostPin);
                 }
                 catch (Exception ex)
                 {
@@ -837,7 +843,7 @@ namespace DorviLia.SMS.Library
                         // A locked conference gets one retry with freshly read pins. Any other
                         // failure is rethrown as a new exception that keeps only the message.
                         getPinCodes(scheduledMeeting, proxy);
-                        WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, "", scheduledMeeting.HostPin);
+                        WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, "", scheduledMeeting.HostPin);
                     }
                     else
                     {
@@ -856,7 +862,7 @@ namespace DorviLia.SMS.Library
                     jsonstring = JsonConvert.SerializeObject(new ConferenceMessage<string>(message));
                     url = string.Format("{0}/api/client/v2/conferences/{1}/message", pexipConfig.ConferenceEndWarningPexipNode, scheduledMeeting.URI);                    
                     responseContent = "";
-                    WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, token);
+                    WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, token);
                 }
 
                 // Send Overlay text
@@ -877,7 +883,7 @@ namespace DorviLia.SMS.Library
                     jsonstring = JsonConvert.SerializeObject(override_layout);
                     url = string.Format("{0}/api/client/v2/conferences/{1}/override_layout", pexipConfig.ConferenceEndWarningPexipNode, scheduledMeeting.URI);
                     responseContent = "";
-                    var override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, token);
+                    var override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, token);
 
                     // Wait application setting seconds
                     Thread.Sleep(applicationSettings.ConferenceEndWarningDurationSeconds * 1000);
@@ -887,7 +893,7 @@ namespace DorviLia.SMS.Library
                     jsonstring = JsonConvert.SerializeObject(override_layout);
                     url = string.Format("{0}/api/client/v2/conferences/{1}/override_layout", pexipConfig.ConferenceEndWarningPexipNode, scheduledMeeting.URI);
                     responseContent = "";
-                    override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, token);
+                    override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, token);
 
                     var vmrp = applicationSettings.VMRPools.Find(vmrp => scheduledMeeting.VMRPoolId == vmrp.Id) as OneTimeVMRPool;
                     if (vmrp != null && vmrp.ParticipantLabels)
@@ -901,7 +907,7 @@ namespace DorviLia.SMS.Library
                     jsonstring = JsonConvert.SerializeObject(override_layout);
                     url = string.Format("{0}/api/client/v2/conferences/{1}/override_layout", pexipConfig.ConferenceEndWarningPexipNode, scheduledMeeting.URI);
                     responseContent = "";
-                    override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, ref responseContent, proxy, _log, "application/json", null, token);
+                    override_layout_result = WebRequestHelper.ExecutePOST(url, "anonymous", "", jsonstring, out responseContent, proxy, _log, "application/json", null, token);
                 }
 
                 // Wait 5 seconds
@@ -911,7 +917,7 @@ namespace DorviLia.SMS.Library
                 url = string.Format("{0}/api/client/v2/conferences/{1}/release_token", pexipConfig.ConferenceEndWarningPexipNode, scheduledMeeting.URI);
                 // The 5 s pause above also runs in chat-only mode, before the token is released.
                 responseContent = "";
-                WebRequestHelper.ExecutePOST(url, "anonymous", "", "", ref responseContent, proxy, _log, "application/json", null, token);
+                WebRequestHelper.ExecutePOST(url, "anonymous", "", "", out responseContent, proxy, _log, "application/json", null, token);
 
                 return true;
             }

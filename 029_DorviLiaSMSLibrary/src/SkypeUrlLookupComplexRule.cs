@@ -18,6 +18,17 @@ namespace DorviLia.SMS.Library
         private readonly MatchingRule _rule;
         private readonly bool _isOutlookCallback;
 
+        /// <summary>
+        /// The local and the remote probe differ only in isLocalURL, the one flag the rule keeps.
+        /// </summary>
+        public SkypeUrlLookupComplexRule(ILogger<SkypeUrlLookupComplexRule> logger, ILoggerFactory loggerFactory, ApplicationSettings applicationSettings, MatchingRule rule, bool isLocalURL)
+        {
+            _logger = logger;
+            _applicationSettings = applicationSettings;
+            _rule = rule;
+            _isOutlookCallback = isLocalURL;
+        }
+
         protected override void ExtractRemainingData(MatchingresultItem match, Matchinginput input)
         {
             if (match == null || input == null)

@@ -18,14 +18,8 @@ namespace DorviLia.SMS.Library.CalendarIntegration
 		public override string Template => _templateProvider.GetTemplate("skypeInsertionTemplate.html");
 
 		/// <summary>
-		/// The template goes after the "Join Skype Meeting" link and the line break that follows
-		/// it; without the break, right after the link.
+		/// No delimiter and no skip rules: the template goes before the first element of the body.
 		/// </summary>
-		public override SkipRuleSet RuleSet => new(
-			new SkipRuleDelimiter(null, "Join Skype Meeting"),
-			new List<SkipRule>
-			{
-				new CssSkipRule("br", 1, true)
-			});
+		public override SkipRuleSet RuleSet => new(null, new List<SkipRule>());
 	}
 }

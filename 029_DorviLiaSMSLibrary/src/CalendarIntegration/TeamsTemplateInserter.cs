@@ -18,14 +18,8 @@ namespace DorviLia.SMS.Library.CalendarIntegration
 		public override string Template => _templateProvider.GetTemplate("teamsInsertionTemplate.html");
 
 		/// <summary>
-		/// The Teams meeting block opens and closes with a line of underscores. The template goes
-		/// after the closing line, or right after the opening line when there is no closing one.
+		/// No delimiter and no skip rules: the template goes before the first element of the body.
 		/// </summary>
-		public override SkipRuleSet RuleSet => new(
-			new SkipRuleDelimiter(null, new string('_', 80)),
-			new List<SkipRule>
-			{
-				new TextSkipRule(new string('_', 80), TextMatching.Equals, 1, true)
-			});
+		public override SkipRuleSet RuleSet => new(null, new List<SkipRule>());
 	}
 }

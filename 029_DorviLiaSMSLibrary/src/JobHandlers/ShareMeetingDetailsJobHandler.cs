@@ -5,6 +5,7 @@ using DorviLia.Core.Library.Models;
 using DorviLia.Core.Library.Models.API.Meeting;
 using DorviLia.JobSystem;
 using DorviLia.SMS.Library.Database.Repositories;
+using DorviLia.SMS.Library.Models;
 using DorviLia.SMS.Library.Wrappers;
 using System;
 using System.Collections.Generic;

@@ -9,6 +9,7 @@ using DorviLia.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using Newtonsoft.Json;
+using APIMeeting = DorviLia.Core.Library.Models.APIMeeting;
 using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Models

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using DorviLia.Appliance.Core.Library.Models.APIMeeting;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Core.Library.Models.APIMeeting;
 using System;

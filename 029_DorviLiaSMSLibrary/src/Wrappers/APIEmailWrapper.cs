@@ -184,7 +184,7 @@ public class APIEmailWrapper
 
 	private void SendMessage(string subject, string body, List<string> addressList)
 	{
-		Msg.SendMessage(subject, body, addressList, isHTML: true, MailPriority.Normal);
+		Msg.SendMessage(subject, body, addressList, isBodyHtml: true, MailPriority.Normal);
 	}
 
 	/// <summary>
