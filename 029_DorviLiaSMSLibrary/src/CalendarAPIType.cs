@@ -18,6 +18,16 @@ namespace DorviLia.SMS.Library
 		Exchange = EXCHANGE_EWS,
 		Google = GOOGLE_SERVICE_ACCOUNT,
 		Graph = MICROSOFT_GRAPH,
-		MicrosoftGraph = MICROSOFT_GRAPH
+		MicrosoftGraph = MICROSOFT_GRAPH,
+
+		// Other names 018 uses, for calendar back ends that no connection type in the
+		// configuration produces: mock and stress back ends, Office 365 Graph variants and LDAP.
+		GraphMock = 101,
+		GraphStress = 102,
+		GoogleMock = 103,
+		O365GraphPerUserApi = 104,
+		O365GraphAppOnlyApi = 105,
+		LDAP = 106,
+		LDAPEntryUUID = 107
 	}
 }
