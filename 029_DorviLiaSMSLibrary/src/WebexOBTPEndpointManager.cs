@@ -63,8 +63,8 @@ namespace DorviLia.SMS.Library
 
         /// <summary>
         /// Bookings.List gives only ids and titles, so a meeting counts as on the device when a
-        /// booking carries its id. As for Cisco, a missing meeting that ends within 5 minutes
-        /// does not fail the check.
+        /// booking carries its id and the title that updateOBTP would put. As for Cisco, a missing
+        /// meeting that ends within 5 minutes does not fail the check.
         /// </summary>
         public bool verifyOBTP(EndpointHardware endpoint, List<ScheduledMeeting> meetingsInJOINForThisEndpoint, string alias, bool addOrganizerToSubject, bool deleteSubject, CancellationToken cancellationToken = default)
         {
@@ -74,14 +74,25 @@ namespace DorviLia.SMS.Library
             var bookings = ReadBookings(endpoint, alias, out _);
             if (bookings == null) return false;
 
+            var expectedBookings = CreateBookings(endpoint, meetingsInJOINForThisEndpoint, alias, addOrganizerToSubject, deleteSubject);
             var anyMeetingWasMissingFromEndpoint = false;
             foreach (var scheduledMeeting in meetingsInJOINForThisEndpoint)
             {
-                if (bookings.Any(x => x.Id == scheduledMeeting.Id.ToString() || x.Id == scheduledMeeting.ExternalId))
-                    continue;
-                if (scheduledMeeting.meeting.endtime > DateTime.UtcNow.AddMinutes(5))
+                var booking = bookings.Find(x => x.Id == scheduledMeeting.Id.ToString() || x.Id == scheduledMeeting.ExternalId);
+                if (booking == null)
                 {
-                    _logger.JalviviaWarning($"The meeting with title: {scheduledMeeting.MeetingTitle}, starttime: {OBTPdateFormatFormatter(scheduledMeeting.meeting.starttime)} was not found on endpoint {alias}");
+                    if (scheduledMeeting.meeting.endtime > DateTime.UtcNow.AddMinutes(5))
+                    {
+                        _logger.JalviviaWarning($"The meeting with title: {scheduledMeeting.MeetingTitle}, starttime: {OBTPdateFormatFormatter(scheduledMeeting.meeting.starttime)} was not found on endpoint {alias}");
+                        anyMeetingWasMissingFromEndpoint = true;
+                    }
+                    continue;
+                }
+
+                var expected = expectedBookings.Find(x => x.Id == booking.Id);
+                if (expected != null && (booking.Title ?? "") != (expected.Title ?? ""))
+                {
+                    _logger.JalviviaWarning($"The meeting with title: {scheduledMeeting.MeetingTitle} has the title {booking.Title} on endpoint {alias}, expected {expected.Title}");
                     anyMeetingWasMissingFromEndpoint = true;
                 }
             }
