@@ -1,12 +1,8 @@
 using Microsoft.AspNetCore.Http.Extensions;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
-using DorviLia.Appliance.Core.Library.Config.Models.Connectivity;
-using DorviLia.Appliance.Core.Library.Config.Models.Tablet;
-using DorviLia.Appliance.Core.Library.Config.Models.Timeout;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Config.Library.DB;
-using DorviLia.Config.Library.Factories;
 using DorviLia.Config.Library.Models.DatabaseModels;
 using DorviLia.Config.Library.Models.ViewModels;
 using Newtonsoft.Json;

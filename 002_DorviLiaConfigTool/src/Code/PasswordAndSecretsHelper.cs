@@ -9,6 +9,7 @@ using DorviLia.Config.Library.Models.Connections;
 using DorviLia.Config.Library.Models.DatabaseModels;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 using System.Collections.Generic;
 using System.Linq;
 using Connection = DorviLia.Appliance.Core.Library.Config.Models.Connection;

@@ -23,7 +23,7 @@ public class ApplianceController : ControllerBase
     public long StartGetRolesJob()
     {
         // Returns the id of the new job, which GetRolesJobById takes to poll it.
-        return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.getroles), "");
+        return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GetApplicaneRoles), "");
     }
 
     [HttpGet]
@@ -42,7 +42,7 @@ public class ApplianceController : ControllerBase
         List<long> results = new List<long>();
         foreach (var type in applianceTypes)
         {
-            results.Add(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.changeappliancetype), type.Type.ToString(), type.Id));
+            results.Add(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.ChangeApplianceType), type.Type.ToString(), type.Id));
         }
 
         SaveTimeStamp();

@@ -10,10 +10,9 @@ using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Config.Library.DB;
 using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 using DorviLia.ConfigTool.Database;
-using DorviLia.ConfigTool.Exceptions;
 using DorviLia.ConfigTool.Models;
-using DorviLia.ConfigTool.Utils;
 using DorviLia.Core.Library;
 
 namespace DorviLia.ConfigTool.Controllers;

@@ -18,6 +18,7 @@ using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Models.DatabaseModels;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 using DorviLia.ConfigTool.Code;
 using DorviLia.ConfigTool.Database;
 using DorviLia.ConfigTool.Models;
@@ -104,7 +105,7 @@ public class ConfigController : ControllerBase
     }
 
     [HttpGet("section/test/{id}")]
-    public async Task<List<Config>> GetSection(int id)
+    public async Task<List<Config.Library.Models.DatabaseModels.Config>> GetSection(int id)
     {
         List<Config> configSection = await _dbHandler.GetSection(id);
         return configSection;
@@ -286,7 +287,7 @@ public class ConfigController : ControllerBase
         return Ok(results);
     }
 
-    private async Task<List<Config>> PrepareConfig(List<Config> configs)
+    private async Task<List<Config.Library.Models.DatabaseModels.Config>> PrepareConfig(List<Config.Library.Models.DatabaseModels.Config> configs)
     {
         foreach (Config? config in configs)
         {
@@ -463,7 +464,7 @@ public class ConfigController : ControllerBase
         return JsonConvert.SerializeObject(videosystems);
     }
 
-    private void DecryptPasswords(Config config)
+    private void DecryptPasswords(Config.Library.Models.DatabaseModels.Config config)
     {
         string? configValue = config.Type.ToLower();
         if (!config.HasValue)
@@ -554,7 +555,7 @@ public class ConfigController : ControllerBase
         }
     }
 
-    private List<Config> EncryptPasswords(List<Config> configs)
+    private List<Config.Library.Models.DatabaseModels.Config> EncryptPasswords(List<Config.Library.Models.DatabaseModels.Config> configs)
     {
         //encrypt passwords
         foreach (Config? config in configs)
@@ -604,7 +605,7 @@ public class ConfigController : ControllerBase
     }
 
     [HttpPut("valueswithpublish")]
-    public async Task<List<Config>> UpdateConfigValuesWithPublish([FromBody] List<Config> configs)
+    public async Task<List<Config.Library.Models.DatabaseModels.Config>> UpdateConfigValuesWithPublish([FromBody] List<Config.Library.Models.DatabaseModels.Config> configs)
     {
         ActionResult<List<Config>> rVal = await UpdateConfigValues(configs);
 
@@ -623,7 +624,7 @@ public class ConfigController : ControllerBase
     /// <param name="configs"></param>
     /// <returns></returns>
     [HttpPut("values")]
-    public async Task<ActionResult<List<Config>>> UpdateConfigValues([FromBody] List<Config> configs)
+    public async Task<ActionResult<List<Config.Library.Models.DatabaseModels.Config>>> UpdateConfigValues([FromBody] List<Config.Library.Models.DatabaseModels.Config> configs)
     {
         string codeLocation = _fullClassName + ".UpdateConfigValues";
         string functionality = "Config Tool - Update";
@@ -720,7 +721,7 @@ public class ConfigController : ControllerBase
     /// <param name="allConfig"></param>
     /// <param name="configId"></param>
     /// <returns></returns>
-    private List<Config> CleanTextValues(List<Config> allConfig, ConfigIds configId)
+    private List<Config.Library.Models.DatabaseModels.Config> CleanTextValues(List<Config.Library.Models.DatabaseModels.Config> allConfig, ConfigIds configId)
     {
         Config config = allConfig.First(c => c.ConfigId == (int)configId);
         if (config == null || string.IsNullOrEmpty(config.Value)) return allConfig;
@@ -733,7 +734,7 @@ public class ConfigController : ControllerBase
         return allConfig;
     }
 
-    private List<Config> CleanKeyValues(List<Config> allConfig)
+    private List<Config.Library.Models.DatabaseModels.Config> CleanKeyValues(List<Config.Library.Models.DatabaseModels.Config> allConfig)
     {
         Config config = allConfig.First(c => c.ConfigId == (int)ConfigIds.KeyValues);
         if (config == null || string.IsNullOrEmpty(config.Value)) return allConfig;
@@ -758,7 +759,7 @@ public class ConfigController : ControllerBase
     /// </summary>
     /// <param name="allConfig"></param>
     /// <returns></returns>
-    private async Task<List<Config>> HandleOfflineLicense(List<Config> allConfig)
+    private async Task<List<Config.Library.Models.DatabaseModels.Config>> HandleOfflineLicense(List<Config.Library.Models.DatabaseModels.Config> allConfig)
     {
         // First throws if the list has no key values config. The caller enters this method only
         // when one is present.
@@ -841,7 +842,7 @@ public class ConfigController : ControllerBase
     /// </summary>
     /// <param name="configs"></param>
     /// <returns></returns>
-    private async Task MigrateOldKeyValues(List<Config> configs)
+    private async Task MigrateOldKeyValues(List<Config.Library.Models.DatabaseModels.Config> configs)
     {
         Config? allButtons = await _dbHandler.GetConfig(ConfigIds.KeyValues);
 

@@ -17,7 +17,7 @@ using DorviLia.ConfigTool.Code;
 using DorviLia.ConfigTool.Models;
 using DorviLia.DalroTra.Models;
 using System.Text;
-using static DorviLia.Appliance.Core.Library.Config.Models.VideoSystem.VideoSystemMacros;
+using static DorviLia.Appliance.Core.Library.Config.Models.VideoSystem.VideosystemMacros;
 
 namespace DorviLia.ConfigTool.Controllers
 {

@@ -89,7 +89,7 @@ namespace DorviLia.ConfigTool.Controllers
                 return new JobCreationStatus { JobId = -1, ErrorMessage = e.Message };
             }
 
-            var jobId = _jobManager.StartJob(JobTypeNames.GetJobType(JobType.ExportRoom), importPayload);
+            var jobId = _jobManager.StartJob(JobTypeNames.GetJobType(JobType.RoomEndpointCsvImport), importPayload);
             return new JobCreationStatus { JobId = jobId };
         }
 
@@ -106,7 +106,7 @@ namespace DorviLia.ConfigTool.Controllers
         [HttpGet("GetProgress")]
         public JobResponse GetProgress(long jobId)
         {
-            var jobResponse = _jobManager.GetJob<JobResponse>(jobId, (int)JobType.GenericCsvImport);
+            var jobResponse = _jobManager.GetJob<JobResponse>(jobId, (int)JobType.RoomEndpointCsvImport);
 
             if (jobResponse.Job != null)
             {

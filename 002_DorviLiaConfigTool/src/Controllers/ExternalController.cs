@@ -12,7 +12,6 @@ using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Models.Connections;
 using Newtonsoft.Json;
-using DorviLia.Config.Library.Enums;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.ConfigTool.Models;
@@ -25,6 +24,7 @@ using DorviLia.DalroTra.Models;
 using DorviLia.DalroTra.Enums;
 using Microsoft.Extensions.Logging;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 using DorviLia.Config.Library.DB;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.DalroTra.Client.Enums;
@@ -68,7 +68,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(activationPayload, ConfigIds.ProxyWebexSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Webex_Activation), activationPayload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.WebexActivateIntegration), activationPayload);
         }
 
         [HttpPost("ActivateWebexManifest")]
@@ -79,7 +79,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(activationPayload, ConfigIds.ProxyWebexSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Webex_Activation), activationPayload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.WebexActivateIntegration), activationPayload);
         }
 
         [HttpGet("GetWebexActivationByJobId")]
@@ -138,7 +138,7 @@ namespace DorviLia.ConfigTool.Controllers
                 WebexConnection = webexConnection
             };
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.TestAllConnectionJob), payload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.ConnectionTestAll), payload);
         }
 
         [HttpGet("GetConnectionTestAllByJobId")]
@@ -167,7 +167,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(connection, ConfigIds.ProxyWebexSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Webex_Authentication), connection);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.WebexAuth), connection);
         }
 
         [HttpGet("GetWebexAuthByJobId")]
@@ -192,7 +192,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(connection, ConfigIds.ProxyWebexSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Webex_fedRAMPApplication), connection);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.fedRAMPWebexCreateApplication), connection);
         }
 
         [HttpGet("GetfedRAMPWebexApplicationByJobId")]
@@ -235,11 +235,11 @@ namespace DorviLia.ConfigTool.Controllers
         }
 
         [HttpPost("GetCiscoSystemInformation")]
-        public async Task<CiscoEndpointInformationResponse> GetCiscoSystemInformation([FromBody] EndpointConnectionTest payload)
+        public async Task<DorviLia.JobSystem.RoomEndpointCsvImportJobHandler.CiscoEndpointInformationResponse> GetCiscoSystemInformation([FromBody] EndpointConnectionTest payload)
         {
             var webProxy = GetVideoSystemWebProxy(payload);
 
-            var response = new CiscoEndpointInformationResponse
+            var response = new DorviLia.JobSystem.RoomEndpointCsvImportJobHandler.CiscoEndpointInformationResponse
             {
                 Success = false
             };
@@ -281,7 +281,7 @@ namespace DorviLia.ConfigTool.Controllers
             CiscoConfigurationResponse result;
             do
             {
-                result = _jobManager.GetJob<CiscoConfigurationResponse, VideoSystemCredentialsPayload>(JobTypeNames.GetJobType(JobType.Systems_Configuration), jobPayload, timeoutSecs, 7);
+                result = _jobManager.GetJob<CiscoConfigurationResponse, VideoSystemCredentialsPayload>(JobTypeNames.GetJobType(JobType.CiscoConfigurationValues), jobPayload, timeoutSecs, 7);
                 System.Threading.Thread.Sleep(100);
             } while (result.Status == JobResponse.JobStatus.NotStarted || result.Status == JobResponse.JobStatus.Running || result.Status == JobResponse.JobStatus.Pending);
 
@@ -338,7 +338,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(model, ConfigIds.ProxyGatewayValidationSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.gateway_validation), model);            
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GatewayConnectionTest), model);            
         }
 
         [HttpGet("GatewayConnectionTestById")]
@@ -363,13 +363,13 @@ namespace DorviLia.ConfigTool.Controllers
             payload.Connection = (CalendarConnectionTypeViewModel)_passwordHelper.CheckSingleConnectionSecretOrPassword(payload.Connection);
 
             int timeoutSecs = 180;
-            return _jobManager.GetJob<JobResponse, ConnectionTypeConfig>(JobTypeNames.GetJobType(JobType.Calendar_Connection_Test), payload, timeoutSecs, 7);
+            return _jobManager.GetJob<JobResponse, ConnectionTypeConfig>(JobTypeNames.GetJobType(JobType.CalendarServerTest), payload, timeoutSecs, 7);
         }
 
         [HttpPost("CalendarClean")]
         public long CalendarClean()
         {
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.CalendarCleanup), string.Empty);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.CalendarClean), string.Empty);
         }
 
         [HttpPost("RoomResync")]
@@ -387,7 +387,7 @@ namespace DorviLia.ConfigTool.Controllers
                 CalendarsToResync = cals
             };
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Calendar_Resync), payload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.TriggerCalendarResync), payload);
         }
 
         [HttpPost("DiscoverNodes")]
@@ -543,7 +543,7 @@ namespace DorviLia.ConfigTool.Controllers
             }
 
             int timeoutSecs = 21600; // 6 hours
-            return _jobManager.GetJob<JobResponse, SoftwareUpdatesPayload>(JobTypeNames.GetJobType(JobType.Server_Updater), payload, timeoutSecs, 7);
+            return _jobManager.GetJob<JobResponse, SoftwareUpdatesPayload>(JobTypeNames.GetJobType(JobType.GetSoftwareUpdateInfo), payload, timeoutSecs, 7);
         }
 
         [HttpPost("RetrieveLicenseFresh")]
@@ -553,7 +553,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(payload, ConfigIds.ProxySynergyServerValidation);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Server_Updater), payload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GetSoftwareUpdateInfo), payload);
         }
         
         [HttpGet("RetrieveLicenseById")]
@@ -580,7 +580,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(payload, ConfigIds.ProxyWebexSettings);
 
-            string jobTypeName = JobTypeNames.GetJobType(JobType.Get_WebexDevices);
+            string jobTypeName = JobTypeNames.GetJobType(JobType.GetWebexDevices);
             int timeoutSecs = 3600;
             int webexTimeoutSec = 120;
             return _jobManager.GetJob<WebexDevicesJobResponse, WebexConnectionPayload>(jobTypeName, payload, timeoutSecs, webexTimeoutSec);
@@ -604,7 +604,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(payload, ConfigIds.ProxyWebexSettings);
 
-            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.Get_WebexDevices), payload);
+            return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GetWebexDevices), payload);
         }
 
         [HttpGet("getwebexdevicesbyjobid")]
@@ -634,7 +634,7 @@ namespace DorviLia.ConfigTool.Controllers
 
             _proxyHelper.SetProxyDetails(payload, ConfigIds.ProxyWebexSettings);
 
-            var jobTypeName = JobTypeNames.GetJobType(JobType.Get_WebexDeviceCapabilities_Job);
+            var jobTypeName = JobTypeNames.GetJobType(JobType.WebexDeviceCapabilityTest);
             return _jobManager.StartJob(jobTypeName, payload);
         }
 
@@ -652,7 +652,7 @@ namespace DorviLia.ConfigTool.Controllers
             // encrypt just before sending
             payload.password = EncryptionHelper.Encrypt(payload.password);
 
-            string jobTypeName = JobTypeNames.GetJobType(JobType.Get_PolyJabberSystemInformation);
+            string jobTypeName = JobTypeNames.GetJobType(JobType.PolyConnectionTest);
             return _jobManager.StartJob(jobTypeName, payload);
         }
     }

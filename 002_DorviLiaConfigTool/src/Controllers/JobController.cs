@@ -40,7 +40,7 @@ public class JobController(
         // connection replaces cs.Connection and anything set on the old instance would be lost.
         cs.Connection = _passwordHelper.CheckSingleConnectionSecretOrPassword(cs.Connection)!;
         ProvideAdvancedGraphApiUrlAndAuthUrlIfNeeded(cs.Connection); 
-        return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GetAvailableRooms), cs);
+        return _jobManager.StartJob(JobTypeNames.GetJobType(JobType.GetRooms), cs);
     }
 
     internal void ProvideAdvancedGraphApiUrlAndAuthUrlIfNeeded(CalendarConnectionTypeViewModel cs)
@@ -86,10 +86,10 @@ public class JobController(
         int timeframeInSeconds = 3600;
 
         return _jobManager.GetJob<JoinAvailableRoomsResponse, ConnectionTypeConfig>(
-            jobTypeToAssign: JobTypeNames.GetJobType(JobType.GetAvailableRooms),
-            payload: cs,
-            timeframeInSeconds: timeframeInSeconds, 
-            timeLimitInSeconds: 7);
+            jobType: JobTypeNames.GetJobType(JobType.GetRooms),
+            payloadObject: cs,
+            timeframeSeconds: timeframeInSeconds, 
+            timeoutPeriodSeconds: 7);
     }
 
     [HttpPost("getavailablecalendargroups")]
@@ -102,10 +102,10 @@ public class JobController(
         int timeframeInSeconds = 3600;
 
         var groupsResponse = _jobManager.GetJob<GetCalendarGroupsResponse, GetCalendarGroupsPayload>(
-            jobTypeToAssign: JobTypeNames.GetJobType(JobType.GetCalendarGroups), 
-            payload: cs, 
-            timeframeInSeconds: timeframeInSeconds, 
-            timeLimitInSeconds: 7);
+            jobType: JobTypeNames.GetJobType(JobType.GetCalendarGroups), 
+            payloadObject: cs, 
+            timeframeSeconds: timeframeInSeconds, 
+            timeoutPeriodSeconds: 7);
 
         return groupsResponse;
     }
@@ -139,8 +139,8 @@ public class JobController(
         _proxyDetailsHelper.SetProxyDetails(p, ConfigIds.Update_Config_Request);
 
         return _jobManager.StartJob( 
-            type: JobTypeNames.GetJobType(JobType.CreateUpdateBundle),
-            payload: p);
+            jobType: JobTypeNames.GetJobType(JobType.UpgradeSuiteContainer),
+            payloadObject: p);
     }
 
     [HttpGet("GetUpdateJobById")]
@@ -176,7 +176,7 @@ public class JobController(
 
         var payload = new LogBundlePayload { timeLimit = timeLimit, services = services };
 
-        return Ok(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.CreateLogBundle), payload, machineId));
+        return Ok(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.Logbundle), payload, machineId));
     }
 
     [HttpGet("GetLogBundleJobById")]
@@ -219,7 +219,7 @@ public class JobController(
             payload.IncludeControl = JsonConvert.DeserializeObject<bool>(memberRoomsBeingUsed.Value);
         }
 
-        return Ok(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.CreateServicesList), payload, machineId));
+        return Ok(_jobManager.StartJob(JobTypeNames.GetJobType(JobType.ServiceList), payload, machineId));
     }
 
     internal async Task<string> GetRoomDomains() { 
@@ -281,7 +281,7 @@ public class JobController(
 
         // The payload is a plain string, "enabledebug" or "disabledebug", chosen from the flag.
         return Ok(_jobManager.StartJob(
-            type: JobTypeNames.GetJobType(JobType.SetDebugMode),
+            jobType: JobTypeNames.GetJobType(JobType.SetDebugMode),
             payload: enableDebug ? "enabledebug" : "disabledebug", machineId));
     }
 

@@ -159,7 +159,7 @@ namespace DorviLia.ConfigTool.Controllers
             }
            
 
-            var jobId = _jobManager.StartJob<PhonebookImportJobPayload>(JobTypeNames.GetJobType(JobType.PhonebookImport), payload);
+            var jobId = _jobManager.StartJob<PhonebookImportJobPayload>(JobTypeNames.GetJobType(JobType.PhonebookCsvImport), payload);
           
 
             return new JobCreationStatus { JobId = jobId };

@@ -5,12 +5,10 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
-using DorviLia.Appliance.Core.Library.Models.DialRules;
-using DorviLia.Appliance.Core.Library.Models.ManagedRooms;
-using DorviLia.Appliance.Core.Library.Models.Workflows;
 using DorviLia.Config.Library.DB;
 using DorviLia.Config.Library.Models.Connections;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 
 namespace DorviLia.ConfigTool.Controllers
 {

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Metrics;
 using Dapper;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Appliance.Core.Library.Cryptors;
-using DorviLia.Appliance.Core.Library.Tus;
 using DorviLia.Config.Library.Models;
 
 namespace DorviLia.ConfigTool.Models
