@@ -27,6 +27,8 @@ using DorviLia.DalroTra.Models;
 
 namespace DorviLia.ConfigTool.Controllers;
 
+using Config = DorviLia.Config.Library.Models.DatabaseModels.Config;
+
 /// <summary>
 ///     Handles all the data transfer between the database and the front end.
 ///     URL template: "/api/[controller]"
@@ -105,7 +107,7 @@ public class ConfigController : ControllerBase
     }
 
     [HttpGet("section/test/{id}")]
-    public async Task<List<Config.Library.Models.DatabaseModels.Config>> GetSection(int id)
+    public async Task<List<Config>> GetSection(int id)
     {
         List<Config> configSection = await _dbHandler.GetSection(id);
         return configSection;
@@ -287,7 +289,7 @@ public class ConfigController : ControllerBase
         return Ok(results);
     }
 
-    private async Task<List<Config.Library.Models.DatabaseModels.Config>> PrepareConfig(List<Config.Library.Models.DatabaseModels.Config> configs)
+    private async Task<List<Config>> PrepareConfig(List<Config> configs)
     {
         foreach (Config? config in configs)
         {
@@ -464,7 +466,7 @@ public class ConfigController : ControllerBase
         return JsonConvert.SerializeObject(videosystems);
     }
 
-    private void DecryptPasswords(Config.Library.Models.DatabaseModels.Config config)
+    private void DecryptPasswords(Config config)
     {
         string? configValue = config.Type.ToLower();
         if (!config.HasValue)
@@ -555,7 +557,7 @@ public class ConfigController : ControllerBase
         }
     }
 
-    private List<Config.Library.Models.DatabaseModels.Config> EncryptPasswords(List<Config.Library.Models.DatabaseModels.Config> configs)
+    private List<Config> EncryptPasswords(List<Config> configs)
     {
         //encrypt passwords
         foreach (Config? config in configs)
@@ -605,7 +607,7 @@ public class ConfigController : ControllerBase
     }
 
     [HttpPut("valueswithpublish")]
-    public async Task<List<Config.Library.Models.DatabaseModels.Config>> UpdateConfigValuesWithPublish([FromBody] List<Config.Library.Models.DatabaseModels.Config> configs)
+    public async Task<List<Config>> UpdateConfigValuesWithPublish([FromBody] List<Config> configs)
     {
         ActionResult<List<Config>> rVal = await UpdateConfigValues(configs);
 
@@ -624,7 +626,7 @@ public class ConfigController : ControllerBase
     /// <param name="configs"></param>
     /// <returns></returns>
     [HttpPut("values")]
-    public async Task<ActionResult<List<Config.Library.Models.DatabaseModels.Config>>> UpdateConfigValues([FromBody] List<Config.Library.Models.DatabaseModels.Config> configs)
+    public async Task<ActionResult<List<Config>>> UpdateConfigValues([FromBody] List<Config> configs)
     {
         string codeLocation = _fullClassName + ".UpdateConfigValues";
         string functionality = "Config Tool - Update";
@@ -721,7 +723,7 @@ public class ConfigController : ControllerBase
     /// <param name="allConfig"></param>
     /// <param name="configId"></param>
     /// <returns></returns>
-    private List<Config.Library.Models.DatabaseModels.Config> CleanTextValues(List<Config.Library.Models.DatabaseModels.Config> allConfig, ConfigIds configId)
+    private List<Config> CleanTextValues(List<Config> allConfig, ConfigIds configId)
     {
         Config config = allConfig.First(c => c.ConfigId == (int)configId);
         if (config == null || string.IsNullOrEmpty(config.Value)) return allConfig;
@@ -734,7 +736,7 @@ public class ConfigController : ControllerBase
         return allConfig;
     }
 
-    private List<Config.Library.Models.DatabaseModels.Config> CleanKeyValues(List<Config.Library.Models.DatabaseModels.Config> allConfig)
+    private List<Config> CleanKeyValues(List<Config> allConfig)
     {
         Config config = allConfig.First(c => c.ConfigId == (int)ConfigIds.KeyValues);
         if (config == null || string.IsNullOrEmpty(config.Value)) return allConfig;
@@ -759,7 +761,7 @@ public class ConfigController : ControllerBase
     /// </summary>
     /// <param name="allConfig"></param>
     /// <returns></returns>
-    private async Task<List<Config.Library.Models.DatabaseModels.Config>> HandleOfflineLicense(List<Config.Library.Models.DatabaseModels.Config> allConfig)
+    private async Task<List<Config>> HandleOfflineLicense(List<Config> allConfig)
     {
         // First throws if the list has no key values config. The caller enters this method only
         // when one is present.
@@ -842,7 +844,7 @@ public class ConfigController : ControllerBase
     /// </summary>
     /// <param name="configs"></param>
     /// <returns></returns>
-    private async Task MigrateOldKeyValues(List<Config.Library.Models.DatabaseModels.Config> configs)
+    private async Task MigrateOldKeyValues(List<Config> configs)
     {
         Config? allButtons = await _dbHandler.GetConfig(ConfigIds.KeyValues);
 

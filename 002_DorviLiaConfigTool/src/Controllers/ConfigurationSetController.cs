@@ -387,7 +387,7 @@ namespace DorviLia.ConfigTool.Controllers
 
 			// Failures are audited without checking ShouldAudit; successes are audited only when
 			// it allows.
-			if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.CONFIG_EXPORT))
+			if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.Synergy))
 			{
 				var errorMessage = "Incorrect file";
 				_auditLogger.AuditFailure(new AuditDetails(codeLocation, HttpContext, User?.Identity?.Name, functionality) { Error = errorMessage });

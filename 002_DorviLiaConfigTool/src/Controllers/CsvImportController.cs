@@ -45,7 +45,7 @@ namespace DorviLia.ConfigTool.Controllers
         [HttpPost("Endpoints")]
         public JobCreationStatus Endpoints(IFormFile file, bool update, bool testConnectivity)
         {
-            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.CSV))
+            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.Csv))
             {
                 // A JobId of -1 tells the client that no job was created.
                 return new JobCreationStatus { JobId = -1, ErrorMessage = "File is not a csv" };

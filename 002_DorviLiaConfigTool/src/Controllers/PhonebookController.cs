@@ -16,6 +16,7 @@ using DorviLia.ConfigTool.Code;
 using DorviLia.ConfigTool.Models;
 using System.Text;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConfigTool.Controllers
 {
@@ -119,7 +120,7 @@ namespace DorviLia.ConfigTool.Controllers
 
         public JobCreationStatus ImportCSV(IFormFile file, bool wipeExistingPhonebook)
         {
-            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.CSV))
+            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.Csv))
             {
                 return new JobCreationStatus { JobId = -1, ErrorMessage = "Invalid file" };
             }
