@@ -18,6 +18,7 @@ using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Models.DatabaseModels;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.Config.Library.Utils;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 using DorviLia.ConfigTool.Code;
 using DorviLia.ConfigTool.Database;
 using DorviLia.ConfigTool.Models;
@@ -25,6 +26,8 @@ using DorviLia.DalroTra.Client;
 using DorviLia.DalroTra.Models;
 
 namespace DorviLia.ConfigTool.Controllers;
+
+using Config = DorviLia.Config.Library.Models.DatabaseModels.Config;
 
 /// <summary>
 ///     Handles all the data transfer between the database and the front end.

@@ -45,7 +45,7 @@ namespace DorviLia.ConfigTool.Controllers
         [HttpPost("Endpoints")]
         public JobCreationStatus Endpoints(IFormFile file, bool update, bool testConnectivity)
         {
-            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.CSV))
+            if (!FileSecurityChecker.IsValidTextFile(file, FileSecurityChecker.FileType.Csv))
             {
                 // A JobId of -1 tells the client that no job was created.
                 return new JobCreationStatus { JobId = -1, ErrorMessage = "File is not a csv" };
@@ -89,7 +89,7 @@ namespace DorviLia.ConfigTool.Controllers
                 return new JobCreationStatus { JobId = -1, ErrorMessage = e.Message };
             }
 
-            var jobId = _jobManager.StartJob(JobTypeNames.GetJobType(JobType.ExportRoom), importPayload);
+            var jobId = _jobManager.StartJob(JobTypeNames.GetJobType(JobType.RoomEndpointCsvImport), importPayload);
             return new JobCreationStatus { JobId = jobId };
         }
 
@@ -106,7 +106,7 @@ namespace DorviLia.ConfigTool.Controllers
         [HttpGet("GetProgress")]
         public JobResponse GetProgress(long jobId)
         {
-            var jobResponse = _jobManager.GetJob<JobResponse>(jobId, (int)JobType.GenericCsvImport);
+            var jobResponse = _jobManager.GetJob<JobResponse>(jobId, (int)JobType.RoomEndpointCsvImport);
 
             if (jobResponse.Job != null)
             {
