@@ -1,7 +1,9 @@
 // Stand-in of video devices and bridges (see Program.cs): one Cisco video endpoint, its status and configuration
 // trees, its bookings, macros and UI panels, and the xAPI commands that DorviLia sends to it (through putxml or
-// through the Webex API's xapi/command).
+// through the Webex API's xapi/command). The HTTP feedback registered on it is sent: a status change or event that
+// one of a slot's expressions matches is posted to the slot's URL, which is marked Failed when that post fails.
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -25,6 +27,8 @@ namespace VideoDevices
         public List<string> Panels { get; } = new();
         /// <summary>The device as the Webex API lists it (id, displayName, workspaceId, ip, ...); null when it is not cloud-registered.</summary>
         public JsonObject? Webex { get; set; }
+        /// <summary>Status and Event fragments of the changes since the last TakeFeedback.</summary>
+        readonly List<XElement> _changes = new();
 
         public static CiscoDevice FromSeed(JsonObject seed)
         {
@@ -107,6 +111,7 @@ namespace VideoDevices
                         new XElement("Direction", "Outgoing"),
                         new XElement("Protocol", Arg(args, "Protocol") is { Length: > 0 } p ? p : "Sip"),
                         new XElement("Status", "Connected")));
+                    _changes.Add(new XElement("Status", new XElement(Tree.Children(Status, "Call").Last())));
                     result.Add(new XElement("CallId", callId), new XElement("ConferenceId", callId));
                     break;
                 }
@@ -116,12 +121,20 @@ namespace VideoDevices
                     var call = Tree.Children(Status, "Call").FirstOrDefault(c => callId == "" || c.Attribute("item")?.Value == callId);
                     if (call == null) return Error(resultName, "No active call(s) found");
                     call.Remove();
+                    _changes.Add(new XElement("Event", new XElement("CallDisconnect",
+                        new XElement("CauseValue", 1), new XElement("CauseType", "LocalDisconnect"), new XElement("OrigCallDirection", "outgoing"),
+                        new XElement("RemoteURI", Tree.Child(call, "CallbackNumber")?.Value), new XElement("CallId", call.Attribute("item")!.Value))));
+                    _changes.Add(new XElement("Status", new XElement("Call", new XAttribute("item", call.Attribute("item")!.Value), new XAttribute("ghost", "True"))));
                     break;
                 }
                 case "audio microphones mute":
                 case "audio microphones unmute":
-                    Tree.Merge(Status, XElement.Parse($"<Status><Audio><Microphones><Mute>{(path[^1].Equals("Mute", StringComparison.OrdinalIgnoreCase) ? "On" : "Off")}</Mute></Microphones></Audio></Status>"));
+                {
+                    var mute = XElement.Parse($"<Status><Audio><Microphones><Mute>{(path[^1].Equals("Mute", StringComparison.OrdinalIgnoreCase) ? "On" : "Off")}</Mute></Microphones></Audio></Status>");
+                    Tree.Merge(Status, mute);
+                    _changes.Add(mute);
                     break;
+                }
                 case "httpfeedback register":
                 {
                     if (Tc) result.Name = "FeedbackRegisterResult";
@@ -138,8 +151,12 @@ namespace VideoDevices
                 }
                 case "httpfeedback deregister":
                 {
+                    // The slot stays, empty, as a device lists all of its slots.
                     var slot = Arg(args, "FeedbackSlot");
-                    Tree.Children(Status, "HttpFeedback").Where(f => f.Attribute("item")?.Value == slot).Remove();
+                    foreach (var feedback in Tree.Children(Status, "HttpFeedback").Where(f => f.Attribute("item")?.Value == slot))
+                    {
+                        feedback.ReplaceNodes(new XElement("Format", "XML"), new XElement("Status", "OK"), new XElement("URL", ""));
+                    }
                     break;
                 }
                 case "bookings list":
@@ -196,6 +213,66 @@ namespace VideoDevices
                     return Error("Result", "Unknown command");
             }
             return result;
+        }
+
+        /// <summary>
+        /// The feedback due for the changes made since the last call: for each change and each slot with an expression
+        /// that matches it, the document to post (Identification plus the change, XML or, for Format JSON, JSON).
+        /// </summary>
+        public List<(XElement Slot, string Url, string Body, string ContentType)> TakeFeedback()
+        {
+            var sends = new List<(XElement, string, string, string)>();
+            foreach (var change in _changes)
+            {
+                foreach (var slot in Tree.Children(Status, "HttpFeedback"))
+                {
+                    var url = Tree.Child(slot, "URL")?.Value;
+                    if (string.IsNullOrEmpty(url) || !Tree.Children(slot, "Expression").Any(e => Matches(e.Value, change)))
+                    {
+                        continue;
+                    }
+                    var document = new XElement(change.Name, Identification(), change.Elements());
+                    bool json = Tree.Child(slot, "Format")?.Value == "JSON";
+                    sends.Add((slot, url, json ? new JsonObject { [document.Name.LocalName] = Tree.ToJson(document) }.ToJsonString() : "<?xml version=\"1.0\"?>\n" + Document(document),
+                        json ? "application/json" : "text/xml"));
+                }
+            }
+            _changes.Clear();
+            return sends;
+        }
+
+        /// <summary>An expression such as /Status/Audio/Microphones/Mute or /Status/Call[Status='Connected'] matches a change that holds its path.</summary>
+        static bool Matches(string expression, XElement change)
+        {
+            var segments = expression.Trim('/').Split('/');
+            if (!segments[0].Equals(change.Name.LocalName, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            IEnumerable<XElement> current = new[] { change };
+            foreach (var segment in segments.Skip(1))
+            {
+                var m = Regex.Match(segment, @"^([^\[]+)(?:\[(\w+)='([^']*)'\])?$");
+                current = current.SelectMany(e => Tree.Children(e, m.Groups[1].Value))
+                    .Where(e => !m.Groups[2].Success || Tree.Child(e, m.Groups[2].Value)?.Value == m.Groups[3].Value).ToList();
+                if (!current.Any())
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        XElement Identification()
+        {
+            string At(params string[] path) => path.Aggregate((XElement?)Status, (e, name) => e == null ? null : Tree.Child(e, name))?.Value ?? "";
+            return new XElement("Identification",
+                new XElement("SystemName", At("UserInterface", "ContactInfo", "Name") is { Length: > 0 } name ? name : At("SystemUnit", "ContactName")),
+                new XElement("IPAddress", At("Network", "IPv4", "Address")),
+                new XElement("IPAddressV6", At("Network", "IPv6", "Address")),
+                new XElement("ProductID", At("SystemUnit", "ProductId")),
+                new XElement("SWVersion", At("SystemUnit", "Software", "Version")),
+                new XElement("SerialNumber", At("SystemUnit", "Hardware", "Module", "SerialNumber")));
         }
 
         static XElement Error(string name, string reason) =>

@@ -1,7 +1,7 @@
 // Stand-in of video devices and bridges (see Program.cs): the xAPI over HTTP of the Cisco endpoints, each on its own
 // loopback port: status.xml, configuration.xml, getxml?location=, putxml (Configuration and Command documents) and
 // bookingsputxml, behind the device's basic auth. putxml?id=X and bookingsputxml?id=X pick the device whose id is X
-// (the code's emulation mode).
+// (the code's emulation mode). The HTTP feedback that a change calls for is posted after the reply.
 using System.Text;
 using System.Xml.Linq;
 
@@ -59,10 +59,13 @@ namespace VideoDevices
                     await Write(context, new XElement("XmlDoc", new XAttribute("status", "ParseError"), new XElement("Reason", ex.Message)), 400);
                     return;
                 }
+                List<(XElement, string, string, string)> feedback;
                 lock (device)
                 {
                     reply = Put(device, path, Tree.Bare(document));
+                    feedback = device.TakeFeedback();
                 }
+                Send(device, feedback);
             }
             if (reply == null)
             {
@@ -89,6 +92,33 @@ namespace VideoDevices
                     return device.RunCommandDocument(document);
                 default:
                     return new XElement("XmlDoc", new XAttribute("status", "Error"), new XElement("Reason", "Unknown document " + document.Name.LocalName));
+            }
+        }
+
+        static readonly HttpClient FeedbackClient = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+        /// <summary>Posts each feedback document in the background; the slot's Status becomes OK or Failed by the outcome.</summary>
+        public static void Send(CiscoDevice device, List<(XElement Slot, string Url, string Body, string ContentType)> feedback)
+        {
+            foreach (var (slot, url, body, contentType) in feedback)
+            {
+                _ = Task.Run(async () =>
+                {
+                    bool ok;
+                    try
+                    {
+                        using var response = await FeedbackClient.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType));
+                        ok = response.IsSuccessStatusCode;
+                    }
+                    catch (Exception)
+                    {
+                        ok = false;
+                    }
+                    lock (device)
+                    {
+                        slot.SetElementValue("Status", ok ? "OK" : "Failed");
+                    }
+                });
             }
         }
 

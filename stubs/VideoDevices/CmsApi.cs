@@ -66,7 +66,8 @@ namespace VideoDevices
                 context.Response.Headers.WWWAuthenticate = "Basic realm=\"cms\"";
                 return;
             }
-            string path = request.Path.Value ?? "";
+            // "host/" + "/api/..." (a resource_uri appended to a host) reaches the API as it would behind its web server.
+            string path = System.Text.RegularExpressions.Regex.Replace(request.Path.Value ?? "", "/{2,}", "/");
             if (!path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
             {
                 context.Response.StatusCode = 404;

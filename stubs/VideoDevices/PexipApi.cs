@@ -68,7 +68,8 @@ namespace VideoDevices
                 context.Response.Headers.WWWAuthenticate = "Basic realm=\"pexip\"";
                 return;
             }
-            string path = request.Path.Value ?? "";
+            // "host/" + "/api/..." (a resource_uri appended to a host) reaches the API as it would behind its web server.
+            string path = System.Text.RegularExpressions.Regex.Replace(request.Path.Value ?? "", "/{2,}", "/");
             if (!path.StartsWith(Prefix))
             {
                 context.Response.StatusCode = 404;

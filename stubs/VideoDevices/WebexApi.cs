@@ -166,10 +166,13 @@ namespace VideoDevices
                 args.Add(new XElement("body", text.ToString()));
             }
             XElement result;
+            List<(XElement, string, string, string)> feedback;
             lock (device)
             {
                 result = device.Run(path, args);
+                feedback = device.TakeFeedback();
             }
+            CiscoXapi.Send(device, feedback);
             if (result.Attribute("status")?.Value != "OK")
             {
                 await Json(context, 400, new JsonObject { ["message"] = "Command Failed: " + Tree.Child(result, "Reason")?.Value });
