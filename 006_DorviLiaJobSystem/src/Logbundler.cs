@@ -5,6 +5,7 @@ using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
+using static DorviLia.Appliance.Core.Library.FixOwnership;
 using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Appliance.Core.Library.Models.JobSystem;
 using DorviLia.Core.Library;

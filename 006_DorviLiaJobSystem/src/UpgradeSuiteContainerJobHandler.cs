@@ -1,4 +1,5 @@
 using DorviLia.Appliance.Core.Library.JobSystem;
+using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Services;
 using System;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,6 @@
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Attributes;
+using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.JobSystem;
 using DorviLia.Config.Library.Models.Connections;
 using DorviLia.Core.Integrations;

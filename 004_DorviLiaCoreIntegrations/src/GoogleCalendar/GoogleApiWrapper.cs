@@ -12,6 +12,7 @@ using System;
 using System.Linq;
 using DorviLia.Core.Library;
 using Microsoft.Extensions.Logging;
+using IHttpClientFactory = Google.Apis.Http.IHttpClientFactory;
 
 namespace DorviLia.Core.Integrations.GoogleCalendar;
 

@@ -12,6 +12,7 @@ using System.Data;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using Newtonsoft.Json.Linq;
 using DorviLia.Appliance.Core.Library.Config;
+using ConnectionsHelper = DorviLia.Config.Library.Utils.ConnectionsHelper;
 
 namespace DorviLia.Config.Library.DB
 {

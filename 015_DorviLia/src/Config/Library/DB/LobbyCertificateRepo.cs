@@ -81,7 +81,7 @@ public class LobbyCertificateRepo : ILobbyCertificateRepo
         {
             // The null-conditional access keeps the log call from throwing when certificate is
             // null, so the exception that gets rethrown is the original one.
-            _logger.JalviviaError(ex, "Failed to save device certificate for lobby user '{UserPrincipalName}' to synergyconfig.lobbycerts", certificate?.UserPrincipalName);
+            _logger.JalviviaError(ex, "Failed to save device certificate for lobby user '{UserPrincipalName}' to synergyconfig.lobbycerts", new object[] { certificate?.UserPrincipalName });
             throw;
         }
     }

@@ -76,7 +76,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to read device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", videoSystemId);
+            _logger.JalviviaError(ex, "Failed to read device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", new object[] { videoSystemId });
             throw;
         }
     }
@@ -122,7 +122,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to save device certificate for video system '{VideoSystemId}' to synergyconfig.devicecerts", certificate?.VideoSystemId);
+            _logger.JalviviaError(ex, "Failed to save device certificate for video system '{VideoSystemId}' to synergyconfig.devicecerts", new object[] { certificate?.VideoSystemId });
             throw;
         }
     }
@@ -165,7 +165,7 @@ public class VideoSystemDeviceCertificatesRepo : IVideoSystemDeviceCertificatesR
         }
         catch (Exception ex)
         {
-            _logger.JalviviaError(ex, "Failed to delete device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", videoSystemId);
+            _logger.JalviviaError(ex, "Failed to delete device certificate for video system '{VideoSystemId}' from synergyconfig.devicecerts", new object[] { videoSystemId });
             throw;
         }
     }

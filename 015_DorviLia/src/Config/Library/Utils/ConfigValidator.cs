@@ -12,6 +12,7 @@ using DorviLia.Config.Library.Models.Connections;
 namespace DorviLia.Config.Library.Utils
 {
   using Config = DorviLia.Config.Library.Models.DatabaseModels.Config;
+  using ConfigEnum = DorviLia.Appliance.Core.Library.Config.ConfigIds;
 
   /// <summary>
   /// Checks config rows before they are saved and throws ValidationException on the first rule that

@@ -1,5 +1,6 @@
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.Validation;
+using DorviLia.Appliance.Core.Library.Validation;
 using System.Collections.Generic;
 using System.Linq;
 
