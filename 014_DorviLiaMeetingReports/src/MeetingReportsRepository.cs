@@ -210,7 +210,7 @@ public class MeetingReportsRepository(IDbConnectionFactory dbConnectionFactory, 
         calendarMeeting.CleanGlobalObjectId = row.Meeting?.CleanGlobalObjectId;
         calendarMeeting.RecurringInstanceIndex = row.Meeting?.RecurringInstanceIndex;
         calendarMeeting.AppointmentSequenceNumber = row.Meeting.AppointmentSequenceNumber;
-        calendarMeeting.MeetingType = row?.BasicMeetingType;
+        calendarMeeting.MeetingType = row?.BasicMeetingType ?? 0;
 
         return calendarMeeting;
     }
