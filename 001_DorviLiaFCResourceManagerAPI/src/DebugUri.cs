@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using DorviLia.Core.Library.Extensions;
 using System;
 using System.Text.RegularExpressions;
 using static DorviLia.Core.Library.Log.ModernLog.LoggerMethodnameExtensions;

@@ -8,14 +8,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting;
-using DalroTra;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.CallTelemetry;
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Appliance.Core.Library.Healthchecks;
-using DorviLia.Appliance.Core.Library.Helpers.NetworkConfig;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallAllocation;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallEvent;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallHeartbeat;
@@ -23,7 +21,6 @@ using DorviLia.Appliance.Core.Library.RabbitMQ.CallMeetingDetails;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallTelemetry;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Helpers;
 using DorviLia.Appliance.Core.Library.Services;
-using DorviLia.Appliance.Core.Library.SynergyVersion;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.FC.Database;
 using DorviLia.FC.Library;
@@ -59,7 +56,7 @@ namespace DorviLia.FC.ResourceManagerAPI
 
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddDorviLiaRabbitMqClient(_configuration, addJsonOptions: true, register: true);
+            services.AddDorviLiaRabbitMqClient(_configuration);
 
             // Singletons //////////////////////////////////////////////
             services.AddSingleton<BootstrapPersistentData>(StaticConfigurations.GetDecryptedSystemBootstrap);

@@ -430,7 +430,7 @@ namespace DorviLia.FC.GatewayLauncher
 
 				var initialGetGatewayResponse = new GetGatewayResponse
 				{
-					RequestState = GetGatewayResponse.RequestStateEnum.Accepted,
+					RequestState = GetGatewayResponse.RequestStateEnum.ACCEPTED,
 					OriginalMessageId = request.Id,
 					SipHostName = NetworkHelper.GetHostname(),
 					ResponseCreatedAt = DateTime.UtcNow
@@ -448,7 +448,7 @@ namespace DorviLia.FC.GatewayLauncher
 				// container matches its reserved resources.
 				var getGatewayResponse = await TryStartGatewayContainer(reservation.InstanceId, createGatewayContent, request.Id, reservation.Alloc);
 
-				if (getGatewayResponse.RequestState == GetGatewayResponse.RequestStateEnum.OK)
+				if (getGatewayResponse.RequestState == GetGatewayResponse.RequestStateEnum.COMPLETED)
 				{
 					_logger.JalviviaInformation(
 						$"[{createGatewayContent.SIPCallId}] Get gateway request: {getGatewayResponse.RequestState} " +
@@ -502,13 +502,13 @@ namespace DorviLia.FC.GatewayLauncher
 				var sipPort = await _bubbaBrokerClient.RunBubbaGateway(createGatewayContent, containerInstanceId, actualCpuCap, alloc);
 
 				getGatewayResponse.SipPort = sipPort;
-				getGatewayResponse.RequestState = GetGatewayResponse.RequestStateEnum.OK;
+				getGatewayResponse.RequestState = GetGatewayResponse.RequestStateEnum.COMPLETED;
 			}
 			catch (Exception e)
 			{
 				_logger.JalviviaError(e, $"Was not able to start gateway container for call with id {createGatewayContent.SIPCallId}");
 
-				getGatewayResponse.RequestState = GetGatewayResponse.RequestStateEnum.Error;
+				getGatewayResponse.RequestState = GetGatewayResponse.RequestStateEnum.FAILED;
 			}
 
 			return getGatewayResponse;

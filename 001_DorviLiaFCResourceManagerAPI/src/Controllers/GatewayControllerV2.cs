@@ -257,7 +257,7 @@ namespace DorviLia.FC.ResourceManagerAPI.Controllers
                     }
                     else if (string.IsNullOrWhiteSpace(preprovisionedcall.MeetingUrl))
                     {
-                        await _gatewaycallactivityHelper.REJECT_newRow(tenantId, preprovisionedcall, modelwashed, intiated, GatewaycallEndreasonEnum.RejectedBecauseOfMissingMeetingUri);
+                        await _gatewaycallactivityHelper.REJECT_newRow(tenantId, preprovisionedcall, modelwashed, intiated, GatewaycallEndreasonEnum.REJECTED_PROVISIONED_CALL_HAS_NO_MEETINGURL);
                         gatewayOutput = new OutputGetWebrtcGateway(GatewayGetStatusEnum.Rejected_MissingMeetingUri, _requestedVersion);
                         LoggResultsModel(modelwashed, gatewayOutput);
                         return gatewayOutput;
@@ -594,7 +594,7 @@ namespace DorviLia.FC.ResourceManagerAPI.Controllers
                 // earlier zone's request is not picked up here.
                 if (_getGatewayCache.MessageIdToGetGatewayResponse.TryGetValue(messageId, out GetGatewayResponse response))
                 {
-                    if (response.RequestState == GetGatewayResponse.RequestStateEnum.Accepted)
+                    if (response.RequestState == GetGatewayResponse.RequestStateEnum.ACCEPTED)
                     {
                         if (acceptedSeen == DateTime.MaxValue)
                         {
@@ -610,7 +610,7 @@ namespace DorviLia.FC.ResourceManagerAPI.Controllers
                             break;
                         }
                     }
-                    else if (response.RequestState == GetGatewayResponse.RequestStateEnum.Ready)
+                    else if (response.RequestState == GetGatewayResponse.RequestStateEnum.COMPLETED)
                     {
                         _logger.Jalvivia().Debug("Gateway for call with Id " + createGatewayContent.SIPCallId + " is ready");
                         gatewayOutput = new OutputGetWebrtcGateway(GatewayGetStatusEnum.Ready, _requestedVersion, "OK")
@@ -625,7 +625,7 @@ namespace DorviLia.FC.ResourceManagerAPI.Controllers
                         };
                         break;
                     }
-                    else if (response.RequestState == GetGatewayResponse.RequestStateEnum.Failed)
+                    else if (response.RequestState == GetGatewayResponse.RequestStateEnum.FAILED)
                     {
                         _logger.Jalvivia().Error("Gateway failed to start for call with id " + createGatewayContent.SIPCallId);
                         gatewayOutput = new OutputGetWebrtcGateway(GatewayGetStatusEnum.InternalError, _requestedVersion);

@@ -35,7 +35,7 @@ namespace DorviLia.FC.ResourceManagerAPI.Helpers
             {
                 // The From URI, passed through WithoutDomain, is the fallback when the display
                 // name washes to empty.
-                washed_displayname = WashText(washedSipUriFrom.WithoutDomain());
+                washed_displayname = WashText(UriHelper.WithoutDomain(washedSipUriFrom));
             }
 
             // 102: if the displayname is still empty, hard code the text to "Guest"

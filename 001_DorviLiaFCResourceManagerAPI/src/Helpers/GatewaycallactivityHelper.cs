@@ -156,13 +156,13 @@ public class GatewaycallactivityHelper
         // Time to save the 1st gatewaycallactivity
 
         await _repository.CreateGatewaycallWithActivityWithFailedReason(
-            callerSipUri: model.WashedSipUriFrom,
-            dialedSipUri: model.WashedSipUriTo,
-            dialedSipUriBeforeWash: model.OriginalDataFromProxy.SipUriTo,
-           displayName: model.WashedDisplayName,
+            callingEndpointSipUri: model.WashedSipUriFrom,
+            dialedSipUriWashed: model.WashedSipUriTo,
+            dialedSipUriRaw: model.OriginalDataFromProxy.SipUriTo,
+           endpointDisplayname: model.WashedDisplayName,
            sessionId: model.OriginalDataFromProxy.SipCallId,
            endReason: "REJECTED_PROVISIONED_CALL_NOT_FOUND",
-           intiated: intiated);
+           initiated: intiated);
     }
 
     /// <summary>
@@ -182,12 +182,12 @@ public class GatewaycallactivityHelper
         }
 
         await _repository!.CreateGatewaycallWithActivityWithFailedReason(
-            callerSipUri: model.WashedSipUriFrom,
-            dialedSipUri: model.WashedSipUriTo,
-            dialedSipUriBeforeWash: model.OriginalDataFromProxy.SipUriTo,
-            displayName: model.WashedDisplayName,
+            callingEndpointSipUri: model.WashedSipUriFrom,
+            dialedSipUriWashed: model.WashedSipUriTo,
+            dialedSipUriRaw: model.OriginalDataFromProxy.SipUriTo,
+            endpointDisplayname: model.WashedDisplayName,
             sessionId: model.OriginalDataFromProxy.SipCallId,
             endReason: endReason,
-            intiated: initiated);
+            initiated: initiated);
     }
 }
