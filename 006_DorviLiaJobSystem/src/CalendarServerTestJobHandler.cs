@@ -62,7 +62,7 @@ public class CalendarServerTestJobHandler : IJobHandler
 
         switch(connection.Connection.ConnectionType)
         {
-            case Appliance.Core.Library.Config.ConnectionType.EwsUserAndPassword:
+            case Appliance.Core.Library.Config.ConnectionType.EWS:
 
                 try 
                 {
@@ -84,10 +84,10 @@ public class CalendarServerTestJobHandler : IJobHandler
                 jobManager.Complete<bool>(job.JobId, true, "Loading finished");
             break;
 
-            case Appliance.Core.Library.Config.ConnectionType.GoogleServiceAccount:
+            case Appliance.Core.Library.Config.ConnectionType.GOOGLE:
             // Both Google types use one constructor. Fields that the chosen type does not use are
             // passed as they are.
-            case Appliance.Core.Library.Config.ConnectionType.GoogleOauthConfiguration:
+            case Appliance.Core.Library.Config.ConnectionType.GOOGLE_USER_ACCOUNT:
 
                 try 
                 {
@@ -104,9 +104,9 @@ public class CalendarServerTestJobHandler : IJobHandler
 
             break;
 
-            case Appliance.Core.Library.Config.ConnectionType.GraphAzureAD:
-            case Appliance.Core.Library.Config.ConnectionType.GraphUSGOVL4Office:
-            case Appliance.Core.Library.Config.ConnectionType.GraphUSGOVL5DODOffice:
+            case Appliance.Core.Library.Config.ConnectionType.GRAPH:
+            case Appliance.Core.Library.Config.ConnectionType.US_GOV_L4_GRAPH:
+            case Appliance.Core.Library.Config.ConnectionType.US_GOV_L5_DOD_GRAPH:
                 bool testResult;
                 try 
                 {
@@ -116,11 +116,11 @@ public class CalendarServerTestJobHandler : IJobHandler
                     // GraphAzureAD uses the constructor's defaults.
                     switch (connection.Connection.ConnectionType)
                     {
-                        case Appliance.Core.Library.Config.ConnectionType.GraphUSGOVL4Office:
+                        case Appliance.Core.Library.Config.ConnectionType.US_GOV_L4_GRAPH:
                             graphApi = new MicrosoftGraphRoomListApi(connection.Connection.GraphClientId, connection.Connection.GraphTenantId, EncryptionHelper.tryDecrypt(connection.Connection.GraphClientSecret), connection.Connection.GraphEmail, proxyserver, GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl);
                         break;
 
-                        case Appliance.Core.Library.Config.ConnectionType.GraphUSGOVL5DODOffice:
+                        case Appliance.Core.Library.Config.ConnectionType.US_GOV_L5_DOD_GRAPH:
                             graphApi = new MicrosoftGraphRoomListApi(connection.Connection.GraphClientId, connection.Connection.GraphTenantId, EncryptionHelper.tryDecrypt(connection.Connection.GraphClientSecret), connection.Connection.GraphEmail, proxyserver, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl);
                         break;
 

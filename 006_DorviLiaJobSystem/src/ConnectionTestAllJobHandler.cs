@@ -157,8 +157,8 @@ public class ConnectionTestAllJobHandler : IJobHandler
         if (videoSystems.Any(v => v.EndpointType == EndpointTypes.WebexTeams) && payload.WebexConnection != null)
         {
             // test the Webex endpoints, webex devices call does not support serial numbers, so query all the webex endpoints and take their serial numbers
-            bool useAdmin = payload.WebexConnection.ConnectionType == ConnectionType.CiscoWebexTokens
-                            || payload.WebexConnection.ConnectionType == ConnectionType.CiscoWebexTokensFedRAMP;
+            bool useAdmin = payload.WebexConnection.ConnectionType == ConnectionType.CISCO_WEBEX_V2
+                            || payload.WebexConnection.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX;
             
             
             // Admin access is used only for the CiscoWebexTokens connection types, FedRAMP

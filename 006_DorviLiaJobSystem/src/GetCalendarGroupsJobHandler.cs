@@ -58,23 +58,22 @@ public class GetCalendarGroupsJobHandler : IJobHandler
             case ConnectionType.EWS:
                 jobManager.CompleteInError(job.JobId, "Not supported for EWS");
                 break;
-            case ConnectionType.Google:
-            case ConnectionType.GoogleServiceAccount:
+            case ConnectionType.GOOGLE:
                 jobManager.CompleteInError(job.JobId, "Not supported for Google Calendar");
                 break;
-            case ConnectionType.Graph:
-            case ConnectionType.Microsoft_US_GCCHigh:
-            case ConnectionType.Microsoft_US_DoD:
+            case ConnectionType.GRAPH:
+            case ConnectionType.US_GOV_L4_GRAPH:
+            case ConnectionType.US_GOV_L5_DOD_GRAPH:
                 // The advanced URLs apply only to plain Graph connections. GCC High and DoD always
                 // switch to their fixed government endpoints below.
                 string authUrl = payload.Connection.GraphAdvancedAuthUrl ?? GraphUrlConfigs.GRAPH.AuthUrl;
                 string apiUrl = payload.Connection.GraphAdvancedApiUrl ?? GraphUrlConfigs.GRAPH.ApiUrl;
-                if (payload.Connection.ConnectionType == ConnectionType.Microsoft_US_GCCHigh)
+                if (payload.Connection.ConnectionType == ConnectionType.US_GOV_L4_GRAPH)
                 {
                     authUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl;
                     apiUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl;
                 }
-                else if (payload.Connection.ConnectionType == ConnectionType.Microsoft_US_DoD)
+                else if (payload.Connection.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH)
                 {
                     authUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl;
                     apiUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl;

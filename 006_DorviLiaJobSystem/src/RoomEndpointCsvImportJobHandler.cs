@@ -523,12 +523,12 @@ namespace DorviLia.JobSystem
                 if (connections != null)
                 {
                     List<CalendarConnectionTypeViewModel>? activeCallManagerConnections = connections
-                        .Where(c => c.Enabled && ((c.ConnectionType == ConnectionType.MicrosoftExchange
-                        || c.ConnectionType == ConnectionType.GoogleWorkspace
-                        || c.ConnectionType == ConnectionType.Flexi
-                        || c.ConnectionType == ConnectionType.Office365
-                        || c.ConnectionType == ConnectionType.MicrosoftGraph
-                        || c.ConnectionType == ConnectionType.GoogleWorkspaceGraph)
+                        .Where(c => c.Enabled && ((c.ConnectionType == ConnectionType.EWS
+                        || c.ConnectionType == ConnectionType.GOOGLE
+                        || c.ConnectionType == ConnectionType.GOOGLE_USER_ACCOUNT
+                        || c.ConnectionType == ConnectionType.GRAPH
+                        || c.ConnectionType == ConnectionType.US_GOV_L4_GRAPH
+                        || c.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH)
                          && c.ApiIntegration.Contains(APIIntegration.CreateRoomWithCallManagerJoinAvailableRooms))).ToList();
 
                     if (activeCallManagerConnections.Count > 0)
@@ -547,12 +547,12 @@ namespace DorviLia.JobSystem
                             };
                             roomsResponse = _jobManager.GetJob<JoinAvailableRoomsResponse, ConnectionTypeConfig>(JobTypeNames.GetJobType(JobType.JoinAvailableRoomsList), config, jobPreparationTimeoutSeconds, maximumRetries: 7);
                             Thread.Sleep(1000);
-                        } while (roomsResponse.Status == JobResponse.JobStatus.New
-                        || roomsResponse.Status == JobResponse.JobStatus.Preparing
-                        || roomsResponse.Status == JobResponse.JobStatus.Prepared);
+                        } while (roomsResponse.Status == JobResponse.JobStatus.waiting
+                        || roomsResponse.Status == JobResponse.JobStatus.taken
+                        || roomsResponse.Status == JobResponse.JobStatus.inprogress);
 
                         // Any other final status leaves the rooms as they are.
-                        if (roomsResponse.Status == JobResponse.JobStatus.Complete)
+                        if (roomsResponse.Status == JobResponse.JobStatus.done)
                         {
                             foreach (var roomsList in roomsResponse.RoomLists)
                             {

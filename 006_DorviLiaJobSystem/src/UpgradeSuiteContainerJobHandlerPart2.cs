@@ -79,7 +79,7 @@ namespace DorviLia.JobSystem
             // that already exists.
             StaticHtmlHelper.PreparePathAndFiles();
             StaticHtmlHelper.WriteProgressMsg("Upgrade to version " + payload.VersionInfo.Version + " completed successfully");
-            StaticHtmlHelper.WriteFinishedFile(StaticHtmlHelper.UpgradeFinishedStatusEnum.Success);
+            StaticHtmlHelper.WriteFinishedFile(StaticHtmlHelper.UpgradeFinishedStatusEnum.COMPLETED);
 
             _jobManager.Complete(job.JobId, StaticHtmlHelper.UrlPathStatichtmlfile);
 

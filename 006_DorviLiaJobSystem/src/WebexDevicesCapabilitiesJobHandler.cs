@@ -87,7 +87,7 @@ namespace DorviLia.JobSystem
         private async Task<Dictionary<string, bool>> TestDevices(WebexDevicecapabilitesPayload payload, Job job)
         {
             // Either FedRAMP connection type sets the FedRAMP flag passed to WebexCommands.
-            var isFedramp = payload.Connection.ConnectionType == ConnectionType.WebexWorkspacesFedramp || payload.Connection.ConnectionType == ConnectionType.WebexControlHubFedramp;
+            var isFedramp = payload.Connection.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX || payload.Connection.ConnectionType == ConnectionType.CISCO_FEDRAMP_MANIFEST;
 
             WebexCommands = new WebexCommands(dbConnectionFactory, _webexEndpointInformation, _httpClientFactory,
                 payload.Connection.webexClientId, payload.Connection.webexClientSecret, payload.Connection.refreshToken, isFedramp, null, _loggerFactory.CreateLogger<WebexCommands>());

@@ -59,7 +59,7 @@ namespace DorviLia.JobSystem
             // refresh token are used as they are after Decrypt.
             var clientSecret = EncryptionHelper.tryDecrypt(payload.Connection.webexClientSecret);
             var refreshToken = payload.Connection.refreshToken;
-            var isFedramp = payload.Connection.ConnectionType == ConnectionType.WebexWorkspacesFedramp || payload.Connection.ConnectionType == ConnectionType.WebexControlHubFedramp;
+            var isFedramp = payload.Connection.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX || payload.Connection.ConnectionType == ConnectionType.CISCO_FEDRAMP_MANIFEST;
             var proxyServer = payload.ProxyServerDetails?.ToWebProxy();
 
             // A null or empty id, secret or refresh token ends the job in error before any network

@@ -55,7 +55,7 @@ public class JoinMetricsSaveService(ApplicationSettings applicationSettings, Cal
             try
             {
                 // With DataRetentionDays = 30, rows older than now minus 30 days are removed.
-                joinByIdMetricsRepository.RemoveOldData(CalendarSyncApplication.LY, DateTime.UtcNow.Add(-1*_removeOldDataMaxAge));
+                joinByIdMetricsRepository.RemoveOldData(CalendarSyncApplication.Join, DateTime.UtcNow.Add(-1*_removeOldDataMaxAge));
             }
             catch (Exception e)
             {

@@ -139,7 +139,7 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
         {
             T resp = new T();
             resp.Job = job;
-            resp.Status = JobResponse.JobStatus.Completed;
+            resp.Status = JobResponse.JobStatus.done;
             _logger.JalviviaInformation($"Job {jobId} done");
             return resp;
         }
@@ -148,7 +148,7 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
         {
             T resp = new();
             resp.Job = job;
-            resp.Status = JobResponse.JobStatus.CompleteInError;
+            resp.Status = JobResponse.JobStatus.error;
             _logger.JalviviaWarning($"Job {jobId} failed: {job.Status}");
             return resp;
         }
@@ -162,7 +162,7 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
                 CompleteAsTimedOut(jobId);
                 T resp = new();
                 resp.Job = job;
-                resp.Status = JobResponse.JobStatus.TimedOut;
+                resp.Status = JobResponse.JobStatus.timedout;
                 _logger.JalviviaWarning($"Job \"{job.JobType}\" timed out");
                 return resp;
             }
@@ -172,14 +172,14 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
         {
             T resp = new();
             resp.Job = job;
-            resp.Status = JobResponse.JobStatus.Started;
+            resp.Status = JobResponse.JobStatus.waiting;
             return resp;
         }
 
         // Every other state, including taken, inprogress and timedout, reports InProgress with the
         // worker's status text. Job is not set on this response.
         T dft = new T();
-        dft.Status = JobResponse.JobStatus.InProgress;
+        dft.Status = JobResponse.JobStatus.inprogress;
         dft.LoadingStatus = job.Status;
         return dft;
     }
@@ -217,8 +217,8 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
                 T resp = new();
                 resp.Job = completedJobSameTimeframe;
                 resp.Status = completedJobSameTimeframe.JobState == "done"
-                    ? JobResponse.JobStatus.Completed
-                    : JobResponse.JobStatus.CompleteInError;
+                    ? JobResponse.JobStatus.done
+                    : JobResponse.JobStatus.error;
                 return resp;
             }
             
@@ -239,13 +239,13 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
                     CompleteAsTimedOut(runningJobSameTimeframe.JobId);
                     T resp = new();
                     resp.Job = runningJobSameTimeframe;
-                    resp.Status = JobResponse.JobStatus.TimedOut;
+                    resp.Status = JobResponse.JobStatus.timedout;
                     return resp;
                 }
                 
                 T rp = new ();
                 rp.Job = runningJobSameTimeframe;
-                rp.Status = JobResponse.JobStatus.InProgress;
+                rp.Status = JobResponse.JobStatus.inprogress;
                 rp.LoadingStatus = runningJobSameTimeframe.Status;
                 return rp;
             }
@@ -254,7 +254,7 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
             // calling again with the same arguments.
             db.Execute("INSERT INTO telvaro.job (jobtype, payload) VALUES (@jobType, @payload)", new { jobType, payload });
             T job = new T();
-            job.Status = JobResponse.JobStatus.InProgress;
+            job.Status = JobResponse.JobStatus.inprogress;
             return job;
         }
         catch (Exception e)
@@ -295,8 +295,8 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
                 T resp = new();
                 resp.Job = completedJobSameTimeframe;
                 resp.Status = completedJobSameTimeframe.JobState == "done"
-                    ? JobResponse.JobStatus.Completed
-                    : JobResponse.JobStatus.CompleteInError;
+                    ? JobResponse.JobStatus.done
+                    : JobResponse.JobStatus.error;
                 return resp;
             }
             
@@ -315,20 +315,20 @@ public class JobManager(IDbConnectionFactory dbConnectionFactory, ILogger<JobMan
                     CompleteAsTimedOut(runningJobSameTimeframe.JobId);
                     T resp = new();
                     resp.Job = runningJobSameTimeframe;
-                    resp.Status = JobResponse.JobStatus.TimedOut;
+                    resp.Status = JobResponse.JobStatus.timedout;
                     return resp;
                 }
                 
                 T rp = new ();
                 rp.Job = runningJobSameTimeframe;
-                rp.Status = JobResponse.JobStatus.InProgress;
+                rp.Status = JobResponse.JobStatus.inprogress;
                 rp.LoadingStatus = runningJobSameTimeframe.Status;
                 return rp;
             }
 
             db.Execute("INSERT INTO telvaro.job (jobtype, payload, machineid) VALUES (@jobType, @payload, @machinedId)", new { jobType, payload, machinedId });
             T job = new T();
-            job.Status = JobResponse.JobStatus.InProgress;
+            job.Status = JobResponse.JobStatus.inprogress;
             return job;
         }
         catch (Exception e)

@@ -25,23 +25,7 @@ namespace DorviLia.Appliance.Core.Library.JobSystem
             inprogress,
             done,
             error,
-            timedout,
-
-            // Names that the job manager (004) and its callers (002, 006) use for the same states.
-            // They share the values above, so the JSON may carry either name for a state; reading
-            // accepts every name.
-            Started = waiting,
-            NotStarted = waiting,
-            Pending = waiting,
-            New = waiting,
-            InProgress = inprogress,
-            Running = inprogress,
-            Completed = done,
-            Complete = done,
-            CompleteInError = error,
-            Failed = error,
-            TimedOut = timedout,
-            Timeout = timedout
+            timedout
         }
 
         /// <summary>

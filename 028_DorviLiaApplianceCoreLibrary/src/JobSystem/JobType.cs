@@ -42,4 +42,26 @@ public enum JobType
     UpgradeSuiteContainerPart2 = 34,
     PolyConnectionTest = 35,
     GetCalendarGroups = 36,
+
+    // Other spellings that the handlers (006, 029) use for the types above. They share the
+    // values, so JobTypeNames gives them the same wire name.
+    TestCalendarProviderConnection = CalendarServerTest,
+    GetExchangeRooms = GetRooms,
+    JoinAvailableRoomsList = GetRooms,
+    SOFTWARE_UPDATES = GetSoftwareUpdateInfo,
+    SERVICE_LIST = ServiceList,
+    DataImportCsv = RoomEndpointCsvImport,
+    CiscoCriticalValues = CiscoConfigurationValues,
+    WEBEX_DEVICES = GetWebexDevices,
+    GetApplianceRoles = GetApplicaneRoles,
+    FedRampWebexCreateApplication = fedRAMPWebexCreateApplication,
+    WEBEX_INTEGRATION_ACTIVATION = WebexActivateIntegration,
+    WEBEX_DEVICES_CAPABILITIES = WebexDeviceCapabilityTest,
+    CheckLicenseKeyInfo = GetApplianceLicense,
+    GetMaxExtensionTime = GetMaxMeetingExtensionTime,
+    DebugMode = SetDebugMode,
+    TestConnectionToGateway = GatewayConnectionTest,
+    UPGRADE_SUITE_CONTAINER = UpgradeSuiteContainer,
+    UPGRADE_SUITE_CONTAINER_PART_TWO = UpgradeSuiteContainerPart2,
+    UpgradeSuiteContainerPartTwo = UpgradeSuiteContainerPart2,
 }

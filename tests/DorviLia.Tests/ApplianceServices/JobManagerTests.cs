@@ -50,7 +50,7 @@ CREATE TABLE IF NOT EXISTS telvaro.job
 
         var waiting = Assert.Single(await _jobs.GetWaitingJobs(_jobType));
         Assert.Equal(new Payload("Room 1", 3), _jobs.GetPayload<Payload>(waiting));
-        Assert.Equal(JobResponse.JobStatus.Started, _jobs.GetJob<JobResponse>(id, timeoutPeriodSeconds: 60).Status);
+        Assert.Equal(JobResponse.JobStatus.waiting, _jobs.GetJob<JobResponse>(id, timeoutPeriodSeconds: 60).Status);
 
         Assert.True(_jobs.TakeJob(id));
         Assert.False(_jobs.TakeJob(id));
@@ -58,12 +58,12 @@ CREATE TABLE IF NOT EXISTS telvaro.job
 
         _jobs.UpdateProgress(id, "half way");
         var progress = _jobs.GetJob<JobResponse>(id);
-        Assert.Equal(JobResponse.JobStatus.InProgress, progress.Status);
+        Assert.Equal(JobResponse.JobStatus.inprogress, progress.Status);
         Assert.Equal("half way", progress.LoadingStatus);
 
         _jobs.Complete(id, "{\"ok\":true}");
         var done = _jobs.GetJob<JobResponse>(id);
-        Assert.Equal(JobResponse.JobStatus.Completed, done.Status);
+        Assert.Equal(JobResponse.JobStatus.done, done.Status);
         Assert.Equal("{\"ok\":true}", done.Job.JobResult);
     }
 
@@ -76,7 +76,7 @@ CREATE TABLE IF NOT EXISTS telvaro.job
 
         var response = _jobs.GetJob<JobResponse>(id);
 
-        Assert.Equal(JobResponse.JobStatus.CompleteInError, response.Status);
+        Assert.Equal(JobResponse.JobStatus.error, response.Status);
         Assert.Equal("device unreachable", response.Job.Status);
     }
 
@@ -86,7 +86,7 @@ CREATE TABLE IF NOT EXISTS telvaro.job
         long id = _jobs.StartJob(_jobType, "{}");
         await Task.Delay(1100);
 
-        Assert.Equal(JobResponse.JobStatus.TimedOut, _jobs.GetJob<JobResponse>(id, timeoutPeriodSeconds: 1).Status);
+        Assert.Equal(JobResponse.JobStatus.timedout, _jobs.GetJob<JobResponse>(id, timeoutPeriodSeconds: 1).Status);
         Assert.Empty(await _jobs.GetWaitingJobs(_jobType));
         Assert.False(_jobs.TakeJob(id));
     }

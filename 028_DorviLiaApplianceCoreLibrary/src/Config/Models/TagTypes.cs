@@ -10,6 +10,9 @@ namespace DorviLia.Appliance.Core.Library.Config.Models
         Location = 2,
         Department = 3,
         Client = 4,
-        RoomType = 5
+        RoomType = 5,
+        Activity = 6,
+        Equipment = 7,
+        DeviceProperty = 8
     }
 }

@@ -78,7 +78,7 @@ public class UpgradeSuiteContainerService : IUpgradeSuiteContainerService
             if (statusPagePrepared)
             {
                 StaticHtmlHelper.WriteProgressMsg(message);
-                StaticHtmlHelper.WriteFinishedFile(StaticHtmlHelper.UpgradeFinishedStatusEnum.Failure);
+                StaticHtmlHelper.WriteFinishedFile(StaticHtmlHelper.UpgradeFinishedStatusEnum.FAILED);
             }
 
             // The failure is recorded on the status page first, then rethrown to the caller

@@ -47,9 +47,9 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
     {
         ConnectionType connectionType = microsoftEnvironment switch
         {
-            GraphEnvironment.US_GOV_L4_GRAPH => ConnectionType.MSGraphApiGCCH,
-            GraphEnvironment.US_GOV_L5_DOD_GRAPH => ConnectionType.MSGraphApiDoD,
-            _ => ConnectionType.MSGraphApi
+            GraphEnvironment.US_GOV_L4_GRAPH => ConnectionType.US_GOV_L4_GRAPH,
+            GraphEnvironment.US_GOV_L5_DOD_GRAPH => ConnectionType.US_GOV_L5_DOD_GRAPH,
+            _ => ConnectionType.GRAPH
         };
         return connectionType;
     }
@@ -61,7 +61,7 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
         var proxy = connectionTypeConfig.ProxyServerDetails?.ToWebProxy();
         switch (connectionTypeConfig.Connection.ConnectionType)
         {
-            case ConnectionType.MicrosoftEWS:
+            case ConnectionType.EWS:
                 {
                     var ews = new MicrosoftEWSRoomListApi(
                         connectionTypeConfig.Connection.EwsUsername,
@@ -103,8 +103,8 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
                     }
                     return ewsList;
                 }
-            case ConnectionType.Google:
-            case ConnectionType.GoogleOAuth:
+            case ConnectionType.GOOGLE:
+            case ConnectionType.GOOGLE_USER_ACCOUNT:
                 {
                     var googleCreds = connectionTypeConfig.Connection;
                     var g = new GoogleRoomListApi(_logger, googleCreds.GoogleEmail, googleCreds.GoogleFileContents.tryDecrypt(), googleCreds.GoogleClientId, googleCreds.GoogleClientSecret.tryDecrypt(), googleCreds.GoogleRefreshToken.tryDecrypt(), proxy);
@@ -134,9 +134,9 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
                     googleList.Add(group);
                     return googleList;
                 }
-            case ConnectionType.MSGraphApi:
-            case ConnectionType.MSGraphApiGCCH:
-            case ConnectionType.MSGraphApiDoD:
+            case ConnectionType.GRAPH:
+            case ConnectionType.US_GOV_L4_GRAPH:
+            case ConnectionType.US_GOV_L5_DOD_GRAPH:
                 {
                     // The advanced URL overrides only affect the commercial endpoint. GCCH and DoD
                     // always use their fixed government endpoints.
@@ -146,9 +146,9 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
                     {
                         return connectionTypeConfig.Connection.ConnectionType switch
                         {
-                            ConnectionType.MSGraphApi => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, apiUrl, authUrl, progress, filter),
-                            ConnectionType.MSGraphApiGCCH => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl, progress, filter),
-                            ConnectionType.MSGraphApiDoD => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl, progress, filter),
+                            ConnectionType.GRAPH => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, apiUrl, authUrl, progress, filter),
+                            ConnectionType.US_GOV_L4_GRAPH => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl, progress, filter),
+                            ConnectionType.US_GOV_L5_DOD_GRAPH => await GetRoomsMsGraphPlaces(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl, progress, filter),
                             _ => throw new NotImplementedException()
                         };
                     }
@@ -159,9 +159,9 @@ public class CalendarListFetcher(ILogger<CalendarListFetcher> logger)
                         // Any exception thrown here also propagates.
                         return connectionTypeConfig.Connection.ConnectionType switch
                         {
-                            ConnectionType.MSGraphApi => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, apiUrl, authUrl, progress, filter),
-                            ConnectionType.MSGraphApiGCCH => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl, progress, filter),
-                            ConnectionType.MSGraphApiDoD => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl, progress, filter),
+                            ConnectionType.GRAPH => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, apiUrl, authUrl, progress, filter),
+                            ConnectionType.US_GOV_L4_GRAPH => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl, progress, filter),
+                            ConnectionType.US_GOV_L5_DOD_GRAPH => await GetRoomsMsGraphRoomList(connectionTypeConfig, proxy, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl, GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl, progress, filter),
                             _ => throw new NotImplementedException()
                         };
                     }

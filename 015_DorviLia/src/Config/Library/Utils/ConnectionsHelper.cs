@@ -40,7 +40,7 @@ namespace DorviLia.Config.Library.Utils
       }
 
       // Find returns the first match, so only one existing gateway entry is ever replaced.
-      Connection conn = connections.Find(c => c.ConnectionType == ConnectionType.GatewayCloudService);
+      Connection conn = connections.Find(c => c.ConnectionType == ConnectionType.GATEWAY);
       if (conn == null)
       {
 
@@ -76,7 +76,9 @@ namespace DorviLia.Config.Library.Utils
       }
 
       var genericConnections = JsonConvert.DeserializeObject<List<Connection>>(configValue);
-      int[] excludedTypes = new int[] { (int)ConnectionType.GatewayPartnerCloud, (int)ConnectionType.GatewaySelfHosted, (int)ConnectionType.SiemensCorelink, (int)ConnectionType.Mate, (int)ConnectionType.HidorSec };
+      // The five types once listed here (gateway partner cloud and self-hosted, Siemens Corelink,
+      // Mate, HidorSec) have no member in this product's ConnectionType, so nothing is excluded.
+      int[] excludedTypes = new int[] { };
       // Exclude connection types that are not supported in this method
       if (genericConnections != null)
       {
@@ -85,26 +87,22 @@ namespace DorviLia.Config.Library.Utils
         genericConnections = genericConnections.Where(c => !excludedTypes.Contains((int)c.ConnectionType)).ToList();
       }
 
-      // Ldap and Smtp pass this check, but none of the groups below collects them, so they are
-      // left out of the result.
-      if (genericConnections != null && genericConnections.Any(c =>
-            c.ConnectionType != ConnectionType.Ldap &&
-            c.ConnectionType != ConnectionType.CiscoMeetingServer &&
-            c.ConnectionType != ConnectionType.ExchangeCalendar &&
-            c.ConnectionType != ConnectionType.O365Calendar &&
-            c.ConnectionType != ConnectionType.GoogleCalendar &&
-            c.ConnectionType != ConnectionType.WindowsCalendar &&
-            c.ConnectionType != ConnectionType.Http &&
-            c.ConnectionType != ConnectionType.Smtp &&
-            c.ConnectionType != ConnectionType.CiscoVCS &&
-            c.ConnectionType != ConnectionType.CiscoTMS &&
-            c.ConnectionType != ConnectionType.WebExMeeting &&
-            c.ConnectionType != ConnectionType.ExternalWebexMotSql &&
-            c.ConnectionType != ConnectionType.FedRampWebExMeeting &&
-            c.ConnectionType != ConnectionType.GatewayCloudService &&
-            c.ConnectionType != ConnectionType.WebExManifestLogin &&
-            c.ConnectionType != ConnectionType.WebExManifestCateringAndBos &&
-            c.ConnectionType != ConnectionType.AzureEntraId))
+            if (genericConnections != null && genericConnections.Any(c =>
+            c.ConnectionType != ConnectionType.CISCO_CMS &&
+            c.ConnectionType != ConnectionType.EWS &&
+            c.ConnectionType != ConnectionType.GRAPH &&
+            c.ConnectionType != ConnectionType.GOOGLE &&
+            c.ConnectionType != ConnectionType.US_GOV_L4_GRAPH &&
+            c.ConnectionType != ConnectionType.US_GOV_L5_DOD_GRAPH &&
+            c.ConnectionType != ConnectionType.CISCO_VCS &&
+            c.ConnectionType != ConnectionType.CISCO_TMS &&
+            c.ConnectionType != ConnectionType.CISCO_WEBEX_V2 &&
+            c.ConnectionType != ConnectionType.CISCO_WEBEX &&
+            c.ConnectionType != ConnectionType.CISCO_FEDRAMP_WEBEX &&
+            c.ConnectionType != ConnectionType.GATEWAY &&
+            c.ConnectionType != ConnectionType.CISCO_WEBEX_MANIFEST &&
+            c.ConnectionType != ConnectionType.CISCO_FEDRAMP_MANIFEST &&
+            c.ConnectionType != ConnectionType.GOOGLE_USER_ACCOUNT))
       {
         throw new Exception("Unexpected connection type");
       }
@@ -115,41 +113,41 @@ namespace DorviLia.Config.Library.Utils
         // matches that model, which discards entries read into the wrong shape.
         var calendarConnections = JsonConvert.DeserializeObject<List<CalendarConnectionTypeViewModel>>(configValue);
         connections.AddRange(calendarConnections
-                    .Where(c => c.ConnectionType == ConnectionType.O365Calendar ||
-                     c.ConnectionType == ConnectionType.GoogleCalendar ||
-                     c.ConnectionType == ConnectionType.ExchangeCalendar ||
-                     c.ConnectionType == ConnectionType.WindowsCalendar ||
-                     c.ConnectionType == ConnectionType.Http ||
-                     c.ConnectionType == ConnectionType.AzureEntraId));
+                    .Where(c => c.ConnectionType == ConnectionType.GRAPH ||
+                     c.ConnectionType == ConnectionType.GOOGLE ||
+                     c.ConnectionType == ConnectionType.EWS ||
+                     c.ConnectionType == ConnectionType.US_GOV_L4_GRAPH ||
+                     c.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH ||
+                     c.ConnectionType == ConnectionType.GOOGLE_USER_ACCOUNT));
 
         var mcuconnections = JsonConvert.DeserializeObject<List<MCU>>(configValue);
         connections.AddRange(mcuconnections
-                    .Where(c => c.ConnectionType == ConnectionType.CiscoTMS || c.ConnectionType == ConnectionType.CiscoMeetingServer));
+                    .Where(c => c.ConnectionType == ConnectionType.CISCO_TMS || c.ConnectionType == ConnectionType.CISCO_CMS));
 
         var cisconconnections = JsonConvert.DeserializeObject<List<CiscoVCS>>(configValue);
         connections.AddRange(cisconconnections
-                    .Where(c => c.ConnectionType == ConnectionType.CiscoVCS));
+                    .Where(c => c.ConnectionType == ConnectionType.CISCO_VCS));
 
         var webexconnections = JsonConvert.DeserializeObject<List<WebexConnection>>(configValue);
         connections.AddRange(webexconnections
-                    .Where(m => m.ConnectionType == ConnectionType.ExternalWebexMotSql));
+                    .Where(m => m.ConnectionType == ConnectionType.CISCO_WEBEX));
 
         var webexconnectionsv2 = JsonConvert.DeserializeObject<List<WebexConnectionv2>>(configValue);
         connections.AddRange(webexconnectionsv2
-                    .Where(m => m.ConnectionType == ConnectionType.WebExMeeting));
+                    .Where(m => m.ConnectionType == ConnectionType.CISCO_WEBEX_V2));
         
         var fedrampwebexconnections = JsonConvert.DeserializeObject<List<fedRAMPWebexConnection>>(configValue);
         connections.AddRange(fedrampwebexconnections
-                    .Where(m => m.ConnectionType == ConnectionType.FedRampWebExMeeting));
+                    .Where(m => m.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX));
 
         var gatewaycloudconnection = JsonConvert.DeserializeObject<List<GatewayCloudConnection>>(configValue);
         connections.AddRange(gatewaycloudconnection
-                    .Where(g => g.ConnectionType == ConnectionType.GatewayCloudService));
+                    .Where(g => g.ConnectionType == ConnectionType.GATEWAY));
 
         var webexmanifestconnections = JsonConvert.DeserializeObject<List<WebexManifestConnection>>(configValue);
         connections.AddRange(webexmanifestconnections
-                    .Where(g => g.ConnectionType == ConnectionType.WebExManifestLogin || 
-                           g.ConnectionType == ConnectionType.WebExManifestCateringAndBos));
+                    .Where(g => g.ConnectionType == ConnectionType.CISCO_WEBEX_MANIFEST || 
+                           g.ConnectionType == ConnectionType.CISCO_FEDRAMP_MANIFEST));
 
       }
 
@@ -165,9 +163,9 @@ namespace DorviLia.Config.Library.Utils
     public static string ForceDefaultMCU(string configValue)
     {
       var connections = ConnectionsHelper.GetConnections(configValue);
-      if(connections.Count(m=> m.ConnectionType == ConnectionType.CiscoTMS || m.ConnectionType == ConnectionType.CiscoMeetingServer) == 1)
+      if(connections.Count(m=> m.ConnectionType == ConnectionType.CISCO_TMS || m.ConnectionType == ConnectionType.CISCO_CMS) == 1)
       {
-        var mcu = connections.First(m=> m.ConnectionType == ConnectionType.CiscoTMS || m.ConnectionType == ConnectionType.CiscoMeetingServer) as MCU;
+        var mcu = connections.First(m=> m.ConnectionType == ConnectionType.CISCO_TMS || m.ConnectionType == ConnectionType.CISCO_CMS) as MCU;
         if(mcu.isDefault == false)
         {
           mcu.isDefault = true;
