@@ -9,7 +9,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using static System.Collections.Specialized.BitVector32;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.DalroTra.Client.Enums;
 
 namespace DorviLia.SMS.Library

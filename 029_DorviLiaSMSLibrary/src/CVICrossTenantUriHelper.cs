@@ -1,7 +1,6 @@
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.SMS.Library.Models;
 

@@ -7,7 +7,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Models;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library
 {

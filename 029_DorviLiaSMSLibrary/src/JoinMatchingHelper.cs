@@ -7,7 +7,6 @@ using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Models;
 using System.Text.RegularExpressions;
 using Rule = DorviLia.Appliance.Core.Library.Models.Core.Matching.Rule;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library;
 /// <summary>

@@ -15,7 +15,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library
 {

@@ -10,7 +10,6 @@ using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using Newtonsoft.Json;
 using APIMeeting = DorviLia.Core.Library.Models.APIMeeting;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Models
 {

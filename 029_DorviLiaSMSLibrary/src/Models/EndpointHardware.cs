@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Appliance.Core.Library.Models.Core;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Models
 {

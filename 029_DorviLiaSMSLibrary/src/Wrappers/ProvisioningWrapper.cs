@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading;
 using DorviLia.Core.Library.Log.ModernLog;
 using System.Data;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Wrappers
 {
