@@ -142,7 +142,7 @@ public class AcanoIntegrationManager : IMCUManager
 
             switch (scheduledMeeting.BasicMeetingType)
             {
-                case BasicmeetingtypeEnum.VMR:
+                case BasicmeetingtypeEnum.StaticVMR:
                     logger.JalviviaError("It is not supported to dial out from a static VMR on CMS");
                     break;
                 case BasicmeetingtypeEnum.PreProvisionedVMR:

@@ -1,6 +1,7 @@
 using System.Data;
 using Dapper;
 using DorviLia.Appliance.Core.Library.Models.Core;
+using DorviLia.Appliance.Core.Library.Models.Core.MeetingEntryPointMerging;
 using static DorviLia.Appliance.Core.Library.Models.Core.CoreMeetingHelper;
 
 namespace DorviLia.Appliance.Core.Library.Database
@@ -84,7 +85,7 @@ $@"  SELECT m.autoid, m.starttime, m.endtime, mep.url url, mep.uri
   WHERE mep.meeting_autoid = m.autoid
     AND mep.url = @epUrl
     AND mep.uri is not null
-    AND participantalias = '{VmrParticipant.VmrParticipantalias}';";
+    AND participantalias = '{MeetingParticipantEntryPoint.MeetingTruthParticipantAlias}';";
 
 
         /// <summary>
@@ -93,7 +94,7 @@ $@"  SELECT m.autoid, m.starttime, m.endtime, mep.url url, mep.uri
         /// Dapper map columns to entry point properties by name. Reordering the statements breaks
         /// the readers.
         /// </summary>
-        private const string sql_GetMeetingByInternalIdentifier =
+        private static readonly string sql_GetMeetingByInternalIdentifier =
             $@"   SELECT * FROM telvaro.meeting WHERE autoid=@autoid;
    SELECT * FROM telvaro.externalmeetingidentifier WHERE meeting_autoid=@autoid;
    SELECT meeting_autoid, participantalias, created, updated,
@@ -102,7 +103,7 @@ $@"  SELECT m.autoid, m.starttime, m.endtime, mep.url url, mep.uri
           dorviliatokenuri, basicmeetingtype, additionaldata
      FROM telvaro.meetingparticipantentrypoint
     WHERE meeting_autoid=@autoid
-      AND participantalias = '{VmrParticipant.VmrParticipantalias}';";
+      AND participantalias = '{MeetingParticipantEntryPoint.MeetingTruthParticipantAlias}';";
 
         protected const string sql_GetMeetingByExternalIdentifier =
         @"SELECT meeting_autoid FROM telvaro.ExternalMeetingIdentifier WHERE externalmeetingsource=@meetingsource AND externalmeetingidentifier=@key";
@@ -115,7 +116,7 @@ $@"  SELECT m.autoid, m.starttime, m.endtime, mep.url url, mep.uri
         /// Uses the same three-set layout as the lookup by id, with each set limited to meetings
         /// starting in the range. BETWEEN includes both ends.
         /// </summary>
-        protected const string sql_GetMeetingsByStartEnd =
+        protected static readonly string sql_GetMeetingsByStartEnd =
         $@"  SELECT * FROM telvaro.meeting WHERE starttime BETWEEN @searchRangeStart AND @searchRangeEnd;
   SELECT * FROM telvaro.externalmeetingidentifier i, telvaro.meeting m WHERE i.meeting_autoid = m.autoid AND m.starttime BETWEEN @searchRangeStart AND @searchRangeEnd;
   SELECT  mep.meeting_autoid, mep.participantalias, mep.created, mep.updated,
@@ -125,19 +126,19 @@ $@"  SELECT m.autoid, m.starttime, m.endtime, mep.url url, mep.uri
     FROM telvaro.meetingparticipantentrypoint mep, telvaro.meeting m
    WHERE m.starttime BETWEEN @searchRangeStart AND @searchRangeEnd
      AND mep.meeting_autoid = m.autoid
-     AND mep.participantalias = '{VmrParticipant.VmrParticipantalias}';";
+     AND mep.participantalias = '{MeetingParticipantEntryPoint.MeetingTruthParticipantAlias}';";
         #endregion
 
         /// <summary>
-        /// An entry point of type VmrEnteringRoom or VmrExitingRoom moves to VmrMeetingEntrypoint.
+        /// An entry point of type OneTimeVMR or PreProvisionedVMR moves to VmrMeetingEntrypoint.
         /// MeetingEntrypoint gets an empty instance, and the meeting takes the entry point's type.
         /// A null entry point or any other type leaves the meeting unchanged.
         /// </summary>
         protected static void RestoreVmrMeetingEntrypoint(CoreMeeting meeting)
         {
             var mep = meeting.MeetingEntrypoint;
-            if (mep?.Basicmeetingtype is Basicmeetingtype.BasicmeetingtypeEnum.VmrEnteringRoom
-             or Basicmeetingtype.BasicmeetingtypeEnum.VmrExitingRoom)
+            if (mep?.Basicmeetingtype is Basicmeetingtype.BasicmeetingtypeEnum.OneTimeVMR
+             or Basicmeetingtype.BasicmeetingtypeEnum.PreProvisionedVMR)
             {
                 // mep still holds the original instance, so replacing the property first does not
                 // lose it.

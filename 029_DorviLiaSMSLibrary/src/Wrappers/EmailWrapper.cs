@@ -223,7 +223,6 @@ namespace DorviLia.SMS.Library.Wrappers
                                             templatetouse = "zoomInsertionTemplate.html";
                                             break;
                                         case Basicmeetingtype.BasicmeetingtypeEnum.Custom:
-                                        case Basicmeetingtype.BasicmeetingtypeEnum.ConnectMeeting : 
                                         default:
                                             templatetouse = null;
                                             break;

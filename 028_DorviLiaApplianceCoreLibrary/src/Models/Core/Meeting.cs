@@ -157,12 +157,12 @@ namespace DorviLia.Appliance.Core.Library.Models.Core
         /// Example: old [a, a, b], new [b] gives [a]. Both lists must be non-null, since Except
         /// throws on null.
         /// </summary>
-        public static List<T> GetRemoved<T>(List<T>? iOld, List<T>? iNew)
+        public static List<T> GetRemoved<T>(this List<T>? iOld, List<T>? iNew)
         {
             return iOld.Except(iNew).ToList();
         }
 
-        public static List<T> GetAdded<T>(List<T>? iOld, List<T>? iNew)
+        public static List<T> GetAdded<T>(this List<T>? iOld, List<T>? iNew)
         {
             return iNew.Except(iOld).ToList();
         }
@@ -183,7 +183,7 @@ namespace DorviLia.Appliance.Core.Library.Models.Core
         /// <summary>
         /// Same pairing as for entry points, using this type's Equals and isIdentical.
         /// </summary>
-        public static List<ExternalMeetingidentifier> Externalmeetingidentifier_getChanged(List<ExternalMeetingidentifier>? iOld, List<ExternalMeetingidentifier>? iNew)
+        public static List<ExternalMeetingidentifier> Externalmeetingidentifier_getChanged(this List<ExternalMeetingidentifier>? iOld, List<ExternalMeetingidentifier>? iNew)
         {
             return iOld.SelectMany(o => iNew, (o, n) => new { o = o, n = n }).
                         Where(a => a.n.Equals(a.o) && !a.n.isIdentical(a.o)).
