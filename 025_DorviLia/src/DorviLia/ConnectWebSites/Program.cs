@@ -6,7 +6,6 @@ using DorviLia.Appliance.Core.Library.Caching;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Errors;
 using DorviLia.Appliance.Core.Library.FeatureFlags;
 using DorviLia.Appliance.Core.Library.Models.QuickConnect;
 using DorviLia.Appliance.Core.Library.QuickConnect;

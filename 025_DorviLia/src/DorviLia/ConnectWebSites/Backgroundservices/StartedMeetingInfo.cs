@@ -3,12 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.Models;
-using DorviLia.Appliance.Core.Library.Models.Service;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallMeetingDetails;
-using DorviLia.ConnectWebSites.RabbitMQ;
 using System.Text.Json;
-using Yggdrasil.Releases;
-using DorviLia.ConnectWebSites.Middleware;
 using System.Threading.Channels;
 using DorviLia.ConnectWebSites.Helpers;
 

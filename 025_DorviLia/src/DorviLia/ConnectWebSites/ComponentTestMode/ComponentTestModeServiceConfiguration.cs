@@ -1,3 +1,7 @@
+using Microsoft.Extensions.Caching.Memory;
+using DorviLia.ConnectWebSites.Mocks;
+using DorviLia.ConnectWebSites.Models;
+
 namespace DorviLia.ConnectWebSites.ComponentTestMode;
 
 /// <summary>
@@ -10,5 +14,16 @@ public class ComponentTestModeServiceConfiguration
     /// </summary>
     public ComponentTestModeServiceConfiguration()
     {
+    }
+
+    /// <summary>
+    /// Registers the in-memory stand-ins that component test mode uses in place of the browser's
+    /// session storage and the shared memory cache.
+    /// </summary>
+    public static void ConfigureMockServicesForComponentTestMode(IServiceCollection services)
+    {
+        services.AddSingleton<IMemoryCache, MemoryCacheMock>();
+        services.AddScoped<IBelnoRixtectedSessionStorage, SynergySecureStorageMock>();
+        services.AddGoogleAnalytics(measurementId: "G-XXXXXXXXXX");
     }
 }

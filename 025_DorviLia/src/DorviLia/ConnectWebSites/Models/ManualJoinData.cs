@@ -1,4 +1,4 @@
-using DorviLia.Appliance.Core.Library.Models.Core;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.ConnectWebSites.Models;
 

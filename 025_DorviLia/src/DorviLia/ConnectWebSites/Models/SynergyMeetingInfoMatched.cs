@@ -1,7 +1,7 @@
 using Microsoft.Graph.Models;
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.Appliance.Core.Library.Models.Core;
-using static DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
+using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.ConnectWebSites.Models
 {

@@ -9,6 +9,7 @@ using DorviLia.Appliance.Core.Library.RabbitMQ.Models;
 using DorviLia.ConnectWebSites.Models;
 using RabbitMQ.Client;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConnectWebSites.Publishers;
 

@@ -1,5 +1,3 @@
-using DorviLia.Appliance.Core.Library.Models.ShapeChanger;
-using DorviLia.Core.Library.Data.YggdrasilRepositories;
 
 namespace DorviLia.ConnectWebSites.Services
 {

@@ -1,5 +1,6 @@
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.RabbitMQ;
+using DorviLia.Appliance.Core.Library.RabbitMQ.Helpers;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Models;
 using DorviLia.ConnectWebSites.Models;
 using DorviLia.ConnectWebSites.Publishers;
@@ -17,7 +18,18 @@ public class ImageRequestWorker : ConnectMessageReceiverBase, IHostedService
     private readonly ISplashScreenPublisher _splashScreenPublisher;
     private readonly IControlsPageQRPublisher _controlsPageQRPublisher;
     private readonly ILogger<ImageRequestWorker> _logger;
-    
+
+    /// <summary>
+    /// The requests arrive on the quick connect exchange.
+    /// </summary>
+    public ImageRequestWorker(IRabbitClient rabbitClient, ISplashScreenPublisher splashScreenPublisher,
+        IControlsPageQRPublisher controlsPageQRPublisher, ILogger<ImageRequestWorker> logger)
+        : base(ExchangeHelper.QuickConnectExchange, "fanout", true, rabbitClient, logger)
+    {
+        _splashScreenPublisher = splashScreenPublisher;
+        _controlsPageQRPublisher = controlsPageQRPublisher;
+        _logger = logger;
+    }
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
@@ -25,7 +37,7 @@ public class ImageRequestWorker : ConnectMessageReceiverBase, IHostedService
         {
             try
             {
-                Message<ImageRequest> message = RabbitmqMessageParsingHelper.ParseReceivedMessage<ImageRequest>(args);
+                Message<Models.ImageRequest> message = RabbitmqMessageParsingHelper.ParseReceivedMessage<Models.ImageRequest>(args);
 
                 // Only message versions up to 1 are handled. Newer versions are logged and dropped
                 // rather than treated as errors.

@@ -8,6 +8,7 @@ using DorviLia.Appliance.Core.Library.RabbitMQ.Models;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Models.Theming;
 using DorviLia.Appliance.Core.Library.RabbitMQ.Rpc;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.ConnectWebSites.Services;
 
@@ -67,7 +68,7 @@ public class ThemeProviderService : IHostedService
     {
         if (message.ContentType == "ThemeRequest")
         {
-            var themeRequest = message.GetMessageContentAsActualType<ThemeRequest>();
+            var themeRequest = RabbitmqMessageParsingHelper.GetMessageContentAsActualType<ThemeRequest>(message);
 
             switch (themeRequest.RequestType)
             {

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Primitives;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.Models.Core;
+using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Appliance.Core.Library.Connect;
 using DorviLia.FC.Library.Helpers;
 using DorviLia.ConnectWebSites.Components.CustomComponents.MeetingCards;

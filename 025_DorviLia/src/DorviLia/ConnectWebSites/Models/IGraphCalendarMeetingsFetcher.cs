@@ -1,5 +1,3 @@
-using DorviLia.Appliance.Core.Library.External.Dto.Models.Callflhandler;
-
 namespace DorviLia.ConnectWebSites.Models
 {
     /// <summary>
@@ -10,13 +8,4 @@ namespace DorviLia.ConnectWebSites.Models
         Task<List<DorviliaCalendarMeetingInfo>> GetMeetingsAsync(DateTimeOffset fromTime, DateTimeOffset toTime);
         Task<byte[]> GetImageFromGraph(string emailAddress);
     }
-
-	/// <summary>
-	/// Values are stored and read back by string key. GetAsync's result type is nullable.
-	/// </summary>
-	public interface IBelnoRixtectedSessionStorage
-	{
-		Task<T?> GetAsync<T>(string key);
-		Task SetAsync<T>(string key, T value);
-	}
 }
