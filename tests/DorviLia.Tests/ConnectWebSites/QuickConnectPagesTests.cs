@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using DorviLia.ConnectWebSites.Components.CustomComponents;
 using DorviLia.ConnectWebSites.Components.Pages;
 

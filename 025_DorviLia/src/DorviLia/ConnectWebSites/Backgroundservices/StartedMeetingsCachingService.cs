@@ -407,7 +407,7 @@ namespace DorviLia.ConnectWebSites.Backgroundservices
                 // delegates.
                 foreach (var thiscallMarked in callsMarkedAsDead)
                 {
-                    _logger.JalviviaDebug("Marking call " + thiscallMarked.GatewaycallActivityId + " as dead due to no heartbeat for " + _declareDeadWhenNoHeartbeat.TimespantoCompact(true));
+                    _logger.JalviviaDebug("Marking call " + thiscallMarked.GatewaycallActivityId + " as dead due to no heartbeat for " + DatetimeStringHelper.TimespantoCompact(_declareDeadWhenNoHeartbeat, true));
                     CallStateChanged?.Invoke(thiscallMarked);
                 }
             }
@@ -447,7 +447,7 @@ namespace DorviLia.ConnectWebSites.Backgroundservices
                 }
 
                 if (totalRemoved > 0)
-                    _logger.JalviviaDebug($"Removed {totalRemoved} meetings that all has ended/died at least {_persistForMax.TimespantoCompact(true)} ago.");
+                    _logger.JalviviaDebug($"Removed {totalRemoved} meetings that all has ended/died at least {DatetimeStringHelper.TimespantoCompact(_persistForMax, true)} ago.");
             }
             catch (Exception ex)
             {
