@@ -10,7 +10,7 @@ namespace DorviLia.ConnectWebSites.ComponentTestMode;
 public class ComponentTestModeServiceConfiguration
 {
     /// <summary>
-    /// Has nothing to set up; the class declares no members.
+    /// Has nothing to set up.
     /// </summary>
     public ComponentTestModeServiceConfiguration()
     {
