@@ -58,7 +58,7 @@ public class Program
     public static IHostBuilder CreateHostBuilder(string[] args)
     {
         // Main does not use this builder. It serves HTTP on port 5050 on all interfaces.
-        IHostBuilder hostBuilder = new WebHostBuilderHTTP(args, new Config(), new Dictionary<string, string>())
+        IHostBuilder hostBuilder = new WebHostBuilderHTTP(args, new Models.Config(), new Dictionary<string, string>())
                 .SetupServer()
                 .ConfigureWebHost(webHostBuilder =>
                 {

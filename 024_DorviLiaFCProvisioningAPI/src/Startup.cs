@@ -15,11 +15,9 @@ using Npgsql;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Audit;
 using DorviLia.Appliance.Core.Library.Connect.Certificates;
-using DorviLia.Appliance.Core.Library.Connect.Validators;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Appliance.Core.Library.Database.Diagnostics;
-using DorviLia.Appliance.Core.Library.Database.Repositories;
 using DorviLia.Appliance.Core.Library.Healthchecks;
 using DorviLia.Appliance.Core.Library.RabbitMQ;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallEvent;
@@ -44,21 +42,16 @@ using System.Threading;
 using Microsoft.Extensions.Logging;
 using DorviLia.FC.Database;
 using DorviLia.FC.Library.Database;
-using DorviLia.FC.Library.Database.Repositories;
 using DorviLia.FC.Library.Helpers;
 using DorviLia.FC.Library.ConnectConfiguration.Database;
 using DorviLia.FC.Library.ConnectConfiguration.Handlers;
 using DorviLia.FC.Library.ConnectConfiguration.RabbitMq;
 using DorviLia.FC.Library.ConnectConfiguration.Repositories;
-using DorviLia.FC.Library.Interfaces;
 using DorviLia.FC.Library.Models;
 using Microsoft.AspNetCore.Mvc.Versioning;
 using DorviLia.FC.Library;
-using DorviLia.FC.Library.ConnectConfiguration.Validators;
 using DorviLia.FC.ProvisioningAPI.Controllers;
 using DorviLia.FC.ProvisioningAPI.Hosting;
-using DorviLia.FC.ProvisioningAPI.Models.QueryRequest;
-using DorviLia.Core.Library.Utils;
 
 
 namespace DorviLia.FC.ProvisioningAPI
@@ -91,7 +84,7 @@ namespace DorviLia.FC.ProvisioningAPI
             // Registered so consumers take TimeProvider by injection rather than reading the clock
             // directly.
             services.AddSingleton(TimeProvider.System);
-            services.AddDorviLiaRabbitMqClient(Configuration, useConceptSDKConfigurations: true, overrideEnvironmentSettingsToLocalForDevelopment: true); //singleton
+            services.AddDorviLiaRabbitMqClient(Configuration); //singleton
 
             services.AddSingleton<IAuditLogWriter, AuditLogWriterJalvivia>();
             services.AddSingleton<IAuditLogger, AuditLogger>();
@@ -115,11 +108,11 @@ namespace DorviLia.FC.ProvisioningAPI
             // The "config" section holds a JSON string. If the section is missing, Value is null
             // and deserialization throws, so startup fails. The parsed object is a snapshot, and
             // later configuration changes do not reach it.
-            Config _config = JsonConvert.DeserializeObject<Config>(Configuration.GetSection("config").Value);
+            Models.Config _config = JsonConvert.DeserializeObject<Models.Config>(Configuration.GetSection("config").Value);
             // Binds the whole configuration, not only the "config" section, as string key/value
             // options.
             services.Configure<Dictionary<string, string>>(Configuration);
-            services.AddSingleton<IConfig<Config>>(_config);
+            services.AddSingleton<IConfig<Models.Config>>(_config);
 
             services.AddSingleton<IDbConnectionFactory, DBconnectionService>();
 

@@ -35,6 +35,7 @@ public interface ISynergyConnectRepository
    Task<bool> DeleteServiceProviderTenant(string tenantId);
    Task<List<ServiceProviderTenantBase>> GetServiceProviderTenantsWithinTimeWindow(DateTime fromDateUtc, int limit, int offset);
    Task<ServiceProviderTenantView> GetServiceProviderTenantByTenantId(string tenantId);
+   Task<List<DorviLia.Core.Models.GatewayCallActivityCdrModel>> GetCompletedGatewaycallActivitiesForCdr(string tenantId, int maxRows, DateTimeOffset? modifiedAtAfter = null);
    Task InsertHeartbeat(string tenantId);
 
    // Call activities

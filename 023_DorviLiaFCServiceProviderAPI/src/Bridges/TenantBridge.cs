@@ -9,9 +9,6 @@ using DorviLia.FC.Database;
 using DorviLia.FC.Library;
 using DorviLia.FC.Library.Helpers;
 using DorviLia.FC.Library.Models;
-using DorviLia.FC.Library.Models.FC.ServiceProvider;
-using DorviLia.FC.Library.Models.FC.ServiceProvider.ServiceProviders;
-using DorviLia.FC.Library.Models.FC.ServiceProvider.ServiceProviders.DorviLia.FC.Library.Models.FC.ServiceProvider.ServiceProviders;
 using DorviLia.FC.ServiceProviderAPI.Controllers;
 using DorviLia.FC.ServiceProviderAPI.Helpers;
 using DorviLia.FC.ServiceProviderAPI.Models;
@@ -19,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ApplicationException = DorviLia.FC.ServiceProviderAPI.Helpers.ApplicationException;
 
 namespace DorviLia.FC.ServiceProviderAPI.Bridges
 {
@@ -27,7 +25,7 @@ namespace DorviLia.FC.ServiceProviderAPI.Bridges
     /// </summary>
     public class TenantBridge
     {
-        private Config Config;
+        private Models.Config Config;
 
         private readonly Microsoft.Extensions.Logging.ILogger<TenantBridge> _logger;
 
@@ -35,7 +33,7 @@ namespace DorviLia.FC.ServiceProviderAPI.Bridges
 
         private RandomNumberGeneratorService RandomNumberGeneratorService;
 
-        public TenantBridge(Config config, ISynergyConnectRepository fightClubRepo, RandomNumberGeneratorService randomNumberGeneratorService, ILogger<TenantBridge> logger)
+        public TenantBridge(Models.Config config, ISynergyConnectRepository fightClubRepo, RandomNumberGeneratorService randomNumberGeneratorService, ILogger<TenantBridge> logger)
         {
             Config = config;
             FightClubRepo = fightClubRepo;

@@ -20,7 +20,7 @@ namespace DorviLia.FC.ServiceProviderAPI.ConfigManagement
         CancellationTokenSource Cts = new CancellationTokenSource();
         WebHostStarter _webHostStarter;
         readonly IDbConnectionFactory DBconnectionFactory;
-        Config Config;
+        Models.Config Config;
         public ConfigSupplier(
             ILogger<ConfigSupplier> logger,
             HostTokenManagerService hostTokenManagerService,
@@ -65,7 +65,7 @@ namespace DorviLia.FC.ServiceProviderAPI.ConfigManagement
             const int configsetid = 123;
 
             var lastModUpdated = DateTime.UtcNow;
-            var hostBind = "http://*:6007";
+            var hostBind = "http://localhost:6007";
 
             var c1 = new ConfigDBrow()
             {
@@ -90,7 +90,7 @@ namespace DorviLia.FC.ServiceProviderAPI.ConfigManagement
 
         public async Task ApplyConfig()
         {
-            Config = Config ?? new Config();
+            Config = Config ?? new Models.Config();
 
             RawConfig.TryGetValue("mainConfigRaw", out var dbRows);
 
@@ -104,7 +104,7 @@ namespace DorviLia.FC.ServiceProviderAPI.ConfigManagement
             await HandleWebHost();
         }
 
-        private void MapCofigResult(Config config, List<ConfigDBrow> data)
+        private void MapCofigResult(Models.Config config, List<ConfigDBrow> data)
         {
             foreach (var row in data)
             {

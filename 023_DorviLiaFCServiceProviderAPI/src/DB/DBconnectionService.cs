@@ -11,7 +11,7 @@ namespace DorviLia.FC.ServiceProviderAPI.DB
     {
         BootstrapPersistentData Bootstrap;
         private string ConnString;
-        public DBconnectionService(Config config)
+        public DBconnectionService(Models.Config config)
         {
             Bootstrap = config.BootstrapPersistentData;
             ConnString = SQLConnectionString.CreateNew(Bootstrap, "FCprovisioningAPI");

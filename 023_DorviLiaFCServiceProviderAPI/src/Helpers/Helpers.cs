@@ -22,7 +22,7 @@ namespace DorviLia.FC.ServiceProviderAPI.Helpers
             return hostConfig;
         }
 
-        public static bool ConfigIsValid(Config config)
+        public static bool ConfigIsValid(Models.Config config)
         {
             return true;
         }

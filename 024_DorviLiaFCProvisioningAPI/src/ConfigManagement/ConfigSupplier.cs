@@ -20,7 +20,7 @@ public class ConfigSupplier : IHostedService, IDisposable
     public CancellationTokenSource GenHostCancelTokenSource;
     private readonly WebHostStarter _webHostStarter;
     private readonly IDbConnectionFactory DBconnectionFactory;
-    private Config Config;
+    private Models.Config Config;
     private readonly TimeSpan RefreshInterval = TimeSpan.FromMinutes(30);
     private ConcurrentDictionary<string, List<ConfigDBrow>> RawConfig = new();
     CancellationTokenSource Cts = new();
@@ -77,7 +77,7 @@ public class ConfigSupplier : IHostedService, IDisposable
     {
 		// Reuses an existing Config, so repeated applies update the same object that was handed to
 		// the web host.
-		Config = Config ?? new Config();
+		Config = Config ?? new Models.Config();
         RawConfig.TryGetValue("mainConfigRaw", out var mainConfigRaw);
         if (mainConfigRaw is null)
             return;
@@ -88,7 +88,7 @@ public class ConfigSupplier : IHostedService, IDisposable
         await HandleWebHost();
     }
 
-    private void MapCofigResult(Config config, List<ConfigDBrow> data)
+    private void MapCofigResult(Models.Config config, List<ConfigDBrow> data)
     {
         foreach (var row in data)
         {

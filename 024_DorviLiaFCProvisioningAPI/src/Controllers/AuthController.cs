@@ -1,7 +1,8 @@
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
-using DorviLia.Appliance.Core.Library.Log;
+using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi.Models.Authentication;
+using DorviLia.Core.Library.Log;
 using DorviLia.FC.ProvisioningAPI.Authentication;
 using DorviLia.FC.ProvisioningAPI.Helpers;
 using DorviLia.FC.ProvisioningAPI.Models;
@@ -47,7 +48,7 @@ public class AuthController : ControllerBase
             ApplicationException exception = new("Could not create a token, payload is invalid.");
 
             // Only the first 200 characters go into the error, to keep its size bounded.
-            exception.AddData_withUniqueKey("Payload (first 200)", data.GetFirstX(200));
+            exception.AddData_withUniqueKey("Payload (first 200)", data.GetFirstX(200, "[..]"));
             exception.AddData_withUniqueKey("Exception from JSON parsing", ex.Message);
 
             throw exception;
@@ -64,7 +65,7 @@ public class AuthController : ControllerBase
             UnauthorizedAccessException exep = new("Auth credentials are not valid.");
             // Only SecretForLogging's form of the secret goes into the exception data, never the
             // raw value.
-            exep.AddData_withUniqueKey("ClientSecret", desData.ClientSecret.SecretForLogging());
+            exep.AddData_withUniqueKey("ClientSecret", TextHelper.SecretForLogging(desData.ClientSecret));
             throw exep;
         }
 
@@ -75,7 +76,7 @@ public class AuthController : ControllerBase
         if (auditLogger.ShouldAudit)
         {
             string action = typeof(AuthController).FullName + ".GetToken";
-            auditLogger.AuditSuccess(HttpContext, action, resourceId: null, resourceDescription: "TenantId: " + desData.TenantId);
+            auditLogger.AuditSuccess(HttpContext, action, null, "TenantId: " + desData.TenantId);
         }
 
         return token;

@@ -40,7 +40,7 @@ public class HeartbeatController : ControllerBase
         {
             var serviceProviderTenant = await _synergyConnectRepository.GetServiceProviderTenantByTenantId(tenantId);
             _logger.JalviviaInformation($"Got heartbeat from tenantId {tenantId} (ContractId: {serviceProviderTenant!.ContractId}, CustomerName: \"{serviceProviderTenant!.CustomerName}\")");
-            await _synergyConnectRepository.InsertHeartbeat(serviceProviderTenant!.Id!.Value);
+            await _synergyConnectRepository.InsertHeartbeat(serviceProviderTenant!.Id!);
         }
         catch (Exception ex)
         {

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using DorviLia.Appliance.Core.Library.DateAndTime;
-using DorviLia.Core.Library.Configuration;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.FC.Library.Models;
 using DorviLia.FC.ProvisioningAPI.CustomAttributes;

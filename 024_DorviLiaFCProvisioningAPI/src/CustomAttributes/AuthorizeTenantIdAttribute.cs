@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.FC.ProvisioningAPI.Models;
 
 namespace DorviLia.FC.ProvisioningAPI.CustomAttributes;
 

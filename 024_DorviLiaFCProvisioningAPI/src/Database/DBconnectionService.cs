@@ -13,18 +13,18 @@ namespace DorviLia.FC.ProvisioningAPI.Database;
 public class DBconnectionService : IDbConnectionFactory
 {
 #pragma warning disable CS8618
-    private Config Config;
+    private Models.Config Config;
     private string ConnectionString;
 #pragma warning restore CS8618
 
     public DBconnectionService(IConfig config)
     {
         // Throws InvalidCastException if the injected IConfig is not a Config.
-        Config = (Config)config;
+        Config = (Models.Config)config;
 
         ConnectionString = SQLConnectionString.CreateNew(
-            bootstrapPersistentdata: Config.BootstrapPersistentData,
-            application: "FCprovisioningAPI");
+            bootstrappersistentdata: Config.BootstrapPersistentData,
+            applicationname: "FCprovisioningAPI");
     }
 
     public IDbConnection GetDbConnection()

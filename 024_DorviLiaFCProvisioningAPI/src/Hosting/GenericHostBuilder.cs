@@ -22,7 +22,7 @@ namespace DorviLia.FC.ProvisioningAPI.Hosting
         {
 
 
-            this.JalviviaInformation("Generic host started!");
+            Console.WriteLine("Generic host started!");
             Builder
                 .AddDorviLiaLogger(ProgramVersion.Version)
                 .ConfigureServices((host, services) =>

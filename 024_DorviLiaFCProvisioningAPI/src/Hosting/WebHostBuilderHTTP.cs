@@ -11,7 +11,7 @@ namespace DorviLia.FC.ProvisioningAPI.Hosting;
 public class WebHostBuilderHTTP
 {
     public IHostBuilder Builder { get; set; }
-    public WebHostBuilderHTTP(string[] args, Config config, Dictionary<string, string> heartBeatConfig)
+    public WebHostBuilderHTTP(string[] args, Models.Config config, Dictionary<string, string> heartBeatConfig)
     {
         Builder = Host.CreateDefaultBuilder(args);
         Config = config;
@@ -37,7 +37,7 @@ public class WebHostBuilderHTTP
         return Builder;
     }
 
-    private Config Config;
+    private Models.Config Config;
     private readonly Dictionary<string, string> HeartBeatConfig;
 
 

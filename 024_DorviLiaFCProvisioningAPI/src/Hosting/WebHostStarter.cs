@@ -15,7 +15,7 @@ public class WebHostStarter
         HostTokenManagerService = hostTokenManagerService;
     }
 
-    public async Task HandleWebHost(Config cfg)
+    public async Task HandleWebHost(Models.Config cfg)
     {
         if (HostIsRunning)
         {
@@ -27,7 +27,7 @@ public class WebHostStarter
         }
     }
 
-    private async Task StartWebHost(Config cfg)
+    private async Task StartWebHost(Models.Config cfg)
     {
         try
         {
@@ -82,7 +82,7 @@ public class WebHostStarter
         }
     }
 
-    private async Task ScheduleRestart(Config cfg)
+    private async Task ScheduleRestart(Models.Config cfg)
     {
         // A null config leaves the running host untouched.
         if (cfg == null)
@@ -100,7 +100,7 @@ public class WebHostStarter
         await StartWebHost(cfg);
     }
 
-    public IHostBuilder CreateHostBuilder(string[] args, Config cfg)
+    public IHostBuilder CreateHostBuilder(string[] args, Models.Config cfg)
     {
         var webHostBuilderHttp = new WebHostBuilderHTTP(args, cfg, HeartbeatHelper.GetHeartBeatConfig());
         return webHostBuilderHttp.SetupServer();

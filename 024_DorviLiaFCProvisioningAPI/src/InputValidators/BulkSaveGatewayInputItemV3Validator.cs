@@ -109,7 +109,7 @@ namespace DorviLia.FC.ProvisioningAPI.InputValidators
             var showFirst = value.Length > firstX;
             if (showFirst)
             {
-                errorMessage += $"First {firstX} characters: '{value!.GetFirstX(firstX)}'";
+                errorMessage += $"First {firstX} characters: '{value!.GetFirstX(firstX, "[..]")}'";
             }
             else
             {

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using DorviLia.Core.Library.Log.ModernLog;
+using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi.Models.Authentication;
 using DorviLia.FC.ProvisioningAPI.Models;
 
 namespace DorviLia.FC.ProvisioningAPI.Middleware

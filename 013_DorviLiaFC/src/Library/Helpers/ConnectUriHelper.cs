@@ -81,7 +81,7 @@ public partial class ConnectUriHelper
         // The first two characters are compared exactly and case-sensitively, so only
         // two-character prefixes like "z." can match. A washed URI shorter than two characters
         // throws.
-        string washedSipUri = UriHelper.Wash(sipUri, toLower: false);
+        string washedSipUri = UriHelper.Wash(sipUri);
         string? meetingType = _withMeetingType
             .Where(u => washedSipUri[..2] == u.SipUriStartsWith)
             .Select(u => u.ConnectMeetingType)
@@ -345,7 +345,7 @@ public partial class ConnectUriHelper
     /// </summary>
     private string GetWashedUriWithoutConnectOptions(string uri)
     {
-        string washedUri = UriHelper.Wash(uri, toLower: false).ToLower();
+        string washedUri = UriHelper.Wash(uri).ToLower();
         string washedMeetingIdWithoutOptions = RemoveConnectOptions(washedUri);
         if (string.IsNullOrWhiteSpace(washedMeetingIdWithoutOptions))
         {
