@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using DorviLia.Appliance.Core.Library;
+using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.FC.Database;
 using DorviLia.FC.ServiceProviderAPI.Bridges;
 using DorviLia.FC.ServiceProviderAPI.DB;
@@ -21,6 +22,8 @@ namespace DorviLia.FC.ServiceProviderAPI
         {
             // The "config" key holds the Config that ConfigSupplier built, as JSON.
             var config = JsonConvert.DeserializeObject<Models.Config>(Configuration.GetSection("config").Value);
+            // The bootstrap does not survive the JSON round trip (its databases have private setters).
+            config.BootstrapPersistentData = StaticConfigurations.GetDecryptedSystemBootstrap;
             services.AddSingleton(config);
 
             services.AddSingleton<IDbConnectionFactory, DBconnectionService>();

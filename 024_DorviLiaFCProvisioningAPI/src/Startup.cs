@@ -109,6 +109,8 @@ namespace DorviLia.FC.ProvisioningAPI
             // and deserialization throws, so startup fails. The parsed object is a snapshot, and
             // later configuration changes do not reach it.
             Models.Config _config = JsonConvert.DeserializeObject<Models.Config>(Configuration.GetSection("config").Value);
+            // The bootstrap does not survive the JSON round trip (its databases have private setters).
+            _config.BootstrapPersistentData = systemBootstrap;
             // Binds the whole configuration, not only the "config" section, as string key/value
             // options.
             services.Configure<Dictionary<string, string>>(Configuration);

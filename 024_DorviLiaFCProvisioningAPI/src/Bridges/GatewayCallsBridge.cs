@@ -8,7 +8,7 @@ using DorviLia.Appliance.Core.Library.ApplianceSetup.Configfiles;
 using DorviLia.Core.Library.Log.ModernLog;
 using System;
 using System.Threading.Tasks;
-using ApplicationException = DorviLia.FC.ProvisioningAPI.Helpers.ApplicationException;
+using ApplicationException = System.ApplicationException;
 
 namespace DorviLia.FC.ProvisioningAPI.Bridges
 {
