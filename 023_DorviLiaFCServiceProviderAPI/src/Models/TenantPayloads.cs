@@ -3,11 +3,15 @@ using DorviLia.FC.Library.Models;
 namespace DorviLia.FC.ServiceProviderAPI.Models
 {
     /// <summary>
-    /// 028's Spapi request payload plus the TenantId that update, activate, deactivate and delete name.
+    /// The request of every tenant route. Unlike 028's Spapi payload, Active stays null when left
+    /// out, so create defaults it to true and update keeps the stored value.
     /// </summary>
-    public class TenantRequestPayload : DorviLia.Appliance.Core.Library.Models.Spapi.TenantRequestPayload
+    public class TenantRequestPayload
     {
         public string? TenantId { get; set; }
+        public string? ContractId { get; set; }
+        public string? CustomerName { get; set; }
+        public bool? Active { get; set; }
     }
 
     /// <summary>
