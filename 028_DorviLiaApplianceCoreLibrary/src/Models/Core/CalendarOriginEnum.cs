@@ -9,4 +9,9 @@ public enum CalendarOriginEnum
     Google = 1,
     ExchangeEws = 2,
     ExchangeGraph = 3,
+
+    // Other names that 029's calendar back ends use.
+    Googlecalendar = Google,
+    Exchange = ExchangeEws,
+    MicrosoftExchange = ExchangeGraph,
 }

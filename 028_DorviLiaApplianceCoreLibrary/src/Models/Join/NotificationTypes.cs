@@ -52,5 +52,32 @@ public enum NotificationTypes
 	///     c.) Will take the data, find's the owner of the Domain, and notices them via email. 
 	/// </summary>
 	[Description("Missing Exchange Permissions")]
-	MissingExchangePermissions = 16
+	MissingExchangePermissions = 16,
+
+	// Notifications that 029's NotificationManager gates by their own settings.
+	[Description("Appliance Down")]
+	ApplianceDown = 17,
+	[Description("NTP Server Down")]
+	NTPDown = 18,
+	[Description("Appliance Error, Restarting")]
+	ApplianceErrorRestarting = 19,
+	[Description("Base Machine Down")]
+	BaseMachineDown = 20,
+	[Description("Base Machine Error")]
+	BaseMachineError = 21,
+	[Description("License Invalid")]
+	SynergyInvalid = 22,
+
+	// Other names that 029 uses for the types above. Each carries the same description, since
+	// Enum.GetName may return either name.
+	[Description("Exchange Connection Error")]
+	CALENDAR_ERROR = ExchangeConnectionError,
+	[Description("VMR Provisioning Error")]
+	ProvisioningError = VMRProvisioningError,
+	[Description("VMR De-provisioning Error")]
+	DeProvisioningError = VMRDeProvisioningError,
+	[Description("License Expired")]
+	SynergyExpired = LicenseExpired,
+	[Description("Missing Exchange Permissions")]
+	SERVICE_ACCOUNT_PERMISSIONS_ISSUE = MissingExchangePermissions
 }
