@@ -796,7 +796,7 @@ namespace DorviLia.SMS.Library
                             {
                                 eventMetaData.Prematched.SetRuleid("3faf1ac1-de2f-45d9-838d-77cc3ef88a3b");                      // more specific, zoom                                
                             }
-                            else if (Webex.IsWebex_prematchTest(_url, _uri, _logger))
+                            else if (Appliance.Core.Library.Models.Core.Matching.Complexrules.Webex.IsWebex_prematchTest(_url, _uri, _logger))
                             {
                                 eventMetaData.Prematched.SetRuleid("2abb95c5-a366-49f8-85ef-5b0435a9493d");
                             }

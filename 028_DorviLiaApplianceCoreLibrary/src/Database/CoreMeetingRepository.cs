@@ -323,7 +323,8 @@ public class CoreMeetingRepository : CoreMeetingRepositoryBase {
 
 	public enum DeletereasonEnum {
 		DeletedInCalendarsystem = 0,
-		ForceIt
+		ForceIt,
+		Moderator
 	}
 
 	#endregion

@@ -20,7 +20,12 @@ namespace DorviLia.Appliance.Core.Library.Database
         public enum RelateddeletelogicEnum
         {
             DeleteMissing,
-            KeepMissing
+            KeepMissing,
+
+            // Other names that 029's calendar back ends pass.
+            SaveAndDeleteRemoved = DeleteMissing,
+            Isupdatingentiremeeting = DeleteMissing,
+            Keep = KeepMissing
         }
         /// <summary>
         /// Matches on all three key columns. Only that exact identifier row of this meeting is
