@@ -545,7 +545,7 @@ namespace DorviLia.JobSystem
                             {
                                 Connection = activeCallManagerConnections.First()
                             };
-                            roomsResponse = _jobManager.GetJob<JoinAvailableRoomsResponse, ConnectionTypeConfig>(JobTypeNames.GetJobType(JobType.JoinAvailableRoomsList), config, jobPreparationTimeoutSeconds, maximumRetries: 7);
+                            roomsResponse = _jobManager.GetJob<JoinAvailableRoomsResponse, ConnectionTypeConfig>(JobTypeNames.GetJobType(JobType.JoinAvailableRoomsList), config, jobPreparationTimeoutSeconds, timeoutPeriodSeconds: 7);
                             Thread.Sleep(1000);
                         } while (roomsResponse.Status == JobResponse.JobStatus.waiting
                         || roomsResponse.Status == JobResponse.JobStatus.taken
