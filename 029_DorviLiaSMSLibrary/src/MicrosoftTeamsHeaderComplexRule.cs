@@ -18,7 +18,7 @@ namespace DorviLia.SMS.Library
 
         MatchingRule? _matchingRule;
 
-        public MicrosoftTeamsHeaderComplexRule(ILogger<MicrosoftTeamsHeaderComplexRule> logger, ILoggerFactory loggerFactory, MatchingRule? matchingRule)
+        public MicrosoftTeamsHeaderComplexRule(ILogger<MicrosoftTeamsHeaderComplexRule> logger, ILoggerFactory loggerFactory, MatchingRule? matchingRule) : base(loggerFactory.CreateLogger<MicrosoftTeams>())
         {
             _logger = logger;
             _matchingRule = matchingRule;

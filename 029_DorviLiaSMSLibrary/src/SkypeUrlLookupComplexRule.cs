@@ -21,7 +21,7 @@ namespace DorviLia.SMS.Library
         /// <summary>
         /// The local and the remote probe differ only in isLocalURL, the one flag the rule keeps.
         /// </summary>
-        public SkypeUrlLookupComplexRule(ILogger<SkypeUrlLookupComplexRule> logger, ILoggerFactory loggerFactory, ApplicationSettings applicationSettings, MatchingRule rule, bool isLocalURL)
+        public SkypeUrlLookupComplexRule(ILogger<SkypeUrlLookupComplexRule> logger, ILoggerFactory loggerFactory, ApplicationSettings applicationSettings, MatchingRule rule, bool isLocalURL) : base(loggerFactory.CreateLogger<MicrosoftSkype>())
         {
             _logger = logger;
             _applicationSettings = applicationSettings;
