@@ -17,4 +17,12 @@ public static class GraphEnvironmentParser
 
         return GraphEnvironment.GRAPH;
     }
+
+    /// <summary>
+    /// True when the value names a known Graph environment, as ParseOrDefault would read it.
+    /// </summary>
+    public static bool IsValid(string? value)
+        => !string.IsNullOrWhiteSpace(value) &&
+           Enum.TryParse(value.Trim(), true, out GraphEnvironment environment) &&
+           Enum.IsDefined(environment);
 }
