@@ -19,7 +19,7 @@ namespace DorviLia.Appliance.Core.Library
             /// group are passed as "user:group".
             /// </summary>
             public Chown(ILogger<Chown> logger, string username,string group, string filepath) : base(logger, DorviLiaOsTypes.Linux,
-                ["-Rf", username+":"+group, filepath])
+                new List<string> { "-Rf", username+":"+group, filepath })
             {
                 AddOsProgramPath(DorviLiaOsTypes.Linux, "/usr/bin", "chown");
                 RunSyncronized();
@@ -55,9 +55,9 @@ namespace DorviLia.Appliance.Core.Library
 
         public class Chmod : AbstractExecExternalProcess
         {
-            public Chmod(ILogger<Chmod> logger, string filemode, string filepath) : base(logger, DorviLiaOsTypes.Linux, [
+            public Chmod(ILogger<Chmod> logger, string filemode, string filepath) : base(logger, DorviLiaOsTypes.Linux, new List<string> {
                 "-Rf", filemode, filepath
-            ])
+            })
             {
                 AddOsProgramPath(DorviLiaOsTypes.Linux, "/usr/bin", "chmod");
                 RunSyncronized();
@@ -116,9 +116,9 @@ namespace DorviLia.Appliance.Core.Library
         /// means the path exists as a file. Directories fail File.Exists and come back unresolved.
         /// </summary>
         public ReadLinkTarget(ILogger<ReadLinkTarget> logger, string linkname) :
-            base(logger, DorviLiaOsTypes.Linux, [
+            base(logger, DorviLiaOsTypes.Linux, new List<string> {
             "-f", linkname
-        ])
+        })
         {
             LinkName = linkname;
             AddOsProgramPath(DorviLiaOsTypes.Linux, "/usr/bin", "readlink");
@@ -173,8 +173,8 @@ namespace DorviLia.Appliance.Core.Library
         /// Arguments are built after the base call so -f can be optional. ln -s takes the source
         /// first, then the link name.
         /// </summary>
-        public CreateSoftLink(ILogger<CreateSoftLink> logger, string sourcefile, string linkfile, bool force) : base(logger, DorviLiaOsTypes.Linux, [
-        ])
+        public CreateSoftLink(ILogger<CreateSoftLink> logger, string sourcefile, string linkfile, bool force) : base(logger, DorviLiaOsTypes.Linux, new List<string> {
+        })
         {
             LinkSource = sourcefile;
             LinkName = linkfile;
@@ -221,7 +221,7 @@ namespace DorviLia.Appliance.Core.Library
         /// Runs unzip infile -d targetdir, creating the target directory before the run starts.
         /// </summary>
         public UnzipFiles(ILogger<UnzipFiles> logger, string infile, string targetdir) : base(logger, DorviLiaOsTypes.Linux,
-            [infile, "-d", targetdir])
+            new List<string> { infile, "-d", targetdir })
         {
             AddOsProgramPath(DorviLiaOsTypes.Linux, "/usr/bin", "unzip");
 

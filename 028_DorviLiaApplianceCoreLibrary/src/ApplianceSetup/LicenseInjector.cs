@@ -190,7 +190,7 @@ namespace DorviLia.Appliance.Core.Library.ApplianceSetup
                 GatsbyLicenseParser lp = new GatsbyLicenseParser(_logger);
                 // Parsing serves only as validation. The raw text, not the parsed structure, is
                 // what gets saved.
-                SynergyLicenseStructure ls = lp.ParseLicense(newOfflinelicense, machineId);
+                DorviLia.DalroTra.Models.DorviLiaLicense? ls = lp.ParseLicense(newOfflinelicense, machineId);
                 if (ls == null)
                 {
                     throw new Exception($"Unable to parse the license, either the new offline license in the file '{_offlinefileFullpath}' is invalid " +

@@ -9,6 +9,7 @@ using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 
 
 namespace DorviLia.Appliance.Core.Library.Config;

@@ -13,6 +13,7 @@ using DorviLia.Appliance.Core.Library.Database.ReportScripts;
 using DorviLia.Appliance.Core.Library.Database.StatsScripts;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.Database.ConfigScripts;
 
 namespace DorviLia.Appliance.Core.Library.Database;

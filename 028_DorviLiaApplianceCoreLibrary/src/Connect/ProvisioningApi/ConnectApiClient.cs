@@ -166,7 +166,7 @@ namespace DorviLia.Appliance.Core.Library.Connect.ProvisioningApi
                 onRetry: (ex, delay, attempt, context) =>
                 {
                     // Attempt numbers start at 1. The first retry logs a 0.25 second delay.
-                    logger.JalviviaDebug($"Will retry in {delay}. Retry attempt {attempt}. Exception: {ex.Message}", methodname: nameof(_asyncRetryPolicy));
+                    logger.JalviviaDebug($"Will retry in {delay}. Retry attempt {attempt}. Exception: {ex.Message}", methodName: nameof(_asyncRetryPolicy));
                 });
         }
 

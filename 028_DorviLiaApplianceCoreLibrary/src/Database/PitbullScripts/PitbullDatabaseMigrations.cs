@@ -19,8 +19,8 @@ namespace DorviLia.Appliance.Core.Library.Database.PitbullScripts
             : base(
                   bsd,
                   logger,
-                  schemaName: "synergypitbull",
-                  migrationRunningVersion: "Unknown")
+                  schemaname: "synergypitbull",
+                  applicationname: "Unknown")
         {
             RegisterScript(new s500_CreatePitbullTables(Bootstrap));
 
