@@ -61,7 +61,7 @@ public static class SkiaBitmapExtensions
     /// <summary>
     /// Decode from raw byte array.
     /// </summary>
-    public static SKBitmap Decode(byte[] bytes)
+    public static SKBitmap Decode(this byte[] bytes)
     {
         // The bytes are copied into native memory, so the caller may reuse the array once this
         // returns.

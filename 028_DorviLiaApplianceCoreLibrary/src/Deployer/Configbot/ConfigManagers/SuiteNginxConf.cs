@@ -58,6 +58,21 @@ namespace DorviLia.Appliance.Core.Library.Deployer.Configbot.ConfigManagers
         private string _suitePerSecondRate;
         private string _suiteBurstRate;
 
+        /// <summary>
+        /// Writes the whole /etc/nginx/nginx.conf; the basic-auth users file sits in the DorviLia
+        /// config folder, and the static pages under the folder that the config serves as root.
+        /// </summary>
+        public SuiteNginxConf(ILoggerFactory loggerFactory, DorviLiaOsTypes currentos)
+            : base("SuiteNginxConf", currentos, ConfigchangeConsequenceEnum.RestartTheService)
+        {
+            _loggerFactory = loggerFactory;
+            _logger = loggerFactory.CreateLogger<SuiteNginxConf>();
+            _nginxConfLinux = Path.Combine("/", "etc", "nginx", "nginx.conf");
+            _nginxTmp = Path.Combine(FilepathsHelper.Get_tmpfolder_BASE(), "nginx.conf");
+            _nginxLocalwebusersfile = Path.Combine(FilepathsHelper.Get_configfolder_DORVILIA(), "webusers");
+            FolderStaticWebpage = FilepathsHelper.Get_LogBundleWebsiteDirectory;
+            _defaultSuiteLimitName = "suitelimit";
+        }
 
         /// <summary>
         /// Used by upgradeworker, test this before changing, since the upgrader already has a live copy of this class, and this may be upgraded
