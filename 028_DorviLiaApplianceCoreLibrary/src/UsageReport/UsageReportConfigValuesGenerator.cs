@@ -4,6 +4,7 @@ using System.Linq;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
+using SotDebookingPolicyViewModel = DorviLia.Config.Library.Models.ViewModels.SotDebookingPolicyViewModel;
 
 namespace DorviLia.Appliance.Core.Library.UsageReport;
 public class UsageReportConfigValuesGenerator
