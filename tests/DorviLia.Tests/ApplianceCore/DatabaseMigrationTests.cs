@@ -11,6 +11,7 @@ namespace DorviLia.Tests.ApplianceCore;
 
 // The full migration (Core and Config) on a fresh database of DORVILIA_TEST_DB's server, made by the
 // migration itself and dropped at the end; then the config reader on what it made.
+[Collection("StaticBootstrap")]
 public class DatabaseMigrationTests : IDisposable
 {
     private readonly NpgsqlConnectionStringBuilder _server = new(Environment.GetEnvironmentVariable("DORVILIA_TEST_DB")
@@ -28,6 +29,7 @@ public class DatabaseMigrationTests : IDisposable
 
     public void Dispose()
     {
+        StaticConfigurations.BootstrapPersistentDataOverride = null;
         NpgsqlConnection.ClearAllPools();
         using var admin = new NpgsqlConnection(_server.ConnectionString);
         admin.Execute($"DROP DATABASE IF EXISTS {_dbName} WITH (FORCE)");
