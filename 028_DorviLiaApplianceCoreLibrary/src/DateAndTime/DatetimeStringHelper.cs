@@ -45,7 +45,10 @@ namespace DorviLia.Appliance.Core.Library.DateAndTime
             return TimespantoCompact(pointInTime.Value - DateTime.UtcNow, dropNotRelevantParts);
         }
 
-        public static string TimespantoCompact(TimeSpan timespan, bool dropNotRelevantParts = true)
+        public static string TimetoOrAgoCompact(this DateTime pointInTime, bool dropNotRelevantParts = true) =>
+            TimetoOrAgoCompact((DateTime?)pointInTime, dropNotRelevantParts);
+
+        public static string TimespantoCompact(this TimeSpan timespan, bool dropNotRelevantParts = true)
         {
             // Parts are prepended from smallest to largest. Example: 1500 ms gives "1s, 500ms";
             // without dropping, it gives "0days, 0h, 0m, 1s, 500ms".

@@ -413,7 +413,7 @@ namespace DorviLia.Appliance.Core.Library.Helpers.Text
             return outputStringBuilder.ToString();
         }
              
-        public static string GetFirstX(this string text, int maxlength, string placeholder)
+        public static string GetFirstX(this string text, int maxlength, string placeholder = null)
         {
             if (text == null) { return null; }
 
