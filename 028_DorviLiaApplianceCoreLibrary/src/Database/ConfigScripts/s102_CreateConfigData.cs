@@ -1,5 +1,7 @@
 using Dapper;
 using System.Data;
+using System.Security.Cryptography;
+using System.Text;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Core.Library.Log;
@@ -9,8 +11,8 @@ namespace DorviLia.Appliance.Core.Library.Database.ConfigScripts;
 /// <summary>
 /// Puts a synergyconfig.config row under every ConfigIds number, so that settings can be saved and
 /// read: ConfigReader only returns the ids that have a row. All rows sit on one GENERAL page and
-/// section; the label is the (first) enum name. Repeatable, and rows that exist are left as they
-/// are, so ids added to ConfigIds get their row on the next migration.
+/// section; the label is the (first) enum name. Repeatable: the hash covers the ids too, so ids added
+/// to ConfigIds get their row on the next migration, and rows that exist are left as they are.
 /// </summary>
 public class s102_CreateConfigData : SimpleScriptBase
 {
@@ -32,9 +34,15 @@ public class s102_CreateConfigData : SimpleScriptBase
                 FROM unnest(@configids, @labels) AS c(configid, label)
                 ON CONFLICT (configid) DO NOTHING;";
 
+    private static List<IGrouping<int, ConfigIds>> ConfigIdNumbers() =>
+        Enum.GetValues<ConfigIds>().GroupBy(id => (int)id).OrderBy(g => g.Key).ToList();
+
+    public override string Hash => Convert.ToHexString(SHA384.HashData(Encoding.UTF8.GetBytes(
+        Script + string.Join(",", ConfigIdNumbers().Select(g => g.Key + "=" + g.First())))));
+
     public override int? Run(IDbConnection db)
     {
-        var ids = Enum.GetValues<ConfigIds>().GroupBy(id => (int)id).OrderBy(g => g.Key).ToList();
+        var ids = ConfigIdNumbers();
         try
         {
             return db.Execute(Script, new
