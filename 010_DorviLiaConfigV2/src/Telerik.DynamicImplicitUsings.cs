@@ -29,4 +29,3 @@ global using global::DorviLia.ConfigV2.Services;
 global using global::DorviLia.Core.Integrations.MicrosoftGraph;
 global using global::DorviLia.Core.Library;
 global using global::DorviLia.Core.Models;
-global using global::DorviLia.Core.Utils.Cryptography;

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using DorviLia.ConfigV2.Components.Layout;
 using DorviLia.ConfigV2.Components.Pages;
 using DorviLia.ConfigV2.Components.Utils;
+using RouteData = Microsoft.AspNetCore.Components.RouteData;
 
 namespace DorviLia.ConfigV2.Components
 {

@@ -11,7 +11,7 @@ namespace DorviLia.ConfigV2.Controllers;
 /// </summary>
 [ApiController]
 [Authorize(Policy = "ConfigAccess")]
-[Route("api/logbundle")]
+[Microsoft.AspNetCore.Mvc.Route("api/logbundle")]
 [ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
 public class LogBundleController : ControllerBase
 {

@@ -8,7 +8,7 @@ namespace DorviLia.ConfigV2.Controllers;
 /// </summary>
 [ApiController]
 [AllowAnonymous]
-[Route("api/network-proxy-test")]
+[Microsoft.AspNetCore.Mvc.Route("api/network-proxy-test")]
 public class NetworkProxyTestController : ControllerBase
 {
     [HttpGet("ping")]

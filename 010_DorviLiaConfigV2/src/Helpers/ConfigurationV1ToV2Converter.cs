@@ -14,6 +14,7 @@ using DorviLia.Core.Integrations.MicrosoftGraph;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RoomsViewModel = DorviLia.Appliance.Core.Library.Config.Models.RoomsViewModel;
 
 namespace DorviLia.ConfigV2.Helpers
 {

@@ -1,8 +1,6 @@
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
-using DorviLia.Appliance.Core.Library.Config.Models.MicrosoftTeams;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Appliance.Core.Library.Config.Validation;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Validation;
 using DorviLia.Config.Library.Models.Connections;

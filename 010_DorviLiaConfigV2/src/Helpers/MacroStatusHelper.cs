@@ -1,6 +1,4 @@
 using Humanizer;
-using DorviLia.ConfigV2.DataServices;
-using DorviLia.Appliance.Core.Library.Data.Responses;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.StatusUpdating;
 

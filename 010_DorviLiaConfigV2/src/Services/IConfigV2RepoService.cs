@@ -1,17 +1,11 @@
 using Newtonsoft.Json;
-using DorviLia.Appliance.Core.Library.Config.Enums;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Appliance.Core.Library.Models.Config;
-using DorviLia.Appliance.Core.Library.Models.DataDeployment;
-using DorviLia.Appliance.Core.Library.Models.Services.DataDeploymentServices;
 using DorviLia.Config.Library.Models;
 using DorviLia.Config.Library.Models.Connections;
-using DorviLia.Config.Library.Models.Setup;
 using DorviLia.Config.Library.Models.V2;
 
 using DorviLia.Core.Integrations;
-using DorviLia.Core.Library.Models.Video;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

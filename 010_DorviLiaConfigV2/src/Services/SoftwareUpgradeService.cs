@@ -1,12 +1,10 @@
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Config.Library.Gatsby;
-using DorviLia.Config.Library.UpgradeServices;
 using DorviLia.ConfigV2.Helpers;
 using DorviLia.Core.Library;
 using DorviLia.DalroTra.Enums;
 using DorviLia.DalroTra.Models;
-using DorviLia.DalroTra.Software;
 
 namespace DorviLia.ConfigV2.Services;
 

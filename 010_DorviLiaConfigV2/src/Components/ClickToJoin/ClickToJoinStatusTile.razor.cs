@@ -9,7 +9,6 @@ using DorviLia.Config.Library.Models.V2;
 using DorviLia.Appliance.Core.Library.Config.Dashboard;
 using System.Threading;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Appliance.Core.Library.Extensions;
 using Telerik.Blazor.Components;
 using Toolbelt.Blazor.ViewTransition;
 

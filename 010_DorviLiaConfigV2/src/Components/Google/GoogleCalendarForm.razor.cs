@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Appliance.Core.Library.Extensions;
 using DorviLia.BlazorComponentLibrary.Components;
 using DorviLia.Config.Library.Models.V2;
 using DorviLia.ConfigV2.Components.BaseComponents;

@@ -2,17 +2,14 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
 using DorviLia.BlazorComponentLibrary.Components;
-using DorviLia.Config.Library.Models.Enums;
 using DorviLia.Config.Library.Models.V2;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.ConfigV2.Helpers;
-using DorviLia.Core.Library.Config.Models;
 using DorviLia.Core.Library.Log.ModernLog;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;
 
 using Microsoft.AspNetCore.Components.Forms;
-using DorviLia.ConfigV2.Components.ConfigTabLayout;
 using System.Diagnostics;
 
 namespace DorviLia.ConfigV2.Components.JoinById

@@ -1,4 +1,3 @@
-using BlazorComponentLibrary.Components;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;

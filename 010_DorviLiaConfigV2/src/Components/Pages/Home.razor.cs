@@ -11,16 +11,8 @@ using DorviLia.ConfigV2.Components.Layout;
 using DorviLia.ConfigV2.Components.License;
 using DorviLia.ConfigV2.Components.Utils;
 using DorviLia.ConfigV2.ConfigurationSetup;
-using DorviLia.ConfigV2.Helpers.AuthorizationValidator;
 using DorviLia.ConfigV2.Helpers.Navigation;
-using DorviLia.ConfigV2.Models.ClickToJoin;
-using DorviLia.ConfigV2.Models.JoinById;
-using DorviLia.ConfigV2.Models.Security;
 using DorviLia.ConfigV2.Services;
-using DorviLia.ConfigV2.Services.ClickToJoin;
-using DorviLia.ConfigV2.Services.Database;
-using DorviLia.ConfigV2.Services.SecurityGroupRefreshService;
-using DorviLia.ConfigV2.Services.UserInformation;
 using Telerik.Blazor.Components;
 
 namespace DorviLia.ConfigV2.Components.Pages

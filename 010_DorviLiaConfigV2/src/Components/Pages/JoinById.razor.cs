@@ -8,7 +8,6 @@ using DorviLia.ConfigV2.Components.Graph;
 using DorviLia.ConfigV2.Components.JoinById;
 using DorviLia.ConfigV2.Components.Layout;
 using DorviLia.ConfigV2.Components.Utils;
-using DorviLia.ConfigV2.Helpers.AuthorizationValidator;
 using DorviLia.ConfigV2.Helpers.Navigation;
 using DorviLia.ConfigV2.Services;
 using System.ComponentModel.DataAnnotations;

@@ -6,7 +6,6 @@ using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi;
 using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi.CredentialsManager;
 using DorviLia.BlazorComponentLibrary.Components;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Models.Common.Appliance;
 using System;
 using System.Collections.Generic;
 using System.Linq;

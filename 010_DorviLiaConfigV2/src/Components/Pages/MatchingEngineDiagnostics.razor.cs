@@ -13,7 +13,6 @@ using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.BlazorComponentLibrary.Components;
-using DorviLia.Config.Library.Helpers;
 using DorviLia.ConfigV2.Components.MatchingDiagnostics;
 using DorviLia.ConfigV2.Components.Utils;
 using DorviLia.Core.Library.Log;

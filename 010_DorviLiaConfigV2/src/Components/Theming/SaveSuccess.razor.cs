@@ -133,7 +133,7 @@ public class SaveSuccess : ComponentBase
     /// Writes into the builder of the calling fragment, so its sequence numbers start again at 0.
     /// ColorStyle comes last so its colours override anything in layoutStyle.
     /// </summary>
-    private void RenderScaledPreview<TPreview>(RenderTreeBuilder builder, string layoutStyle) where TPreview : IComponent
+    private void RenderScaledPreview<TPreview>(RenderTreeBuilder builder, string layoutStyle) where TPreview : Microsoft.AspNetCore.Components.IComponent
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "splashscreen-container");

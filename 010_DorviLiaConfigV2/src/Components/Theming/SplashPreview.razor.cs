@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Logging;
 using SkiaSharp;
-using DorviLia.Appliance.Core.Library.Constants;
 using DorviLia.Appliance.Core.Library.Helpers.Images;
 using DorviLia.Appliance.Core.Library.Models.QuickConnect;
 using DorviLia.Appliance.Core.Library.QuickConnect;

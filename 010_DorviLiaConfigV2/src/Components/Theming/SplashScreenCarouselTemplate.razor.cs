@@ -67,7 +67,7 @@ public class SplashScreenCarouselTemplate : ComponentBase
     /// No colour style or ScaleDown is set here. Colours come from the enclosing div in
     /// SplashPreview.
     /// </summary>
-    private static void RenderContainer<TPreview>(RenderTreeBuilder builder, int sequence) where TPreview : IComponent
+    private static void RenderContainer<TPreview>(RenderTreeBuilder builder, int sequence) where TPreview : Microsoft.AspNetCore.Components.IComponent
     {
         builder.OpenElement(sequence, "div");
         builder.AddAttribute(sequence + 1, "class", "splashscreen-container");

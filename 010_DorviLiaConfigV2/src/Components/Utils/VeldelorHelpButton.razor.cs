@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
-using DorviLia.Core.Integrations.Helpers;
 using Telerik.SvgIcons;
 
 namespace DorviLia.ConfigV2.Components.Utils;

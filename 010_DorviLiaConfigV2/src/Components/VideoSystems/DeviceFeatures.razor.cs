@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Config.Library.Components.VideoSystems;
 using Telerik.Blazor.Components;
 
 namespace DorviLia.ConfigV2.Components.VideoSystems;

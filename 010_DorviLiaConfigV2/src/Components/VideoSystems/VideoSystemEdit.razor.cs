@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Appliance.Core.Library.Telerik;
 using DorviLia.BlazorComponentLibrary.Components;
 using DorviLia.Config.Library.DB;
 using DorviLia.ConfigV2.Components.Utils;

@@ -16,14 +16,12 @@ using DorviLia.ConfigV2.Helpers.CalendarProviders;
 using DorviLia.Config.Library.Models.V2;
 using Telerik.DataSource;
 using Telerik.DataSource.Extensions;
-using DorviLia.Appliance.Core.Library.Connect.ConfigApi.Models.V2;
 using System.ComponentModel.DataAnnotations;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Exceptions;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Config.Library.Models.VideoSystems;
 using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi;
-using DorviLia.Appliance.Core.Library.Connect.ConfigApi.Models.DeviceCerts;
 using DorviLia.Appliance.Core.Library.Connect.ConfigApi.DeviceCerts.V4;
 using DorviLia.Core.Integrations.MicrosoftGraph;
 

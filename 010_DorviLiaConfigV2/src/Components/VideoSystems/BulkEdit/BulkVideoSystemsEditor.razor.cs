@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
-using DorviLia.Appliance.Core.Library.Behaviors.VideoSystems;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.BlazorComponentLibrary.Components;
 using DorviLia.Config.Library.DB;
