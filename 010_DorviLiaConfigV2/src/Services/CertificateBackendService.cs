@@ -3,6 +3,7 @@ using DorviLia.Appliance.Core.Library.Models.JobSystem;
 using DorviLia.Appliance.Core.Library.Validation;
 using DorviLia.Core.Library.Log.ModernLog;
 using System.ComponentModel.DataAnnotations;
+using System.Security.Cryptography.X509Certificates;
 
 namespace DorviLia.ConfigV2.Services {
 

@@ -193,7 +193,8 @@ public class SoftwareUpgradeDialog : ComponentBase
             await UpgradeService.StartUpgradeAsync(
                 Release,
                 webProxy,
-                onUpgradeStarted: statusPageUrl =>
+                CancellationToken.None,
+                onStatusPageReady: statusPageUrl =>
                 {
                     // Leaves the portal for the status page with a full page load.
                     NavManager.NavigateTo(statusPageUrl, forceLoad: true);
