@@ -211,53 +211,10 @@ namespace DorviLia.ConfigV2
                              
                              try
                              {
-                                 // 1. Email is properly verified signed and issued from an identity provider we trust, so we can use it to check authz for now.
-                                 var safeEmailAdress =
-                                     context.Principal?.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Email)
-                                         ?.Value; 
-                                 // The email may be null if the provider sent no email claim. Any
-                                 // exception thrown while checking it falls into the catch below,
-                                 // which fails the sign-in. An error therefore never results in an
-                                 // authenticated principal.
-                                 var emailMatchesAllowedUserNames = await AllowedUserValidator.IsEmailAllowed(
-                                     safeEmailAdress);
-
-                                 if (emailMatchesAllowedUserNames)
-                                 {
-                                     //now I can use that to drive a login.  I need to get a new token and not this id_token.  There is no guarantee that Id is even present.
-                                     var emailClaim = new Claim(ClaimTypes.Email, safeEmailAdress!,
-                                         ClaimValueTypes.String, "google-open-id-connect");
-                                     var emailIdentity = new ClaimsIdentity(new[] { emailClaim });
-                                     // The role and name identifier values are fixed strings, so
-                                     // every allowed account gets the same claims.
-                                     var roleClaim = new Claim(ClaimTypes.Role, "SkyAdmin", ClaimValueTypes.String,
-                                         "google-open-id-connect");
-                                     var roleIdentity = new ClaimsIdentity(new[] { roleClaim });
-                                     var nameIdentifierClaim = new Claim(ClaimTypes.NameIdentifier, "todo",
-                                         ClaimValueTypes.String, "google-open-id-connect");
-                                     var nameIdentifierIdentity = new ClaimsIdentity(new[] { nameIdentifierClaim });
-
-
-                                     //make a new principal that has valid claims abotu our allow only type of user
-                                     ClaimsPrincipal copiedPrincipal = new ClaimsPrincipal(context.Principal);
-                                     copiedPrincipal.AddIdentity(emailIdentity);
-                                     copiedPrincipal.AddIdentity(roleIdentity);
-                                     copiedPrincipal.AddIdentity(nameIdentifierIdentity);
-                                     // The original identities are kept and three one-claim
-                                     // identities are added. ClaimsPrincipal.Claims spans all
-                                     // identities, so email lookups find both copies. Because
-                                     // DefaultScheme is the cookie scheme, this principal is what
-                                     // the cookie handler signs in and stores.
-                                     context.Principal = copiedPrincipal;
-                                 }
-                                 else
-                                 {
-                                     DeferredLogger.JalviviaWarning<Program>(
-                                         $"someone tried to log in with an account that is not allowed {emailAdress}");
-                                     // Failing here ends the remote authentication, so no auth
-                                     // cookie is written for this account.
-                                     context.Fail("not authorized to access this resource");
-                                 }
+                                 // Keycloak grants ConfigAdmin as a role of this client (resource_access); the mapper
+                                 // adds it as the role claim that the ConfigAccess policy requires. A user without it
+                                 // signs in and gets the access-denied page.
+                                 await KeycloakTokenHelper.AddRolesClaim(context);
                              }
                              catch (Exception ex)
                              {
@@ -286,14 +243,18 @@ namespace DorviLia.ConfigV2
                  .Configure<ExternalUrlSettings>((options, urlOverride) =>
                  {
                      // Answers completely what url/port the remote endpoint (aka Google) issued the authentication request; as apposed to the requesting endpoint (aka localhost:1441), which is likely blind to the issuer URL.
-                     options.Authority = urlOverride.GoogleAuthority;
+                     options.Authority = urlOverride.OpenIdConnectAuthority;
+                     // The metadata address set above is relative to the authority.
+                     options.MetadataAddress = $"{urlOverride.OpenIdConnectAuthority?.TrimEnd('/')}/{options.MetadataAddress}";
+                     options.ClientId = urlOverride.OpenIdConnectClientId;
+                     options.ClientSecret = urlOverride.OpenIdConnectClientSecret;
 
                      // Default path for doing url-returns 
-                     options.CallbackPath = urlOverride.CallbackPath;
+                     options.CallbackPath = urlOverride.OpenIdConnectCallbackPath;
 
                      // Used only when a sign-out call gives no RedirectUri of its own. /logout
                      // passes AuthCookiePath instead.
-                     options.SignedOutRedirectUri = urlOverride.IndexPath;
+                     options.SignedOutRedirectUri = urlOverride.AuthCookiePath;
                  });
 
              builder.Services.AddAuthorizationBuilder()
@@ -384,6 +345,7 @@ namespace DorviLia.ConfigV2
              builder.Services.AddSingleton<IConfigReader, ConfigReader>();
 
              builder.Services.AddSingleton<ExternalUrlSettingsResolver>();
+             builder.Services.AddSingleton<ExternalUrlOpenIdConnectCookieAuthenticationEvents>();
              // The factory runs only once, on first resolution, and every later consumer gets the
              // same ExternalUrlSettings.
              builder.Services.AddSingleton<ExternalUrlSettings>(serviceProvider

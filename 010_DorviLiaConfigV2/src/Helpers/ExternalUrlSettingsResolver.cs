@@ -66,7 +66,10 @@ public class ExternalUrlSettingsResolver
             _defaultOpenIdConnectCallbackPath,
             openIdConnectRedirectUri,
             _defaultOpenIdConnectSignedOutCallbackPath,
-            openIdConnectPostLogoutRedirectUri);
+            openIdConnectPostLogoutRedirectUri,
+            _configuration["Authentication:OpenIdConnect:Authority"],
+            _configuration["Authentication:OpenIdConnect:ClientId"],
+            _configuration["Authentication:OpenIdConnect:ClientSecret"]);
     }
 
     private static string BuildExternalBaseUrl(Uri baseUri)
@@ -90,4 +93,7 @@ public record ExternalUrlSettings(
     string OpenIdConnectCallbackPath,
     string OpenIdConnectRedirectUri,
     string OpenIdConnectSignedOutCallbackPath,
-    string OpenIdConnectPostLogoutRedirectUri);
+    string OpenIdConnectPostLogoutRedirectUri,
+    string? OpenIdConnectAuthority,
+    string? OpenIdConnectClientId,
+    string? OpenIdConnectClientSecret);
