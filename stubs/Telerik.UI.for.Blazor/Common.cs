@@ -25,8 +25,6 @@ namespace Telerik.Blazor
     public enum GridLayoutVerticalAlign { Stretch = 0, Top, Middle, Bottom }
     public enum CardActionsLayout { Stretch = 0, Start, Center, End }
     public enum TabStripTabAlignment { Start = 0, Center, End, Stretch, Justify }
-    public enum NotificationHorizontalPosition { Left = 0, Center, Right }
-    public enum NotificationVerticalPosition { Top = 0, Bottom }
     public enum TextAreaResizeMode { Both = 0, None, Vertical, Horizontal, Auto }
     public enum ColorFormat { Hex = 0, Rgb }
     public enum GridEditMode { None = 0, Inline, Incell, Popup }
@@ -128,4 +126,10 @@ namespace Telerik.Blazor
             if (!string.IsNullOrEmpty(style)) builder.AddAttribute(3, "style", Css(style, attributes != null && attributes.TryGetValue("style", out var s) ? s?.ToString() : null));
         }
     }
+}
+
+namespace Telerik.Blazor.Components
+{
+    public enum NotificationHorizontalPosition { Left = 0, Center, Right }
+    public enum NotificationVerticalPosition { Top = 0, Bottom }
 }

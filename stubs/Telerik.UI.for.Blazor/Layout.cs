@@ -767,18 +767,18 @@ namespace Telerik.Blazor.Components
         [Parameter] public RenderFragment? ChildContent { get; set; }
 
         private readonly DialogFactory _dialogs;
-        private (string Text, string Title, bool Confirm, TaskCompletionSource<bool> Result)? _dialog;
+        private (string Text, string Title, bool Confirm, string OkText, string CancelText, TaskCompletionSource<bool> Result)? _dialog;
 
         public TelerikRootComponent()
         {
             _dialogs = new DialogFactory(this);
         }
 
-        internal Task<bool> ShowDialog(string text, string title, bool confirm)
+        internal Task<bool> ShowDialog(string text, string title, bool confirm, string okText = "OK", string cancelText = "Cancel")
         {
             _dialog?.Result.TrySetResult(false);
             var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _dialog = (text, title, confirm, result);
+            _dialog = (text, title, confirm, okText, cancelText, result);
             InvokeAsync(StateHasChanged);
             return result.Task;
         }
@@ -817,8 +817,8 @@ namespace Telerik.Blazor.Components
                 builder.CloseElement();
                 builder.OpenElement(17, "div");
                 builder.AddAttribute(18, "class", "k-dialog-actions");
-                DialogButton(builder, "OK", true);
-                if (dialog.Confirm) DialogButton(builder, "Cancel", false);
+                DialogButton(builder, dialog.OkText, true);
+                if (dialog.Confirm) DialogButton(builder, dialog.CancelText, false);
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -853,6 +853,7 @@ namespace Telerik.Blazor
 
         public async Task AlertAsync(string text, string? title = null) => await _root.ShowDialog(text, title ?? "Alert", false);
 
-        public Task<bool> ConfirmAsync(string text, string? title = null) => _root.ShowDialog(text, title ?? "Confirm", true);
+        public Task<bool> ConfirmAsync(string text, string? title = null, string? confirmButtonText = null, string? cancelButtonText = null) =>
+            _root.ShowDialog(text, title ?? "Confirm", true, confirmButtonText ?? "OK", cancelButtonText ?? "Cancel");
     }
 }
