@@ -306,7 +306,7 @@ public partial class LobbyUsersGrid : ComponentBase
             {
                 Logger.JalviviaWarning(
                     "Could not find lobby certificate for user '{UserPrincipalName}' in Connect while deleting in CONNECT.",
-                    lobbyUser.UserPrincipalName);
+                    new object[] { lobbyUser.UserPrincipalName });
                 return true;
             }
 
@@ -322,7 +322,7 @@ public partial class LobbyUsersGrid : ComponentBase
                 + lobbyUser.UserPrincipalName + "' from CONNECT. " + ex.Message;
 
             Logger.JalviviaError(ex, "Failed to delete lobby certificate for user '{UserPrincipalName}' from Connect.",
-                lobbyUser.UserPrincipalName);
+                new object[] { lobbyUser.UserPrincipalName });
             
             _messageBox?.ShowError(errorMessage);
             return false;
