@@ -50,7 +50,7 @@ public static class PrimaryCalendarOptions
         };
     }
 
-    public static bool SupportsJoinById(PrimaryCalendarOption option)
+    public static bool SupportsJoinById(PrimaryCalendarOption? option)
     {
         return option == PrimaryCalendarOption.Microsoft365;
     }

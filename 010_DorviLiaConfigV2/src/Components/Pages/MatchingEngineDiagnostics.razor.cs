@@ -11,6 +11,7 @@ using DorviLia.Appliance.Core.Library.Helpers;
 using DorviLia.Appliance.Core.Library.Helpers.Text;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Core;
+using DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 using DorviLia.BlazorComponentLibrary.Components;
 using DorviLia.ConfigV2.Components.MatchingDiagnostics;
@@ -191,8 +192,8 @@ public class MatchingEngineDiagnosticsPage : ComponentBase
             _matchingResult = matchingEngine.MatchFromText(_appointmentContent);
 
             // Both none and NOTSET count as "no meeting found". A null result counts the same way.
-            var foundMeetingContent = _matchingResult is not null && _matchingResult.Basicmeetingtype != Basicmeetingtype.BasicmeetingtypeEnum.none &&
-                                          _matchingResult.Basicmeetingtype != Basicmeetingtype.BasicmeetingtypeEnum.NOTSET;
+            var foundMeetingContent = _matchingResult is not null && _matchingResult.Basicmeetingtype != BasicmeetingtypeEnum.UNKNOWN_VALUE &&
+                                          _matchingResult.Basicmeetingtype != BasicmeetingtypeEnum.NOT_SET;
 
             if (foundMeetingContent)
             {
