@@ -140,6 +140,8 @@ namespace Telerik.Blazor.Components
     {
         [Parameter] public bool ShowColumnChooser { get; set; } = true;
         [Parameter] public RenderFragment? ChildContent { get; set; }
+        /// <summary>Per-row content in place of ChildContent; the context is the row's item.</summary>
+        [Parameter] public RenderFragment<object>? Template { get; set; }
     }
 
     public class GridCommandButton : ComponentBase
@@ -818,7 +820,7 @@ namespace Telerik.Blazor.Components
                     builder.AddEventStopPropagationAttribute(17, "onclick", true);
                     builder.OpenComponent<CascadingValue<GridRowContext>>(18);
                     builder.AddComponentParameter(19, "Value", new GridRowContext { Item = shownItem });
-                    builder.AddComponentParameter(20, "ChildContent", commandColumn.ChildContent);
+                    builder.AddComponentParameter(20, "ChildContent", commandColumn.Template != null ? commandColumn.Template(shownItem!) : commandColumn.ChildContent);
                     builder.CloseComponent();
                 }
                 else if (column is GridColumn dataColumn)
