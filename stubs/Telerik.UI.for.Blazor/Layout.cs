@@ -112,6 +112,8 @@ namespace Telerik.Blazor.Components
     public class TelerikLoaderContainer : ComponentBase
     {
         [Parameter] public bool Visible { get; set; } = true;
+        /// <summary>Shown in place of the default loader and label.</summary>
+        [Parameter] public RenderFragment? Template { get; set; }
         private const string Text = "Loading...";
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -119,12 +121,19 @@ namespace Telerik.Blazor.Components
             if (!Visible) return;
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "k-loader-container k-loader-container-md k-loader-top");
-            builder.OpenComponent<TelerikLoader>(2);
-            builder.CloseComponent();
-            builder.OpenElement(3, "div");
-            builder.AddAttribute(4, "class", "k-loader-container-label");
-            builder.AddContent(5, Text);
-            builder.CloseElement();
+            if (Template != null)
+            {
+                builder.AddContent(6, Template);
+            }
+            else
+            {
+                builder.OpenComponent<TelerikLoader>(2);
+                builder.CloseComponent();
+                builder.OpenElement(3, "div");
+                builder.AddAttribute(4, "class", "k-loader-container-label");
+                builder.AddContent(5, Text);
+                builder.CloseElement();
+            }
             builder.CloseElement();
         }
     }
