@@ -17,7 +17,6 @@ using Telerik.SvgIcons;
 namespace DorviLia.ConfigV2.Components.Pages {
 	[Authorize(Policy = nameof(DorviLia.Core.Models.AuthPolicies.ConfigAccess))]
 	[Route("configbackup")]
-	[Route("configtransfer")]
 	[Layout(typeof(MainLayout))]
 	public class ConfigBackupPage : ComponentBase
 	{
