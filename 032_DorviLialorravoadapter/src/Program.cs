@@ -1,7 +1,6 @@
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.SwaggerHelper;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.lorravoadapter;
 using DorviLia.lorravoadapter.DataAdapters;

@@ -10,6 +10,7 @@ using DorviLia.lorravo.Helpers;
 using DorviLia.lorravo.Receivers;
 
 namespace DorviLia.lorravo;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 public class Program
 {

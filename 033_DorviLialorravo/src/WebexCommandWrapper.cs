@@ -3,6 +3,7 @@ using DorviLia.Core.Integrations;
 using DorviLia.lorravo.ConfigManagement;
 
 namespace DorviLia.lorravo;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 public class WebexCommandWrapper
 {

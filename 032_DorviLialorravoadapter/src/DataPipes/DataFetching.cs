@@ -32,9 +32,9 @@ public class DataFetching : IDataFetching
 
     public DataFetching(BootstrapPersistentData bsd, ILogger<DataFetching> logger)
     {
-        // Builds its own Postgres factory from the bootstrap data instead of using the
+        // Builds its own factory on the main database (which holds synergyevents) instead of using the
         // IDbConnectionFactory registered in the container.
-        dbConnectionFactory = new BootstrapDbConnectionFactory(bsd, DatabasetypeEnum.Postgres);
+        dbConnectionFactory = new BootstrapDbConnectionFactory(bsd, DatabasetypeEnum.MainApplicationDB);
         _logger = logger;
     }
 

@@ -4,7 +4,6 @@ using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Config.Library.Models.Connections;
 using DorviLia.Config.Library.Models.ViewModels;
 using DorviLia.Core.Integrations.MicrosoftGraph;

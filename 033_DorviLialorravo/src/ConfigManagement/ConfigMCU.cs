@@ -1,5 +1,3 @@
-using DorviLia.Appliance.Core.Library.Database.Models;
-
 namespace DorviLia.lorravo.ConfigManagement
 {
 	/// <summary>

@@ -4,8 +4,6 @@ using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Core.Integrations;
 using DorviLia.lorravo.Database.OtherRepositories;
-using DorviLia.lorravo.Diagnostics;
-using DorviLia.lorravo.ExternalApis;
 using DorviLia.lorravo.Models;
 
 namespace DorviLia.lorravo.ConfigManagement

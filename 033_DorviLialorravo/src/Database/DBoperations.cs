@@ -4,17 +4,16 @@ using Microsoft.Graph.Models;
 using Npgsql;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Database;
-using DorviLia.Appliance.Core.Library.Events;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.lorravo.ConfigManagement;
-using DorviLia.lorravo.Database.Exceptions;
 using DorviLia.lorravo.Models;
 using System.Diagnostics;
 using System.Security.Cryptography;
 
 namespace DorviLia.lorravo.Database
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     public class DBoperations
     {
         private readonly ILogger<DBoperations> _logger;

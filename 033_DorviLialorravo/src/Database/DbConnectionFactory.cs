@@ -7,6 +7,7 @@ using System.Data;
 
 namespace DorviLia.lorravo.Database
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Every call returns a new, unopened connection to the main database, and the caller owns and
     /// disposes it.

@@ -4,14 +4,12 @@ using Npgsql;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
-using DorviLia.Core.Library.AI;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Meetings;
-using DorviLia.Core.Library.Meetings.GraphQl;
 using DorviLia.lorravo.ConfigManagement;
 using DorviLia.lorravo.Models;
 
 namespace DorviLia.lorravo.Database;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Buffers incoming RawData in memory and writes it to the raw table in batches, either when the

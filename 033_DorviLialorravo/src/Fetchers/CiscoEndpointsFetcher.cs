@@ -14,6 +14,7 @@ using System.Threading;
 
 namespace DorviLia.lorravo.Fetchers
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Runs two background threads. One polls room endpoints for people counts when no data has
     /// arrived for a while. The other moves raw Cisco records through their enrichment steps.

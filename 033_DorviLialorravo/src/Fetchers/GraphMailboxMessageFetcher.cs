@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Core.Integrations;
-using DorviLia.Core.Library.Extension;
 using DorviLia.lorravo.ConfigManagement;
 using DorviLia.lorravo.Database;
 using DorviLia.lorravo.GraphAPI;
@@ -15,6 +14,7 @@ using System.Net;
 using static DorviLia.lorravo.GraphAPI.MicrosoftGraphApi;
 
 namespace DorviLia.lorravo.Fetchers;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Polls every configured room mailbox every 15 seconds for new deleted and sent messages. Meeting

@@ -5,6 +5,7 @@ using DorviLia.lorravo.Models;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.lorravo.Helpers;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 public class CiscoEndpointClient : ICiscoEndpointClient
 {

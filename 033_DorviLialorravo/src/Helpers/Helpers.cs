@@ -12,6 +12,7 @@ using IO = System.IO;
 
 
 namespace DorviLia.lorravo.Helpers;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 using ConfigManagement;
 using Models;

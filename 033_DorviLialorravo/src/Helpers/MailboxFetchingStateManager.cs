@@ -1,5 +1,5 @@
 using DorviLia.lorravo.Database;
-using DorviLia.lorravo.Models.RawData;
+using static DorviLia.lorravo.Models.RawData;
 
 namespace DorviLia.lorravo.Helpers
 {

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.lorravo.Listeners
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Turns XML feedback from configured endpoints into RawData rows, each tagged with the
     /// nextstep that picks it up later, and marks disconnected endpoints as online once they send

@@ -3,6 +3,7 @@ using DorviLia.lorravo.Database;
 using DorviLia.lorravo.Models;
 
 namespace DorviLia.lorravo.Processors;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Every five seconds, moves mailbox message events from raw to ready storage.

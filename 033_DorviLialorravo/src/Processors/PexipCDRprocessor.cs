@@ -5,6 +5,7 @@ using DorviLia.lorravo.Database;
 using DorviLia.lorravo.Models;
 
 namespace DorviLia.lorravo.Processors;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Every ten seconds, moves Pexip call-record events from raw to ready storage.

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.lorravo.Receivers
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Pairs a listener with a processor. Both are started and stopped listener first, and failures
     /// are logged rather than thrown.

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.lorravo.Subscribers
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Background poller for room sensors. Every 120 seconds it checks each endpoint of Type "1"
     /// and skips offline ones. For the rest it registers or repairs the HTTP feedback slot, at most

@@ -1,14 +1,13 @@
 using Microsoft.Extensions.Hosting;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
-using DorviLia.Appliance.Core.Library.Constants;
 using DorviLia.Appliance.Core.Library.Helpers;
-using DorviLia.Appliance.Core.Library.Interfaces.SkyApi;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.lorravo.ConfigManagement;
 using DorviLia.lorravo.Helpers;
 
 namespace DorviLia.lorravo.Database.DBmaintenance;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Hosted service that runs DB cleaning. The first tick comes JanitorCallTimeout (45 minutes) after

@@ -4,6 +4,7 @@ using DorviLia.lorravo.ConfigManagement;
 using DorviLia.lorravo.Models;
 
 namespace DorviLia.lorravo.Database.OtherRepositories;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 /// <summary>
 /// Stores the last reported address per video system and prefers it over the address in the

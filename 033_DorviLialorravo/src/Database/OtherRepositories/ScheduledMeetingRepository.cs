@@ -6,6 +6,7 @@ using DorviLia.lorravo.ConfigManagement;
 using DorviLia.Core.Library.Log.ModernLog;
 
 namespace DorviLia.lorravo.Database.OtherRepositories;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 public class ScheduledMeetingRepository
 {
