@@ -10,7 +10,6 @@ using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library.Database.Repositories;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Basicmeetingtype = DorviLia.Appliance.Core.Library.Models.Core.Basicmeetingtype;
 
 namespace DorviLia.SMS.Library.Wrappers
 {
@@ -224,7 +223,6 @@ namespace DorviLia.SMS.Library.Wrappers
                                             templatetouse = "zoomInsertionTemplate.html";
                                             break;
                                         case Basicmeetingtype.BasicmeetingtypeEnum.Custom:
-                                        case Basicmeetingtype.BasicmeetingtypeEnum.ConnectMeeting : 
                                         default:
                                             templatetouse = null;
                                             break;
