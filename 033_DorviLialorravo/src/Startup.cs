@@ -19,6 +19,7 @@ using DorviLia.lorravo.Receivers;
 using DorviLia.lorravo.Subscribers;
 
 namespace DorviLia.lorravo;
+using Config = DorviLia.lorravo.ConfigManagement.Config;
 
 public class Startup
 {

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.lorravo.Receivers;
 using System.Reflection.Metadata;
 

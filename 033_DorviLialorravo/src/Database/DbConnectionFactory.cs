@@ -21,8 +21,8 @@ namespace DorviLia.lorravo.Database
         {
             _bootstrapData = ((Config)config).Bootstrap;
             ConnectionString = SQLConnectionString.CreateNew(_bootstrapData,
-                                                      appName: appName,
-                                                      databasetype: DatabasetypeEnum.Main);
+                                                      applicationname: appName,
+                                                      dbType: DatabasetypeEnum.Main);
         }
 
         public IDbConnection GetDbConnection()

@@ -199,14 +199,14 @@ namespace DorviLia.lorravo.Subscribers
                     // registration below.
                     if ( webexHttpFeedbackResult.result?.HttpFeedback != null && webexHttpFeedbackResult.result.HttpFeedback.Any( x => x.id == FeedbackSlot ) )
                     {
-                        var httpFeedback = webexHttpFeedbackResult.result.HttpFeedback.First( x => x.id == FeedbackSlot );
+                        var webexHttpFeedback = webexHttpFeedbackResult.result.HttpFeedback.First( x => x.id == FeedbackSlot );
 
                         existingHttpFeedback = new HttpFeedback
                         {
-                            ServerUrl = httpFeedback.URL,
+                            ServerUrl = webexHttpFeedback.URL,
                             FeedbackSlot = FeedbackSlot,
-                            Status = httpFeedback.Status,
-                            Expressions = httpFeedback.Expression.Select( e => e.value ).ToList()
+                            Status = webexHttpFeedback.Status,
+                            Expressions = webexHttpFeedback.Expression.Select( e => e.value ).ToList()
                         };
                     }
                 }

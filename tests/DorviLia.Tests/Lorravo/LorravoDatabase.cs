@@ -12,7 +12,7 @@ using Npgsql;
 namespace DorviLia.Tests.Lorravo;
 
 /// <summary>
-/// The bootstrap of DORVILIA_TEST_DB, with the extensions and the core, join and events schemas made by 028's own
+/// The bootstrap of a database beside DORVILIA_TEST_DB's, with the extensions and the core, join and events schemas made by 028's own
 /// migrations in the order of its full migration.
 /// </summary>
 public static class LorravoDatabase
@@ -30,6 +30,13 @@ public static class LorravoDatabase
                     return _bootstrap;
                 var csb = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("DORVILIA_TEST_DB")
                     ?? "Host=127.0.0.1;Port=5432;Database=dorvilia;Username=dorvilia;Password=dorvilia");
+                // A database of its own, so the config set published here reaches no other program.
+                using (var conn = new NpgsqlConnection(csb.ConnectionString))
+                {
+                    csb.Database += "_lorravo";
+                    if (conn.ExecuteScalar<int>("SELECT count(*) FROM pg_database WHERE datname = @name", new { name = csb.Database }) == 0)
+                        conn.Execute($"CREATE DATABASE \"{csb.Database}\"");
+                }
                 var bootstrap = BootstrapPersistentData.CreateDirectlyFromBootstrapContentString(
                     $"dbhostname={csb.Host}\ndbport={csb.Port}\ndbname={csb.Database}\ndbusername={csb.Username}\ndbpassword={EncryptionHelper.Encrypt(csb.Password)}\n");
                 new DatabaseExtensionHandling(bootstrap, NullLogger<DatabaseExtensionHandling>.Instance).RunMigrations();
@@ -68,11 +75,11 @@ public static class LorravoDatabase
     }
 
     /// <summary>
-    /// Polls until the value turns up or 15 s have passed.
+    /// Polls until the value turns up or the seconds have passed.
     /// </summary>
-    public static T? WaitFor<T>(Func<T?> read, Func<T?, bool> done)
+    public static T? WaitFor<T>(Func<T?> read, Func<T?, bool> done, int seconds = 15)
     {
-        var until = DateTime.UtcNow.AddSeconds(15);
+        var until = DateTime.UtcNow.AddSeconds(seconds);
         T? value = read();
         while (!done(value) && DateTime.UtcNow < until)
         {
