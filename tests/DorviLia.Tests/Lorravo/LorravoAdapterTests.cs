@@ -78,4 +78,31 @@ public class LorravoAdapterTests
         RunEndpointEvents(s => Assert.Equal("On", s.GetStatusValue(videoSystemId, "MicrophonesMute")));
         Assert.Null(Status.GetStatusValue(videoSystemId, EndpointStatusKeys.CurrentCallId));
     }
+
+    [Fact]
+    public void A_forwarded_meeting_request_and_its_acceptance_end_in_one_forwarded_meeting()
+    {
+        var objectId = Guid.NewGuid().ToString("N");
+        var start = DateTime.UtcNow.Date.AddDays(2).AddHours(9);
+        object Message(string type, string from, string sender, string[] to) => new
+        {
+            CleanGlobalObjectId = objectId, RoomAddress = "room1@example.com", MeetingMessageType = type, Subject = "Planning",
+            FromAddress = from, SenderAddress = sender, ToAddresses = to, StartTime = start, EndTime = start.AddHours(1)
+        };
+        LorravoDatabase.AddReady("Mailbox", "MailMessage", "sentitems", JsonConvert.SerializeObject(Message("meetingRequest", "organizer@example.com", "assistant@example.com", new[] { "room1@example.com" })));
+        LorravoDatabase.AddReady("Mailbox", "MailMessage", "sentitems", JsonConvert.SerializeObject(Message("meetingAccepted", "room1@example.com", "room1@example.com", new[] { "organizer@example.com" })));
+
+        using var adapter = new GraphMailboxMessageDataAdapter(LorravoDatabase.Connections, Fetching(), NullLogger<GraphMailboxMessageDataAdapter>.Instance);
+        adapter.Run();
+
+        using var conn = LorravoDatabase.Connections.GetDbConnection();
+        var row = LorravoDatabase.WaitFor(() => conn.QueryFirstOrDefault<(string organizer, bool forwarded, string[] by, string response)?>(
+            "SELECT organizeraddress, wasforwarded, forwardedbyaddresses, response FROM telvaro.forwardedmeeting WHERE cleanglobalobjectid = @objectId", new { objectId }),
+            r => r?.response != null);
+        Assert.NotNull(row);
+        Assert.Equal("organizer@example.com", row.Value.organizer);
+        Assert.True(row.Value.forwarded);
+        Assert.Equal(new[] { "assistant@example.com" }, row.Value.by);
+        Assert.Equal("accepted", row.Value.response);
+    }
 }
