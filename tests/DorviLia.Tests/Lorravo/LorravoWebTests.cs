@@ -2,6 +2,7 @@ using System.Text;
 using Dapper;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Database;
+using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.lorravo;
 using DorviLia.lorravoadapter.DataAdapters;
 using DorviLia.lorravoadapter.DataPipes;
@@ -77,6 +78,27 @@ public class LorravoWebTests : IClassFixture<LorravoWebTests.Factory>
         var value = LorravoDatabase.WaitFor(() => conn.QueryFirstOrDefault<string>(
             "SELECT value FROM synergyjoin.sensordata WHERE sensorid = @Serial AND value = @count AND sensortype = 'peoplecount'", new { Serial, count }), v => v != null);
         Assert.Equal(count, value);
+    }
+
+    [Fact]
+    public async Task A_call_that_rings_and_connects_becomes_the_endpoints_current_call()
+    {
+        var client = _factory.CreateClient();
+        var callId = Random.Shared.Next(1000, 100000);
+        string Call(string state) =>
+            $"<Status><Identification><SerialNumber>{Serial}</SerialNumber></Identification><Call item=\"{callId}\">{state}<CallbackNumber>sip:{callId}@example.com</CallbackNumber><Direction>Outgoing</Direction></Call></Status>";
+        (await client.PostAsync("/events/ciscoendpoints", Xml(Call("<AnswerState>Unanswered</AnswerState>")))).EnsureSuccessStatusCode();
+        (await client.PostAsync("/events/ciscoendpoints", Xml(Call("<Status>Connected</Status>")))).EnsureSuccessStatusCode();
+
+        using var conn = LorravoDatabase.Connections.GetDbConnection();
+        Assert.NotNull(LorravoDatabase.WaitFor(() => conn.QueryFirstOrDefault<long?>(
+            "SELECT id FROM synergyevents.ready WHERE eventsubtype = 'callconnected' AND readydata LIKE @like", new { like = $"%sip:{callId}@example.com%" }), id => id != null, 30));
+
+        var status = new EndpointStatusRepository(LorravoDatabase.Connections);
+        using var adapter = new EndpointEventsDataAdapter(new DataFetching(LorravoDatabase.Bootstrap, NullLogger<DataFetching>.Instance), status, NullLogger<EndpointEventsDataAdapter>.Instance);
+        adapter.Run();
+        Assert.Equal(callId.ToString(), LorravoDatabase.WaitFor(() => status.GetStatusValue("lorravo-test", EndpointStatusKeys.CurrentCallId), v => v == callId.ToString()));
+        Assert.Equal($"sip:{callId}@example.com", status.GetStatusValue("lorravo-test", EndpointStatusKeys.CurrentCallUri));
     }
 
     [Fact]
