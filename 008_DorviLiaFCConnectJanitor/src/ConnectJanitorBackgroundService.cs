@@ -50,7 +50,7 @@ namespace DorviLia.FC.ConnectJanitor
             {
                 if (_logger.IsEnabled(LogLevel.Trace))
                 {
-                    _logger.JalviviaTrace("Purge did nothing, earliest time for next purge is in '{TimeUntilNextPurge}'.", _earliestNextDbPurge.TimetoOrAgoCompact());
+                    _logger.JalviviaTrace("Purge did nothing, earliest time for next purge is in '{TimeUntilNextPurge}'.", new object[] { _earliestNextDbPurge.TimetoOrAgoCompact() });
                 }
                 return;
             }
@@ -79,7 +79,7 @@ namespace DorviLia.FC.ConnectJanitor
                 {
                     if (_logger.IsEnabled(LogLevel.Trace))
                     {
-                        _logger.JalviviaTrace("Inner worker loop, running every '{WorkerLoopInterval}'.", _workerLoopInterval.TimespantoCompact());
+                        _logger.JalviviaTrace("Inner worker loop, running every '{WorkerLoopInterval}'.", new object[] { _workerLoopInterval.TimespantoCompact() });
                     }
                     // With a one-minute loop and a 60-minute interval, a purge runs on the first
                     // pass and then roughly every 60 to 61 minutes.
@@ -113,13 +113,13 @@ namespace DorviLia.FC.ConnectJanitor
                 // True when the token is null or not yet cancelled.
                 if (cancellationtoken is not { IsCancellationRequested: true })
                 {
-                    _logger.JalviviaDebug("Purging heart beats in database that are older than '{RemoveHeartbeatsOlderThan}'.", humanFriendlyRemoveHeartbeatsOlderThan);
+                    _logger.JalviviaDebug("Purging heart beats in database that are older than '{RemoveHeartbeatsOlderThan}'.", new object[] { humanFriendlyRemoveHeartbeatsOlderThan });
                     await _connectRepository.PurgeOldHeartbeats(_keepHeartbeatsFor);
                 }
             }
             catch (Exception e)
             {
-                _logger.JalviviaError(e, "Failed with '{ErrorMessageErrorMessage}' when trying to cleanup old heartbeats that are older than '{RemoveHeartbeatsOlderThan}' in the database.", e.Message, humanFriendlyRemoveHeartbeatsOlderThan);
+                _logger.JalviviaError(e, "Failed with '{ErrorMessageErrorMessage}' when trying to cleanup old heartbeats that are older than '{RemoveHeartbeatsOlderThan}' in the database.", new object[] { e.Message, humanFriendlyRemoveHeartbeatsOlderThan });
             }
         }
         private async Task PurgeCallSessions(CancellationToken? cancellationToken)
@@ -129,13 +129,13 @@ namespace DorviLia.FC.ConnectJanitor
             {
                 if (cancellationToken is not { IsCancellationRequested: true })
                 {
-                    _logger.JalviviaDebug("Deleting all gatewaycall activities that was ended for more than '{RemoveCallsessionsOlderThan}'.", humanFriendlyRemoveCallsessionsOlderThan);
+                    _logger.JalviviaDebug("Deleting all gatewaycall activities that was ended for more than '{RemoveCallsessionsOlderThan}'.", new object[] { humanFriendlyRemoveCallsessionsOlderThan });
                     await _connectRepository.Prune_ongoingGatewaycallactivities(_purgeCalldataInDatabaseAfter);
                 }
             }
             catch (Exception e)
             {
-                _logger.JalviviaError(e, "Failed with '{ErrorMessage}' when trying to cleanup old call sessions (GatewaycallActivity) that are older than '{RemoveCallsessionsOlderThan}' in the database.", e.Message, humanFriendlyRemoveCallsessionsOlderThan);
+                _logger.JalviviaError(e, "Failed with '{ErrorMessage}' when trying to cleanup old call sessions (GatewaycallActivity) that are older than '{RemoveCallsessionsOlderThan}' in the database.", new object[] { e.Message, humanFriendlyRemoveCallsessionsOlderThan });
             }
         }
         private async Task PurgeOldProvisionedCallsThatHasZeroCallSessions(CancellationToken? cancellationToken)
@@ -145,13 +145,13 @@ namespace DorviLia.FC.ConnectJanitor
             {
                 if (cancellationToken is not { IsCancellationRequested: true })
                 {
-                    _logger.JalviviaDebug("Deleting 'loose' old provisioned calls (with no call sessions) that was planned to end for more than '{RemovedProvisionedCallsOlderThan}'.", humanFriendlyRemoveProvisionedCallsOlderThan);
+                    _logger.JalviviaDebug("Deleting 'loose' old provisioned calls (with no call sessions) that was planned to end for more than '{RemovedProvisionedCallsOlderThan}'.", new object[] { humanFriendlyRemoveProvisionedCallsOlderThan });
                     await _connectRepository.Prune_oldGatewaycalls(_purgeCalldataInDatabaseAfter);
                 }
             }
             catch (Exception e)
             {
-                _logger.JalviviaError(e, "Failed with '{ErrorMessage}' when trying to cleanup old provisioned calls that are older than '{RemovedProvisionedCallsOlderThan}' in the database.", e.Message, humanFriendlyRemoveProvisionedCallsOlderThan);
+                _logger.JalviviaError(e, "Failed with '{ErrorMessage}' when trying to cleanup old provisioned calls that are older than '{RemovedProvisionedCallsOlderThan}' in the database.", new object[] { e.Message, humanFriendlyRemoveProvisionedCallsOlderThan });
             }
         }
     }
