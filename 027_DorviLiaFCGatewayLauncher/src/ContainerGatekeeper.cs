@@ -6,6 +6,7 @@ using DorviLia.FC.Library.Apis.Podmanapi;
 using System.Threading.Tasks;
 using System.Threading;
 using Microsoft.Extensions.Hosting;
+using DorviLia.Appliance.Core.Library.ApplianceSetup;
 using DorviLia.Appliance.Core.Library.ApplianceSetup.Configfiles;
 using DorviLia.Appliance.Core.Library.DateAndTime;
 using DorviLia.FC.Library.Helpers;
@@ -164,7 +165,7 @@ namespace DorviLia.FC.GatewayLauncher
                 _logger.JalviviaWarning(
                     $@"Duplicate container reservation rejected.
 RequestedInstanceId:'{requestedInstanceId}', ReservedInstanceId:'{reservedInstanceId}',
-ExistingInstanceId:'{existing.InstanceId}', ExistingReservedAgo:'{existing.TimeReserved.TimeagoCompact(true)}',
+ExistingInstanceId:'{existing.InstanceId}', ExistingReservedAgo:'{DatetimeStringHelper.TimeagoCompact(existing.TimeReserved, true)}',
 InstanceCounter:{_instanceCounter}."
                 );
                 return true;
@@ -220,7 +221,7 @@ InstanceCounter:{_instanceCounter}."
         {
             // A null result counts as no containers, which releases every reservation already past
             // its deadline.
-            var containers = (await _podmanApiClient.GetRunningMediaContainers(service: 25)) ?? new();
+            var containers = (await _podmanApiClient.GetRunningMediaContainers(maxToFetch: 25)) ?? new();
             List<MediacontainerInfo> watchedContainers;
             // Takes a snapshot under the lock so the podman call and comparison run without
             // blocking reservations. Entries added after the snapshot are left for the next round.
@@ -324,7 +325,7 @@ MEDIA CONTAINERS RUNNING RIGHT NOW:
             {
                 capacityDetails +=
                 $" - ({runningContainerCount}) {c.InstanceId}" +
-                $" - StartedTimeAgo:{c.TimeReserved.TimeagoCompact(true)}" +
+                $" - StartedTimeAgo:{DatetimeStringHelper.TimeagoCompact(c.TimeReserved, true)}" +
                 $"{Environment.NewLine}";
                 runningContainerCount++;
             }
@@ -347,7 +348,7 @@ MEDIA CONTAINERS RUNNING RIGHT NOW:
             // Cpu-pool mode requires MAX_CALLS to be 0.
             if (useCpuPool && MaxSimultaneousCalls != 0)
             {
-                var message = $"Invalid capacity configuration. {EnvironmentVariables.USE_CPU_POOL}=true requires MAX_CALLS to be 0, but actual value is {MaxSimultaneousCalls}.";
+                var message = $"Invalid capacity configuration. {ConfigurationEnvironmentvariablename.USE_CPU_POOL}=true requires MAX_CALLS to be 0, but actual value is {MaxSimultaneousCalls}.";
                 _logger.JalviviaError(message);
                 throw new InvalidOperationException(message);
             }

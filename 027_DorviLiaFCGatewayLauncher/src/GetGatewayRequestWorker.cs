@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Network;
 using DorviLia.Appliance.Core.Library.RabbitMQ;
 using DorviLia.Appliance.Core.Library.RabbitMQ.CallAllocation;

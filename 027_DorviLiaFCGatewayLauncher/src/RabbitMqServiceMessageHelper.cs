@@ -27,7 +27,7 @@ public class RabbitMqServiceMessageHelper
 		// Setup
 		_rabbitClient = rabbitClient;
 		_logger = loggerFactory.CreateLogger<RabbitMqServiceMessageHelper>();
-		_serviceMessageReceiver = new ServiceMessageReceiver<string>(_rabbitClient, ServiceType.GatewayLauncher, loggerFactory.CreateLogger<ServiceMessageReceiver<string>>());
+		_serviceMessageReceiver = new ServiceMessageReceiver<string>(_rabbitClient, ServiceType.GATEWAY_LAUNCHER, loggerFactory.CreateLogger<ServiceMessageReceiver<string>>());
 		// Subscribing in the constructor means messages can arrive as soon as the object exists.
 		SubscribeToServiceMessages();
 	}
@@ -89,8 +89,8 @@ public class RabbitMqServiceMessageHelper
 
 		switch (gatewayLauncherMessage)
 		{
-			case GatewayLauncherMessage.StopGetGatewayListener:
-				_logger.JalviviaDebug($"{GatewayLauncherMessage.StopGetGatewayListener} message received");
+			case GatewayLauncherMessage.STOP_GET_GETWAY_LISTENER:
+				_logger.JalviviaDebug($"{GatewayLauncherMessage.STOP_GET_GETWAY_LISTENER} message received");
 				ShouldStopGetGatewayListener = true;
 				break;
 			default:
