@@ -1,6 +1,5 @@
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Models;
-using DorviLia.Core.Config.Models;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Integrations.MicrosoftGraph;
 

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
-using DorviLia.Appliance.Core.Library.GraphApiClient;
 using DorviLia.Core.Integrations;
 using DorviLia.Core.Library.Log.ModernLog;
 

@@ -1,5 +1,4 @@
 using DorviLia.Appliance.Core.Library;
-using DorviLia.Core.Library.Log.OldLog;
 using DorviLia.DalroTra.Client;
 using DorviLia.EndpointLogistics.Config;
 using DorviLia.EndpointLogistics.Models;

@@ -5,7 +5,6 @@ using DorviLia.Appliance.Core.Library.Connect.ProvisioningApi.CredentialsManager
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.EndpointLogistics.Models;
-using DorviLia.Platforms.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -21,13 +20,9 @@ using DorviLia.EndpointLogistics.Config;
 using DorviLia.Core.Library;
 using DorviLia.EndpointLogistics.BotManagement;
 using DorviLia.Core.Integrations;
-using DorviLia.Core.Library.Log.OldLog;
 using Microsoft.Extensions.Http;
-using DorviLia.Core.Integrations.Model.Provisioning;
 using DorviLia.EndpointLogistics.EndpointBookingMacro;
 using DorviLia.EndpointLogistics.Graph;
-using DorviLia.Appliance.Core.Library.Connect.ApiRouter;
-using DorviLia.Appliance.Core.Library.UsageReport.UsageCapture;
 using DorviLia.EndpointLogistics.MiddleWare;
 
 namespace DorviLia.EndpointLogistics;

@@ -7,7 +7,7 @@ using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.DonMordgudJobhandler;
 
-namespace DorviLia.DonmordgudJobhandler
+namespace DorviLia.DonMordgudJobhandler
 {
     class Program
     {

@@ -3,7 +3,6 @@ using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.EndpointLogistics.EndpointBookingMacro;
-using DorviLia.EndpointLogistics.Utilities;
 
 namespace DorviLia.EndpointLogistics.Config
 {

@@ -6,6 +6,7 @@ using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Core.Integrations.MicrosoftGraph;
 using DorviLia.EndpointLogistics.Models;
 using DorviLia.Config.Library.Models.ViewModels;
+using RoomsViewModel = DorviLia.Appliance.Core.Library.Config.Models.RoomsViewModel;
 
 namespace DorviLia.EndpointLogistics.Config
 {

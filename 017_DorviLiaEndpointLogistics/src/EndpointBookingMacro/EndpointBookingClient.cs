@@ -1,10 +1,7 @@
 using Microsoft.Graph.Models;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
-using DorviLia.Core.Library.CoreAppClient;
-using DorviLia.Core.Library.Log.Models;
 using DorviLia.Core.Library.Log.ModernLog;
-using DorviLia.Core.Library.Sense.Common;
 using DorviLia.EndpointLogistics.BotManagement;
 using DorviLia.EndpointLogistics.Graph;
 using DorviLia.EndpointLogistics.Models;

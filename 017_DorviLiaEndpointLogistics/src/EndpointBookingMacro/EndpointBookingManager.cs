@@ -1,4 +1,3 @@
-using DorviLia.Core.Library.CoreAppClient;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.EndpointLogistics.BotManagement;
 using DorviLia.EndpointLogistics.Models;

@@ -1,4 +1,4 @@
-using static DorviLia.EndpointLogistics.Graph.Helpers;
+using static DorviLia.EndpointLogistics.Helpers;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using DorviLia.Core.Integrations;

@@ -2,7 +2,7 @@ using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.Appliance.Core.Library.Config.Models;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using DorviLia.Config.Library.Models.ViewModels;
-using DorviLia.Appliance.Core.Library.Database.VideoSystems.Models;
+using RoomsViewModel = DorviLia.Appliance.Core.Library.Config.Models.RoomsViewModel;
 using System.Collections.Generic;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 

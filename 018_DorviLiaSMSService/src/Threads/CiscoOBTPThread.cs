@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models.Join;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log.ModernLog;

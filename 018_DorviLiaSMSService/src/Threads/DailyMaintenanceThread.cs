@@ -8,7 +8,6 @@ using DorviLia.SMS.Library.Database;
 using Dapper;
 using Microsoft.VisualBasic;
 using DorviLia.Appliance.Core.Library.Database;
-using DorviLia.Appliance.Core.Library.Logging;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Log.ModernLog;

@@ -3,12 +3,10 @@ using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Keys;
 using DorviLia.Appliance.Core.Library.Models.Core;
 using DorviLia.Appliance.Core.Library.Profiling;
-using DorviLia.Appliance.Core.Library.Vfx;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library;
 using DorviLia.SMS.Library.EndpointMacros;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.ScheduledCalendar;
 
 namespace DorviLia.SMS.Service.Threads
 {

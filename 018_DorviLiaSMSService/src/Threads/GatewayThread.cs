@@ -14,7 +14,6 @@ using DorviLia.SMS.Library;
 using DorviLia.SMS.Library.Profiling;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Secure;
 using DorviLia.SMS.Library.Wrappers;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Connect;

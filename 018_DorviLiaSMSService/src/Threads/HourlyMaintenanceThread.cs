@@ -1,24 +1,19 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Kiota.Abstractions;
-using SynergyGatsby.Client.API;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
-using DorviLia.Appliance.Core.Library.Log;
 using DorviLia.Appliance.Core.Library.Models;
 using DorviLia.Appliance.Core.Library.Models.Join;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Config.Library;
-using DorviLia.Config.Library.Modern;
 using DorviLia.Core.Library;
-using DorviLia.Core.Library.ExtensionMethods;
 using DorviLia.Core.Library.Log;
 using DorviLia.Core.Library.Models;
-using DorviLia.Core.Library.Profiling;
 using DorviLia.FC.Library;
-using DorviLia.FC.Library.API;
 using DorviLia.FC.Library.Models;
 using DorviLia.SMS.Library;
+using RunAsThread = DorviLia.SMS.Library.RunAsThread;
 using DorviLia.SMS.Library.Database;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
@@ -148,7 +143,7 @@ namespace DorviLia.SMS.Service.Threads
                 {
                     try
                     {
-                        mcuIntegrationManager.GetMCUManager(mcu).TestConnection(mcu, ref version, ref error);
+                        mcuIntegrationManager.GetMCUManager(mcu).TestConnection(mcu, out version, out error);
                         _logger.JalviviaInformation($"Connection to MCU with version {version} verified OK.");
                         success = true;
                     }
