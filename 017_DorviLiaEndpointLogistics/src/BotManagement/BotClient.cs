@@ -142,7 +142,7 @@ namespace DorviLia.EndpointLogistics.BotManagement
             {
                 if (established)
                 {
-                    _logger.JalviviaDebug("Trying to invite participants to call with call id: {0}", callId);
+                    _logger.JalviviaDebug("Trying to invite participants to call with call id: {0}", new object[] { callId });
                     invitePostRequestBody = new InvitePostRequestBody
                     {
                         Participants = targets,

@@ -46,7 +46,7 @@ namespace DorviLia.EndpointLogistics.Config
         {
             if (NeedsProxy)
             {
-                _logger.JalviviaDebug("Using proxy {adr}:{port}", _config?.ProxyServerAddress,  _config?.ProxyServerPort);
+                _logger.JalviviaDebug("Using proxy {adr}:{port}", new object[] { _config?.ProxyServerAddress, _config?.ProxyServerPort });
                 return new Uri(_config?.ProxyServerAddress + ":" + _config?.ProxyServerPort);
             }
 

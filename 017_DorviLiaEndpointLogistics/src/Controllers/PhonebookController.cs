@@ -50,7 +50,7 @@ namespace DorviLia.EndpointLogistics.Controllers
             if (!_config.VideoSystems.Any(v => v.Enabled && v.SerialNumber.ToLower() == body.Body.Search.Identification.SerialNumber.ToLower()))
             {
                 // Unknown or disabled endpoints get an empty string and are not counted in usage.
-                _logger.JalviviaDebug("Phonebook requested by unknown or disabled endpoint. Serial number: {0}", body.Body.Search.Identification.SerialNumber);
+                _logger.JalviviaDebug("Phonebook requested by unknown or disabled endpoint. Serial number: {0}", new object[] { body.Body.Search.Identification.SerialNumber });
                 return String.Empty;
             }
             // A search that starts from an id returns nothing
