@@ -25,9 +25,9 @@ public class ConfigAdapter(IConfigReader configReader)
         // Only the first enabled connection that uses the Graph integration and is Office365, GCC4
         // or GCC5 is used. If none matches, the client id, tenant id and secret below are null.
         var calendarConnection = calendarConnections?.Where(c => c.Enabled && c.ApiIntegration.Contains(APIIntegration.MicrosoftGraph) &&
-            (c.ConnectionType == ConnectionType.Office365 ||
-            c.ConnectionType == ConnectionType.O365GCC4 ||
-            c.ConnectionType == ConnectionType.O365GCC5)).FirstOrDefault();
+            (c.ConnectionType == ConnectionType.GRAPH ||
+            c.ConnectionType == ConnectionType.US_GOV_L4_GRAPH ||
+            c.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH)).FirstOrDefault();
 
         // Runs before the options are filled, so the credentials are read after Decrypt.
         calendarConnection?.Decrypt();
@@ -37,12 +37,12 @@ public class ConfigAdapter(IConfigReader configReader)
         var authUrl = configSet.GetSingleAdvancedconfigvalue(AdvancedConfigNameHelper.Join.GraphAuthEndpoint)?.Name ?? GraphUrlConfigs.GRAPH.AuthUrl;
         var apiUrl = configSet.GetSingleAdvancedconfigvalue(AdvancedConfigNameHelper.Join.GraphApiEndpoint)?.Name ?? GraphUrlConfigs.GRAPH.ApiUrl;
 
-        if (calendarConnection is not null && calendarConnection.ConnectionType is ConnectionType.O365GCC4)
+        if (calendarConnection is not null && calendarConnection.ConnectionType is ConnectionType.US_GOV_L4_GRAPH)
         {
             authUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl;
             apiUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl;
         }
-        else if (calendarConnection is not null && calendarConnection.ConnectionType is ConnectionType.O365GCC5)
+        else if (calendarConnection is not null && calendarConnection.ConnectionType is ConnectionType.US_GOV_L5_DOD_GRAPH)
         {
             authUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl;
             apiUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl;

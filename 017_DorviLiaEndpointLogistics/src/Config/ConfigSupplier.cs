@@ -58,11 +58,9 @@ namespace DorviLia.EndpointLogistics.Config
             // The first enabled Webex connection of a bearer-token type wins. Other connection
             // types are ignored here.
             var webexConect = webex?.FirstOrDefault(con =>
-                con.ConnectionType == ConnectionType.WebexBearerTokenFedRamp ||
-                con.ConnectionType == ConnectionType.WebexBearerToken ||
-                con.ConnectionType == ConnectionType.WebexSaaSRegionalBearerTokenFedRamp || 
-                con.ConnectionType == ConnectionType.WebexSaaSRegionalBearerToken ||
-                con.ConnectionType == ConnectionType.WebexSaaSRegionalBearerTokenDod);
+                con.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX ||
+                con.ConnectionType == ConnectionType.CISCO_WEBEX ||
+                con.ConnectionType == ConnectionType.CISCO_WEBEX_V2);
             if (webexConect != null)
             {
 
@@ -76,31 +74,31 @@ namespace DorviLia.EndpointLogistics.Config
                     Enabled = webexConect.Enabled
                 };
                 _config.WebexConnection = webexconn;
-                _config.UseFedRampWebex = webexConect.ConnectionType == ConnectionType.WebexBearerTokenFedRamp || webexConect.ConnectionType == ConnectionType.WebexSaaSRegionalBearerTokenFedRamp;
+                _config.UseFedRampWebex = webexConect.ConnectionType == ConnectionType.CISCO_FEDRAMP_WEBEX;
             }
 
 
             var graph = config.GetSingleConfiguration<List<CalendarConnectionTypeViewModel>>(ConfigIds.CalendarConfig)?.Where(r => r.Enabled);
             // Booking needs an enabled service-principal connection (standard, FedRamp or DoD)
             // that lists the Booking integration.
-            _config.BookingGraphCredentials = graph?.FirstOrDefault(con => con.ApiIntegration.Contains(APIIntegration.Booking) && (con.ConnectionType == ConnectionType.ServicePrincipleClient || con.ConnectionType == ConnectionType.ServicePrincipleClientFedRamp || con.ConnectionType == ConnectionType.ServicePrincipleClientDod));
+            _config.BookingGraphCredentials = graph?.FirstOrDefault(con => con.ApiIntegration.Contains(APIIntegration.Booking) && (con.ConnectionType == ConnectionType.GRAPH || con.ConnectionType == ConnectionType.US_GOV_L4_GRAPH || con.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH));
             // FedRamp and DoD connections use the fixed government Graph endpoints. Any other case
             // falls back to the advanced config entries, which are null when those entries are
             // absent.
-            if (_config.BookingGraphCredentials?.ConnectionType == ConnectionType.ServicePrincipleClientFedRamp)
+            if (_config.BookingGraphCredentials?.ConnectionType == ConnectionType.US_GOV_L4_GRAPH)
             {
                 _config.MicrosoftGraphApiUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.ApiUrl;
                 _config.MicrosoftGraphAuthUrl = GraphUrlConfigs.US_GOV_L4_GRAPH.AuthUrl;
             }
-            else if (_config.BookingGraphCredentials?.ConnectionType == ConnectionType.ServicePrincipleClientDod)
+            else if (_config.BookingGraphCredentials?.ConnectionType == ConnectionType.US_GOV_L5_DOD_GRAPH)
             {
                 _config.MicrosoftGraphApiUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.ApiUrl;
                 _config.MicrosoftGraphAuthUrl = GraphUrlConfigs.US_GOV_L5_DOD_GRAPH.AuthUrl;
             }
             else
             {
-                _config.MicrosoftGraphApiUrl = advconf?.FirstOrDefault(x => x.Id == (int)AdvancedConfigName.GraphApiEndpoint)?.Name;
-                _config.MicrosoftGraphAuthUrl = advconf?.FirstOrDefault(x => x.Id == (int)AdvancedConfigName.GraphAuthEndpoint)?.Name;
+                _config.MicrosoftGraphApiUrl = advconf?.FirstOrDefault(x => x.Id == AdvancedConfigNameHelper.Join.GraphApiEndpoint)?.Name;
+                _config.MicrosoftGraphAuthUrl = advconf?.FirstOrDefault(x => x.Id == AdvancedConfigNameHelper.Join.GraphAuthEndpoint)?.Name;
             }
 
             if (_config.BookingGraphCredentials == null)
