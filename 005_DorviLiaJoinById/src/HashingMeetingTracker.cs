@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Graph.Models;
 using DorviLia.Appliance.Core.Library.Models.Core.Matching;
 
 namespace DorviLia.JoinById;

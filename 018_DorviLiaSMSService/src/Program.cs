@@ -64,7 +64,7 @@ namespace DorviLia.SMS.Service
             var exception = e.ExceptionObject as Exception;
             var senderContext = sender?.GetType().FullName ?? "Unknown";
 
-            _earlyLogger.JalviviaCritical(exception, "'{senderContext}' failed due to the unexpected exception '{ErrorMessage}'", senderContext, exception.Message);
+            _earlyLogger.JalviviaCritical(exception, "'{senderContext}' failed due to the unexpected exception '{ErrorMessage}'", new object[] { senderContext, exception.Message });
 
             throw exception;
         }

@@ -30,6 +30,7 @@ using DorviLia.SMS.Library.EndpointMacros;
 using DorviLia.SMS.Library.JobHandlers;
 using DorviLia.SMS.Library.Profiling;
 using DorviLia.SMS.Library.Wrappers;
+using WebProxyFactory = DorviLia.SMS.Library.WebProxyFactory;
 using DorviLia.SMS.Service.Threads;
 using System;
 using System.Collections.Generic;
