@@ -190,7 +190,7 @@ namespace DorviLia.JoinById
                 try
                 {
                     var start = _timeProvider.GetTimestamp();
-                    _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.JoinByIdStandalone, _calendarsList.Count);
+                    _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.JoinById, _calendarsList.Count);
 
                     await _meetingFetcher.GetUpdatedMeetings(_calendarsList, _calendarUpdatesQueue, stoppingToken);
 
@@ -279,7 +279,7 @@ namespace DorviLia.JoinById
                 MeetingId = matchingResult.MatchingResults_primary!.MeetingId,
                 MeetingPassword = matchingResult.MatchingResults_primary.MeetingPassword,
                 MeetingUrl = matchingResult.MatchingResults_primary.MeetingUrl,
-                MeetingType = matchingResult.SelectedBasicMeetingType.FromBasicMeetingType()
+                MeetingType = ConnectMeetingTypeIdentifier.FromBasicMeetingType(matchingResult.SelectedBasicMeetingType)
             };
             _provisioningQueue.Enqueue(meetingToProvision);
             _meetingTracker.Add(ev, matchingResult);

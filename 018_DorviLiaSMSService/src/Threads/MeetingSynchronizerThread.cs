@@ -236,7 +236,7 @@ public class MeetingSynchronizerThread : RunAsThread, ICriticalService
             lastSyncGen = CalendarSyncStatusRepository.UpdateCalendarSyncStatus(CurrentSyncGeneration, true);
         }
 
-        _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.Sms, _appSettings.endpoints.Count);
+        _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.Join, _appSettings.endpoints.Count);
 
         updatedMeetings = new UpdatedMeetingResponse();
         using (_joinMiniProfiler.Step("GetUpdatedMeetings"))
