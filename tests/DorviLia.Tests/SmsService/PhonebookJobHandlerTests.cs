@@ -71,7 +71,7 @@ CREATE TABLE IF NOT EXISTS telvaro.phonebookentryroutes (phonebookentryid int NO
             }
         });
 
-        Assert.Equal(JobResponse.JobStatus.Completed, response.Status);
+        Assert.Equal(JobResponse.JobStatus.done, response.Status);
         Assert.Equal("3", response.Job.JobResult);
         var categories = Phonebook.GetPhonebookCategories(_phonebookId);
         var root = Assert.Single(categories, c => c.parentid == 0);
@@ -105,7 +105,7 @@ CREATE TABLE IF NOT EXISTS telvaro.phonebookentryroutes (phonebookentryid int NO
     {
         var response = await RunImport("not json");
 
-        Assert.Equal(JobResponse.JobStatus.CompleteInError, response.Status);
+        Assert.Equal(JobResponse.JobStatus.error, response.Status);
         Assert.StartsWith("Phonebook import failed.", response.Job.Status);
         Assert.Empty(Phonebook.GetPhonebookCategories(_phonebookId));
     }
