@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library.UsageReport;
 using DorviLia.EndpointLogistics.Wrappers;
 using DorviLia.EndpointLogistics.Config;
+using WebProxyFactory = DorviLia.EndpointLogistics.Config.WebProxyFactory;
 using DorviLia.Core.Library;
 using DorviLia.EndpointLogistics.BotManagement;
 using DorviLia.Core.Integrations;
