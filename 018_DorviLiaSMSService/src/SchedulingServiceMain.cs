@@ -338,7 +338,7 @@ namespace DorviLia.SMS.Service
 
 			Dictionary<CalendarOriginType, List<CalendarAPIType>> calendarTypeMapping = new()
 			{
-				{ CalendarOriginType.Cloud, new List<CalendarAPIType> { CalendarAPIType.MicrosoftGraph, CalendarAPIType.O365GraphAppOnlyApi, CalendarAPIType.O365GraphPerUserApi } }, // Cloud meeting types
+				{ CalendarOriginType.Cloud, new List<CalendarAPIType> { CalendarAPIType.MicrosoftGraph, CalendarAPIType.O365GraphAppOnlyApi, CalendarAPIType.O365GraphPerUserApi, CalendarAPIType.US_GOV_L4_GRAPH, CalendarAPIType.US_GOV_L5_DOD_GRAPH } }, // Cloud meeting types
 				{ CalendarOriginType.Exchange, new List<CalendarAPIType> { CalendarAPIType.EWS } },
 				{ CalendarOriginType.Ldap, new List<CalendarAPIType> { CalendarAPIType.LDAP, CalendarAPIType.LDAPEntryUUID } }
 			};

@@ -327,12 +327,15 @@ namespace DorviLia.SMS.Service
 				case CalendarAPIType.Graph:
 				case CalendarAPIType.GraphMock:
 				case CalendarAPIType.GraphStress:
+				case CalendarAPIType.US_GOV_L4_GRAPH:
+				case CalendarAPIType.US_GOV_L5_DOD_GRAPH:
 					services.AddScoped<IMessageManager, MessageManagerGraph>();
 					services.AddScoped<IMeetingMatcherQueryFactory, MeetingMatcherQueryFactoryGraph>();
 					services.AddScoped<ICalendarIntegrationAPI, CalendarIntegrationAPIMicrosoftGraph>();
 					break;
 				case CalendarAPIType.Google:
 				case CalendarAPIType.GoogleMock:
+				case CalendarAPIType.GOOGLE_USER_ACCOUNT:
 					services.AddScoped<IMessageManager, MessageManagerGoogle>();
 					services.AddScoped<IMeetingMatcherQueryFactory, MeetingMatcherQueryFactoryGoogle>();
 					services.AddScoped<ICalendarIntegrationAPI, CalendarIntegrationAPIGoogle>();
