@@ -9,6 +9,7 @@ using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Config.Library;
 using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.Core.Library.Models;
 using DorviLia.FC.Library;
 using DorviLia.FC.Library.Models;

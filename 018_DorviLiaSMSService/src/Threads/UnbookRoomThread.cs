@@ -5,6 +5,7 @@ using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Appliance.Core.Library.UsageReport;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library;
 using DorviLia.SMS.Library.Database;
 using DorviLia.SMS.Library.Database.Repositories;
