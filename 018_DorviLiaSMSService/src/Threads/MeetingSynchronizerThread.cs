@@ -19,6 +19,7 @@ using DorviLia.Core.Library;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library;
 using RunAsThread = DorviLia.SMS.Library.RunAsThread;
+using EndpointType = DorviLia.SMS.Library.Models.EndpointType;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
 using DorviLia.SMS.Library.Wrappers;
