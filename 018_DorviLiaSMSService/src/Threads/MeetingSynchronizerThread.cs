@@ -9,22 +9,19 @@ using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Config;
 using DorviLia.Appliance.Core.Library.Config.Dashboard;
-using DorviLia.Appliance.Core.Library.Config.Models.DashboardApi;
 using DorviLia.Appliance.Core.Library.Config.Models.VideoSystem;
 using DorviLia.Appliance.Core.Library.Database;
-using DorviLia.Appliance.Core.Library.Extensions;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Metrics;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Appliance.Core.Library.UsageReport;
 using DorviLia.Core.Library;
-using DorviLia.Core.Library.ExtensionMethods;
-using DorviLia.Core.Library.LegacyLog;
 using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library;
+using RunAsThread = DorviLia.SMS.Library.RunAsThread;
+using EndpointType = DorviLia.SMS.Library.Models.EndpointType;
 using DorviLia.SMS.Library.Database.Repositories;
 using DorviLia.SMS.Library.Models;
-using DorviLia.SMS.Library.Models.CalendarParsing;
 using DorviLia.SMS.Library.Wrappers;
 using static DorviLia.SMS.Library.PolycomTokenUpdateQueue;
 
@@ -240,7 +237,7 @@ public class MeetingSynchronizerThread : RunAsThread, ICriticalService
             lastSyncGen = CalendarSyncStatusRepository.UpdateCalendarSyncStatus(CurrentSyncGeneration, true);
         }
 
-        _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.Sms, _appSettings.endpoints.Count);
+        _calendarSyncMetrics.StartNewIteration(CalendarSyncApplication.Join, _appSettings.endpoints.Count);
 
         updatedMeetings = new UpdatedMeetingResponse();
         using (_joinMiniProfiler.Step("GetUpdatedMeetings"))

@@ -1,11 +1,11 @@
 using Dapper;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.ExtensionMethods;
 using DorviLia.Appliance.Core.Library.Profiling;
 using DorviLia.Appliance.Core.Library.UsageReport;
 using DorviLia.Core.Library.Log;
+using DorviLia.Core.Library.Log.ModernLog;
 using DorviLia.SMS.Library;
 using DorviLia.SMS.Library.Database;
 using DorviLia.SMS.Library.Database.Repositories;
