@@ -60,7 +60,21 @@ key_hex=$(printf '%s' 'REPLACE_WITH_32_BYTE_KEY_VALUE!!' | od -An -tx1 | tr -d '
 iv_hex=$(printf '%s' 'REPLACE_IV_16B!!' | od -An -tx1 | tr -d ' \n')
 enc_pass='!=!enc1!=!'$(printf '%s' "$DB_PASS" | openssl enc -aes-256-cbc -K "$key_hex" -iv "$iv_hex" -base64 -A)
 
+# The same settings as a bootstrap file, for the programs that read only the file (030 starts with
+# preventAutoConfig); SYNERGY_HOME points the programs' config folder at it.
+HOME_DIR="${DORVILIA_HOME:-/tmp/dorvilia-home}"
+mkdir -p "$HOME_DIR"
+cat > "$HOME_DIR/dorvilia_bootstrap.conf" <<CONF
+dbhostname=127.0.0.1
+dbport=5432
+dbname=$DB_NAME
+dbusername=$DB_USER
+dbpassword=$enc_pass
+tls=False
+CONF
+
 cat <<ENV
+export SYNERGY_HOME=$HOME_DIR
 export DB_BOOTSTRAP_HOSTNAME=127.0.0.1
 export DB_BOOTSTRAP_PORT=5432
 export DB_BOOTSTRAP_DBNAME=$DB_NAME
