@@ -40,7 +40,7 @@ namespace DorviLia.SetupTools.Commands
 
                 await _rabbitClient.TryInitializeConnectionUntilTimout(rabbitMqCredentials, default, 10);
 
-                using var gatewayLauncherServiceMessagePublisher = new ServiceMessagePublisher<string>(_rabbitClient, ServiceType.Gateway_Launcher);
+                using var gatewayLauncherServiceMessagePublisher = new ServiceMessagePublisher<string>(_rabbitClient, ServiceType.GATEWAY_LAUNCHER);
 
                 mediaNodeIp = Environment.GetEnvironmentVariable("MEDIA_NODE_IP");
 
@@ -51,7 +51,7 @@ namespace DorviLia.SetupTools.Commands
                 }
                 
                 _logger.JalviviaInformation($"Sending stop listen message to gateway launcher with IP {mediaNodeIp}");
-                await gatewayLauncherServiceMessagePublisher.SendServiceMessage(GatewayLauncherMessage.StopListen.ToString(), mediaNodeIp);
+                await gatewayLauncherServiceMessagePublisher.SendServiceMessage(GatewayLauncherMessage.STOP_GET_GETWAY_LISTENER.ToString(), mediaNodeIp);
             }
             catch (Exception e)
             {
