@@ -416,7 +416,7 @@ public class EWSEmulatorController : ControllerBase
         return responseContent;
     }
 
-    static bool CanServePolyButtons(Endpoint endpoint)
+    static bool CanServePolyButtons(DorviLia.SMS.Library.Models.Endpoint endpoint)
     {
         var videoSystems = endpoint.VideoSystems.Where(videoSystem => videoSystem.polycom).ToList();
 
