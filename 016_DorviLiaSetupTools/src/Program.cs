@@ -75,6 +75,7 @@ public class Program
         builder.Services.AddSingleton<CertificateGenerator>();
         builder.Services.AddSingleton<IDbHandlerConfigV1, DbHandler>();
         builder.Services.AddSingleton<ILobbyCertificateRepo, LobbyCertificateRepo>();
+        builder.Services.AddSingleton<IVideoSystemDeviceCertificatesRepo, VideoSystemDeviceCertificatesRepo>();
 
         builder.Services.AddTransient<LoggingHttpRequestHandler>();
         builder.Services.AddHttpClient(ConnectApiClient.HttpclientName)
