@@ -1,4 +1,5 @@
 using Dapper;
+using DorviLia.Appliance.Core.Library;
 using DorviLia.Appliance.Core.Library.Database;
 using DorviLia.Appliance.Core.Library.Database.Bootstrap;
 using DorviLia.SetupTools.Commands;
@@ -29,7 +30,11 @@ WHERE table_schema NOT IN ('pg_catalog', 'information_schema') ORDER BY 1").ToLi
         {
             admin.Execute($"CREATE DATABASE {dbName}");
         }
-        StaticConfigurations.BootstrapPersistentDataOverride = new BootstrapPersistentData(StaticConfigurations.GetDecryptedSystemBootstrap, dbName);
+        // The bootstrap as the programs read it (028 BootstrapEnvironmentMapper), on the fresh database.
+        var test = new NpgsqlConnectionStringBuilder(TestDb);
+        StaticConfigurations.BootstrapPersistentDataOverride = BootstrapPersistentData.CreateDirectlyFromBootstrapContentString(
+            $"dbhostname={test.Host}{Environment.NewLine}dbport={test.Port}{Environment.NewLine}dbname={dbName}{Environment.NewLine}" +
+            $"dbusername={test.Username}{Environment.NewLine}dbpassword={EncryptionHelper.Encrypt(test.Password!)}{Environment.NewLine}");
         try
         {
             var arguments = new Dictionary<string, string> { { "yes", string.Empty } };
