@@ -112,6 +112,8 @@ namespace Telerik.Blazor.Components
     public class TelerikLoaderContainer : ComponentBase
     {
         [Parameter] public bool Visible { get; set; } = true;
+        /// <summary>Shown in place of the default loader and label.</summary>
+        [Parameter] public RenderFragment? Template { get; set; }
         private const string Text = "Loading...";
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -119,12 +121,19 @@ namespace Telerik.Blazor.Components
             if (!Visible) return;
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "k-loader-container k-loader-container-md k-loader-top");
-            builder.OpenComponent<TelerikLoader>(2);
-            builder.CloseComponent();
-            builder.OpenElement(3, "div");
-            builder.AddAttribute(4, "class", "k-loader-container-label");
-            builder.AddContent(5, Text);
-            builder.CloseElement();
+            if (Template != null)
+            {
+                builder.AddContent(6, Template);
+            }
+            else
+            {
+                builder.OpenComponent<TelerikLoader>(2);
+                builder.CloseComponent();
+                builder.OpenElement(3, "div");
+                builder.AddAttribute(4, "class", "k-loader-container-label");
+                builder.AddContent(5, Text);
+                builder.CloseElement();
+            }
             builder.CloseElement();
         }
     }
@@ -767,18 +776,18 @@ namespace Telerik.Blazor.Components
         [Parameter] public RenderFragment? ChildContent { get; set; }
 
         private readonly DialogFactory _dialogs;
-        private (string Text, string Title, bool Confirm, TaskCompletionSource<bool> Result)? _dialog;
+        private (string Text, string Title, bool Confirm, string OkText, string CancelText, TaskCompletionSource<bool> Result)? _dialog;
 
         public TelerikRootComponent()
         {
             _dialogs = new DialogFactory(this);
         }
 
-        internal Task<bool> ShowDialog(string text, string title, bool confirm)
+        internal Task<bool> ShowDialog(string text, string title, bool confirm, string okText = "OK", string cancelText = "Cancel")
         {
             _dialog?.Result.TrySetResult(false);
             var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _dialog = (text, title, confirm, result);
+            _dialog = (text, title, confirm, okText, cancelText, result);
             InvokeAsync(StateHasChanged);
             return result.Task;
         }
@@ -817,8 +826,8 @@ namespace Telerik.Blazor.Components
                 builder.CloseElement();
                 builder.OpenElement(17, "div");
                 builder.AddAttribute(18, "class", "k-dialog-actions");
-                DialogButton(builder, "OK", true);
-                if (dialog.Confirm) DialogButton(builder, "Cancel", false);
+                DialogButton(builder, dialog.OkText, true);
+                if (dialog.Confirm) DialogButton(builder, dialog.CancelText, false);
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -853,6 +862,7 @@ namespace Telerik.Blazor
 
         public async Task AlertAsync(string text, string? title = null) => await _root.ShowDialog(text, title ?? "Alert", false);
 
-        public Task<bool> ConfirmAsync(string text, string? title = null) => _root.ShowDialog(text, title ?? "Confirm", true);
+        public Task<bool> ConfirmAsync(string text, string? title = null, string? confirmButtonText = null, string? cancelButtonText = null) =>
+            _root.ShowDialog(text, title ?? "Confirm", true, confirmButtonText ?? "OK", cancelButtonText ?? "Cancel");
     }
 }

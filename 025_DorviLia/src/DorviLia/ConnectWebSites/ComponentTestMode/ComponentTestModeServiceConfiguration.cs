@@ -1,3 +1,7 @@
+using Microsoft.Extensions.Caching.Memory;
+using DorviLia.ConnectWebSites.Mocks;
+using DorviLia.ConnectWebSites.Models;
+
 namespace DorviLia.ConnectWebSites.ComponentTestMode;
 
 /// <summary>
@@ -6,9 +10,20 @@ namespace DorviLia.ConnectWebSites.ComponentTestMode;
 public class ComponentTestModeServiceConfiguration
 {
     /// <summary>
-    /// Has nothing to set up; the class declares no members.
+    /// Has nothing to set up.
     /// </summary>
     public ComponentTestModeServiceConfiguration()
     {
+    }
+
+    /// <summary>
+    /// Registers the in-memory stand-ins that component test mode uses in place of the browser's
+    /// session storage and the shared memory cache.
+    /// </summary>
+    public static void ConfigureMockServicesForComponentTestMode(IServiceCollection services)
+    {
+        services.AddSingleton<IMemoryCache, MemoryCacheMock>();
+        services.AddScoped<IBelnoRixtectedSessionStorage, SynergySecureStorageMock>();
+        services.AddGoogleAnalytics(measurementId: "G-XXXXXXXXXX");
     }
 }
