@@ -7,6 +7,7 @@ using System.Data;
 
 namespace DorviLia.lorravo.Database
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Every call returns a new, unopened connection to the main database, and the caller owns and
     /// disposes it.
@@ -20,8 +21,8 @@ namespace DorviLia.lorravo.Database
         {
             _bootstrapData = ((Config)config).Bootstrap;
             ConnectionString = SQLConnectionString.CreateNew(_bootstrapData,
-                                                      appName: appName,
-                                                      databasetype: DatabasetypeEnum.Main);
+                                                      applicationname: appName,
+                                                      dbType: DatabasetypeEnum.Main);
         }
 
         public IDbConnection GetDbConnection()

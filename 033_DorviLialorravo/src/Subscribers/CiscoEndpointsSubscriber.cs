@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 
 namespace DorviLia.lorravo.Subscribers
 {
+    using Config = DorviLia.lorravo.ConfigManagement.Config;
     /// <summary>
     /// Background poller for room sensors. Every 120 seconds it checks each endpoint of Type "1"
     /// and skips offline ones. For the rest it registers or repairs the HTTP feedback slot, at most
@@ -198,14 +199,14 @@ namespace DorviLia.lorravo.Subscribers
                     // registration below.
                     if ( webexHttpFeedbackResult.result?.HttpFeedback != null && webexHttpFeedbackResult.result.HttpFeedback.Any( x => x.id == FeedbackSlot ) )
                     {
-                        var httpFeedback = webexHttpFeedbackResult.result.HttpFeedback.First( x => x.id == FeedbackSlot );
+                        var webexHttpFeedback = webexHttpFeedbackResult.result.HttpFeedback.First( x => x.id == FeedbackSlot );
 
                         existingHttpFeedback = new HttpFeedback
                         {
-                            ServerUrl = httpFeedback.URL,
+                            ServerUrl = webexHttpFeedback.URL,
                             FeedbackSlot = FeedbackSlot,
-                            Status = httpFeedback.Status,
-                            Expressions = httpFeedback.Expression.Select( e => e.value ).ToList()
+                            Status = webexHttpFeedback.Status,
+                            Expressions = webexHttpFeedback.Expression.Select( e => e.value ).ToList()
                         };
                     }
                 }
