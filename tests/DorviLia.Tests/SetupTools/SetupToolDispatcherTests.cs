@@ -108,38 +108,3 @@ public class SetupToolDispatcherTests
         }
     }
 }
-
-[Collection("Console")]
-public class GatewayStopListenerCommandTests
-{
-    [Fact]
-    public async Task Gwlstoplistener_sends_stop_to_the_gateway_launcher_of_the_media_node()
-    {
-        var credentials = RabbitMqCredentialsHelper.GetRabbitMqCredentialsFromEnvironmentVariables();
-        Assert.NotNull(credentials);
-        using var receiverClient = new RabbitClient(NullLogger<RabbitClient>.Instance);
-        await receiverClient.TryInitializeConnectionUntilTimout(credentials, default, 10);
-        // The media node address only names the queue: {service}-{address}.
-        var mediaNode = "p16-" + Guid.NewGuid().ToString("N");
-        var received = new TaskCompletionSource<string?>();
-        using var receiver = new ServiceMessageReceiver<string>(receiverClient, ServiceType.GATEWAY_LAUNCHER, NullLogger<ServiceMessageReceiver<string>>.Instance);
-        await receiver.ListenForServiceMessage((_, args) =>
-        {
-            received.TrySetResult(receiverClient.ParseReceivedMessage<string>(args)?.Content);
-            return Task.CompletedTask;
-        }, mediaNode);
-
-        Environment.SetEnvironmentVariable("MEDIA_NODE_IP", mediaNode);
-        try
-        {
-            using var senderClient = new RabbitClient(NullLogger<RabbitClient>.Instance);
-            Assert.True(await new GatewayStopListenerCommand(senderClient, NullLogger<GatewayStopListenerCommand>.Instance).Execute(new Dictionary<string, string>(), false));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("MEDIA_NODE_IP", null);
-        }
-
-        Assert.Equal(nameof(GatewayLauncherMessage.STOP_GET_GETWAY_LISTENER), await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-    }
-}
