@@ -7,22 +7,18 @@ namespace DorviLia.Core.Integrations.MicrosoftGraph;
 public static class GraphEnvironmentParser
 {
     public static GraphEnvironment ParseOrDefault(string? value)
-    {
-        if (!string.IsNullOrWhiteSpace(value) &&
-            Enum.TryParse(value.Trim(), true, out GraphEnvironment environment) &&
-            Enum.IsDefined(environment))
-        {
-            return environment;
-        }
-
-        return GraphEnvironment.GRAPH;
-    }
+        => TryParse(value, out var environment) ? environment : GraphEnvironment.GRAPH;
 
     /// <summary>
     /// True when the value names a known Graph environment, as ParseOrDefault would read it.
     /// </summary>
-    public static bool IsValid(string? value)
-        => !string.IsNullOrWhiteSpace(value) &&
-           Enum.TryParse(value.Trim(), true, out GraphEnvironment environment) &&
-           Enum.IsDefined(environment);
+    public static bool IsValid(string? value) => TryParse(value, out _);
+
+    private static bool TryParse(string? value, out GraphEnvironment environment)
+    {
+        environment = default;
+        return !string.IsNullOrWhiteSpace(value) &&
+               Enum.TryParse(value.Trim(), true, out environment) &&
+               Enum.IsDefined(environment);
+    }
 }
